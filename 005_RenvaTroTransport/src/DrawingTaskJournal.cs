@@ -1,0 +1,45 @@
+/*
+ * Defines the immutable records that describe a drawing task: its status, numbered steps, target
+ * CAD document, drawn entity handles and available actions.
+ */
+using RenvaTro.Contracts;
+
+namespace RenvaTro.Transport;
+
+public enum DrawingTaskStatus
+{
+    Drawing,
+    Succeeded,
+    Failed,
+    Cancelled,
+}
+
+/// <summary>Stable CAD identity for making task-list selection survive ordinary taskpane updates.</summary>
+public sealed record DrawingTaskTarget(
+    int ProcessId,
+    string SessionId,
+    string DocumentId,
+    string DocumentName);
+
+public sealed record DrawingTaskStep(
+    int Number,
+    string Name,
+    bool Completed);
+
+/// <summary>
+/// Only id, request, status and summary are required. A snapshot built from those alone has no
+/// steps, target, handles or actions, and both flags are false.
+/// </summary>
+public sealed record DrawingTaskSnapshot(
+    string Id,
+    string Request,
+    DrawingTaskStatus Status,
+    string Summary,
+    string? PlanId = null,
+    string? ErrorCode = null,
+    IReadOnlyList<DrawingTaskStep>? Steps = null,
+    DrawingTaskTarget? Target = null,
+    IReadOnlyList<string>? EntityHandles = null,
+    bool HasGeometry = false,
+    bool RefreshCompleted = false,
+    IReadOnlyList<DrawingTaskAction>? Actions = null);

@@ -1,0 +1,20 @@
+/*
+ * Immutable records of a stage's state and attempts, and of a numbered, timestamped event that
+ * refers to its stage by id.
+ */
+namespace RenvaTro.Transport;
+
+public sealed record WorkflowStageRecord(
+    string Id,
+    WorkflowStageState State,
+    int Attempts,
+    string? Message,
+    IReadOnlyList<string>? MissingInputs,
+    IReadOnlyList<string>? UsedInputs = null);
+
+public sealed record WorkflowEvent(
+    long Number,
+    string StageId,
+    string Kind,
+    string? Message,
+    DateTimeOffset At);
