@@ -6,6 +6,8 @@
  * the delegates the editor passes in. The steps share only _status, so the last message written is
  * the one shown. NamePrompt supplies the checked names used for saving and renaming.
  */
+using System.Drawing;
+using System.Windows.Forms;
 using RenvaTro.Domain;
 
 namespace RenvaTro.AutoCAD;

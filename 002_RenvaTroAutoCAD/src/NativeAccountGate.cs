@@ -12,7 +12,7 @@ internal static class NativeAccountGate
 {
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://api.account-service.example"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("RENVATRO_ACCOUNT_URL") ?? "https://api.account-service.example"),
         Timeout = TimeSpan.FromSeconds(8)
     };
     private static readonly GalmeniaClient Api = new(Http);

@@ -358,7 +358,7 @@ internal partial class AccountWindow : Window
             if (success is not null) SetNotice(success);
             else if (Notice.Text == processing) SetNotice("");
         }
-        catch (EngitokenException ex) when (ReferenceEquals(_page, RechargePage)
+        catch (GalmeniaException ex) when (ReferenceEquals(_page, RechargePage)
             && ex.Message.Contains("支付通道返回错误", StringComparison.Ordinal))
         {
             // Only on the recharge page does this payment-channel message go into the expandable
@@ -367,7 +367,7 @@ internal partial class AccountWindow : Window
             PaymentFailure.Visibility = Visibility.Visible;
             SetNotice("支付通道未能生成付款码。此次请求已被拒绝，可稍后手动重试。");
         }
-        catch (EngitokenException ex)
+        catch (GalmeniaException ex)
         {
             // An Unauthorized status becomes a fixed sign-in message; any other status shows the
             // server's own message.
@@ -928,10 +928,10 @@ internal partial class AccountWindow : Window
             if (!source.IsCancellationRequested)
                 PaymentStatus.Text = "查询暂时超时，请重新查询这笔订单，不要重复付款。";
         }
-        catch (Exception ex) when (ex is EngitokenException or HttpRequestException or IOException)
+        catch (Exception ex) when (ex is GalmeniaException or HttpRequestException or IOException)
         {
             if (!source.IsCancellationRequested && !_closed)
-                PaymentStatus.Text = ex is EngitokenException ? ex.Message
+                PaymentStatus.Text = ex is GalmeniaException ? ex.Message
                     : "暂时无法查询支付结果。请重新查询这笔订单，不要重复付款。";
         }
         finally

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         {
             var report = await ReadOnlyConnectionProbe.RunAsync(
                 _diagnosticHttp,
-                new Uri("https://api.gateway.example"),
+                new Uri(Environment.GetEnvironmentVariable("RENVATRO_GATEWAY_URL") ?? "https://api.gateway.example"),
                 async ct =>
                 {
                     // Uses the known process id, or else discovers one. SingleOrDefault gives null

@@ -211,7 +211,7 @@ public static class BearingPartRequest
                 try
                 {
                     var input = ShaftDesignRequest.Stored(JsonSerializer.Deserialize<RevolveDrawingArguments>(p.Parameters, GeometryArguments.Options)?.Design, out _);
-                    return input is null ? default((ParametricPartSnapshot Part, ShaftDesign Shaft)) : (p, ShaftDesigner.Design(input));
+                    return input is null ? default((ParametricPartSnapshot Part, ShaftDesign Shaft)) : (Part: p, Shaft: ShaftDesigner.Design(input));
                 }
                 catch (Exception ex) when (ex is JsonException or ArgumentException or NotSupportedException)
                 {

@@ -93,13 +93,13 @@ public static class BearingParts
         // bore and Ra3.2 on it, and C-chamfers at both ends.
         RevolveDrawingArguments drawing = new(
             Segments: [new(input.Length, od, bore, null, null, null, "D11", null, null, null, Ra(3.2))],
-            Part: $"套筒({part.BearingCode})",
+            Name: $"套筒({part.BearingCode})",
             Material: "45",
             Datums: [new("A", 0, "boreAxis")],
             Geometric: [new(geo, 0, "left"), new(geo, 0, "right")],
             Edges: [new(0, "left", "chamfer", edge.Value), new(0, "right", "chamfer", edge.Value)],
-            Notes: ["未注倒角 C1。", "未注尺寸公差按 GB/T 1804-m。", "未注几何公差按 GB/T 1184-K。"],
-            Final: Ra(6.3),
+            Tech: ["未注倒角 C1。", "未注尺寸公差按 GB/T 1804-m。", "未注几何公差按 GB/T 1184-K。"],
+            Roughness: Ra(6.3),
             Design: new PartDesign(SleeveKind, JsonSerializer.SerializeToElement(input, GeometryArguments.Options)));
         return new Result(drawing, notes, hints, $"套筒 Ø{N(od)}×Ø{N(bore)}D11×{N(input.Length)}（轴承 {part.BearingCode}）");
     }
@@ -164,14 +164,14 @@ public static class BearingParts
             Segments:
             [
                 new(flangeThickness, flangeOut, shaftDiameter),
-                new(e1, d, innerBore, ToleranceCode: "f7", Finish: Ra(3.2)),
+                new(e1, d, innerBore, Fit: "f7", Ra: Ra(3.2)),
                 new(m - e1, closure, innerBore),
             ],
-            Part: $"{kind}({part.BearingCode})",
+            Name: $"{kind}({part.BearingCode})",
             Material: "HT150",
             BoltCircle: new(holeRing, count, through),
-            Notes: ["铸件不得有裂纹、缩孔及砂眼等缺陷。", "未注铸造圆角 R2，去毛刺、锐边倒钝。", "未注尺寸公差按 GB/T 1804-c。", "未注几何公差按 GB/T 1184-L。"],
-            Final: Ra(12.5),
+            Tech: ["铸件不得有裂纹、缩孔及砂眼等缺陷。", "未注铸造圆角 R2，去毛刺、锐边倒钝。", "未注尺寸公差按 GB/T 1804-c。", "未注几何公差按 GB/T 1184-L。"],
+            Roughness: Ra(12.5),
             Edges: [new(2, "right", "chamfer", toe.Value)],
             Design: new PartDesign(CapKind, JsonSerializer.SerializeToElement(input, GeometryArguments.Options)));
         return new Result(drawing, notes, hints, $"{kind}（{part.BearingCode}）D2 Ø{N(flangeOut)}，配合段 Ø{N(d)}f7×{N(e1)}，插入段长 {N(m)}，{count}×Ø{N(through)} 均布于 Ø{N(holeRing)}");

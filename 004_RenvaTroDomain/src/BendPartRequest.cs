@@ -109,9 +109,9 @@ public static class BendPartRequest
         var arguments = new BendDrawingArguments(bends, cut,
             InnerRadius: internalRadius is null ? null : PartSentence.Value(internalRadius.Groups["v"]),
             Thickness: thick is null ? null : PartSentence.Value(thick.Groups["v"]),
-            FlatWidth: width is null ? null : PartSentence.Value(width.Groups["v"]), Name: drawingName,
-            Material: material, Script: script, Unit: unit, PartCode: partCode,
-            Parameters: PartSentence.Code(metadata.Others), Holes: bendHoles, Sentence: stored);
+            Width: width is null ? null : PartSentence.Value(width.Groups["v"]), Name: drawingName,
+            Material: material, Paper: script, Scale: unit, Orientation: partCode,
+            Title: PartSentence.Code(metadata.DwgNo), Holes: bendHoles, Design: stored);
         // The round trip through Encode and Decode, followed by Validate, means only arguments the
         // tool accepts produce a Reading.
         if (!BendDrawingTools.Decode(BendDrawingTools.Encode(arguments), out var checkedDrawing).Valid || checkedDrawing is null ||

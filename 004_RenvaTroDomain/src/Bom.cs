@@ -11,46 +11,10 @@ using System.Text.Json.Serialization;
 
 namespace RenvaTro.Domain;
 
-public sealed record BomRow(
-    string SourceId,
-    string Sequence,
-    string Code,
-    string Name,
-    string Quantity,
-    string Material,
-    string UnitWeight,
-    string TotalWeight,
-    string Remark,
-    Guid InternalId = default);
-
-public sealed record BomReplacementRow(
-    string Sequence,
-    string Code,
-    string Name,
-    string Quantity,
-    string Material,
-    string UnitWeight,
-    string TotalWeight,
-    string Remark);
-
-public sealed record BomRowDraft(
-    string Sequence,
-    string Code,
-    string Name,
-    string Quantity,
-    string Material,
-    string UnitWeight,
-    string TotalWeight,
-    string Remark);
-
 /// <summary>
 /// JsonRequired makes System.Text.Json deserialization fail when either property is absent from the
 /// JSON; the argument records below use it the same way.
 /// </summary>
-public sealed record BomRowPatch(
-    [property: JsonRequired] string Field,
-    [property: JsonRequired] string Value);
-
 public sealed record BomUpdateArguments(
     [property: JsonRequired] string InternalId,
     [property: JsonRequired] BomRowPatch Patch);
@@ -72,28 +36,6 @@ public sealed record BomToolArguments(
     bool Counterclockwise = false);
 
 public sealed record BomOrderArguments(string Direction = "clockwise");
-
-public sealed record BomDataDocument(IReadOnlyList<BomRow> Rows, string Revision);
-
-public sealed record BomTableLine(CadPoint Start, CadPoint End);
-
-public sealed record BomTableText(
-    string Field,
-    string Text,
-    CadPoint Position,
-    double Height,
-    double WidthFactor,
-    double CellWidth,
-    double CellHeight,
-    Guid? InternalId = null);
-
-public sealed record BomTableLayout(
-    IReadOnlyList<BomTableLine> Lines,
-    IReadOnlyList<BomTableText> Texts,
-    int RowsPerColumn,
-    int ColumnCount,
-    int RowCount,
-    double Scale);
 
 public static class BomTableGeometry
 {

@@ -1,8 +1,8 @@
 /*
- * Holds one catalog row for a standard hex nut as an immutable record. Id, Specification and
- * SourceUrl go to the BuiltInPart base, and every other positional argument is copied into a
- * matching init-only property. Dimensions then presents eleven of the numeric properties as
- * labelled entries.
+ * Holds one catalog row for a standard hex nut as an immutable record. Id, the family of its
+ * StandardCode, Specification and SourceUrl go to the BuiltInPart base, and every other positional
+ * argument is copied into a matching init-only property. Dimensions then presents eleven of the
+ * numeric properties as labelled entries.
  */
 namespace RenvaTro.Domain;
 
@@ -24,7 +24,7 @@ public sealed record BuiltInHexNutPart(
     int SourceRowNumber,
     string SourceUrl,
     string NutKind)
-    : BuiltInPart(Id, Specification, SourceUrl)
+    : BuiltInPart(Id, FamilyIdFor(StandardCode), Specification, SourceUrl)
 {
     private static string FamilyIdFor(string standardCode) =>
         BuiltInHexNuts.FamilyIdFor(standardCode);

@@ -15,7 +15,7 @@ public abstract record BuiltInPart(string Id, string FamilyId, string Specificat
 }
 
 /// <summary>
-/// Always passes "hex-bolt" to the base FamilyId, separate from the CatalogFamilyId it also stores.
+/// Passes the CatalogFamilyId to the base FamilyId, or "hex-head-bolt" for a base bolt that has none.
 /// </summary>
 public sealed record BuiltInHexBoltPart(
     string Id,
@@ -26,10 +26,10 @@ public sealed record BuiltInHexBoltPart(
     double HeadHeight,
     double ThreadLength,
     string SourceUrl,
-    string CatalogFamilyId,
-    string CatalogStandardCode,
+    string? CatalogFamilyId = null,
+    string? CatalogStandardCode = null,
     double? ThreadPitch = null)
-    : BuiltInPart(Id, "hex-bolt", Specification, SourceUrl)
+    : BuiltInPart(Id, CatalogFamilyId ?? BuiltInStandardParts.HexBoltFamilyId, Specification, SourceUrl)
 {
     /// <summary>
     /// A new list is built on every read; the pitch entry is added second only when ThreadPitch has

@@ -15,7 +15,7 @@ public sealed record WasherTableRow(double Size, double InnerMin, double InnerMa
 public sealed record BuiltInPlainWasherPart(string Id, string Specification,
     double NominalSize, double InnerDiameter, double OuterDiameter, double Thickness,
     string CatalogFamilyId, string SourceStandardCode, string SourceDocument,
-    double? ChamferDepth = null, double? ChamferAngleDegrees = null) : BuiltInPart(Id, Specification)
+    double? ChamferDepth = null, double? ChamferAngleDegrees = null) : BuiltInPart(Id, CatalogFamilyId, Specification, SourceDocument)
 {
     public string StandardCode => SourceStandardCode;
     /// <summary>

@@ -67,6 +67,106 @@ public static class DesignDrawingCompiler
             document.RootElement.TryGetProperty("drawing", out _);
     }
 
+    /// <summary>
+    /// Compiles plan.drawing into steps plus a design block. A relation that only design-chosen
+    /// sizes break is settled by solving for one of them; one that needs a user size changed comes
+    /// back as design_dimension_conflict with up to three single-size choices and the drawing to
+    /// apply them to. Any other failure returns no plan, with the cause in InternalDetail.
+    /// </summary>
+    public static DesignCompilation Compile(string planJson)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(planJson, new JsonDocumentOptions { MaxDepth = 32 });
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("drawing", out var drawing) || ToolCatalog.HasDuplicateFields(root))
+                return Fail("design_invalid", "设计方案缺少drawing或含重复字段", null);
+            var proposal = JsonSerializer.Deserialize<DrawingProposal>(NumericRelationSides(drawing), DesignJson)
+                ?? throw new ArgumentException("设计方案为空");
+            Validate(proposal);
+            var parameters = proposal.Parameters;
+            var values = parameters.ToDictionary(p => p.Key, p => p.Value.Value, StringComparer.Ordinal);
+            string Label(string name) => parameters[name].Label ?? name;
+            if (parameters.FirstOrDefault(p => !InRange(p.Value, p.Value.Value)) is { Key: { } outside })
+                return Fail("design_dimension_range", $"尺寸{Label(outside)}={Number(values[outside])}超出其允许范围", null);
+            var relations = proposal.Relations ?? [];
+            var notes = new List<string>();
+            for (int r = 0; r < relations.Length; r++)
+            {
+                var relation = relations[r];
+                if (Satisfied(relation, values)) continue;
+                // A value holds when it is in range and keeps this and every earlier relation true.
+                bool Holds(string name, double value)
+                {
+                    if (!InRange(parameters[name], value)) return false;
+                    var trial = new Dictionary<string, double>(values, StringComparer.Ordinal) { [name] = value };
+                    return relations.Take(r + 1).All(item => Satisfied(item, trial));
+                }
+                var solutions = Candidates(relation, parameters)
+                    .Select(name => (Name: name, Value: Solve(relation, name, values)))
+                    .Where(item => item.Value is { } value && Holds(item.Name, value))
+                    .Select(item => (item.Name, Value: item.Value!.Value)).ToArray();
+                if (solutions.FirstOrDefault(item => parameters[item.Name].Source == "design") is { Name: { } chosen } automatic)
+                {
+                    notes.Add($"{Label(chosen)}由{Number(values[chosen])}调整为{Number(automatic.Value)}，以满足“{relation.Name}”");
+                    values[chosen] = automatic.Value;
+                    continue;
+                }
+                var sides = $"{relation.Left} {RelationName(relation.Relation)} {relation.Right}（当前{Number(DesignExpression.Value(relation.Left, values))}与{Number(DesignExpression.Value(relation.Right, values))}）";
+                if (solutions.Length == 0)
+                    return Fail("design_relation_unsatisfied", $"尺寸关系“{relation.Name}”不成立：{sides}，且改动单个可调尺寸无法满足；请调整给定尺寸", null);
+                var choices = solutions.Take(3).Select(item => new DesignChoice($"{Label(item.Name)}改为{Number(item.Value)}", item.Name, item.Value)).ToArray();
+                var question = $"给定尺寸有矛盾：“{relation.Name}”不成立，{sides}。可选做法：" +
+                    string.Join("；", choices.Select((choice, i) => $"方案{i + 1}：{choice.Description}")) + "。请回复方案编号。";
+                return new DesignCompilation(null!, question, "design_dimension_conflict", WithValues(root, values), choices,
+                    $"尺寸关系{relation.Name}不成立", notes.Count > 0, Given());
+            }
+
+            var steps = new List<PlannedTool> { new("gb.layers.setup", JsonSerializer.SerializeToElement(new { })) };
+            if (proposal.Frame is { ValueKind: JsonValueKind.Object } frame)
+                steps.Add(new PlannedTool("frame.geometry.create", Resolve(frame, values)));
+            var index = new Dictionary<string, int>(StringComparer.Ordinal);
+            var views = new List<DrawingView>();
+            foreach (var view in proposal.Views)
+            {
+                var numbers = new List<int>();
+                foreach (var item in view.Objects)
+                {
+                    if (item.ToolId.StartsWith("gb.", StringComparison.Ordinal) || item.ToolId.StartsWith("frame.", StringComparison.Ordinal))
+                        throw new ArgumentException($"图形“{item.Name}”不能是环境或图框操作，环境和图框由程序编排");
+                    var arguments = Resolve(item.Arguments, values);
+                    steps.Add(new PlannedTool(item.ToolId, item.ToolId == "draw.path" ? DrawPathVertices.Expand(arguments) : arguments));
+                    if (!index.TryAdd(item.Name, steps.Count)) throw new ArgumentException($"图形名称“{item.Name}”重复");
+                    numbers.Add(steps.Count);
+                }
+                views.Add(new DrawingView(view.Name, numbers.ToArray()));
+            }
+            int Step(string name) => index.TryGetValue(name, out var number) ? number : throw new ArgumentException($"引用了不存在的图形“{name}”");
+            var contours = proposal.Contours?.Select(c => new DrawingContour(c.Name, c.Edges.Select(e => new DrawingEdgeReference(Step(e.Object), e.Reverse)).ToArray(), c.Closed, c.Smooth)).ToArray();
+            var checks = proposal.Checks?.Select(c => new DrawingCheck(c.Measure, Step(c.First), c.Second is null ? null : Step(c.Second), c.Parameter, c.SubtractParameter, c.Factor)).ToArray();
+            ArrangeViews(steps, views);
+            AppendComposite(proposal, steps, views);
+
+            var plan = new JsonObject
+            {
+                ["steps"] = new JsonArray(steps.Select(s => (JsonNode?)new JsonObject { ["toolId"] = s.ToolId, ["arguments"] = JsonNode.Parse(s.Arguments.GetRawText()) }).ToArray()),
+                ["design"] = JsonSerializer.SerializeToNode(new DrawingDesign(values, views.ToArray(), contours, checks, proposal.MinimumViewGap), GeometryArguments.Options),
+            };
+            var message = "设计尺寸：" + string.Join("、", values.Select(v => $"{Label(v.Key)} {Number(v.Value)}")) + "。" +
+                (notes.Count > 0 ? "已按尺寸关系调整：" + string.Join("；", notes) + "。" : "") +
+                (proposal.Assumptions is { Length: > 0 } assumptions ? "说明：" + string.Join("；", assumptions) + "。" : "");
+            return new DesignCompilation(plan.ToJsonString(), message, null!, WithValues(root, values), null, null, notes.Count > 0, Given());
+
+            IReadOnlyDictionary<string, double> Given() => parameters.Where(p => p.Value.Source == "user")
+                .ToDictionary(p => p.Key, p => p.Value.Value, StringComparer.Ordinal);
+        }
+        catch (JsonException error) { return Fail("design_invalid", "设计方案字段类型不正确、缺少参数或视图，或含未知字段", error.Message); }
+        catch (ArgumentException error) { return Fail("design_compile_failed", error.Message, error.Message); }
+
+        static DesignCompilation Fail(string code, string message, string? detail) =>
+            new(null!, "设计编排未通过：" + message.TrimEnd('。') + "。尚未绘图。", code, InternalDetail: detail ?? message);
+    }
+
     private static void ArrangeViews(List<PlannedTool> steps, IReadOnlyList<DrawingView> views)
     {
         // Without a decodable frame step there is no region to fit into, so the steps are left

@@ -11,7 +11,10 @@ public sealed record PlateRoundNote(
     double Radius,
     CadPoint Position,
     bool Diameter,
-    string Text);
+    string Text)
+{
+    public double OuterDiameter => 2 * Radius;
+}
 
 public sealed record PlateBounds(double Left, double Bottom, double Right, double Top);
 

@@ -81,6 +81,120 @@ public static class GenericGeometryReview
     }
 
     /// <summary>
+    /// Reviews a plan's design block against its validated steps, as Guide describes: every bounded
+    /// geometry step in exactly one view, views apart by the minimum gap and inside the frame's free
+    /// area, closed shapes and declared contours connected without crossing, every open outline in a
+    /// contour, and each check met by the real geometry. The first failure is returned.
+    /// </summary>
+    public static ToolArgumentValidation Validate(JsonElement design, List<PlannedTool> steps)
+    {
+        DrawingDesign? d;
+        try { d = JsonSerializer.Deserialize<DrawingDesign>(design.GetRawText(), GeometryArguments.Options); }
+        catch (JsonException) { return Invalid("design须含parameters与views，字段类型正确且不含未知字段"); }
+        if (d?.Parameters is null || d.Views is null || d.Views.Length == 0 || d.Parameters.Values.Any(v => !double.IsFinite(v))
+            || !double.IsFinite(d.MinimumViewGap) || d.MinimumViewGap < 0)
+            return Invalid("design的尺寸参数、视图或视图间距无效");
+        try
+        {
+            bool Drawable(PlannedTool s) => s.ToolId.StartsWith("draw.", StringComparison.Ordinal) && s.ToolId is not ("draw.text" or "draw.mtext" or "draw.point" or "draw.xline");
+            var shapes = new Dictionary<int, Shape>();
+            for (int i = 1; i <= steps.Count; i++) if (Drawable(steps[i - 1])) shapes[i] = Read(steps[i - 1]);
+            var owner = new Dictionary<int, string>();
+            var boxes = new List<(string Name, Box Box)>();
+            foreach (var view in d.Views)
+            {
+                if (view?.Steps is null || string.IsNullOrWhiteSpace(view.Name)) return Invalid("每个视图须有名称和步骤");
+                foreach (int index in view.Steps)
+                {
+                    if (index < 1 || index > steps.Count) return Invalid($"视图“{view.Name}”引用了不存在的第{index}步");
+                    if (!steps[index - 1].ToolId.StartsWith("draw.", StringComparison.Ordinal) || steps[index - 1].ToolId is "draw.text" or "draw.mtext")
+                        return Invalid($"第{index}步{steps[index - 1].ToolId}不是视图几何，图框、环境和文字不放进视图");
+                    if (!owner.TryAdd(index, view.Name)) return Invalid($"第{index}步被重复归入视图“{owner[index]}”和“{view.Name}”");
+                }
+                var bounded = view.Steps.Where(shapes.ContainsKey).Select(i => shapes[i].Bounds).ToArray();
+                if (bounded.Length == 0) return Invalid($"视图“{view.Name}”只有构造线或点，没有有界几何");
+                var box = Box.Union(bounded);
+                if (!box.Finite) return Invalid($"视图“{view.Name}”的范围无效");
+                boxes.Add((view.Name, box));
+            }
+            if (shapes.Keys.FirstOrDefault(i => !owner.ContainsKey(i)) is > 0 and var loose) return Invalid($"第{loose}步几何未归入任何视图");
+            for (int i = 0; i < boxes.Count; i++)
+                for (int j = i + 1; j < boxes.Count; j++)
+                    if (!boxes[i].Box.Separated(boxes[j].Box, d.MinimumViewGap))
+                        return Invalid($"视图“{boxes[i].Name}”与“{boxes[j].Name}”的实际范围重叠或间距小于{d.MinimumViewGap:0.###}");
+            if (steps.FirstOrDefault(s => s.ToolId == "frame.geometry.create") is { } frame
+                && FrameTools.Decode(frame.ToolId, frame.Arguments, out var options, out _).Valid && options is not null)
+            {
+                var area = CompositeLayout.For(options);
+                foreach (var (name, b) in boxes)
+                {
+                    var box = new LayoutBox(b.Left, b.Bottom, b.Right, b.Top);
+                    if (!area.Region.Contains(box) || area.Avoid.Any(a => a.Overlaps(box))) return Invalid($"视图“{name}”越出图框或侵入标题栏");
+                }
+            }
+            foreach (var (index, shape) in shapes)
+                if (shape.Closed && shape.Edges.Length > 1 && ProfileEdge.Check(shape.Edges, true, false) is { } problem)
+                    return Invalid($"第{index}步闭合轮廓{problem}");
+            var joined = new HashSet<int>();
+            foreach (var contour in d.Contours ?? [])
+            {
+                if (contour?.Edges is null || contour.Edges.Length == 0 || string.IsNullOrWhiteSpace(contour.Name)) return Invalid("轮廓须有名称和边");
+                var chain = new List<ProfileEdge>();
+                foreach (var edge in contour.Edges)
+                {
+                    if (edge is null || !shapes.TryGetValue(edge.Step, out var shape) || shape.Edges.Length == 0)
+                        return Invalid($"轮廓“{contour.Name}”引用的第{edge?.Step}步不是可连接的线弧");
+                    chain.AddRange(edge.Reverse ? shape.Edges.Reverse().Select(e => e.Reversed()) : shape.Edges);
+                    joined.Add(edge.Step);
+                }
+                if (ProfileEdge.Check(chain, contour.Closed, contour.Smooth) is { } problem) return Invalid($"轮廓“{contour.Name}”{problem}");
+            }
+            if (shapes.FirstOrDefault(s => s.Value.NeedsContour && !joined.Contains(s.Key)).Key is > 0 and var open)
+                return Invalid($"第{open}步开放轮廓线未归入contours");
+            var checks = d.Checks ?? [];
+            if (!checks.Any(c => c?.Measure is "width" or "height" or "diameter" or "length")) return Invalid("至少声明一项尺寸检查");
+            foreach (var check in checks)
+            {
+                if (check is null || !shapes.TryGetValue(check.First, out var first)) return Invalid($"检查引用的第{check?.First}步不是有界几何");
+                string what = $"第{check.First}步{MeasureName(check.Measure)}";
+                if (check.Measure is "width" or "height" or "diameter" or "length")
+                {
+                    if (check.Parameter is null || !d.Parameters.TryGetValue(check.Parameter, out double value)
+                        || check.SubtractParameter is { } sub && !d.Parameters.ContainsKey(sub) || !double.IsFinite(check.Factor))
+                        return Invalid($"{what}检查引用了未声明的尺寸参数");
+                    double expected = value - check.Factor * (check.SubtractParameter is { } minus ? d.Parameters[minus] : 0);
+                    double? actual = check.Measure switch
+                    {
+                        "width" => first.Bounds.Right - first.Bounds.Left,
+                        "height" => first.Bounds.Top - first.Bounds.Bottom,
+                        "diameter" => first.Diameter,
+                        _ => first.Edges.Length == 0 ? null : first.Edges.Sum(e => e.Center is null ? ProfileEdge.Distance(e.A, e.B) : Math.Abs(e.Sweep) * e.Radius),
+                    };
+                    if (actual is not { } measured) return Invalid($"{what}无法从该图元读出");
+                    if (!Close(measured, expected)) return Invalid($"{what}实际为{measured:0.###}，与参数{check.Parameter}要求的{expected:0.###}不一致");
+                    continue;
+                }
+                if (check.Second is not { } index || !shapes.TryGetValue(index, out var second)) return Invalid($"{what}检查缺少有效的second");
+                bool met = check.Measure switch
+                {
+                    "alignedX" => Close(first.Bounds.Center.X, second.Bounds.Center.X),
+                    "alignedY" => Close(first.Bounds.Center.Y, second.Bounds.Center.Y),
+                    "concentric" => first.CircleCenter is { } a && second.CircleCenter is { } b && ProfileEdge.Distance(a, b) <= ProfileEdge.Epsilon,
+                    "touch" => first.Edges.Any(e => second.Edges.Any(f => ProfileEdge.Intersections(e, f) is var x && (x.Overlap || x.Points.Length > 0))),
+                    _ => throw new ArgumentException($"未知检查类型{check.Measure}"),
+                };
+                if (!met) return Invalid($"第{check.First}步与第{index}步的{MeasureName(check.Measure)}检查未满足");
+            }
+            return ToolArgumentValidation.Validated();
+        }
+        catch (ArgumentException error) { return Invalid(error.Message); }
+        catch (JsonException) { return Invalid("几何步骤参数无法读取"); }
+
+        // Equal within a millionth of the expected size, and never tighter than 1e-6.
+        static bool Close(double actual, double expected) => Math.Abs(actual - expected) <= 1e-6 * Math.Max(1, Math.Abs(expected));
+    }
+
+    /// <summary>
     /// Trailing full stops, semicolons and spaces are trimmed so that exactly one full stop comes
     /// before the fixed note that nothing has been drawn yet.
     /// </summary>

@@ -115,6 +115,35 @@ public static class ParametricPartTools
     /// <summary>
     /// Without a notes list, the refit and repair notes are discarded.
     /// </summary>
+    /// <summary>
+    /// Reads drawing.part.update arguments: an object without repeated fields, the three identity
+    /// values Apply compares, at most one kind of parameter patch, and at least one change. The
+    /// values themselves are checked by Apply against the recorded part.
+    /// </summary>
+    public static ToolArgumentValidation Decode(JsonElement? payload, out ParametricPartUpdate? update)
+    {
+        update = null;
+        try
+        {
+            if (payload is not { ValueKind: JsonValueKind.Object } arguments || ToolCatalog.HasDuplicateFields(arguments)) throw new JsonException();
+            var decoded = JsonSerializer.Deserialize<ParametricPartUpdate>(arguments, GeometryArguments.Options) ?? throw new JsonException();
+            if (string.IsNullOrWhiteSpace(decoded.TargetId) || decoded.TargetId.Length > 128 || decoded.ExpectedRevision < 0
+                || string.IsNullOrWhiteSpace(decoded.StateToken) || decoded.StateToken.Length > 256)
+                return ToolArgumentValidation.Invalid("invalid_part_update", "零件修改须原样给出目标零件的targetId、expectedRevision和stateToken；原图未修改。");
+            var kinds = new object?[] { decoded.Plate, decoded.Revolve, decoded.Bend, decoded.Profile }.Count(patch => patch is not null);
+            if (kinds > 1)
+                return ToolArgumentValidation.Invalid("invalid_part_update", "一次修改只能针对一种零件的参数；原图未修改。");
+            if (kinds == 0 && decoded.Sheet is null && decoded.Design is null)
+                return ToolArgumentValidation.Invalid("invalid_part_update", "零件修改没有给出要改的参数；原图未修改。");
+            update = decoded;
+            return ToolArgumentValidation.Validated();
+        }
+        catch (JsonException)
+        {
+            return ToolArgumentValidation.Invalid("invalid_part_update", "零件修改参数类型不正确、缺少目标标识或含未知字段；原图未修改。");
+        }
+    }
+
     public static JsonElement Apply(ParametricPartSnapshot target, ParametricPartUpdate update) => Apply(target, update, null);
 
     /// <summary>

@@ -51,7 +51,7 @@ public sealed class PlanningQuotaExceededException : Exception
     public PlanningQuotaExceededException() : base("可用额度已耗尽，请充值后继续使用。") { }
 }
 
-public sealed record PlanningReply(PlanningReplyKind Kind, string Message, string? PlanJson);
+public sealed record PlanningReply(PlanningReplyKind Kind, string Message, string? PlanJson = null);
 
 public static class PlanningReplyParser
 {

@@ -6,5 +6,5 @@ namespace RenvaTro.Domain;
 public sealed record PlanningToolScope(
     string Name,
     IReadOnlyList<PlanningToolSchema> Tools,
-    string Rules,
-    bool IsFull);
+    string Rules = "",
+    bool IsFull = false);

@@ -237,7 +237,7 @@ public static class PlateFeatureAudit
         }
         // These are the four edges of the W × T thickness-view rectangle whose lower edge lies at
         // frontBottom.
-        foreach (var f in p.T <= 0 ? Array.Empty<(CadPoint A, CadPoint B)>() : new[]
+        foreach (var f in p.T <= 0 ? Array.Empty<(CadPoint A, CadPoint B)>() : new (CadPoint A, CadPoint B)[]
         { (new CadPoint(origin.X, frontBottom), new CadPoint(origin.X + p.W, frontBottom)),
             (new CadPoint(origin.X, frontBottom + p.T), new CadPoint(origin.X + p.W, frontBottom + p.T)),
             (new CadPoint(origin.X, frontBottom), new CadPoint(origin.X, frontBottom + p.T)),

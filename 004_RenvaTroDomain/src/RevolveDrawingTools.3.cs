@@ -320,10 +320,10 @@ public static partial class RevolveDrawingTools
                     ? (stacked ? note.Start.Y - at.Y : note.Start.X - at.X)
                     : double.NaN;
                 // Blocked intervals are the keyways of this segment, where a round keyway starts
-                // at Offset minus half its diameter, plus 6*scale either side of the dimension.
+                // at From minus half its width, plus 6*scale either side of the dimension.
                 // They are sorted so the sweep below works.
                 var blocked = (p.Keyways ?? []).Where(k => k.Segment == i)
-                    .Select(k => { double begin = x + (k.Mode == "round" ? k.Offset - k.Diameter / 2 : k.Offset); return (begin, begin + k.Length); })
+                    .Select(k => { double begin = x + (k.Type == "round" ? k.From - k.W / 2 : k.From); return (begin, begin + k.L); })
                     .Concat(double.IsNaN(from0) ? [] : new[] { (from0 - 6 * layout.Scale, from0 + 6 * layout.Scale) })
                     .OrderBy(v => v.Item1).ToArray();
                 var free = new List<(double, double)>(); var start = x + RevolveEdges.Cut(p, i, false);

@@ -146,8 +146,6 @@ public static partial class RevolveDrawingTools
         return boxes.ToArray();
     }
 
-    public sealed record RoughnessPlan(RoughnessPlacement[] Marks, LayoutBox? GeneralBox, string? GeneralNote, string[] Warnings);
-
     /// <summary>粗糙度逐符号落位：依次试主候选、备选位置与兜底法向，均不可行时放在表面旁并给出提示。</summary>
     public static RoughnessPlan PlanRoughness(
         RevolveDrawingArguments p,
@@ -157,8 +155,9 @@ public static partial class RevolveDrawingTools
         IReadOnlyCollection<LayoutBox>? noCross = null,
         IEnumerable<(CadPoint Start, CadPoint End)>? existingLeaders = null)
     {
-        // onFrames keeps only marks whose Frame index it contains; null keeps every mark.
-        var marks = RoughnessMarks(p, layout).Where(m => onFrames is null || onFrames.Contains(m.Frame)).ToArray();
+        // onFrames lists the segments whose outer roughness is drawn on their tolerance frames;
+        // those outer marks are left out here, and null keeps every mark.
+        var marks = RoughnessMarks(p, layout).Where(m => onFrames is null || m.Bore || !onFrames.Contains(m.Segment)).ToArray();
         if (layout.Frame is not { } frame)
         {
             // 无图框：不落位粗糙度符号。
@@ -249,12 +248,6 @@ public static partial class RevolveDrawingTools
         }
         return new RoughnessPlan([.. plan], generalBox, null, [.. warnings]);
     }
-
-    /// <summary>
-    /// Knee is where the note's leader ends, Side comes from the placement routine, and Moved is
-    /// true only for the fixed 8s fallback.
-    /// </summary>
-    public sealed record EdgeNotePlacement(RevolveEdgeFinish Edge, string Text, CadPoint Anchor, CadPoint Knee, int Side, double Length, LayoutBox Box, bool Moved);
 
     /// <summary>
     /// 倒角／圆角注写：引线从被加工角落出发，按粗糙度同一套避让落位，不压视图、文字和尺寸线；

@@ -16,11 +16,11 @@ public static partial class RevolveDrawingTools
         var s = layout.Scale;
         // Order sets the result order: outline, all end circles as one box, the main section, then
         // the others.
-        var cores = new List<LayoutBox> { Caixa(layout.OuterContour) };
-        if (layout.EndCircles.Length > 0) cores.Add(Caixa(layout.EndCircles.SelectMany(c => Circulo(c.Center, c.Radius))));
+        var cores = new List<LayoutBox> { BoundsOf(layout.OuterContour) };
+        if (layout.EndCircles.Length > 0) cores.Add(BoundsOf(layout.EndCircles.SelectMany(c => CircleCorners(c.Center, c.Radius))));
         foreach (var cross in (layout.CrossSection != null ? new[] { layout.CrossSection } : Array.Empty<RevolveCrossGeometry>())
                      .Concat(layout.OtherSections ?? Array.Empty<RevolveCrossGeometry>()))
-            cores.Add(Caixa(Circulo(cross.Center, cross.Radius)));
+            cores.Add(BoundsOf(CircleCorners(cross.Center, cross.Radius)));
 
         // Each view's point list starts as its core's two corners.
         var boxes = cores.Select(core => new List<CadPoint> { new(core.Left, core.Bottom), new(core.Right, core.Top) }).ToList();
@@ -51,7 +51,17 @@ public static partial class RevolveDrawingTools
             new CadPoint(label.Position.X + 7 * s, label.Position.Y + 3 * s)
         });
         foreach (var arrow in layout.SectionArrows) boxes[VistaMaisProxima(arrow.Tip)].AddRange(new[] { arrow.Tail, arrow.Tip });
-        return boxes.Select(Envolvente).ToArray();
+        return boxes.Select(BoundsOf).ToArray();
+
+        // A view reaches 5s past its core, so the feature points that notes and lines start from
+        // on its outline fall inside it.
+        LayoutBox Alcance(LayoutBox core) => Grow(core, 5 * s);
+        // The first view whose reach holds the point, or -1.
+        int VistaDe(CadPoint point) => Array.FindIndex(reach, box => Contains(box, point));
+        // The view whose reach is nearest, 0 away when the point lies inside it.
+        int VistaMaisProxima(CadPoint point) => Enumerable.Range(0, reach.Length).MinBy(i =>
+            Math.Pow(Math.Max(0, Math.Max(reach[i].Left - point.X, point.X - reach[i].Right)), 2) +
+            Math.Pow(Math.Max(0, Math.Max(reach[i].Bottom - point.Y, point.Y - reach[i].Top)), 2));
     }
 
     /// <summary>Ponto dentro da parede da peça, longe do furo, dos rasgos de chaveta e da furação, no trecho com mais

@@ -96,7 +96,7 @@ public static partial class RevolveDrawingTools
         double holeHigh = CB != null ? (CB.Pcd + CB.D) / 2 : 0;
         int boltReach = RevolveHoles.ReachCount(p);
         bool advanced = RevolveHoles.Advanced(CB);
-        RevolveBoreKey? boreKey = RevolveBoreKeys.Resolve(p);
+        RevolveBoreKeys.Key? boreKey = RevolveBoreKeys.Resolve(p);
         int gearRim = RevolveGears.Rim(p);
         List<double> holeEdges = [];
         // With a given first-hole angle, each hole is projected onto the main view's radial axis

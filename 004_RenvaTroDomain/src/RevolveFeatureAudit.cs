@@ -188,7 +188,7 @@ public static class RevolveFeatureAudit
         // In section views only full recess circles are expected; in other views partial ones are
         // expected dashed.
         foreach (var (radius, full) in RevolveRecesses.Circles(p, fromRight)
-                     .Where(c => c.Full || !RevolveViews.IsSection(p)))
+                     .Where(c => c.Enters || !RevolveViews.IsSection(p)))
             if (!wanted.Any(feature => Math.Abs(feature.Radius - radius) < Epsilon))
                 wanted.Add(new($"{observedView}缺少端面环槽 Ø{N(radius * 2)} 圆{(full ? "" : "（应为虚线）")}",
                     new(end.X, end.Y), radius, full ? "1轮廓实线层" : "4虚线层"));
@@ -320,8 +320,8 @@ public static class RevolveFeatureAudit
                 if (i > 0 && Math.Abs(segments[i - 1].D - segment.D) > Epsilon
                     && keys.All(key => key.From > 0)
                     && !CoversShoulder(x, Math.Min(segments[i - 1].D, segment.D) / 2
-                        + RevolveEdges.Shoulder(p, i).cut, Math.Max(segments[i - 1].D, segment.D) / 2
-                        - RevolveEdges.Shoulder(p, i).chamfer, sign))
+                        + RevolveEdges.Shoulder(p, i).Down, Math.Max(segments[i - 1].D, segment.D) / 2
+                        - RevolveEdges.Shoulder(p, i).Up, sign))
                     return Fail($"轴向视图缺少第{i}至{i + 1}轴段台阶");
                 // In section views with a bore key, the upper bore wall is expected at the key
                 // edge rather than at Bore/2.

@@ -19,4 +19,8 @@ public sealed record RevolveLinearNote(
     CadPoint Position,
     string Mode,
     string Text = "",
-    CadPoint? TextAt = null);
+    CadPoint? TextAt = null)
+{
+    /// <summary>Half the distance from Start to End: the radius a diameter note measures.</summary>
+    public double Radius => Math.Sqrt((End.X - Start.X) * (End.X - Start.X) + (End.Y - Start.Y) * (End.Y - Start.Y)) / 2;
+}

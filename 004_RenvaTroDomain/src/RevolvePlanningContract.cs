@@ -387,11 +387,11 @@ public static class RevolvePlanningContract
                     {
                         // Only missing fields are filled, so a user-given width stays while the
                         // depth comes from the table.
-                        if (bk["w"] == null) bk["w"] = standard.Value.Width;
-                        if (bk["t2"] == null) bk["t2"] = standard.Value.HubDepth;
+                        if (bk["w"] == null) bk["w"] = standard.Value.W;
+                        if (bk["t2"] == null) bk["t2"] = standard.Value.T2;
                         var assumptions = arguments["assumptions"] as JsonArray ?? [];
                         if (arguments["assumptions"] == null) arguments["assumptions"] = assumptions;
-                        if (assumptions.Count < 6) assumptions.Add($"内孔键槽未给尺寸，按GB/T 1095（孔径Ø{boreD:0.###}）取槽宽{standard.Value.Width:0.###}、毂槽深t2={standard.Value.HubDepth:0.###}");
+                        if (assumptions.Count < 6) assumptions.Add($"内孔键槽未给尺寸，按GB/T 1095（孔径Ø{boreD:0.###}）取槽宽{standard.Value.W:0.###}、毂槽深t2={standard.Value.T2:0.###}");
                     }
                 }
             }

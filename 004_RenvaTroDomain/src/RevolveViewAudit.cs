@@ -225,7 +225,7 @@ public static class RevolveViewAudit
                 : 0;
             var recessEmpties = RevolveRecesses.VoidAt(resolved, station).ToArray();
             depths.AddRange(recessEmpties
-              .SelectMany(empty => new[] { empty.From, empty.To })
+              .SelectMany(empty => new[] { empty.Low, empty.High })
               .Where(value => value > bore && value < top));
             if (void_ > 0)
               depths.AddRange(new[]
@@ -249,7 +249,7 @@ public static class RevolveViewAudit
                 || void_ > 0
                   && Math.Abs(midpoint - resolved.BoltCircle!.Pcd / 2) < void_
                 || recessEmpties.Any(empty =>
-                  midpoint > empty.From && midpoint < empty.To
+                  midpoint > empty.Low && midpoint < empty.High
                 );
               count++;
               if (hatch(abs(station, sign * midpoint)) == empty)

@@ -226,7 +226,7 @@ public static class ShaftDesignRules
     /// </summary>
     public static RuleValue<double> KeywaySymmetry(double b) => new(
         Step(b, new[] { (6.0, 12), (10.0, 15), (18.0, 20), (30.0, 25), (50.0, 30) }, "GB/T 1184 对称度8级") / 1000d,
-        $"{Gb1184} 表B4 8级（{Gb1095} 4.5 规定取7~9级）", Assumed: true);
+        $"{Gb1184} 表B4 8级（{Gb1095} 4.5 规定取7~9级）", Practice: true);
 
     /// <summary>轴槽深偏差（GB/T 1095-2003 表1）：b ≤ 6 → 0.1；6 < b ≤ 50 → 0.2；b > 50 → 0.3。</summary>
     public static RuleValue<double> ShaftDepthDeviation(double b) => new(
@@ -246,7 +246,7 @@ public static class ShaftDesignRules
         };
         // Both the runout and keyway-symmetry lookups set Assumed to true, which sets them apart
         // from the plain table values.
-        return new RuleValue<double>(value, $"{Gb1184} 表B4 {grade}级（经验定级）", Assumed: true);
+        return new RuleValue<double>(value, $"{Gb1184} 表B4 {grade}级（经验定级）", Practice: true);
     }
 
     /// <summary>标准中心孔尺寸（GB/T 145-2001，按轴径 10~220 mm 分档）。</summary>

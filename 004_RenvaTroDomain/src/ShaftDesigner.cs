@@ -112,8 +112,8 @@ public static class ShaftDesigner
         // The bearing seat Ra uses the grade read from the chosen bearing fit, while the gear seat
         // uses a fixed grade 6. Both pass roller: true, whereas the shaft extension below passes
         // false.
-        var bearingRa = ShaftDesignRules.MatingRa(d, Grade(bearingFit.Value), roller: true);
-        var gearRa = ShaftDesignRules.MatingRa(dg, 6, roller: true);
+        var bearingRa = ShaftDesignRules.MatingRa(d, Grade(bearingFit.Value), ground: true);
+        var gearRa = ShaftDesignRules.MatingRa(dg, 6, ground: true);
         // Cylindricity and shoulder face runout depend only on the bore. The gear seat runout is
         // taken at grade 7 for its own diameter.
         var (cyl, faceRun) = ShaftDesignRules.BearingSeatGeometry(d);
@@ -406,7 +406,7 @@ public static class ShaftDesigner
             // When the seal step equals the bore, only the tolerances tell the two apart, and the
             // bearing must be pushed over the seal section.
             if (Math.Abs(seal - d) < 1e-9)
-                warnings.Add($"密封段与轴承位同为 Ø{N(d)}，靠公差区分（{(input.Seal == SealKind.Felt ? "f9" : "h11")} 与轴承位公差），装配时轴承需从密封段推过");
+                warnings.Add($"密封段与轴承位同为 Ø{N(d)}，靠公差区分（{(input.Seal == ShaftSeal.Felt ? "f9" : "h11")} 与轴承位公差），装配时轴承需从密封段推过");
             double junction;
             // The extension length is hub length − 2 when a hub length is given. Otherwise it is
             // the table's long or short length if that is positive. Failing both, it is a 1.5d hub
@@ -496,11 +496,11 @@ public static class ShaftDesigner
             // the row has no class.
             string headFit = (extg is ({ } row, _) ? row.Value.Class : null) ?? "k6";
             // A felt seal gets f9, and any other seal kind gets h11.
-            string sealFit = input.Seal == SealKind.Felt ? "f9" : "h11";
+            string sealFit = input.Seal == ShaftSeal.Felt ? "f9" : "h11";
             Note(input.EndPart + "位配合", "H7/" + headFit, extg is ({ } x2, _) ? x2.Source + "（轴伸公差；孔 H7 为经验）" : "经验");
             Note("密封段公差", sealFit, "经验");
-            var endRa = ShaftDesignRules.MatingRa(endD, 6, roller: false);
-            double sealRa = input.Seal == SealKind.Felt ? 1.6 : 0.8;
+            var endRa = ShaftDesignRules.MatingRa(endD, 6, ground: false);
+            double sealRa = input.Seal == ShaftSeal.Felt ? 1.6 : 0.8;
             // This roughness note covers the assembled layout. The gear-shaft and intermediate
             // layouts write their own roughness notes, at 345 and 382.
             if (gear == null) Note("粗糙度", $"轴承位 Ra{N(bearingRa.Value)}（磨），齿轮位 Ra{N(gearRa.Value)}（磨），{input.EndPart}位 Ra{N(endRa.Value)}（车），轴肩端面 Ra{N(ShaftDesignRules.ShoulderFaceRa.Value)}", bearingRa.Source + "；齿轮位/轴端参照表8为经验");
@@ -513,10 +513,10 @@ public static class ShaftDesigner
                 segs = new List<ShaftSegmentDesign>(7)
                 {
                     new(0, ShaftSegmentRole.End, input.EndPart + "+键", endD, junction, headFit, IsoTolerance.Limits(headFit, endD), endRa.Value, Keyway(endD, junction, "轴端"), null, null, null, null, null, null),
-                    new(1, ShaftSegmentRole.Seal, input.Seal == SealKind.Felt ? "毡圈密封" : "唇形密封", seal, sealLen, sealFit, IsoTolerance.Limits(sealFit, seal), sealRa, null, null, null, null, null, null, null),
+                    new(1, ShaftSegmentRole.Seal, input.Seal == ShaftSeal.Felt ? "毡圈密封" : "唇形密封", seal, sealLen, sealFit, IsoTolerance.Limits(sealFit, seal), sealRa, null, null, null, null, null, null, null),
                     Seg(2, "左", B, "A"),
                     new(3, ShaftSegmentRole.Shoulder, "左轴承挡肩", dMax, shoulders.Left, null, null, null, null, null, null, faceRun.Value, "left", ShaftDesignRules.ShoulderFaceRa.Value, null),
-                    teethSeg.Value with { Index = 4 },
+                    teethSeg with { Index = 4 },
                     new(5, ShaftSegmentRole.Shoulder, "右轴承挡肩", dMax, shoulders.Right, null, null, null, null, null, null, faceRun.Value, "right", ShaftDesignRules.ShoulderFaceRa.Value, null),
                     Seg(6, "右", B, "B"),
                 };
@@ -529,7 +529,7 @@ public static class ShaftDesigner
                 segs = new List<ShaftSegmentDesign>(7)
                 {
                     new(0, ShaftSegmentRole.End, input.EndPart + "+键", endD, junction, headFit, IsoTolerance.Limits(headFit, endD), endRa.Value, Keyway(endD, junction, "轴端"), null, null, null, null, null, null),
-                    new(1, ShaftSegmentRole.Seal, input.Seal == SealKind.Felt ? "毡圈密封" : "唇形密封", seal, sealLen, sealFit, IsoTolerance.Limits(sealFit, seal), sealRa, null, null, null, null, null, null, null),
+                    new(1, ShaftSegmentRole.Seal, input.Seal == ShaftSeal.Felt ? "毡圈密封" : "唇形密封", seal, sealLen, sealFit, IsoTolerance.Limits(sealFit, seal), sealRa, null, null, null, null, null, null, null),
                     Seg(2, "左", bearingShoulder, "A"),
                     GearSeg(3, "齿轮+键", gearLen, "齿轮位", false),
                     new(4, ShaftSegmentRole.Collar, "轴环（齿轮定位）", D, b, null, null, null, null, null, null, null, null, null, null),

@@ -21,12 +21,6 @@ public sealed record SheetAnnotationOptions(double? Scale = null, double TextHei
 public sealed record SheetBoltOptions(
     [property: JsonRequired] string PartId,
     [property: JsonRequired] string View);
-public sealed record SheetDetailArguments(string FlangeReceiptId, SheetDrawingArguments Plan, bool Dimensions, bool Bolts, string? ViewsReceiptId = null);
-/// <summary>
-/// Notes sets DimensionPlace as an angle in radians and Target as a point just beyond the outer
-/// rim.
-/// </summary>
-public sealed record SheetDiameterNote(int Round, double DimensionPlace, CadPoint Target, string Text);
 
 public static class SheetDetails
 {

@@ -25,7 +25,7 @@ public static class SocketHeadScrewFeatureAudit
         var r = p.HeadDiameter / 2;
         if (!Rect(0, "1轮廓实线层"))
             return Fail($"主视图缺少头部Ø{p.HeadDiameter:0.###}、头高{p.HeadHeight:0.###}或杆径Ø{p.ShankDiameter:0.###}轮廓");
-        if (!Rect(minorOffset, FlangeDrawing.Visible))
+        if (!Rect(minorOffset, "1轮廓实线层"))
             return Fail($"俯视图缺少杆径Ø{p.ShankDiameter:0.###}轮廓");
         var thread = total - p.ThreadLength;
         foreach (var y in new[] { 0, minorOffset })

@@ -44,7 +44,7 @@ public static class StandardPartSchemaReview
 
         return new StandardPartApprovedSchema(draft.Name, draft.PartType, draft.StandardCode,
             draft.SpecificationColumn, draft.SpecificationType, draft.Fields,
-            StandardPartApprovalMode.AutomaticExact, stage.TemplateSha256, stage.WorkbookSha256);
+            StandardPartApprovalMode.AcceptExactOnly, stage.TemplateSha256, stage.WorkbookSha256);
     }
 
     /// <summary>
@@ -113,10 +113,10 @@ public static class StandardPartSchemaReview
             bool required = workbook.Rows.All(row => !string.IsNullOrWhiteSpace(row[index]));
             // A column becomes Number only if every distinct value parses as an invariant-culture
             // float; one blank value or "1,5" makes it Text.
-            StandardPartInputControl control = index == specificationColumn ? StandardPartInputControl.Dropdown :
+            StandardPartInputControl control = index == specificationColumn ? StandardPartInputControl.GroupSelect :
                 values.All(value => double.TryParse(value, NumberStyles.Float,
-                    CultureInfo.InvariantCulture, out _)) ? StandardPartInputControl.Number :
-                StandardPartInputControl.Text;
+                    CultureInfo.InvariantCulture, out _)) ? StandardPartInputControl.NumberInput :
+                StandardPartInputControl.TextInput;
             if (choice.Ignore)
             {
                 // An ignored column keeps its values but carries no template target.

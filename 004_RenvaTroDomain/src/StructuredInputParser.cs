@@ -86,10 +86,10 @@ public static class StructuredInputParser
                     // The draft frame is the ordinary frame-geometry tool with the parameters area
                     // switched on; the size defaults to A3.
                     tool = "frame.geometry.create";
-                    args = new FrameOptions(parts.Length == 0 ? "A3" : parts[0], "landscape", 1, default, Title:true, Items:true, Symbols:true, Parameters:true, SurfaceAreas:false); break;
+                    args = new FrameOptions(parts.Length == 0 ? "A3" : parts[0], "landscape", 1, default, Binding:true, Divisions:true, CenterMarks:true, DraftTitle:true, Additional:false); break;
                 case "frame.geometry.create":
                     if (parts.Length > 1) throw new FormatException("用法：/图框几何 [A3]；方向/比例等参数请用/tool。");
-                    args = new FrameOptions(parts.Length == 0 ? "A3" : parts[0], "landscape", 1, default, Title:true, Items:true, Symbols:true, Parameters:false, SurfaceAreas:false); break;
+                    args = new FrameOptions(parts.Length == 0 ? "A3" : parts[0], "landscape", 1, default, Binding:true, Divisions:true, CenterMarks:true, DraftTitle:false, Additional:false); break;
                 case "edit.move": case "edit.copy": count(2); args = new { Base = point(0), Destination = point(1) }; break;
                 case "edit.rotate": count(2); args = new { Center = point(0), Degrees = number(1) }; break;
                 case "edit.scale": count(2); args = new { Center = point(0), Factor = number(1) }; break;

@@ -154,6 +154,26 @@ public static class SymbolPlacement
         return false;
     }
 
+    /// <summary>
+    /// Exact test, unlike the sampled Crosses: true when any point of the segment from a to b lies
+    /// in the box, its edges included. The segment is clipped against the four sides in turn
+    /// (Liang–Barsky), and it touches the box when part of it survives.
+    /// </summary>
+    public static bool SegmentTouchesBox(CadPoint a, CadPoint b, LayoutBox box)
+    {
+        double from = 0, to = 1, dx = b.X - a.X, dy = b.Y - a.Y;
+        foreach (var (p, q) in new[] { (-dx, a.X - box.Left), (dx, box.Right - a.X), (-dy, a.Y - box.Bottom), (dy, box.Top - a.Y) })
+        {
+            // A segment parallel to this side is outside when it starts beyond it; otherwise the
+            // side cuts the parameter range at q / p.
+            if (p == 0) { if (q < 0) return false; continue; }
+            var t = q / p;
+            if (p < 0) from = Math.Max(from, t); else to = Math.Min(to, t);
+            if (from > to) return false;
+        }
+        return true;
+    }
+
     public static bool Intersects(CadPoint a, CadPoint b, CadPoint c, CadPoint d)
     {
         static double Side(CadPoint o, CadPoint p, CadPoint q) => (p.X - o.X) * (q.Y - o.Y) - (p.Y - o.Y) * (q.X - o.X);

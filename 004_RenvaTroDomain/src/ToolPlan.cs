@@ -89,10 +89,10 @@ public static class ToolPlanFactory
         // Evidence for the displayed target can only age while a preview remains on screen.  Refresh
         // that evidence independently of the asynchronous status producer instead of letting a
         // legitimate two-minute preview miss an unobserved configuration change.
-        var fresh = target.WithFreshness(DateTimeOffset.UtcNow);
+        var fresh = StatusPolicy.WithFreshness(target, DateTimeOffset.UtcNow);
         // The checks use the refreshed status; a failure here stops before any argument is
         // examined.
-        if (fresh.Readiness != CadReadiness.IdleReady || fresh.Document is null)
+        if (fresh.Readiness != CadReadiness.Ready || fresh.Document is null)
             return Fail("cad_not_ready", "请连接空闲 CAD 并核对图纸后准备计划。");
         // Duplicate keys are refused because it cannot be known which value the sender meant.
         if (ToolCatalog.HasDuplicateFields(arguments))

@@ -27,8 +27,6 @@ public enum AccountState
     Unavailable
 }
 
-public sealed record AccountIdentity(long UserId, string Email, DateTimeOffset Expires, bool Admin);
-
 public sealed record AccountSnapshot(
     AccountState State,
     AccountIdentity? Identity,
@@ -107,7 +105,7 @@ public sealed class AccountSession : IDisposable
                 _ => "账号授权尚未恢复，尚未发送 AI 请求，请稍后重试。"
             });
         OperationTrace.Record(OperationEvent.AccountVerificationCompleted,
-            null, null, access.Allowed ? OperationResult.Succeeded : OperationResult.Failed,
+            null, null, access.Allowed ? OperationResult.Success : OperationResult.Failed,
             (long)System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds,
             reason: OperationReason.Account);
         return access;
@@ -293,7 +291,8 @@ public sealed class AccountSession : IDisposable
         var variant = Environment.GetEnvironmentVariable("RENVATRO_PLANNING_MODEL")?.Trim();
         var model = variant is "qwen3.8-flash" or "qwen-plus" or "qwen-max"
             ? variant : "qwen3.8-flash";
-        return new RemotePlanningProvider(http, new Uri("https://api.cloud-planner.example"), model,
+        return new RemotePlanningProvider(http,
+            new Uri(Environment.GetEnvironmentVariable("RENVATRO_PLANNING_URL") ?? "https://api.cloud-planner.example"), model,
             () => Snapshot.CanUseAi && Snapshot.Generation == generation
                 && Snapshot.Identity?.UserId == user ? _token : null);
     }

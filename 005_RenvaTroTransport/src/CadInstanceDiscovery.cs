@@ -1,6 +1,7 @@
 /*
  * Filters advertised process ids down to the sorted, distinct positive ids whose process name is
  * "acad". A process that cannot be looked up is dropped rather than failing the whole call.
+ * Discover applies that rule to the live status pipes, and CountHosts to running AutoCAD processes.
  */
 using System.Diagnostics;
 
@@ -49,4 +50,15 @@ public static class CadInstanceDiscovery
             .Order()
             .ToArray();
     }
+
+    public static IReadOnlyList<int> Discover() => StatusClient.Discover();
+
+    /// <summary>
+    /// Counts AutoCAD processes whether or not their plug-in pipe is up yet, so the caller can tell
+    /// "no CAD" from "plug-in still loading".
+    /// </summary>
+    public static int CountHosts() => InteractiveOnly(Process.GetProcessesByName("acad").Select(process =>
+    {
+        using (process) return process.Id;
+    })).Count;
 }

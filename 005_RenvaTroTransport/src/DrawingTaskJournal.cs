@@ -1,6 +1,7 @@
 /*
  * Defines the immutable records that describe a drawing task: its status, numbered steps, target
- * CAD document, drawn entity handles and available actions.
+ * CAD document, drawn entity handles and available actions. Status names the desktop uses for the
+ * same states are aliases of one value, so comparisons and switches agree whichever name is used.
  */
 using RenvaTro.Contracts;
 
@@ -8,10 +9,41 @@ namespace RenvaTro.Transport;
 
 public enum DrawingTaskStatus
 {
+    Understanding,
+    NeedsInput,
+    NeedsConfirmation,
     Drawing,
     Succeeded,
+    PartiallyCompleted,
     Failed,
     Cancelled,
+    Unknown,
+    Pending,
+    Paused,
+    Draft,
+    Completed = Succeeded,
+    Stopped = Cancelled,
+    Running = Drawing,
+    Executed = Succeeded,
+    WaitingForInput = NeedsInput,
+    WaitingForUser = NeedsInput,
+    Attention = NeedsInput,
+    AwaitingConfirmation = NeedsConfirmation,
+    Uncertain = Unknown,
+    OutcomeUnknown = Unknown,
+    NeedsReview = Unknown,
+}
+
+/// <summary>Buttons a task card offers for its current status.</summary>
+public enum DrawingTaskAction
+{
+    Stop,
+    Answer,
+    Confirm,
+    Edit,
+    CheckDrawing,
+    CopyResult,
+    ShowResult,
 }
 
 /// <summary>Stable CAD identity for making task-list selection survive ordinary taskpane updates.</summary>

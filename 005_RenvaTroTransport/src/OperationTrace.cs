@@ -3,7 +3,7 @@
  * subscribers. Begin stores a task context in an AsyncLocal that flows with async calls. It
  * returns a scope whose disposal restores the earlier context, so scopes must be disposed in
  * reverse order. Record combines its arguments with that context, and Failure and Reason supply
- * the result and reason categories.
+ * the result and reason categories. The event, result and reason kinds are defined at the end.
  */
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -140,3 +140,55 @@ public static class OperationTrace
 
 public sealed record PlanningActivity(string Title, string Summary, int Stage = 0);
 public sealed record PlanningPhaseTiming(string Phase, long Milliseconds);
+
+public enum OperationEvent
+{
+    ApplicationStarted,
+    AssistantStopped,
+    TaskStarted,
+    TaskState,
+    AccountVerificationStarted,
+    AccountVerificationCompleted,
+    ModelRequested,
+    ModelResponded,
+    ProviderRequest,
+    ProviderAnswer,
+    ProviderFailed,
+    PlanReviewed,
+    DesignCompiled,
+    DesignChecked,
+    probe_started,
+    probe_ended,
+}
+
+/// <summary>Pending, the default, means the outcome is not known yet; None that the event has none.</summary>
+public enum OperationResult
+{
+    Pending,
+    None,
+    NotRequired,
+    Success,
+    Failed,
+    Cancelled,
+    TimedOut,
+    TransportError,
+    InvalidResponse,
+    Unknown,
+}
+
+public enum OperationReason
+{
+    None,
+    Account,
+    CadState,
+    Selection,
+    Validation,
+    MissingCapability,
+    GeometryConstraint,
+    DimensionConflict,
+    UndefinedDimension,
+    DesignCalculation,
+    NeedsAnswer,
+    CompileFailed,
+    Other,
+}

@@ -438,7 +438,7 @@ public sealed partial class PlanningConversationSession
                     // check.
                     var rowArguments = default(PartRowArguments);
                     if (step.ToolId == "standard.builtin.row" &&
-                        StandardPartRowTool.Decode(step.Arguments, ref rowArguments).Valid)
+                        StandardPartRowTool.Decode(step.Arguments, out rowArguments).Valid)
                     {
                         foreach (var item in rowArguments.Items)
                         {
@@ -984,7 +984,7 @@ public sealed partial class PlanningConversationSession
                 result,
                 0,
                 taskId: next.Id,
-                taskState: state);
+                state: state);
             lock (_recordsGate)
             {
                 var item = new PlanningTaskRecord(
@@ -1216,7 +1216,7 @@ public sealed partial class PlanningConversationSession
                 : OperationResult.Failed);
         // A question blocks the task. The error code is chosen only from bearingRedesign,
         // bearingPart and whether parts were given.
-        if (reply.Kind == PlanningReplyKind.Question)
+        if (reply.Kind == PlanningReplyKind.Clarification)
         {
             Publish(PlanningTaskState.Blocked, reply.Message, null, history,
                 null, bearingRedesign ? "bearing_redesign_target"
@@ -1248,7 +1248,7 @@ public sealed partial class PlanningConversationSession
             latest.Document is null)
         {
             Publish(PlanningTaskState.Failed,
-                UserFailure.Present("cad_not_ready_after_planning"),
+                UserFailure.Present("cad_not_ready_after_planning", ""),
                 null, history,
                 null, "cad_not_ready_after_planning");
             return Snapshot;

@@ -40,7 +40,7 @@ public static class ReadOnlyConnectionProbe
         // responded. Readiness is not checked, and a cloud 503 gives failed.
         OperationTrace.Record(OperationEvent.probe_ended, null, null,
             cloud.Result is { Responded: true, HttpStatus: >= 200 and < 300 } && cad.Result.Responded
-            ? OperationResult.ok : OperationResult.failed,
+            ? OperationResult.Success : OperationResult.Failed,
             0, null, cloud.Result.HttpStatus);
         return new ConnectionProbeReport(id, cloud.Result, cad.Result, false, false);
 

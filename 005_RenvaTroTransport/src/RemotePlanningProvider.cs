@@ -154,7 +154,7 @@ public sealed class RemotePlanningProvider : IPlanningProvider
             using (response)
             {
                 // Recorded for every status, including errors, before the body is read.
-                OperationTrace.Record(OperationEvent.ModelResponded, request.RequestId, null, OperationResult.Void, (long)Stopwatch.GetElapsedTime(clock).TotalMilliseconds, HttpStatus: (int)response.StatusCode);
+                OperationTrace.Record(OperationEvent.ModelResponded, request.RequestId, null, OperationResult.None, (long)Stopwatch.GetElapsedTime(clock).TotalMilliseconds, httpStatus: (int)response.StatusCode);
                 metrics = metrics with { HttpStatus = (int)response.StatusCode, HeaderWaitMilliseconds = (long)Stopwatch.GetElapsedTime(clock).TotalMilliseconds, Stage = "response_body" };
                 bodyStarted = Stopwatch.GetTimestamp();
                 Activity("正在接收绘图方案", "已收到服务响应，正在接收完整方案；尚未开始绘图。");
@@ -258,7 +258,7 @@ public sealed class RemotePlanningProvider : IPlanningProvider
             Interlocked.Increment(ref _dispatchCount);
             metrics = metrics with { Stage = "response_headers", Attempts = metrics.Attempts + 1 };
             Activity("等待 AI 服务响应", "绘图请求正在发送或等待服务响应，尚未开始绘图。");
-            OperationTrace.Record(OperationEvent.ModelRequested, request.RequestId, RequestBytes: payload.Length, ToolCount: request.Tools.Count);
+            OperationTrace.Record(OperationEvent.ModelRequested, request.RequestId, bytes: payload.Length, toolCount: request.Tools.Count);
             return await _http.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         }
 

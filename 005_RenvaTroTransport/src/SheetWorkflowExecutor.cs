@@ -91,7 +91,7 @@ public sealed class SheetWorkflowExecutor(SheetDrawingArguments arguments,Func<W
         var now=await status(outcome.Target,token);
         // The session, process, document and idle readiness must all still match the target. Any
         // drift stops the next stage before it is sent.
-        if(now.SessionId!=outcome.Target.SessionId||now.ProcessId!=outcome.Target.ProcessId||now.Document?.Id!=outcome.Target.DocumentId||now.Readiness!=CadReadiness.Idle)return new(false,"活动图纸、会话或空闲状态已变化；后续阶段未执行。","workflow_context_changed");
+        if(now.SessionId!=outcome.Target.SessionId||now.ProcessId!=outcome.Target.ProcessId||now.Document?.Id!=outcome.Target.DocumentId||now.Readiness!=CadReadiness.Ready)return new(false,"活动图纸、会话或空闲状态已变化；后续阶段未执行。","workflow_context_changed");
         // An object id such as "flange.object" yields the key "flange", which is its stage id.
         // Each prerequisite is probed by its exact request id, and the receipt id, version and
         // handle order must all be unchanged.

@@ -1,6 +1,6 @@
 /*
  * Immutable stage-result record, plus an inspection record that may attach a stage result as
- * evidence.
+ * evidence, and the kinds both report.
  */
 using System.Text.Json;
 
@@ -20,3 +20,19 @@ public sealed record WorkflowStageResult(
 public sealed record WorkflowInspection(
     WorkflowInspectionKind Kind,
     WorkflowStageResult? Evidence = null);
+
+public enum WorkflowResultKind
+{
+    Completed,
+    NotApplied,
+    NeedsInput,
+    Unknown,
+}
+
+/// <summary>Committed: the stage's exact receipt was found, and Evidence carries it.</summary>
+public enum WorkflowInspectionKind
+{
+    Unknown,
+    NotApplied,
+    Committed,
+}

@@ -292,7 +292,7 @@ public sealed class WorkflowRunner
             var inspection = await _executor.InspectAsync(Request(outcome, stage), token);
             // Accepting the evidence also registers the objects, exactly as a normal completion
             // would.
-            if (inspection.Kind == WorkflowInspectionKind.Evidence && inspection.Evidence is { Kind: WorkflowResultKind.Completed } evidence && AcceptEvidence(outcome, stage, evidence, out _)) _stages[stageId] = _stages[stageId] with { State = WorkflowStageState.Completed, Message = "已核实阶段提交。" };
+            if (inspection.Kind == WorkflowInspectionKind.Committed && inspection.Evidence is { Kind: WorkflowResultKind.Completed } evidence && AcceptEvidence(outcome, stage, evidence, out _)) _stages[stageId] = _stages[stageId] with { State = WorkflowStageState.Completed, Message = "已核实阶段提交。" };
             else if (inspection.Kind == WorkflowInspectionKind.NotApplied) _stages[stageId] = _stages[stageId] with { State = WorkflowStageState.Pending, Message = "已核实未执行；可以明确续做。" };
             else return Publish(WorkflowState.Unknown, "仍无法确定结果，请检查图纸；不会重发。");
             Record(stageId, "inspected", _stages[stageId].Message);

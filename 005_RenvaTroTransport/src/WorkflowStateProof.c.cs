@@ -1,6 +1,6 @@
 /*
  * Immutable records of a stage's state and attempts, and of a numbered, timestamped event that
- * refers to its stage by id.
+ * refers to its stage by id, and the states a stage can be in.
  */
 namespace RenvaTro.Transport;
 
@@ -18,3 +18,22 @@ public sealed record WorkflowEvent(
     string Kind,
     string? Message,
     DateTimeOffset At);
+
+/// <summary>
+/// The desktop's names are aliases: a stage waiting for input needs attention, an unconfirmed one
+/// is uncertain, and a stage held behind a failure is paused.
+/// </summary>
+public enum WorkflowStageState
+{
+    Pending,
+    Running,
+    NeedsInput,
+    Blocked,
+    Failed,
+    Completed,
+    Unknown,
+    Cancelled,
+    Attention = NeedsInput,
+    Uncertain = Unknown,
+    Paused = Blocked,
+}

@@ -1,6 +1,6 @@
 /*
- * Defines the stored form of a drawing workflow run, and the executor contract whose checks and
- * stage calls produce the data kept in it.
+ * Defines the stored form of a drawing workflow run, its overall states, and the executor contract
+ * whose checks and stage calls produce the data kept in it.
  */
 using System.Text.Json;
 using RenvaTro.Domain;
@@ -37,4 +37,30 @@ public interface IWorkflowExecutor
     /// </summary>
     Task<WorkflowCheck> VerifyCompletedAsync(WorkflowOutcome outcome, IReadOnlyList<WorkflowObject> objects, CancellationToken token)
         => Task.FromResult(new WorkflowCheck(true, "", null));
+}
+
+/// <summary>
+/// The desktop's names are aliases of the runner's states: Pending is Ready, NeedsAttention is
+/// NeedsInput, Failed is Blocked, Paused is Partial (some outcomes done, the rest held),
+/// Cancelled is Stopped, Uncertain is Unknown and Succeeded is Completed.
+/// </summary>
+public enum WorkflowState
+{
+    Ready,
+    Running,
+    NeedsInput,
+    Blocked,
+    Partial,
+    Completed,
+    Stopped,
+    Unknown,
+    Expired,
+    ChangesPending,
+    Pending = Ready,
+    NeedsAttention = NeedsInput,
+    Failed = Blocked,
+    Paused = Partial,
+    Cancelled = Stopped,
+    Uncertain = Unknown,
+    Succeeded = Completed,
 }
