@@ -401,17 +401,28 @@ public static class AutoFrameFollow
             document.CommandCancelled += OnCommandEnded;
             document.CommandFailed += OnCommandEnded;
 
-            if (_timer is null)
-            {
-                // The 400 ms interval only sets how often the quiet checks in OnTick run, not how
-                // long they wait.
-                _timer = new System.Windows.Forms.Timer { Interval = 400 };
-                _timer.Tick += OnTick;
-                _timer.Start();
-            }
+            StartTimer();
         }
         catch (System.Exception)
         {
+        }
+    }
+
+    /// <summary>
+    /// Kept out of Attach and never inlined: where Windows Forms cannot load (no Windows desktop
+    /// runtime), the failure surfaces at this call inside Attach's try, so the document's watches
+    /// still stand and only the timer-driven following is missing.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void StartTimer()
+    {
+        if (_timer is null)
+        {
+            // The 400 ms interval only sets how often the quiet checks in OnTick run, not how
+            // long they wait.
+            _timer = new System.Windows.Forms.Timer { Interval = 400 };
+            _timer.Tick += OnTick;
+            _timer.Start();
         }
     }
 

@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using RenvaTro.Domain;
+using Exception = System.Exception;
 
 namespace RenvaTro.AutoCAD;
 
@@ -155,7 +156,7 @@ public static class BalloonCommands
                         document.Database, transaction, sequence.ToString(System.Globalization.CultureInfo.InvariantCulture), dialog.Insert, layout);
                     transaction.Commit();
                     inserted++;
-                    editor.WriteMessage($"\n球标 {sequence} 已创建，句柄 {result.Handle}。\n");
+                    editor.WriteMessage($"\n球标 {sequence} 已创建，句柄 {result.EntityId}。\n");
                     // The number advances only after a successful commit, so a failed balloon's
                     // number is offered again on the next pick.
                     sequence += System.Numerics.BigInteger.One;

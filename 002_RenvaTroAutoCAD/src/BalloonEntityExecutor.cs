@@ -13,7 +13,7 @@ using System.Linq;
 using System.Numerics;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using RenvaTro.Domain.BalloonGeometry;
+using static RenvaTro.Domain.BalloonGeometry;
 using Layout = RenvaTro.Domain.BalloonGeometry.Layout;
 using Point = RenvaTro.Domain.BalloonGeometry.Point;
 

@@ -20,8 +20,8 @@ public static class BasicGeometryExecutor
         Database database,
         Transaction transaction,
         Entity entity,
-        string layer,
-        string purpose)
+        string? layer = null,
+        string? purpose = null)
     {
         CadDrawingPreconditions.RequireWritableMillimeters(database, transaction);
 

@@ -556,7 +556,7 @@ public static class FrameExecutor
     private static (FoundFrame Frame, string? Notice)? Chosen(Database db, Transaction tx, IReadOnlyCollection<ObjectId> selected)
     {
         // 只在含标题栏的零件图框里找；明细表身在图框内但不是该改的那张
-        var partFrames = SheetFrames.WithIds(db, tx).Where(s => s.Options.DraftTitle).ToList();
+        List<(FrameOptions Options, ObjectId Id)> partFrames = SheetFrames.WithIds(db, tx).Where(s => s.Frame.DraftTitle).ToList();
         // With no draft-title frame this returns null, and Title falls back to Find.
         if (partFrames.Count == 0) return null;
         (FrameOptions Options, ObjectId Id)? chosen = null;

@@ -36,8 +36,8 @@ internal static class NativeAccountGate
     /// <summary>
     /// DiagnoseAsync forces a refresh, while VerifyAsync only checks the current lease.
     /// </summary>
-    internal static Task<AccountWriteVerification> DiagnoseAsync(CancellationToken token) => Lease.RefreshAsync(token);
-    internal static Task<AccountWriteVerification> VerifyAsync(CancellationToken token) =>
+    internal static Task<AccountWriteVerification> DiagnoseAsync(CancellationToken token = default) => Lease.RefreshAsync(token);
+    internal static Task<AccountWriteVerification> VerifyAsync(CancellationToken token = default) =>
         Lease.CheckAsync(token);
     internal static bool VerifyForCommand(Editor editor)
     {

@@ -297,9 +297,9 @@ internal static class PdfExporter
         var verified = PdfFacts.Check(PdfFacts.Read(File.ReadAllBytes(pdfPath)), sheetSizes);
         // Long paths keep only their last 150 characters after an ellipsis.
         var shown = pdfPath.Length <= 150 ? pdfPath : "…" + pdfPath[^150..];
-        return verified.Ok
+        return verified.Passed
             ? ToolExecutionResult.Completed($"已导出 PDF（{pageNote}，已核验）：{shown}")
-            : ToolExecutionResult.Failed("pdf_unverified", $"导出未通过核验：{verified.Reason}文件：{shown}");
+            : ToolExecutionResult.Failed("pdf_unverified", $"导出未通过核验：{verified.Message}文件：{shown}");
     }
 
     /// <summary>

@@ -9,6 +9,7 @@
  */
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using RenvaTro.Domain;
 
 namespace RenvaTro.AutoCAD;
 

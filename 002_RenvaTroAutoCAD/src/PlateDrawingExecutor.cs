@@ -194,7 +194,7 @@ internal static class PlateDrawingExecutor
             BalloonFollow.MovePartEnd(db, tx, drawing.Name, new(layout.TopOrigin.X + interior.X, layout.TopOrigin.Y + interior.Y, 0));
         }
         IReadOnlyList<string> bomRows = extras && (drawing.Bom || drawing.Balloons)
-            ? PlateBomExecutor.Add(db, tx, drawing, layout, partRows, annotationCells, notes) : [];
+            ? PlateBomExecutor.Add(db, tx, drawing, layout, partRows.ToArray(), annotationCells, notes) : [];
         FeatureAuditResult auditResult;
         try
         {

@@ -8,6 +8,10 @@
  * instance string, which Mark attaches to all of the group's entities so they can be found
  * together.
  */
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using RenvaTro.Domain;
+
 namespace RenvaTro.AutoCAD;
 
 /// <summary>把旋转体的粗糙度等注释写到图纸上，全程走事务。</summary>
@@ -142,7 +146,7 @@ internal static class RevolveAnnotationExecutor
         // the symbol's bar matches the text it carries.
         var style = ExtendedDrawingExecutor.EnsureTextStyles(db, tx);
         var displayed = RoughnessSymbol.Normalize(value) ?? value;
-        var upright = RoughnessSymbol.Upright(tip, value, s, reversed: true,
+        var upright = RoughnessSymbol.Upright(tip, value, s, removal: true,
             PlateAnnotationExecutor.TextWidth(db, tx, displayed, 3.5 * s, style));
         // Positive π/2 about the Z axis turns the upright symbol a quarter turn counter-clockwise
         // around the tip. The tip therefore stays fixed while the rest swings to the keyway side.
@@ -245,7 +249,7 @@ internal static class RevolveAnnotationExecutor
     {
         var style = ExtendedDrawingExecutor.EnsureTextStyles(db, tx);
         var displayed = RoughnessSymbol.Normalize(value) ?? value;
-        var upright = RoughnessSymbol.Upright(tip, value, s, reversed: true,
+        var upright = RoughnessSymbol.Upright(tip, value, s, removal: true,
             PlateAnnotationExecutor.TextWidth(db, tx, displayed, 3.5 * s, style));
         var handles = new List<string>();
         foreach (var frame in upright.Lines)
@@ -292,8 +296,8 @@ internal static class RevolveAnnotationExecutor
         var end = new CadPoint(note.Knee.X + note.Direction * w, note.Knee.Y);
         var leader = new Leader();
         leader.SetDatabaseDefaults(db);
-        // createIfMissing is false, so this call does not create a dimension style that is absent.
-        leader.DimensionStyle = DimensionExecutor.EnsureStyle(db, tx, createIfMissing: false);
+        // The leader takes the GB linear (not angular) dimension style, as the other leaders do.
+        leader.DimensionStyle = DimensionExecutor.EnsureStyle(db, tx, false);
         leader.AppendVertex(P(note.Anchor));
         leader.AppendVertex(P(note.Knee));
         // Three vertices give the one-bend leader: arrow at Anchor, bend at Knee, and horizontal
@@ -431,7 +435,7 @@ internal static class RevolveAnnotationExecutor
                     return GeometricAnnotationExecutor.PlaceEdgeFrame(t.Anchor, t.Normal, t.Length, width, height, s,
                            RevolveDrawingTools.Anywhere, [], []) ?? throw new InvalidOperationException();
                 }
-                var placed = GeometricAnnotationExecutor.PlaceEdgeFrame(t.Anchor, t.Normal, t.Length, width, height, s,
+                (CadPoint at, CadPoint knee, LayoutBox box) placed = GeometricAnnotationExecutor.PlaceEdgeFrame(t.Anchor, t.Normal, t.Length, width, height, s,
                     area.Region, avoid, dimensionText) ?? edge();
                 var frameDirection = PlateAnnotationExecutor.Direction(t.Normal);
                 handles.AddRange(GeometricAnnotationExecutor.PlaceFrame(db, tx, frame, width, direction,

@@ -420,7 +420,7 @@ public static class SelectedAnnotationExecutor
         var spot = GeometricAnnotationExecutor.PlaceDatum(side.Mid, side.Normal, side.Length, side.Scale,
             side.Region, side.Blocked, side.Text)
             ?? throw new CadOperationException("no_free_space", $"边 {line.Handle} 外侧附近没有空位放基准符号，请用 CAD 命令 JZ 手动指定位置。尚未修改。");
-        return (spot.Anchor, spot.Knee, side.Scale, letter);
+        return (spot.Anchor, spot.Center, side.Scale, letter);
     }
 
     // ---------------------------------------------------------------- 形位公差

@@ -88,7 +88,7 @@ internal static class SheetDetailExecutor{
   var plan2=plan.Flange;if(context!=null&&plan.Views.Directional!=null){var center=SheetViews.DirectionCenter(plan);double x=center.X+plan2.OuterDiameter/2,t=plan2.Thickness!.Value;mark(DimensionExecutor.Linear(db,tx,new(new(x,center.Y+t/2),new(x,center.Y-t/2),new CadPoint(x+10*scale,center.Y),"vertical",scale,height)),"direction");}
   // The inner and outer diameters sit 10*scale and 20*scale left of the section so they don't
   // overlap; %%c puts a diameter sign before the measured value.
-  if(context!=null&&plan.Views.Section!=null){var s=SheetDerivedViews.SectionCenter(plan);double t=plan2.Thickness!.Value,r=plan2.OuterDiameter/2,left=s.X-t/2,right=s.X+t/2;mark(DimensionExecutor.Linear(db,tx,new(new(left,s.Y+plan2.InnerDiameter/2),new(left,s.Y-plan2.InnerDiameter/2),new CadPoint(left-10*scale,s.Y),"vertical",scale,height,"%%c<>")),"section");mark(DimensionExecutor.Linear(db,tx,new(new(left,s.Y+r),new(left,s.Y-r),new CadPoint(left-20*scale,s.Y),"vertical",scale,height,"%%c<>")),"section");mark(DimensionExecutor.Linear(db,tx,new(new(left,s.Y-r),new(right,s.Y-r),new CadPoint(s.X,s.Y-r-10*scale),"horizontal",scale,height)),"section");}
+  if(context!=null&&plan.Views.Section!=null){var s=SheetDerivedViews.SectionCenter(plan);double t=plan2.Thickness!.Value,r=plan2.OuterDiameter/2,left=s.X-t/2,right=s.X+t/2;mark(DimensionExecutor.Linear(db,tx,new(new(left,s.Y+plan2.InnerDiameter/2),new(left,s.Y-plan2.InnerDiameter/2),new CadPoint(left-10*scale,s.Y),"vertical",scale,height),"%%c<>"),"section");mark(DimensionExecutor.Linear(db,tx,new(new(left,s.Y+r),new(left,s.Y-r),new CadPoint(left-20*scale,s.Y),"vertical",scale,height),"%%c<>"),"section");mark(DimensionExecutor.Linear(db,tx,new(new(left,s.Y-r),new(right,s.Y-r),new CadPoint(s.X,s.Y-r-10*scale),"horizontal",scale,height)),"section");}
   // The hole is drawn magnified in the detail view, so Dimlfac 1/Magnification shows its true size
   // (18 drawn as 36 at magnification 2 reads 18); the block is recomputed after that change.
   if(context!=null&&plan.Views.Detail is {} detail){var def=SheetViews.Definitions(plan).Single(v=>v.Id=="detail");Point3d center=new(def.Center.X,def.Center.Y,0);double radius=plan2.HoleDiameter/2*def.Magnification;using DiametricDimension dim=new(center+new Vector3d(radius,0,0),center-new Vector3d(radius,0,0),7*scale,"",style);dim.TextPosition=center+new Vector3d(radius+12*scale,radius+12*scale,0);dim.UsingDefaultTextPosition=false;var id=DimensionExecutor.Append(db,tx,dim,style,scale,height);dim.Dimlfac=1/def.Magnification;dim.RecomputeDimensionBlock(true);mark(id,"detail");}return h.ToArray();}
@@ -98,3 +98,7 @@ internal static class SheetDetailExecutor{
  /// </summary>
  internal static string[] Bolts(Database db,Transaction tx,SheetDrawingArguments plan)=>[.. SheetDrawingTools.Geometry(plan.Flange).Circles.Skip(2).Take(plan.Flange.HoleCount).Select(h=>BuiltInPartExecutor.Insert(db,tx,new(plan.Bolts.PartId,h.Center.X,h.Center.Y,false),true).Handle.ToString())];
 }
+
+/// <summary>What SheetDerivedViewExecutor.Draw made: every handle, the views with their authored
+/// handles, and the markers it placed on the main view.</summary>
+internal sealed record SheetDerivedDrawing(string[] Handles, SheetViewBinding[] Views, string[] SourceSymbols);

@@ -69,8 +69,8 @@ internal static class SheetDrawingExecutor
             if (!Records(db).TryGetValue(id, out var receipt)) return ToolExecutionResult.Failed(
                 "receipt_unknown", "当前图纸会话找不到上一阶段提交记录，后续阶段尚未发送。请核对已生成图形；不会自动重发。");
             // The transaction is only read from here and is never committed.
-            using var tx = db.TransactionManager.StartTransaction();
-            if (Fingerprint(db, tx, receipt.Handles) != receipt.Version)
+            using var readTx = db.TransactionManager.StartTransaction();
+            if (Fingerprint(db, readTx, receipt.Handles) != receipt.Version)
                 return ToolExecutionResult.Failed("workflow_objects_changed", "已创建的图框或法兰被修改、删除，请核对后新建任务。");
             return ToolExecutionResult.Completed(
                 "阶段实体已核实。", receipt.Handles.FirstOrDefault(),

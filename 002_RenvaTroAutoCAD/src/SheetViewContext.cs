@@ -65,7 +65,7 @@ internal static class SheetViewContext
             // geometry, a non-negative crop radius, positive magnification, scale from 1 to 10,000
             // and at least one valid handle each.
             if (!Guid.TryParseExact(r.Id, "N", out _) || r.Projection != "first" || r.Part == null ||
-                !SheetDrawingTools.Validate(new SheetDrawingArguments(part: r.Part)).Valid ||
+                !SheetDrawingTools.Validate(new SheetDrawingArguments(Flange: r.Part)).Valid ||
                 string.IsNullOrWhiteSpace(r.SourceVersion) || r.SourceHandles is not { Length: > 0 } ||
                 r.SourceHandles.Any(h => !ExtendedDrawingTools.ValidHandle(h)) ||
                 r.Views is not { Length: >= 2 and <= 5 } ||

@@ -58,12 +58,12 @@ internal static class StandardPartParameterWriter
 
     private static StandardPartCadValueKind KindOf(object value) => value switch
     {
-        string => StandardPartCadValueKind.Text,
-        double => StandardPartCadValueKind.Number,
-        short => StandardPartCadValueKind.Short,
-        int => StandardPartCadValueKind.Integer,
+        string => StandardPartCadValueKind.String,
+        double => StandardPartCadValueKind.Double,
+        short => StandardPartCadValueKind.Int16,
+        int => StandardPartCadValueKind.Int32,
         bool => StandardPartCadValueKind.Boolean,
-        _ => StandardPartCadValueKind.Unspecified
+        _ => StandardPartCadValueKind.Unknown
     };
     /// <summary>
     /// Doubles compare with a relative tolerance: an expected value of 250 allows a difference up

@@ -51,7 +51,7 @@ internal static class StandardPartTemplateInspector
                     if (string.IsNullOrWhiteSpace(parameter.PropertyName)) continue;
                     // This mapping mirrors the writer's KindOf. If the two diverge, the writer's
                     // kind check rejects the parameter.
-                    var kind = parameter.Value switch { string => StandardPartCadValueKind.Text, double => StandardPartCadValueKind.Number, short => StandardPartCadValueKind.Short, int => StandardPartCadValueKind.Integer, bool => StandardPartCadValueKind.Boolean, _ => StandardPartCadValueKind.Unspecified };
+                    var kind = parameter.Value switch { string => StandardPartCadValueKind.String, double => StandardPartCadValueKind.Double, short => StandardPartCadValueKind.Int16, int => StandardPartCadValueKind.Int32, bool => StandardPartCadValueKind.Boolean, _ => StandardPartCadValueKind.Unknown };
                     parameters.Add(new TemplateParameterCandidate(blockName, parameter.PropertyName, Convert.ToString(parameter.Value, CultureInfo.InvariantCulture) ?? "", parameter.ReadOnly, kind, parameter.UnitsType.ToString(),
                         parameter.GetAllowedValues().Cast<object>().Select(allowed => Convert.ToString(allowed, CultureInfo.InvariantCulture) ?? "").ToArray()));
                 }

@@ -192,6 +192,9 @@ public sealed class StatusPlugin : IExtensionApplication
         Application.Idle += OnIdle;
         // Replaces the initial Unknown snapshot before any client can connect.
         Capture();
+        // Made on the CAD thread, so DrawingDisplay knows where later wake-ups from the pipe
+        // threads go.
+        DrawingDisplay.WakeHost();
         // The pipe name is derived from the process id, so each CAD instance has its own pipe. The
         // delegate reads the newest snapshot on every request instead of capturing a copy.
         _server = new StatusServer(StatusProtocol.PipeName(Environment.ProcessId), () => Volatile.Read(ref _snapshot));
@@ -645,23 +648,23 @@ public sealed class StatusPlugin : IExtensionApplication
             "drawing.bend.create" => BendDrawingTools.Decode(
                 invocation.Invocation.Arguments, out bendArguments),
             "drawing.assembly.bolted" => BoltedJoint.Decode(
-                invocation.Invocation.Arguments, ref assemblyArguments),
+                invocation.Invocation.Arguments, out assemblyArguments),
             "drawing.revolve.create" => RevolveDrawingTools.Decode(
                 invocation.Invocation.Arguments, out revolveArguments),
             "drawing.part.update" => ParametricPartTools.Decode(
-                invocation.Invocation.Arguments, ref partArguments),
+                invocation.Invocation.Arguments, out partArguments),
             "drawing.part.read" => GbLayerSetupTool.Validate(
                 invocation.Invocation.Arguments),
             "drawing.sheet.create" or "drawing.sheet.inspect" =>
                 SheetDrawingTools.Decode(
                     invocation.Invocation.ToolId, invocation.Invocation.Arguments,
-                    ref sheetArguments, ref sheetProbeArguments),
+                    out sheetArguments, out sheetProbeArguments),
             "drawing.sheet.detail" => SheetDetails.Decode(
-                invocation.Invocation.Arguments, ref sheetDetailArguments),
+                invocation.Invocation.Arguments, out sheetDetailArguments),
             "drawing.sheet.information" => SheetInformation.Decode(
-                invocation.Invocation.Arguments, ref sheetInformationArguments),
+                invocation.Invocation.Arguments, out sheetInformationArguments),
             "drawing.sheet.views" => SheetViews.Decode(
-                invocation.Invocation.Arguments, ref sheetViewsArguments),
+                invocation.Invocation.Arguments, out sheetViewsArguments),
             "drawing.sheet.capabilities" => GbLayerSetupTool.Validate(
                 invocation.Invocation.Arguments),
             "example.flange.create" => WelcomeExamples.DecodeFlange(
@@ -673,56 +676,56 @@ public sealed class StatusPlugin : IExtensionApplication
             "standard.builtin.insert" => BuiltInStandardParts.Decode(
                 invocation.Invocation.Arguments, out builtInPartInsertArguments),
             "standard.builtin.row" => StandardPartRowTool.Decode(
-                invocation.Invocation.Arguments, ref partRowArguments),
+                invocation.Invocation.Arguments, out partRowArguments),
             "title.draft.write" or "title.draft.read" =>
                 DraftTitleTools.Decode(
                     invocation.Invocation.ToolId, invocation.Invocation.Arguments,
-                    ref titleArguments),
+                    out titleArguments),
             "bom.consistency.repair" or "bom.consistency.check" or
             "bom.read" or "bom.add" or "bom.update" or
             "bom.delete" or "bom.table.draw" or "bom.table.save" or
             "bom.balloons.order" =>
                 BomTools.Decode(invocation.Invocation.ToolId, invocation.Invocation.Arguments,
-                    ref bomArguments),
+                    out bomArguments),
             "draw.line" => DrawLineTool.Decode(
-                invocation.Invocation.Arguments, ref draw),
+                invocation.Invocation.Arguments, out draw),
             "draw.circle" => DrawCircleTool.Decode(
-                invocation.Invocation.Arguments, ref circle),
+                invocation.Invocation.Arguments, out circle),
             "draw.rectangle" => DrawRectangleTool.Decode(
-                invocation.Invocation.Arguments, ref rectangle),
+                invocation.Invocation.Arguments, out rectangle),
             "draw.polyline" => DrawPolylineTool.Decode(
-                invocation.Invocation.Arguments, ref polyline),
+                invocation.Invocation.Arguments, out polyline),
             "draw.path" => DrawPathTool.Decode(
-                invocation.Invocation.Arguments, ref path),
+                invocation.Invocation.Arguments, out path),
             "draw.arc" => DrawArcTool.Decode(
-                invocation.Invocation.Arguments, ref arc),
+                invocation.Invocation.Arguments, out arc),
             "gb.layers.setup" => GbLayerSetupTool.Validate(
                 invocation.Invocation.Arguments),
             "gb.dimensions.setup" or "dim.linear" =>
                 DimensionTools.Decode(
                     invocation.Invocation.ToolId, invocation.Invocation.Arguments,
-                    ref linearDimension),
+                    out linearDimension),
             "dim.selected" => SelectedDimensionTool.Decode(
-                invocation.Invocation.Arguments, ref selectedDimension),
+                invocation.Invocation.Arguments, out selectedDimension),
             "dim.tolerance" => AnnotationTools.Decode(
-                invocation.Invocation.Arguments, ref dimensionTolerance),
+                invocation.Invocation.Arguments, out dimensionTolerance),
             "annot.roughness" => AnnotationTools.Decode(
-                invocation.Invocation.Arguments, ref selectedRoughness),
+                invocation.Invocation.Arguments, out selectedRoughness),
             "annot.datum" => AnnotationTools.Decode(
-                invocation.Invocation.Arguments, ref selectedDatum),
+                invocation.Invocation.Arguments, out selectedDatum),
             "annot.gtol" => AnnotationTools.Decode(
-                invocation.Invocation.Arguments, ref selectedGeometric),
+                invocation.Invocation.Arguments, out selectedGeometric),
             "frame.geometry.read" or "frame.geometry.create" or "frame.geometry.modify" =>
                 FrameTools.Decode(invocation.Invocation.ToolId,
-                    invocation.Invocation.Arguments, ref frame, ref framePatch),
+                    invocation.Invocation.Arguments, out frame, out framePatch),
             _ when invocation.Invocation.ToolId == "cad.selection.read" ||
                    EditingTools.Contains(invocation.Invocation.ToolId) =>
                 EditingTools.Decode(
                     invocation.Invocation.ToolId, invocation.Invocation.Arguments,
-                    ref editing),
+                    out editing),
             _ => ExtendedDrawingTools.Decode(
                 invocation.Invocation.ToolId, invocation.Invocation.Arguments,
-                ref extended)
+                out extended)
         };
         // Invalid arguments fail before any lock or transaction is taken.
         if (!validation.Valid)
@@ -1308,7 +1311,7 @@ public sealed class StatusPlugin : IExtensionApplication
         {
             var document = Application.DocumentManager.MdiActiveDocument;
             var readiness = document is null
-                ? CadReadiness.Unavailable
+                ? CadReadiness.NoDocument
                 : forceBusy ||
                   !document.Editor.IsQuiescent ||
                   !string.IsNullOrEmpty(document.CommandInProgress)
@@ -1326,7 +1329,7 @@ public sealed class StatusPlugin : IExtensionApplication
                 Document = documentState,
                 Message = readiness == CadReadiness.Busy
                     ? "CAD 正忙，请完成当前命令。"
-                    : readiness == CadReadiness.Unavailable
+                    : readiness == CadReadiness.NoDocument
                         ? "CAD 中没有活动图纸。"
                         : "已连接，CAD 空闲。"
             });

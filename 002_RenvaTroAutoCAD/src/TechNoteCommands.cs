@@ -65,7 +65,7 @@ public static partial class TechNoteCommands
     {
         // Only the first frame with DraftTitle set is used. With none, there is no anchor and the
         // result is null.
-        var frame = SheetFrames.WithIds(db, tx).Select(s => s.Options).FirstOrDefault(f => f.DraftTitle);
+        var frame = SheetFrames.WithIds(db, tx).Select(s => s.Frame).FirstOrDefault(f => f.DraftTitle);
         if (frame is null) return null;
         CompositeLayout.Area composite = CompositeLayout.For(frame);
         if (composite.Avoid.Length == 0) return null;   // 自绘一律有 Avoid；防御性回退

@@ -27,7 +27,7 @@ internal static class TitleAttributeAccess
             var attribute = (AttributeReference)tx.GetObject(id, OpenMode.ForRead);
             // Checks short-circuit, so TryAdd runs only for known tags; a second attribute with
             // the same tag fails TryAdd.
-            if (!TitleBlockData.Fields.Any(field => field.Tag == attribute.Tag)
+            if ((!TitleBlockData.Fields.Any(field => field.Tag == attribute.Tag) && attribute.Tag != DraftTitleGeometry.DisplayTag)
                 || !value.TryAdd(attribute.Tag, attribute)
                 || attribute.HasFields || attribute.IsMTextAttribute)
             {

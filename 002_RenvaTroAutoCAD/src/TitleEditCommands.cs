@@ -93,7 +93,7 @@ public static class TitleEditCommands
                     // Only the changed entries are serialised, as one JSON object such as
                     // {"B":"z"}.
                     var result = FrameExecutor.Title(document.Database, transaction,
-                        JsonSerializer.SerializeToElement(changed), sheet);
+                        JsonSerializer.SerializeToElement(changed), [sheet]);
                     // Throwing here skips Commit, so the disposed transaction leaves the drawing
                     // unchanged and the outer catch reports the error.
                     if (!result.Success)

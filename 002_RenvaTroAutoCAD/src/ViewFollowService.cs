@@ -263,6 +263,66 @@ internal static class ViewFollowService
             System.Text.Json.JsonSerializer.SerializeToElement(new ViewFollowState(false, true, message, 2, false, true)));
     }
 
+    /// <summary>
+    /// Carries out one view.task_follow action. begin starts following for the task and every
+    /// other task action needs that same task; undo, export_pdf, new_gb, run_command and the frame
+    /// actions work without one. Task actions answer with the follow state as data.
+    /// </summary>
+    internal static ToolExecutionResult Control(Document doc, ViewFollowRequest request)
+    {
+        switch (request.Action)
+        {
+            case "capabilities":
+                return Reply(new ViewFollowState(false, false, "视窗跟随可用。", 2));
+            case "undo": return Undo(doc, request.TaskId);
+            case "export_pdf": return ExportPdf(doc);
+            case "new_gb": return GbEnvironment.RequestNewDrawing(doc);
+            case "run_command":
+                // Decode only lets the note commands through; the trailing space submits it.
+                doc.SendStringToExecute(request.Value + " ", true, false, false);
+                return ToolExecutionResult.Completed($"已在 CAD 中启动 {request.Value}，请按命令行提示操作。");
+            case "frame_auto" or "frame_fit" or "frame_scale" or "frame_set" or "frame_info":
+                return AutoFrameFollow.Control(doc, request);
+            case "begin":
+                States.AddOrUpdate(doc, new State { Task = request.TaskId, Enabled = request.Enabled });
+                break;
+        }
+        if (!States.TryGetValue(doc, out var state) || state.Task != request.TaskId)
+            return ToolExecutionResult.Failed("view_task_missing", "本图纸没有这个任务的视窗跟随（任务已结束或图纸已切换）。");
+        state.Touched = DateTimeOffset.UtcNow;
+        try
+        {
+            switch (request.Action)
+            {
+                case "pause":
+                    state.Paused = true; state.Message = "跟随已暂停；可恢复跟随。";
+                    break;
+                case "resume" or "show":
+                    // The stored signature is dropped, so the view the user chose is not taken as
+                    // a new user move; show also works after the task has ended.
+                    state.Paused = false; state.Signature = null; state.Message = "跟随绘图";
+                    if (request.Action == "show") state.Enabled = true;
+                    if (state.Total is { } shown) Fit(doc, state, shown, request.Action == "show", true);
+                    break;
+                case "stage":
+                    if (state.Total is { } staged) Fit(doc, state, staged, false, true);
+                    break;
+                case "finish":
+                    state.Active = false; state.Message = "本次绘图已完成。";
+                    if (state.Total is { } total) Fit(doc, state, total, true);
+                    break;
+                case "stop":
+                    state.Active = false; state.Pending = null; state.Message = "视窗跟随已结束。";
+                    break;
+            }
+        }
+        catch (Exception) { state.Paused = true; state.Message = "视窗更新暂停；绘图结果已保留。"; }
+        return Reply(new ViewFollowState(state.Enabled, state.Paused, state.Message, 2, state.Created.Count > 0, state.RefreshCompleted));
+    }
+
+    private static ToolExecutionResult Reply(ViewFollowState state) =>
+        ToolExecutionResult.Completed(state.Message, null, System.Text.Json.JsonSerializer.SerializeToElement(state));
+
     internal static Tracking? Track(Document doc) => States.TryGetValue(doc, out var state) && state.Active ? new(doc) : null;
 
     internal static void RecordDisplay(Document doc, bool completed)

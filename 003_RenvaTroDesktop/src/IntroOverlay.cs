@@ -24,6 +24,7 @@ using Line = System.Windows.Shapes.Line;
 using Path = System.Windows.Shapes.Path;
 using Point = System.Windows.Point;
 using Point3D = System.Windows.Media.Media3D.Point3D;
+using PathGeometry = System.Windows.Media.PathGeometry;
 
 namespace RenvaTro.Desktop;
 

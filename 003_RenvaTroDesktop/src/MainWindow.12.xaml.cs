@@ -16,7 +16,6 @@ using WpfAppBox = System.Windows.Controls.TextBox;
 using RenvaTro.Contracts;
 using RenvaTro.Domain;
 using RenvaTro.Transport;
-using DomainPreview = RenvaTro.Domain.PreviewResult;
 
 namespace RenvaTro.Desktop
 {

@@ -23,15 +23,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using RenvaTro.Contracts;
 using RenvaTro.Domain;
-using RenvaTro.Domain.Catalog;
-using RenvaTro.Domain.Layout;
-using RenvaTro.Domain.Mechanisms;
-using RenvaTro.Domain.Motion;
-using RenvaTro.Domain.Planning;
-using RenvaTro.Domain.PlantDesign;
-using RenvaTro.Domain.PowerElectronics;
-using RenvaTro.Domain.StructureCalc;
-using RenvaTro.Domain.Tasks;
 using RenvaTro.Transport;
 
 namespace RenvaTro.Desktop;

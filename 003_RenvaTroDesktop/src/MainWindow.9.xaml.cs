@@ -11,6 +11,8 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
+using System.Windows;
+using System.Windows.Controls;
 using RenvaTro.Contracts;
 using RenvaTro.Domain;
 using RenvaTro.Transport;

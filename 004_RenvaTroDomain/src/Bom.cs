@@ -1,8 +1,8 @@
 /*
- * Defines the row, argument and layout records for a parts list, and computes where its grid lines
- * and texts go on a drawing sheet. Layout checks the frame options, works out how many rows fit in
- * one column above the title block band and how many 180-wide columns fit across the inner frame,
- * then fills columns from the right edge leftward. Every coordinate is built in unscaled sheet
+ * Defines the argument records of the parts-list tools, and computes where a parts list's grid
+ * lines and texts go on a drawing sheet. Layout checks the frame options, works out how many rows
+ * fit in one column above the title block band and how many 180-wide columns fit across the inner
+ * frame, then fills columns from the right edge leftward. Every coordinate is built in unscaled sheet
  * units relative to the frame and converted once through ToAbsolute, which multiplies by the scale
  * and adds the origin. Lines are deduplicated by their endpoints, so edges shared by neighbouring
  * cells or columns are emitted once.

@@ -39,8 +39,8 @@ public sealed record BuiltInMachineScrewPart(
                 new("螺距P", Pitch),
                 new("公称长度l", Length)
             };
-            // Hex heads list one head diameter; other heads list both actual and theoretical.
-            if (Head == MachineScrewHead.Hex)
+            // Pan heads list one head diameter; countersunk heads list both actual and theoretical.
+            if (Head == MachineScrewHead.Pan)
                 result.Add(new("头径dk", HeadDiameter));
             else
             {
@@ -48,7 +48,7 @@ public sealed record BuiltInMachineScrewPart(
                 result.Add(new("理论头径dk", TheoreticalHeadDiameter));
             }
             result.Add(new("头高k", HeadHeight));
-            if (Head == MachineScrewHead.Hex)
+            if (Head == MachineScrewHead.Pan)
                 result.Add(new(Drive == MachineScrewDrive.Slot ? "头顶球面半径rf" : "头顶边缘半径rf", HeadRadius));
             // Slot drives list slot width and depth; every other drive lists only the recess size.
             if (Drive == MachineScrewDrive.Slot)

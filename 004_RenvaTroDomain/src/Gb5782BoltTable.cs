@@ -29,8 +29,8 @@ internal static class Gb5782BoltTable
             if(!specifications.Add(specification)||diameter<=0||length<=thread||width<=diameter||head<=0)throw new InvalidDataException($"GB/T 5782 源行{row.SourceRowNumber}规格身份重复或几何字段无法构成目录实例。");
             result.Add(new BuiltInHexBoltPart(specification,$"M{Format(diameter)} × {Format(length)}",diameter,length,width,head,thread,$"standard-data:{table.FileName}#{row.SourceRowNumber};source-page:{sourcePage};grade:{grade}"));
         }
-        // The load fails unless it yields exactly 303 bolts across 30 distinct diameters.
-        if(result.Count!=303||result.OfType<BuiltInHexBoltPart>().Select(p=>p.Diameter).Distinct().Count()!=30)throw new InvalidDataException("螺栓规格表条目数不一致。");
+        // The load fails unless it yields exactly 289 bolts across 29 distinct diameters.
+        if(result.Count!=289||result.OfType<BuiltInHexBoltPart>().Select(p=>p.Diameter).Distinct().Count()!=29)throw new InvalidDataException("螺栓规格表条目数不一致。");
         return Array.AsReadOnly(result.ToArray());
     }
 }

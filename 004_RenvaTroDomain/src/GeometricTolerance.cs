@@ -45,7 +45,7 @@ public static class GeometricTolerance
     private static readonly TimeSpan Limit = TimeSpan.FromMilliseconds(100);
 
     private static readonly Regex Pattern = new(
-        "",
+        @"^\s*(?<k>[^\s\dØø⌀Φφ.]+)\s*(?<d>[Øø⌀Φφ])?\s*(?<v>\d+(?:\.\d+)?)(?<r>(?:[\s,，、\-—–]*[A-Za-z])*)\s*$",
         RegexOptions.CultureInvariant, Limit);
 
     public static readonly Regex Mention = new(

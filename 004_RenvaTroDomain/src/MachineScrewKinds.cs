@@ -6,8 +6,7 @@ namespace RenvaTro.Domain;
 public enum MachineScrewHead
 {
     Pan,
-    Countersunk,
-    Hex
+    Countersunk
 }
 
 public enum MachineScrewDrive

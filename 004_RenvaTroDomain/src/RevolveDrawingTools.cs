@@ -145,7 +145,7 @@ public static partial class RevolveDrawingTools
         if(Regex.Match(text,@"(\d+(?:\.\d+)?)\s*[×x*]\s*(\d+(?:\.\d+)?)",RegexOptions.CultureInvariant,timeout).Success
             &&Regex.IsMatch(text,"轴套|衬套|套筒",RegexOptions.CultureInvariant,timeout))
         {
-            var triple=Regex.Match(text,"",RegexOptions.CultureInvariant,timeout);
+            var triple=Regex.Match(text,@"(\d+(?:\.\d+)?)\s*[×x*]\s*(\d+(?:\.\d+)?)\s*[×x*]\s*(\d+(?:\.\d+)?)",RegexOptions.CultureInvariant,timeout);
             if(triple.Success&&p.Segments.Length==1)
             {
                 double[] values=Enumerable.Range(1,3).Select(i=>ParseNumber(triple.Groups[i].Value)).ToArray();

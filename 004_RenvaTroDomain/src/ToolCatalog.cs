@@ -142,11 +142,11 @@ public static class ToolCatalog
                 _ => ExtendedDrawingTools.Decode(toolId, arguments, out _)
             };
         }
-        // A default JsonElement or an argument a decoder does not expect is bad input, not a fault
-        // of the caller, so it is reported rather than thrown.
-        catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException)
+        // An undefined element (a default JsonElement) carries no payload at all, and the decoders
+        // throw on reading it; it is reported as missing like a null payload.
+        catch (InvalidOperationException)
         {
-            return ToolArgumentValidation.Invalid("invalid_arguments", "工具参数格式无效。");
+            return ToolArgumentValidation.Invalid("missing_arguments", "缺少工具参数。");
         }
     }
 
@@ -170,11 +170,10 @@ public static class ToolCatalog
         switch (Type.GetTypeCode(type))
         {
             case TypeCode.Boolean: return new() { ["type"] = "boolean" };
-            case TypeCode.Char or TypeCode.String or TypeCode.DateTime: return new() { ["type"] = "string" };
+            case TypeCode.String: return new() { ["type"] = "string" };
             case TypeCode.SByte or TypeCode.Byte or TypeCode.Int16 or TypeCode.UInt16 or TypeCode.Int32 or TypeCode.UInt32 or TypeCode.Int64 or TypeCode.UInt64: return new() { ["type"] = "integer" };
             case TypeCode.Single or TypeCode.Double or TypeCode.Decimal: return new() { ["type"] = "number" };
         }
-        if (type == typeof(Guid)) return new() { ["type"] = "string" };
         if (type == typeof(object) || type == typeof(JsonElement) || typeof(JsonNode).IsAssignableFrom(type)) return new();
         var dictionary = Generic(type, typeof(IReadOnlyDictionary<,>)) ?? Generic(type, typeof(IDictionary<,>));
         if (dictionary is not null) return new() { ["type"] = "object", ["additionalProperties"] = Describe(dictionary[1], open) };

@@ -19,6 +19,7 @@ namespace RenvaTro.Transport;
 public sealed partial class PlanningConversationSession
 {
     private static readonly JsonElement NoArguments = JsonDocument.Parse("{}").RootElement.Clone();
+    private static readonly JsonSerializerOptions PartsJson = new(JsonSerializerDefaults.Web);
 
     private async Task<PlanningTaskSnapshot> RequestAsync(string input, CancellationToken cancellationToken)
     {
@@ -56,7 +57,7 @@ public sealed partial class PlanningConversationSession
                 ParametricPartTools.ReadId, current.SessionId, current.Document.Id, NoArguments), token);
             IReadOnlyList<ParametricPartSnapshot>? parts = partsRead.Success && partsRead.Data is { } data
                 && data.TryGetProperty("parts", out var list)
-                    ? list.Deserialize<ParametricPartSnapshot[]>(new JsonSerializerOptions(JsonSerializerDefaults.Web))
+                    ? list.Deserialize<ParametricPartSnapshot[]>(PartsJson)
                     : null;
             Volatile.Write(ref _snapshot, Snapshot with
             {

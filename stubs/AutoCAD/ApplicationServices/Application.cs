@@ -111,9 +111,20 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form formToShow) =>
             formToShow.ShowDialog();
 
-        /// <summary>Stand-in entry for the host program: a double click at a world point.</summary>
-        public static void RaiseBeginDoubleClick(Point3d location) =>
+        /// <summary>
+        /// Stand-in entry for the host program: a double click at a world point. As on screen, the
+        /// entity under it becomes the implied selection first (when PICKFIRST is on).
+        /// </summary>
+        public static void RaiseBeginDoubleClick(Point3d location)
+        {
+            var document = DocumentManager.MdiActiveDocument;
+            if (document is not null && Convert.ToInt32(Core.Application.GetSystemVariable("PICKFIRST")) == 1)
+            {
+                var id = document.Editor.Nearest(location, _ => true, out _);
+                document.Editor.SetImpliedSelection(id.IsNull ? Array.Empty<DatabaseServices.ObjectId>() : new[] { id });
+            }
             BeginDoubleClick?.Invoke(null, new BeginDoubleClickEventArgs(location));
+        }
     }
 
     public sealed class PreferencesObject

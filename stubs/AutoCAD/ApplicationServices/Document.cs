@@ -113,7 +113,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// </summary>
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
-            if (echoCommand) Editor.WriteMessage("\n命令: " + command.TrimEnd());
+            if (echoCommand) Editor.WriteMessage("\n命令: " + command.TrimEnd() + "\n");
             Core.Application.DocumentManager.Queue(this, command, activate);
         }
 
@@ -125,7 +125,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
             var method = CommandRegistry.Find(name, out var flags);
             if (method is null)
             {
-                Editor.WriteMessage($"\n未知命令“{name}”。\n");
+                // A command of the real host (ATTEDIT, say) would lock the document first; a veto stops it silently.
+                var veto = new DocumentLockModeChangedEventArgs(this, name);
+                Core.Application.DocumentManager.RaiseLockModeChanged(veto);
+                if (!veto.Vetoed) Editor.WriteMessage($"\n未知命令“{name}”（替身中没有此命令）。\n");
                 return;
             }
             _ = RunCommandAsync(name, flags, () =>

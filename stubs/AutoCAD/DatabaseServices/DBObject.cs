@@ -163,6 +163,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var copy = (DBObject)ObjectCopier.Copy(this);
             copy.Link = null;
+            copy._ownerId = ObjectId.Null;
             copy._extensionDictionary = ObjectId.Null;
             copy._erased = false;
             return copy;

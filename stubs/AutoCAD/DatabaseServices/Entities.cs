@@ -417,7 +417,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var edge = GetPointAtParameter(0).TransformBy(m);
             _center = _center.TransformBy(m);
             _normal = _normal.TransformBy(m).GetNormal();
-            if (m.IsMirroring) _normal = -_normal;
             _radius = edge.DistanceTo(_center);
         }
     }
@@ -471,7 +470,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _center = _center.TransformBy(m);
             _radius = s.DistanceTo(_center);
             _normal = _normal.TransformBy(m).GetNormal();
-            if (m.IsMirroring) { _normal = -_normal; (s, e) = (e, s); }
+            if (m.IsMirroring) (s, e) = (e, s);
             _startAngle = CircleMath.AngleOf(_center, _normal, s); _endAngle = CircleMath.AngleOf(_center, _normal, e);
         }
     }
@@ -854,7 +853,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var scale = m.GetScale();
             var mirror = m.IsMirroring;
             _normal = _normal.TransformBy(m).GetNormal();
-            if (mirror) _normal = -_normal;
             var first = pts.Count > 0 ? pts[0].TransformBy(Matrix3d.WorldToPlane(_normal)) : Point3d.Origin;
             _elevation = first.Z;
             _v = _v.Select((x, i) => new PolyVertex(To2d(pts[i]), mirror ? -x.Bulge : x.Bulge, x.StartWidth * scale, x.EndWidth * scale)).ToList();

@@ -114,7 +114,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _height *= scale;
             _rotation = PieceMath.Norm(PieceMath.Angle(x));
             _normal = _normal.TransformBy(m).GetNormal();
-            if (m.IsMirroring) _normal = -_normal;
         }
     }
 

@@ -196,9 +196,8 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         /// <summary>
-        /// The entity named by a hex handle, or the allowed entity of the current space nearest to a
-        /// typed point (curves by their closest point, others by their extents), within 1 % of the
-        /// view height. Rejected tells that only entities of other classes were there.
+        /// The entity named by a hex handle, or the one nearest to a typed point (see Nearest).
+        /// Rejected tells that only entities of other classes were there.
         /// </summary>
         private (ObjectId Id, Point3d Picked, bool Rejected) Pick(string text, PromptEntityOptions options)
         {
@@ -206,20 +205,8 @@ namespace Autodesk.AutoCAD.EditorInput
             var ucs = CurrentUserCoordinateSystem;
             if (TryPoint(text, _lastPoint, out var picked))
             {
-                var world = picked.TransformBy(ucs);
-                var tolerance = _height / 100;
-                var best = (Id: ObjectId.Null, Distance: double.MaxValue);
-                var rejected = false;
-                var space = (BlockTableRecord)database.CurrentSpaceId.GetObject(OpenMode.ForRead);
-                foreach (ObjectId id in space)
-                {
-                    if (id.IsErased || id.GetObject(OpenMode.ForRead) is not Entity entity) continue;
-                    var distance = Distance(entity, world);
-                    if (distance > tolerance) continue;
-                    if (!options.Allows(entity.GetType())) { rejected = true; continue; }
-                    if (distance < best.Distance) best = (id, distance);
-                }
-                return (best.Id, picked, rejected && best.Id.IsNull);
+                var id = Nearest(picked.TransformBy(ucs), options.Allows, out var rejected);
+                return (id, picked, rejected && id.IsNull);
             }
             if (long.TryParse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var value)
                 && database.TryGetObjectId(new Handle(value), out var handleId) && !handleId.IsErased
@@ -232,6 +219,26 @@ namespace Autodesk.AutoCAD.EditorInput
                 return (handleId, center.TransformBy(ucs.Inverse()), false);
             }
             return (ObjectId.Null, default, false);
+        }
+
+        /// <summary>
+        /// The allowed entity of the current space nearest to a world point (curves by their closest
+        /// point, others by their extents), within 1 % of the view height.
+        /// </summary>
+        internal ObjectId Nearest(Point3d world, Func<Type, bool> allows, out bool rejected)
+        {
+            var best = (Id: ObjectId.Null, Distance: double.MaxValue);
+            rejected = false;
+            var space = (BlockTableRecord)_document.Database.CurrentSpaceId.GetObject(OpenMode.ForRead);
+            foreach (ObjectId id in space)
+            {
+                if (id.IsErased || id.GetObject(OpenMode.ForRead) is not Entity entity) continue;
+                var distance = Distance(entity, world);
+                if (distance > _height / 100) continue;
+                if (!allows(entity.GetType())) { rejected = true; continue; }
+                if (distance < best.Distance) best = (id, distance);
+            }
+            return best.Id;
         }
 
         private static double Distance(Entity entity, Point3d point)

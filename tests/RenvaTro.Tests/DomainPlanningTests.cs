@@ -1,0 +1,85 @@
+/*
+ * The local planning jobs that run through Domain alone, as the planning session calls them: the
+ * routing picks the family, the rule-based designer reads the sentence into a plan, and the plan
+ * is parsed into a ToolPlan whose every step passes the tool catalogue. One refusal covers a
+ * sentence a designer cannot read.
+ */
+using RenvaTro.Contracts;
+using RenvaTro.Domain;
+using Xunit;
+
+namespace RenvaTro.Tests;
+
+public class DomainPlanningTests
+{
+    private static CadStatus Ready() =>
+        new(42, "session-a", "24.3", DateTimeOffset.UtcNow, CadReadiness.Ready, new DocumentState("doc-1", "Drawing1.dwg"), "");
+
+    private static PlanningMessage[] Ask(string text) => [new("user", text)];
+
+    /// <summary>Routes the sentence, runs the designer and parses its plan as the session does.</summary>
+    private static ToolPlan Plan(string text, string family, Func<PlanningMessage[], List<string>, PlanningReply> designer)
+    {
+        var messages = Ask(text);
+        Assert.Equal(family, PlanningToolRouting.Select(messages).Name);
+        var reply = designer(messages, []);
+        Assert.True(reply.Kind == PlanningReplyKind.Plan, reply.Message);
+        var prepared = ToolPlanFactory.Parse(Ready(), reply.PlanJson!, null, ToolPlanFactory.MaximumBatchSteps);
+        Assert.True(prepared.Ready, prepared.ErrorCode + " " + prepared.Message);
+        Assert.All(prepared.Plan!.Steps, step => Assert.True(ToolCatalog.Validate(step.ToolId, step.Arguments).Valid, step.ToolId));
+        // The session's review then holds a lone plate or undesigned revolve step to the request.
+        var single = prepared.Plan.Steps.Count == 1 ? prepared.Plan.Step : null;
+        if (single?.ToolId == "drawing.plate.create" && PlateDrawingTools.Decode(single.Arguments, out var plate).Valid)
+            Assert.Null(PlateDrawingTools.RequestProblem(plate, messages));
+        if (single?.ToolId == "drawing.revolve.create" && RevolveDrawingTools.Decode(single.Arguments, out var revolve).Valid && revolve.Design is null)
+            Assert.Null(RevolveDrawingTools.RequestProblem(revolve, messages));
+        return prepared.Plan;
+    }
+
+    [Fact]
+    public void ShaftDesignSentenceBecomesOneRevolveStep()
+    {
+        var plan = Plan(WelcomeExamples.Items[0].Prompt, "减速器轴设计", (m, notes) => ShaftDesignRequest.Reply(m, notes, []));
+        Assert.Equal("drawing.revolve.create", Assert.Single(plan.Steps).ToolId);
+    }
+
+    [Fact]
+    public void GearSentenceBecomesRevolveStep()
+    {
+        var plan = Plan(WelcomeExamples.GearPrompt, "齿轮零件出图", (m, notes) => GearPartRequest.Reply(m, notes, []));
+        Assert.Equal("drawing.revolve.create", Assert.Single(plan.Steps).ToolId);
+    }
+
+    [Fact]
+    public void BoltedJointSentenceBecomesAssemblyStep()
+    {
+        var plan = Plan(WelcomeExamples.BoltedPrompt, "螺栓连接装配图", BoltedJointRequest.Reply);
+        Assert.Equal("drawing.assembly.bolted", Assert.Single(plan.Steps).ToolId);
+    }
+
+    [Fact]
+    public void FlangePlateAndBendSentencesBecomeTheirPartSteps()
+    {
+        Assert.Equal("drawing.revolve.create", Assert.Single(Plan(WelcomeExamples.FlangePrompt, "法兰零件出图", FlangePartRequest.Reply).Steps).ToolId);
+        Assert.Equal("drawing.plate.create", Assert.Single(Plan(WelcomeExamples.PlatePrompt, "板件零件出图", PlatePartRequest.Reply).Steps).ToolId);
+        Assert.Equal("drawing.bend.create", Assert.Single(Plan(WelcomeExamples.BracketPrompt, "钣金零件出图", BendPartRequest.Reply).Steps).ToolId);
+    }
+
+    [Fact]
+    public void BearingSleeveSentenceBecomesRevolveStep()
+    {
+        var plan = Plan("画 6207 轴承的套筒，长 15", "轴承套筒端盖设计", (m, notes) => BearingPartRequest.Reply(m, [], notes, []));
+        Assert.Equal("drawing.revolve.create", Assert.Single(plan.Steps).ToolId);
+    }
+
+    [Fact]
+    public void SentenceWithWordsTheDesignerCannotReadIsRefusedAndNotRoutedToIt()
+    {
+        var messages = Ask("绘制钣金U形支架：板厚3，宽60，三段40/80/40同向折弯，附送小猫");
+        Assert.NotEqual("钣金零件出图", PlanningToolRouting.Select(messages).Name);
+        var reply = BendPartRequest.Reply(messages, []);
+        Assert.Equal(PlanningReplyKind.Refusal, reply.Kind);
+        Assert.Null(reply.PlanJson);
+        Assert.Contains("没有全部读懂", reply.Message);
+    }
+}
