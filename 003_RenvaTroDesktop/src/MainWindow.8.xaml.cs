@@ -57,12 +57,12 @@ public partial class MainWindow : Window
         _drawingFields.Add(key, box);
     }
 
-    private void ShowPlanResult(string text, string title, ref ap context)
+    private void ShowPlanResult(string text, string title, bool fromMiniBar)
     {
         PlanPreview.Text = text;
         // The preview is always updated, but the mini bar only when the flag is set and the bar
         // exists.
-        if (context.fromMiniBar) _miniBar?.ShowResult(text, title, false);
+        if (fromMiniBar) _miniBar?.ShowResult(text, title, false);
     }
 
     /// <summary>

@@ -2,8 +2,10 @@
  * The local planning jobs that run through Domain alone, as the planning session calls them: the
  * routing picks the family, the rule-based designer reads the sentence into a plan, and the plan
  * is parsed into a ToolPlan whose every step passes the tool catalogue. One refusal covers a
- * sentence a designer cannot read.
+ * sentence a designer cannot read; the last two cover the tolerance-frame and sleeve-size readings
+ * those plans pass through.
  */
+using System.Text.Json;
 using RenvaTro.Contracts;
 using RenvaTro.Domain;
 using Xunit;
@@ -81,5 +83,30 @@ public class DomainPlanningTests
         Assert.Equal(PlanningReplyKind.Refusal, reply.Kind);
         Assert.Null(reply.PlanJson);
         Assert.Contains("没有全部读懂", reply.Message);
+    }
+
+    [Fact]
+    public void ToleranceFramesInTheWrittenFormsParseAndOthersAreRefused()
+    {
+        var position = GeometricTolerance.Parse("位置度 Ø0.1 A B", out _)!;
+        Assert.Equal(("position", 0.1, true, false), (position.Kind, position.Value, position.Diameter, position.Common));
+        Assert.Equal(["A", "B"], position.Datums);
+        Assert.True(GeometricTolerance.Parse("同轴度 Ø0.02 A-B", out _)!.Common);
+        Assert.Empty(GeometricTolerance.Parse("平面度 0.05", out _)!.Datums);
+        Assert.Null(GeometricTolerance.Parse("平行度 A", out var error));
+        Assert.StartsWith("形位公差写成", error);
+    }
+
+    [Fact]
+    public void SleeveWhoseSizesDifferFromTheSentenceIsRefused()
+    {
+        var messages = Ask("画一个轴套 40×25×30");
+        RevolveDrawingArguments Sleeve(double bore)
+        {
+            Assert.True(RevolveDrawingTools.Decode(JsonDocument.Parse($$"""{"segments":[{"l":30,"d":40,"bore":{{bore}}}]}""").RootElement, out var p).Valid);
+            return p!;
+        }
+        Assert.Null(RevolveDrawingTools.RequestProblem(Sleeve(25), messages));
+        Assert.Equal("套筒外径、内径或长度与用户明确值不一致", RevolveDrawingTools.RequestProblem(Sleeve(20), messages));
     }
 }

@@ -64,7 +64,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void RecomputeDimensionBlock(bool forceUpdate) { }
         public void GenerateLayout() { }
 
-        internal string FormattedMeasurement()
+        internal virtual string FormattedMeasurement()
         {
             var s = Style;
             var value = Measurement * Dimlfac;
@@ -114,7 +114,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return (MText)Styled(new MText { Contents = t, TextHeight = TextHeight, Location = TextPosition, Attachment = AttachmentPoint.MiddleCenter, Rotation = TextAngle(), TextStyleId = Style.Dimtxsty });
         }
 
-        private IEnumerable<Entity> Block()
+        internal virtual IEnumerable<Entity> Block()
         {
             var s = Dimscale;
             foreach (var (from, to) in ExtensionLines())
@@ -231,6 +231,87 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override IEnumerable<(Point3d From, Point3d To)> ExtensionLines() => Enumerable.Empty<(Point3d, Point3d)>();
         internal override Point3d DefaultTextPosition() => _chord + Out * (_leader + TextHeight);
         internal override void TransformPoints(Matrix3d m) { _chord = _chord.TransformBy(m); _far = _far.TransformBy(m); _leader *= m.GetScale(); }
+    }
+
+    public sealed class LineAngularDimension2 : Dimension
+    {
+        private Point3d _s1, _e1, _s2, _e2, _arc;
+        public LineAngularDimension2() : base("", ObjectId.Null) { }
+        public LineAngularDimension2(Point3d line1Start, Point3d line1End, Point3d line2Start, Point3d line2End, Point3d arcPoint, string dimensionText, ObjectId dimensionStyle)
+            : base(dimensionText, dimensionStyle) { _s1 = line1Start; _e1 = line1End; _s2 = line2Start; _e2 = line2End; _arc = arcPoint; }
+        public Point3d XLine1Start { get => _s1; set => Set(ref _s1, value); }
+        public Point3d XLine1End { get => _e1; set => Set(ref _e1, value); }
+        public Point3d XLine2Start { get => _s2; set => Set(ref _s2, value); }
+        public Point3d XLine2End { get => _e2; set => Set(ref _e2, value); }
+        public Point3d ArcPoint { get => _arc; set => Set(ref _arc, value); }
+
+        /// <summary>Vertex where the two lines meet, and the start/end angles of the sector that holds ArcPoint.</summary>
+        private (Point3d Center, double Radius, double A0, double A1) Sector()
+        {
+            var hits = PieceMath.Intersect(Piece.Seg(_s1, _e1), Piece.Seg(_s2, _e2), true, true).ToList();
+            if (hits.Count == 0) throw new Runtime.Exception(ErrorStatus.InvalidInput, "The lines of an angular dimension are parallel.");
+            var c = hits[0];
+            double d1 = PieceMath.Angle(_e1 - _s1), d2 = PieceMath.Angle(_e2 - _s2), t = PieceMath.Norm(PieceMath.Angle(_arc - c));
+            foreach (var a in new[] { d1, d1 + Math.PI })
+                foreach (var b in new[] { d2, d2 + Math.PI })
+                {
+                    double a0 = PieceMath.Norm(a), sweep = PieceMath.Norm(b - a);
+                    if (sweep < Math.PI && PieceMath.Norm(t - a0) <= sweep + 1e-12) return (c, c.DistanceTo(_arc), a0, a0 + sweep);
+                }
+            return (c, c.DistanceTo(_arc), PieceMath.Norm(d1), PieceMath.Norm(d1) + PieceMath.Norm(d2 - d1));
+        }
+
+        public override double Measurement { get { var s = Sector(); return s.A1 - s.A0; } }
+
+        internal override string FormattedMeasurement()
+        {
+            var digits = Database is null && DimensionStyle.Target is null ? 0 : ((DimensionStyle.Target as DimStyleTableRecord)?.Dimadec ?? 0);
+            var text = (Measurement * 180 / Math.PI).ToString("F" + Math.Max(0, digits), CultureInfo.InvariantCulture);
+            if (text.Contains('.')) text = text.TrimEnd('0').TrimEnd('.');
+            return text + "%%d";
+        }
+
+        internal override (Point3d A, Point3d B) DimensionLine()
+        {
+            var (c, r, a0, a1) = Sector();
+            return (Piece.At(c, r, a0), Piece.At(c, r, a1));
+        }
+
+        internal override IEnumerable<(Point3d From, Point3d To)> ExtensionLines()
+        {
+            var (a, b) = DimensionLine();
+            Point3d Near(Point3d p, Point3d s, Point3d e) => p.DistanceTo(s) <= p.DistanceTo(e) ? s : e;
+            yield return (Near(a, _s1, _e1).DistanceTo(a) < Near(a, _s2, _e2).DistanceTo(a) ? Near(a, _s1, _e1) : Near(a, _s2, _e2), a);
+            yield return (Near(b, _s2, _e2).DistanceTo(b) < Near(b, _s1, _e1).DistanceTo(b) ? Near(b, _s2, _e2) : Near(b, _s1, _e1), b);
+        }
+
+        internal override Point3d DefaultTextPosition()
+        {
+            var (c, r, a0, a1) = Sector();
+            return Piece.At(c, r + Dimgap * Dimscale + TextHeight / 2, (a0 + a1) / 2);
+        }
+
+        internal override IEnumerable<Entity> Block()
+        {
+            var (c, r, a0, a1) = Sector();
+            foreach (var (from, to) in ExtensionLines())
+                if ((to - from).Length > 1e-12)
+                {
+                    var u = (to - from).GetNormal();
+                    yield return Styled(new Line(from + u * (Dimexo * Dimscale), to + u * (Dimexe * Dimscale)));
+                }
+            yield return Styled(new Arc(c, r, a0, a1));
+            if (TextPiece() is { } text)
+            {
+                text.Rotation = PieceMath.Norm((a0 + a1) / 2 - Math.PI / 2);
+                yield return text;
+            }
+        }
+
+        internal override void TransformPoints(Matrix3d m)
+        {
+            _s1 = _s1.TransformBy(m); _e1 = _e1.TransformBy(m); _s2 = _s2.TransformBy(m); _e2 = _e2.TransformBy(m); _arc = _arc.TransformBy(m);
+        }
     }
 
     public sealed class Leader : Curve
