@@ -34,7 +34,7 @@ internal static class DraftTitleNative
         var layout = DraftTitleGeometry.Layout(options);
         var layers = (LayerTable)tx.GetObject(db.LayerTableId, OpenMode.ForRead);
         var style = ((TextStyleTable)tx.GetObject(db.TextStyleTableId, OpenMode.ForRead))["GB-汉字"];
-        void Add(Entity entity, string layer, CadPoint anchor = default)
+        void Add(Entity entity, string layer, CadPoint anchor = default, double height = 0)
         {
             using (entity)
             {
@@ -45,7 +45,8 @@ internal static class DraftTitleNative
                 entity.LineWeight = LineWeight.ByLayer; entity.Linetype = "ByLayer"; entity.LinetypeScale = 1;
                 if (entity is DBText text)
                 {
-                    text.TextStyleId = style; text.Normal = Vector3d.ZAxis; text.WidthFactor = 0.7;
+                    // Set after the defaults, which reset a text's style and height.
+                    text.TextStyleId = style; text.Height = height; text.Normal = Vector3d.ZAxis; text.WidthFactor = 0.7;
                     text.HorizontalMode = TextHorizontalMode.TextCenter; text.VerticalMode = TextVerticalMode.TextVerticalMid;
                     text.Position = P(anchor); text.AlignmentPoint = P(anchor);
                 }
@@ -56,10 +57,10 @@ internal static class DraftTitleNative
         foreach (var line in layout.Lines) Add(new Line(P(line.Start), P(line.End)), line.Layer);
         foreach (var circle in layout.Circles) Add(new Circle(P(circle.Center), Vector3d.ZAxis, circle.Radius), circle.Layer);
         foreach (var label in layout.Labels)
-            Add(new DBText { TextString = label.Text, Height = 3.5 }, "6文字层", label.Position);
+            Add(new DBText { TextString = label.Text }, "6文字层", label.Position, 3.5);
         foreach (var slot in layout.Slots)
             Add(new AttributeDefinition(P(slot.Position), "", slot.Tag, slot.Label, style)
-            { Height = slot.Height, Rotation = slot.Rotation, Invisible = slot.Hidden }, "6文字层", slot.Position);
+            { Rotation = slot.Rotation, Invisible = slot.Hidden }, "6文字层", slot.Position, slot.Height);
     }
 
     /// <summary>

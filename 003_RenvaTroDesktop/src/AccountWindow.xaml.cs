@@ -270,9 +270,9 @@ internal partial class AccountWindow : Window
             ? Math.Clamp(100d * identity.QuotaRemaining / identity.QuotaTotal, 0, 100) : 0;
         // Not authenticated but still holding an identity means the last confirmed figures are on
         // screen while the session recovers.
-        BalanceFreshness.Text = snapshot.State != AccountState.Authenticated
+        BalanceFreshness.Text = snapshot.State != AccountState.Ready
             ? (identity is null ? "" : "当前显示上次确认的余额，正在恢复连接。")
-            : $"余额更新于 {snapshot.RefreshedAt?.ToLocalTime():HH:mm:ss}";
+            : $"余额更新于 {snapshot.Refreshed?.ToLocalTime():HH:mm:ss}";
 
         // Everything tied to the previous account is discarded: polling, QR image, tier cards and
         // selection, failure box and notice.
@@ -292,7 +292,7 @@ internal partial class AccountWindow : Window
             SetNotice("");
             ShowPage(identity is null ? LoginPage : OverviewPage);
         }
-        if (snapshot.State == AccountState.Authenticated &&
+        if (snapshot.State == AccountState.Ready &&
             (ReferenceEquals(_page, LoginPage) || ReferenceEquals(_page, RegisterPage) ||
              ReferenceEquals(_page, ResetPage)))
         {
@@ -525,7 +525,7 @@ internal partial class AccountWindow : Window
         await _session.RefreshAsync(ct);
         // This notice replaces the processing text, so RunAsync, having no success text here,
         // leaves it in place.
-        SetNotice(_session.Snapshot.State == AccountState.Authenticated
+        SetNotice(_session.Snapshot.State == AccountState.Ready
             ? "余额已更新。" : "暂时无法确认最新余额，请稍后重试。");
     }
 
@@ -546,7 +546,7 @@ internal partial class AccountWindow : Window
             ShowPage(OverviewPage);
             // The added quota comes from the receipt, so it is reported even when the follow-up
             // balance is unconfirmed.
-            SetNotice(_session.Snapshot.State == AccountState.Authenticated
+            SetNotice(_session.Snapshot.State == AccountState.Ready
                 ? $"兑换成功，增加 {receipt.AddedQuota:N0} 次额度。"
                 : $"兑换已确认增加 {receipt.AddedQuota:N0} 次，最新余额暂未确认，请稍后刷新。");
         }, "正在兑换额度…");
@@ -897,7 +897,7 @@ internal partial class AccountWindow : Window
                     await _session.RefreshAsync(timeout.Token);
                     if (source.IsCancellationRequested || generation != _session.Snapshot.Generation || _closed) return;
                     PaymentTitle.Text = "支付已确认";
-                    var refreshed = _session.Snapshot.State == AccountState.Authenticated;
+                    var refreshed = _session.Snapshot.State == AccountState.Ready;
                     // The success text appears only when the refresh left the session
                     // Authenticated; otherwise the query button stays so the user can check again.
                     PaymentStatus.Text = refreshed

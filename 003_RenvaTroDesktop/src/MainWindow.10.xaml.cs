@@ -360,7 +360,7 @@ public partial class MainWindow : Window
                 };
                 // The immediate-execution flag is true only for a direct single-step plan with no
                 // view-control failure whose tool is allowed to run at once.
-                owner.ShowCompactTask(new CompactTaskState(result.Success ? CompactTaskKind.Completed : CompactTaskKind.Failed, title, owner._drawingTask?.Snapshot.Summary ?? result.Message, owner.PlanPreview.Text, false, null, !conversationPlan && owner._viewControlFailure == null && plan.Steps.Count == 1 && LocalInteractionPolicy.ExecuteImmediately(plan.Step.ToolId), null, null, false, false, null, 0, 0, 0, false), !result.Success);
+                owner.ShowCompactTask(new CompactTaskState(result.Success ? CompactTaskKind.Success : CompactTaskKind.Attention, title, owner._drawingTask?.Snapshot.Summary ?? result.Message, owner.PlanPreview.Text, false, null, !conversationPlan && owner._viewControlFailure == null && plan.Steps.Count == 1 && LocalInteractionPolicy.ExecuteImmediately(plan.Step.ToolId), null, null, false, false, null, 0, 0, 0, false), !result.Success);
                 if (result.Success && plan.Step.ToolId == "cad.selection.read")
                 {
                     owner.PresentSelection(ToolClient.DecodeSelection(result));

@@ -21,7 +21,7 @@ namespace RenvaTro.Desktop
 {
     public partial class MainWindow : Window
     {
-        private async void OnPlanUndoClick(object sender, RoutedEventArgs e)
+        internal async void OnPlanUndoClick(object sender, RoutedEventArgs e)
         {
             // This check also captures the stored plan, and it skips while a follow plan runs or
             // another request is pending.

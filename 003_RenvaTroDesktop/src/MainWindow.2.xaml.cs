@@ -433,7 +433,7 @@ public partial class MainWindow : Window
         LocalConversationDraft local = CurrentLocalConversation();
         // Runs before the RemoveAll below, so an executed task can keep the revolve parameters
         // from its earlier entry when the executed plan is not a single revolve step.
-        JsonElement? revolveSpecification = snapshot.State == PlanningTaskState.Executed
+        JsonElement? revolveSpecification = snapshot.State == PlanningTaskState.Completed
             ? SavedRevolveParameters(executed) ?? local.Messages.LastOrDefault(m => m.TaskId == snapshot.Id)?.RevolveSpecification
             : null;
         DrawingTask? drawing = _drawingTask;
@@ -461,11 +461,11 @@ public partial class MainWindow : Window
         string executionLine = executedFromCloud ? "已理解需求，正在执行。" : snapshot.Message;
         string feedback = TaskFeedback.Clean(executionLine);
         // Once executed, the drawing task summary leads, with the snapshot message added as notes.
-        if (snapshot.State == PlanningTaskState.Executed && _drawingTask is not null)
+        if (snapshot.State == PlanningTaskState.Completed && _drawingTask is not null)
             feedback = WithNotes(_drawingTask.Snapshot.Summary, snapshot.Message);
         string? designSummary = snapshot.DesignSummary;
         // The design summary is prefixed only when the task has executed or failed.
-        if (designSummary is { Length: > 0 } && snapshot.State is PlanningTaskState.Executed or PlanningTaskState.Failed)
+        if (designSummary is { Length: > 0 } && snapshot.State is PlanningTaskState.Completed or PlanningTaskState.Failed)
             feedback = designSummary + "\n" + feedback;
         // Elapsed time is recorded only for terminal states; other states store null.
         long? elapsedMs = TerminalPlanningState(snapshot.State) ? CurrentTaskElapsedMilliseconds() : null;
@@ -476,7 +476,7 @@ public partial class MainWindow : Window
         SaveLocalWorkspace();
         RefreshLocalConversationHistory();
         RenderStoredChat();
-        if (snapshot.State == PlanningTaskState.Executed) PlanResultPanel.Visibility = Visibility.Collapsed;
+        if (snapshot.State == PlanningTaskState.Completed) PlanResultPanel.Visibility = Visibility.Collapsed;
     }
 
     private void AppendTaskNotes(string message)

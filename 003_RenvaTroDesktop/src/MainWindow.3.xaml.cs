@@ -72,11 +72,11 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Lists the planning states treated as finished: Answered, Ready, Completed, UnknownOutcome
-    /// and Cancelled.
+    /// Lists the planning states treated as finished: Answered, Ready, Completed, Unknown
+    /// and Stopped.
     /// </summary>
     private static bool TerminalPlanningState(PlanningTaskState state) =>
-        state is PlanningTaskState.Answered or PlanningTaskState.Ready or PlanningTaskState.Completed or PlanningTaskState.UnknownOutcome or PlanningTaskState.Cancelled;
+        state is PlanningTaskState.Answered or PlanningTaskState.Ready or PlanningTaskState.Completed or PlanningTaskState.Unknown or PlanningTaskState.Stopped;
 
     /// <summary>
     /// A default start time means no activity was recorded, which gives null. Math.Max keeps the
@@ -462,7 +462,7 @@ public partial class MainWindow
     private async void DrawClicked(object sender, RoutedEventArgs e)
     {
         if (_executing || _reading || _closed || _status is not { } target) return;
-        if (!Finite(StartX.Text, out var x1) || !Finite(StartY.Text, out var y1) || !Finite(EndX.Text, out var x2) || !Finite(EndY.Text, out var y2))
+        if (!TryParseInvariantDouble(StartX.Text, out var x1) || !TryParseInvariantDouble(StartY.Text, out var y1) || !TryParseInvariantDouble(EndX.Text, out var x2) || !TryParseInvariantDouble(EndY.Text, out var y2))
         { AddLog("坐标须为有限数值，小数使用点号。"); return; }
         // A blank colour field means no colour. Only integer form is checked here, using invariant
         // culture.
@@ -482,7 +482,7 @@ public partial class MainWindow
     private async void CircleClicked(object sender, RoutedEventArgs e)
     {
         if (_executing || _reading || _closed || _status is not { } target) return;
-        if (!Finite(CenterX.Text, out var x) || !Finite(CenterY.Text, out var y) || !Finite(CircleRadius.Text, out var radius)) { AddLog("圆心和半径须为有限数值，小数使用点号。"); return; }
+        if (!TryParseInvariantDouble(CenterX.Text, out var x) || !TryParseInvariantDouble(CenterY.Text, out var y) || !TryParseInvariantDouble(CircleRadius.Text, out var radius)) { AddLog("圆心和半径须为有限数值，小数使用点号。"); return; }
         var arguments = new DrawCircleArguments(new CadPoint(x, y), radius, string.IsNullOrWhiteSpace(CircleLayer.Text) ? null : CircleLayer.Text.Trim());
         var check = DrawCircleTool.Validate(arguments);
         if (!check.Valid) { AddLog(check.Message); return; }

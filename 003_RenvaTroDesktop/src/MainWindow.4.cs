@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             PlanPreview.Text = "";
             return;
         }
-        if (route.Kind == InputRouteKind.Oversized)
+        if (route.Kind == InputRouteKind.Invalid)
         {
             PlanPreview.Text = "输入过长或含无效字符，请精简后重试。";
             return;
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
                 $"识别为原生命令：{route.Command}。PRD 的完整映射及缩放歧义规则待定，本版不直接启动命令。可用已有工具面板或 /tool 输入。";
             return;
         }
-        if (route.Kind == InputRouteKind.Natural)
+        if (route.Kind == InputRouteKind.NaturalLanguage)
         {
             // Only a definite creation request opens the standard-part import panel; anything else
             // goes to natural-language preparation.
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
             // variant passed to Prepare.
             if (mode is not ("" or "远处")) { PlanPreview.Text = "用法：/带孔板 或 /带孔板 远处。"; return; }
             var plate = PlateDrawingExample.Prepare(status, mode == "远处");
-            ShowPreparedPlan(plate, null, runLocalPreview: true);
+            ShowPreparedPlan(plate, null, archive: true);
             // The plate plan runs straight away, without a separate confirmation, only when it is
             // Ready.
             if (plate.Ready) await ExecutePendingPlanAsync();
@@ -235,11 +235,11 @@ public partial class MainWindow : Window
             return true;
         }
 
-        await OpenDraftFramePanel(fromMiniBar);
+        await ToggleFrameAsync(fromMiniBar);
         return true;
     }
 
-    private async void ToggleViewFollowClicked(object sender, RoutedEventArgs e)
+    internal async void ToggleViewFollowClicked(object sender, RoutedEventArgs e)
     {
         // Falls back to the last view plan when no follow plan is active.
         var plan = _viewFollowPlan ?? _lastViewPlan;

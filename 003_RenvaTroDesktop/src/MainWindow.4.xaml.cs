@@ -308,7 +308,7 @@ public partial class MainWindow
             if (slashCommand == "/tk") { FitFrameFromMiniBar(); return; }
             ShowFromMiniBar();
             SubmitFromMiniBar(slashCommand); }
-        internal async void OpenDraftFrameFromMiniBar() => await OpenDraftFramePanel(true);
+        internal async void OpenDraftFrameFromMiniBar() => await ToggleFrameAsync(true);
         internal void OpenStandardPartLibraryFromMiniBar() { ShowFromMiniBar(); StandardPartLibraryClicked(this, new RoutedEventArgs()); }
         // True only when this input was handed to the shared prepare action and is
         // about to land in the one visible draft box. Empty text and any busy state

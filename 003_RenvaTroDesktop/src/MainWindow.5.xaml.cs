@@ -404,7 +404,7 @@ public partial class MainWindow
     }
 
     private async void DrawerFrameClicked(object sender, RoutedEventArgs e)
-        => await OpenDraftFramePanel(false);
+        => await ToggleFrameAsync(false);
 
     private void DrawerEditingClicked(object sender, RoutedEventArgs e)
         => WorkspaceTabs.SelectedIndex = 8;
@@ -459,7 +459,7 @@ public partial class MainWindow
         }
         // Runs on every status update: execution is allowed only with a pending plan and the CAD
         // readiness at ReadOnly.
-        ExecutePlanButton.IsEnabled = _pendingPlan is not null && status.Readiness == CadReadiness.ReadOnly;
+        ExecutePlanButton.IsEnabled = _pendingPlan is not null && status.Readiness == CadReadiness.Ready;
     }
 
     private async void PreparePlanClicked(object sender, RoutedEventArgs e)
@@ -522,7 +522,7 @@ public partial class MainWindow
             var idle = Stopwatch.StartNew();
             // Polls every 100 ms for up to 3 s while a status exists whose readiness is not
             // ReadOnly. A null status ends the wait at once and then fails the check below.
-            while (!_closed && _status is { Readiness: not CadReadiness.ReadOnly } && idle.Elapsed < TimeSpan.FromSeconds(3))
+            while (!_closed && _status is { Readiness: not CadReadiness.Ready } && idle.Elapsed < TimeSpan.FromSeconds(3))
                 await Task.Delay(100);
             var current = _status;
             // Only the session and document ids are compared with the target captured when the

@@ -408,7 +408,7 @@ public partial class MainWindow : Window
             // Three-second deadline linked to the window lifetime; a timeout ends in the retry
             // message below.
             deadline.CancelAfter(TimeSpan.FromSeconds(3));
-            ToolExecutionResult response = await _tools.ExecuteAsync(status.ProcessId, new ToolInvocation(1, Guid.NewGuid().ToString("N"), "drawing.sheet.capabilities", status.SessionId, status.Document.Id, SheetDrawingTools.Encode(new SheetCapabilitiesQuery())), deadline.Token);
+            ToolExecutionResult response = await _tools.ExecuteAsync(status.ProcessId, new ToolInvocation(1, Guid.NewGuid().ToString("N"), "drawing.sheet.capabilities", status.SessionId, status.Document.Id, SheetDrawingTools.Encode(new SheetCapabilityArguments())), deadline.Token);
             // Expected hashes come from the bundle's Windows folder, reached from the base
             // directory through the parent folder.
             string directory = Path.Combine(AppContext.BaseDirectory, "..", "RenvaTro.bundle", "Contents", "Windows");

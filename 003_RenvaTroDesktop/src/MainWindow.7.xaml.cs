@@ -292,8 +292,8 @@ public partial class MainWindow : Window
 
         var family = BuiltInStandardParts.FindFamily(_drawerFamilyId);
         var visibleParts = matches
-            .Where(r => r.Family.Id == _drawerFamilyId && (family?.IsGb == true ||
-                (query.Length > 0 && r.Part.Size > 0m && r.HasDetailedGeometry)))
+            .Where(r => r.Part.FamilyId == _drawerFamilyId && (family?.StandardCode.StartsWith("GB", StringComparison.OrdinalIgnoreCase) == true ||
+                (query.Length > 0 && r.Part.Dimensions.Count > 0 && r.StandardDimensionsChecked)))
             .Select(r => r.Part).ToArray();
         var products = new StackPanel();
         products.Children.Add(Label("零件标准", 14, true));
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
                     "RenvaTro", "StandardParts")).List()
                 .Where(RenvaTro.Domain.StandardPartCatalogVisibility.IsUsableLibraryAsset);
             foreach (var asset in usable.Where(asset => query.Length > 0 ||
-                string.Equals(asset.Version.Schema.Family, _drawerFamilyId,
+                string.Equals(asset.Version.Schema.StandardCode, family?.StandardCode,
                     StringComparison.OrdinalIgnoreCase)))
             {
                 var item = new StackPanel();

@@ -205,7 +205,7 @@ public partial class MainWindow
     /// </summary>
     private void PresentCompactConversation(PlanningTaskSnapshot snapshot)
     {
-        if (snapshot.State == PlanningTaskState.NeedsInput)
+        if (snapshot.State == PlanningTaskState.Blocked)
         {
             ShowCompactTask(new CompactTaskState(CompactTaskKind.Question, "请补充一个信息", snapshot.Message,
                 snapshot.Message + "\n在下方输入答案，按 Enter 继续。",
@@ -213,8 +213,8 @@ public partial class MainWindow
             return;
         }
 
-        if (snapshot.State is PlanningTaskState.Failed or PlanningTaskState.Cancelled
-            or PlanningTaskState.OutcomeUnknown or PlanningTaskState.Expired)
+        if (snapshot.State is PlanningTaskState.Failed or PlanningTaskState.Stopped
+            or PlanningTaskState.Unknown or PlanningTaskState.Expired)
         {
             ShowCompactTask(new CompactTaskState(CompactTaskKind.Attention, StateName(snapshot.State),
                 TaskFeedback.Clean(snapshot.Message), TaskFeedback.Clean(snapshot.Message),
@@ -291,7 +291,7 @@ public partial class MainWindow
     private async Task ExecuteReadyAiTaskAsync(PlanningTaskSnapshot snapshot)
     {
         if (snapshot.Provider != "云端规划"
-            || snapshot.State != PlanningTaskState.ReadyToExecute
+            || snapshot.State != PlanningTaskState.Ready
             || snapshot.Plan is not { } plan
             || !AiInteractionPolicy.ExecuteAutomatically(plan, snapshot.Context?.SelectedObjects.Count ?? 0))
         {
@@ -314,7 +314,7 @@ public partial class MainWindow
             || generation != _conversationViewGeneration
             || accountGeneration != _account?.Snapshot.Generation
             || _conversation.Snapshot.Id != snapshot.Id
-            || _conversation.Snapshot.State != PlanningTaskState.ReadyToExecute
+            || _conversation.Snapshot.State != PlanningTaskState.Ready
             || _conversationPlanId != plan.Id)
         {
             return;
@@ -330,7 +330,7 @@ public partial class MainWindow
         RefreshConversationRecords();
         SetTaskState(StateName(snapshot.State));
 
-        if (snapshot.State == PlanningTaskState.ReadyToExecute && snapshot.Plan is { } plan)
+        if (snapshot.State == PlanningTaskState.Ready && snapshot.Plan is { } plan)
         {
             CadSelectionSnapshot? selection = null;
             // The selection is rebuilt from the plan's "selectionId" argument.
@@ -385,7 +385,7 @@ public partial class MainWindow
         }
 
         // Cancelling is allowed only while the conversation waits for input or for execution.
-        CancelCloudTaskButton.IsEnabled = snapshot.State is PlanningTaskState.NeedsInput or PlanningTaskState.ReadyToExecute;
+        CancelCloudTaskButton.IsEnabled = snapshot.State is PlanningTaskState.Blocked or PlanningTaskState.Ready;
     }
 
     private void RefreshConversationRecords()
@@ -406,13 +406,13 @@ public partial class MainWindow
     private static string StateName(PlanningTaskState state) => state switch
     {
         PlanningTaskState.Planning => "规划中",
-        PlanningTaskState.NeedsInput => "等待补充参数",
-        PlanningTaskState.ReadyToExecute => "待核对执行",
+        PlanningTaskState.Blocked => "等待补充参数",
+        PlanningTaskState.Ready => "待核对执行",
         PlanningTaskState.Executing => "执行中",
-        PlanningTaskState.Succeeded => "成功",
+        PlanningTaskState.Completed => "成功",
         PlanningTaskState.Failed => "未完成",
-        PlanningTaskState.Cancelled => "已取消",
-        PlanningTaskState.OutcomeUnknown => "结果未确认",
+        PlanningTaskState.Stopped => "已取消",
+        PlanningTaskState.Unknown => "结果未确认",
         PlanningTaskState.Expired => "已过期",
         _ => "未开始"
     };

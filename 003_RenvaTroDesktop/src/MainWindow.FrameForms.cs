@@ -118,8 +118,9 @@ public partial class MainWindow
             errorText.Text = "";
             try
             {
-                // For example, "1:2" splits into 1 and 2 and gives a scale of 0.5, which must be
-                // in StandardScales. The short-circuit order rejects a zero or negative part
+                // For example, "1:2" splits into 1 and 2 and gives a scale of 2 (1:N is N, as in
+                // DrawingScale), which must be one of its standard Reductions or Enlargements. The
+                // short-circuit order rejects a zero or negative part
                 // before the division runs, so "1:0" never divides by zero.
                 var ratio = scale.Text.Trim().Split(':');
                 decimal drawingScale = 0;
@@ -127,7 +128,7 @@ public partial class MainWindow
                     || !decimal.TryParse(ratio[0].Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var drawn)
                     || !decimal.TryParse(ratio[1].Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var real)
                     || drawn <= 0 || real <= 0
-                    || !DrawingScale.StandardScales.Contains(drawingScale = drawn / real))
+                    || !DrawingScale.Reductions.Concat(DrawingScale.Enlargements).Contains((double)(drawingScale = real / drawn)))
                 {
                     errorText.Text = "比例须为 GB/T 14689 标准比例，例如 1:2、1:1、2:1、5:1。";
                     return;
@@ -135,7 +136,7 @@ public partial class MainWindow
                 var selected = paper.SelectedItem?.ToString() ?? "A3";
                 // The result is not kept; any exception raised here is caught below and shown in
                 // the form.
-                FrameTools.PaperSize(selected);
+                FrameTools.Papers.Single(p => p.Id == selected);
                 var isLandscape = orientation.SelectedItem?.ToString() == "横向";
                 parameters = new
                 {

@@ -81,7 +81,7 @@ public partial class MainWindow
         ApplyViewState(state);
     }
 
-    private void UndoLastTaskClicked(object sender, RoutedEventArgs e) => UndoLastTask();
+    private void UndoLastTaskClicked(object sender, RoutedEventArgs e) => OnPlanUndoClick(sender, e);
 
     private async Task ExportPdfCommandAsync()
     {
@@ -221,5 +221,5 @@ public partial class MainWindow
         ScheduleLocalWorkspaceSave();
     }
 
-    private void ViewFollowClicked(object sender, RoutedEventArgs e) => ToggleViewFollow();
+    private void ViewFollowClicked(object sender, RoutedEventArgs e) => ToggleViewFollowClicked(sender, e);
 }

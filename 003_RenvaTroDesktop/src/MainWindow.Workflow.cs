@@ -53,8 +53,8 @@ public partial class MainWindow
         // The ready notice is skipped when an assistant message for this task already starts with
         // the completed or to-be-continued prefix.
         if (!conversation.Messages.Any(item => item.TaskId == _taskChatId && item.Role == "assistant" &&
-                (item.Text.StartsWith("任务已完成", StringComparison.Ordinal) ||
-                 item.Text.StartsWith("任务待续", StringComparison.Ordinal))))
+                (item.Content.StartsWith("任务已完成", StringComparison.Ordinal) ||
+                 item.Content.StartsWith("任务待续", StringComparison.Ordinal))))
         {
             conversation.Messages.Add(new LocalChatEntry("assistant", "任务已准备。", _taskChatId, DateTimeOffset.Now));
         }
@@ -165,7 +165,7 @@ public partial class MainWindow
         // Expanded when not running, so the final or waiting state is shown open.
         ShowCompactTask(new CompactTaskState(
             compactKind, compactTitle, compactMessage, compactOutcome, compactDetails,
-            null, compactControls, null, null, compactUnknown, compactCanResume, null, completed, total), expand: snapshot.State != WorkflowState.Running);
+            null, compactControls, null, null, compactUnknown, compactCanResume, null, completed, total), immediate: snapshot.State != WorkflowState.Running);
         PreparePlanButton.IsEnabled = snapshot.State != WorkflowState.Running;
         CancelCloudTaskButton.IsEnabled = snapshot.State == WorkflowState.Running;
         SetTaskState(snapshot.Summary);

@@ -102,7 +102,7 @@ public partial class MainWindow : Window
                 // Re-checked after every tick, because the window may have closed during the wait.
                 if (_closed) return;
                 if (!_planning && !_executing &&
-                    _account is not null && _account.Snapshot.State != AccountState.Checking)
+                    _account is not null && _account.Snapshot.State != AccountState.Verifying)
                 {
                     await _account.RefreshAsync(token);
                     if (!_closed) UpdateAccountButton(_account.Snapshot);
@@ -146,17 +146,17 @@ public partial class MainWindow : Window
         // pending-refresh marker. AuthenticationExpired shows an expired notice, and every other
         // state shows a login prompt. The ! operator assumes Identity is set whenever CanWrite is
         // true. Example: state Checking, CanWrite true, username "a", quota 12 gives "a · 12 次".
-        AccountButton.Content = snapshot.State == AccountState.Unverified
+        AccountButton.Content = snapshot.State == AccountState.Unavailable
             ? snapshot.CanWrite
                 ? $"{snapshot.Identity!.Username} · {snapshot.Identity.QuotaRemaining} 次"
                 : "账号待核验"
-            : snapshot.State == AccountState.Checking
+            : snapshot.State == AccountState.Verifying
                 ? snapshot.CanWrite
                     ? $"{snapshot.Identity!.Username} · {snapshot.Identity.QuotaRemaining} 次"
                     : "正在核验账号"
-                : snapshot.State == AccountState.Refreshing
+                : snapshot.State == AccountState.Verifying
                     ? snapshot.CanWrite ? snapshot.Identity!.Username + " · 待刷新" : "正在恢复账号"
-                    : snapshot.State == AccountState.AuthenticationExpired
+                    : snapshot.State == AccountState.ExpiredOrDisabled
                         ? "登录已失效"
                         : "登录";
         // Falls back to a fixed tooltip when the snapshot carries no message.
@@ -333,133 +333,4 @@ public partial class MainWindow : Window
     private WorkflowRunner _workflowRunner;
     private Action<WorkflowSnapshot> _workflowObserver;
     private long _workflowRevision;
-
-    /// <summary>
-    /// Element references used by the rest of the window; of these, the account code here touches
-    /// only AccountButton.
-    /// </summary>
-    internal Grid WorkspaceRoot;
-    internal Border UnifiedTitleBar;
-    internal Image HeaderProductIcon;
-    internal Button HomeButton;
-    internal Button CadStatusButton;
-    internal TextBlock TopConnectionStatus;
-    internal TextBlock BuildBadge;
-    internal Button HelpButton;
-    /// <summary>
-    /// Its content and tooltip are set only by UpdateAccountButton, which labels it according to
-    /// the account state.
-    /// </summary>
-    internal Button AccountButton;
-    internal Button ThemeToggleButton;
-    internal Button MinimizeWindowButton;
-    internal Button MaximizeWindowButton;
-    internal Button CloseWindowButton;
-    internal Border SidebarPanel;
-    internal TextBlock SidebarProjectName;
-    internal TextBlock SidebarProjectPath;
-    internal TextBlock ConversationHistoryHeading;
-    internal TextBlock ConversationHistoryCount;
-    internal ListBox ConversationHistoryList;
-    internal TextBlock ConversationHistoryEmpty;
-    internal TextBlock SidebarCadReady;
-    internal TextBlock SidebarDocument;
-    internal TextBlock SidebarSelection;
-    internal TabControl WorkspaceTabs;
-    internal Border ConnectionPanel;
-    internal ComboBox Instances;
-    internal Button ConnectButton;
-    internal ShapeEllipse StatusDot;
-    internal TextBlock StatusTitle;
-    internal TextBlock DocumentName;
-    internal TextBlock InstanceLabel;
-    internal TextBlock StatusMessage;
-    internal Grid ChatViewport;
-    internal ScrollViewer TaskChatScroll;
-    internal StackPanel ChatContent;
-    internal StackPanel WelcomeSection;
-    internal Image WelcomeProductIcon;
-    internal Grid WelcomeCards;
-    internal ItemsControl ChatMessages;
-    internal TextBlock PlanningModeTitle;
-    internal TextBlock PlanningModeDetail;
-    internal Border PlanResultPanel;
-    internal Button PlanFollowButton;
-    internal Button PlanUndoButton;
-    internal TextBox PlanPreview;
-    internal Button ExecutePlanButton;
-    internal Expander PlanDiagnosticsExpander;
-    internal TextBox PlanDiagnostics;
-    internal Grid ComposerOverlay;
-    internal StackPanel ComposerSection;
-    internal Button CancelCloudTaskButton;
-    internal Grid ComposerInputRow;
-    internal Border ComposerBorder;
-    internal TextBox PlanInput;
-    internal Button PreparePlanButton;
-    internal TextBlock ComposerExampleHint;
-    internal DockPanel ComposerTaskFooter;
-    internal TextBlock TaskIndicator;
-    internal TextBlock PlanningChannel;
-    internal Button JumpToLatestButton;
-    internal CheckBox SimulationEnabled;
-    internal ComboBox SimulationChoice;
-    internal TextBox SimulationInput;
-    internal Button SimulationSubmitButton;
-    internal TextBox SimulationHistory;
-    internal TextBox SimulationRecords;
-    internal TextBox StartX;
-    internal TextBox StartY;
-    internal TextBox EndX;
-    internal TextBox EndY;
-    internal TextBox LineLayer;
-    internal TextBox LineColor;
-    internal Button DrawButton;
-    internal TextBox CenterX;
-    internal TextBox CenterY;
-    internal TextBox CircleRadius;
-    internal TextBox CircleLayer;
-    internal Button CircleButton;
-    internal TextBox RectangleFirst;
-    internal TextBox RectangleOpposite;
-    internal TextBox RectangleLayer;
-    internal Button RectangleButton;
-    internal TextBox PolylinePoints;
-    internal CheckBox PolylineClosed;
-    internal TextBox PolylineLayer;
-    internal Button PolylineButton;
-    internal TextBox ArcCenter;
-    internal TextBox ArcRadius;
-    internal TextBox ArcStart;
-    internal TextBox ArcEnd;
-    internal TextBox ArcLayer;
-    internal Button ArcButton;
-    internal ComboBox ExtendedChoice;
-    internal TextBlock ExtendedHelp;
-    internal StackPanel ExtendedFields;
-    internal Button ExtendedButton;
-    internal Button ReadSelectionButton;
-    internal TextBlock SelectionSummary;
-    internal TextBox SelectionDetails;
-    internal ComboBox EditChoice;
-    internal StackPanel EditFields;
-    internal TextBlock EditHelp;
-    internal Button EditButton;
-    internal Border DrawerPanel;
-    internal TabControl DrawerTabs;
-    internal TextBox StandardDrawerSearch;
-    internal StackPanel StandardDrawerCards;
-    internal Button NaturalCircleExample;
-    internal Button NaturalRectangleExample;
-    internal Button NaturalMultiStepExample;
-    internal Button DraftTitleButton;
-    internal Button BomEditorButton;
-    internal Button SetupLayersButton;
-    internal Button StandardPartImportButton;
-    internal Button DrawerToggleButton;
-    internal Border ActivityPanel;
-    internal Button ProbeConnectionsButton;
-    internal Button CopyProbeButton;
-    internal TextBlock DiagnosticProbeResult;
-    internal ListBox ActivityLog;
 }

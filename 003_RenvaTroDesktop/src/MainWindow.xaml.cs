@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             {
                 CadReadiness.Ready => "空闲",
                 CadReadiness.Busy => "忙碌",
-                CadReadiness.DocumentUnavailable => "未打开图纸",
+                CadReadiness.NoDocument => "未打开图纸",
                 _ => "状态暂不可读",
             };
             var cad = report.Cad.Responded
@@ -110,7 +110,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Shows a modal frame-settings dialog and, only when the user applies a choice that
-    /// FrameTools.Decide accepts, sends it as a "frame_set" control command.
+    /// FrameCommandDialog accepts, sends it as a "frame_set" control command.
     /// </summary>
     private async Task OpenPartSheetPanel(string paper, string orientation, double scale, bool anchorToMiniBar)
     {
@@ -164,21 +164,12 @@ public partial class MainWindow : Window
         panel.Children.Add(errorText);
         var add = new Button { Content = "应用", Margin = new Thickness(0, 6, 0, 0) };
         panel.Children.Add(add);
-        FrameChoice? chosen = null;
-        add.Click += (_, _) =>
-        {
-            // Each "自动" entry becomes null. The scale is null when its selected item is null or
-            // "自动"; otherwise the editable box's trimmed text is used, so a typed ratio can
-            // override the listed one.
-            chosen = FrameTools.Decide(new FrameChoice((string?)paperBox.SelectedItem == "自动" ? null : (string?)paperBox.SelectedItem,
-                (string?)orientationBox.SelectedItem == "自动" ? null : (string?)orientationBox.SelectedItem,
-                ((string?)scaleBox.SelectedItem) is null or "自动" ? null : ((string?)scaleBox.Text ?? (string?)scaleBox.SelectedItem)?.Trim(), false));
-            // Setting DialogResult closes the modal dialog, and the result is true only when
-            // Decide returned a choice.
-            dialog.DialogResult = chosen is not null;
-        };
-        if (dialog.ShowDialog() != true || chosen is null) return;
-        await FrameControlAsync("frame_set", chosen.Encode(), anchorToMiniBar);
+        // The dialog's closure state and its Confirm handler live in FrameCommandDialog, which
+        // turns the choices into a FrameCommand.
+        var form = new FrameCommandDialog { panel = panel, paperBox = paperBox, orientationBox = orientationBox, scaleBox = scaleBox, errorText = errorText, dialog = dialog, currentScale = currentScale, paper = paper, currentOrientation = currentOrientation };
+        add.Click += form.Confirm;
+        if (dialog.ShowDialog() != true || form.chosen is null) return;
+        await FrameControlAsync("frame_set", form.chosen.Encode(), anchorToMiniBar);
     }
 
     private async void DraftTitleClicked(object sender, RoutedEventArgs e) => await OpenDraftTitlePanel();
@@ -199,7 +190,7 @@ public partial class MainWindow : Window
 
     private void InitializeEditing()
     {
-        EditChoice.ItemsSource = EditingTools.Definitions.Select(item => new EditItem(item.Id, item.Name));
+        EditChoice.ItemsSource = EditingTools.Definitions.Select(item => new EditItem(item.Id, item.Label));
         EditChoice.SelectedIndex = 0;
     }
 
@@ -380,7 +371,7 @@ public partial class MainWindow : Window
 
     private void InitializeExtendedDrawing()
     {
-        ExtendedChoice.ItemsSource = ExtendedDrawingTools.Definitions.Select(item => new DrawingChoice(item.Id, item.Name));
+        ExtendedChoice.ItemsSource = ExtendedDrawingTools.Definitions.Select(item => new DrawingChoice(item.Id, item.DisplayName));
         ExtendedChoice.SelectedIndex = 0;
     }
 

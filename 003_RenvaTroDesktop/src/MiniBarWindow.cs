@@ -85,8 +85,8 @@ internal sealed class MiniBarWindow : Window
                      (_stop, () => _owner.StopCompactTask()),
                      (_confirm, () => _owner.ConfirmCompactTask()),
                      (_resume, () => _owner.ResumeSheetWorkflowClicked(this, new RoutedEventArgs())),
-                     (_follow, () => _owner.ToggleViewFollow()),
-                     (_undo, () => _owner.UndoLastTask()),
+                     (_follow, () => _owner.ToggleViewFollowClicked(this, new RoutedEventArgs())),
+                     (_undo, () => _owner.OnPlanUndoClick(this, new RoutedEventArgs())),
                  })
         {
             button.Margin = new Thickness(0, 0, 6, 0);

@@ -203,7 +203,7 @@ internal sealed class StandardPartImportWindow : Window
             var check = _import.Prepare(_name.Text, new[] { _template.Text, _workbook.Text });
             // Each state maps to exactly one field, and any other state leaves both null and only
             // the message is shown.
-            _pending = check.State == StandardPartImportState.NeedsOverwrite ? check : null;
+            _pending = check.State == StandardPartImportState.AwaitingOverwrite ? check : null;
             _ready = check.State == StandardPartImportState.Ready ? check : null;
             _confirm.IsEnabled = _pending is not null;
             _analyze.IsEnabled = _ready is not null;
@@ -232,7 +232,7 @@ internal sealed class StandardPartImportWindow : Window
         // The previous pending check is passed back with the reply text, and the result replaces
         // both fields just as in Check.
         var next = _import.Reply(_pending, text);
-        _pending = next.State == StandardPartImportState.NeedsOverwrite ? next : null;
+        _pending = next.State == StandardPartImportState.AwaitingOverwrite ? next : null;
         _ready = next.State == StandardPartImportState.Ready ? next : null;
         _confirm.IsEnabled = _pending is not null;
         _analyze.IsEnabled = _ready is not null;
@@ -260,17 +260,17 @@ internal sealed class StandardPartImportWindow : Window
             // inspection both read from the stage, and the draft needs both of them.
             var stage = _import.Stage(check);
             _stage = stage;
-            var profile = StandardPartWorkbookProfiler.Profile(stage.Candidate.WorkbookPath);
+            var profile = StandardPartWorkbook.Inspect(File.ReadAllBytes(stage.WorkbookCopy));
             _profile = profile;
-            var inspection = await _inspectTemplate(stage.Candidate.TemplatePath);
+            var inspection = await _inspectTemplate(stage.TemplateCopy);
             _inspection = inspection;
-            var draft = StandardPartSchemaDrafter.Create(profile, inspection);
+            var draft = StandardPartSchema.Draft(check.Name, profile, inspection);
             _draft = draft;
-            // Counts only fields mapped with High confidence, for the status summary.
-            var confident = draft.Fields.Count(field => field.Confidence == StandardPartMappingConfidence.High);
+            // Counts only fields mapped with Exact confidence, for the status summary.
+            var confident = draft.Fields.Count(field => field.Confidence == StandardPartMappingConfidence.Exact);
             _publish.IsEnabled = stage is not null;
             _status.Text =
-                $"隔离副本分析完成：参数行 {profile.Dataset.Rows.Count}/{profile.MaxRows}，规格列 {profile.Columns.Length}/{profile.MaxColumns}；动态候选：尺寸 {inspection.DynamicCandidates.Count}，可见性 {inspection.Visibilities.Count}；高置信字段 {confident}。先不会发布。";
+                $"隔离副本分析完成：参数行 {profile.Rows.Length}/10000，规格列 {profile.Headers.Length}/256；动态候选：尺寸 {inspection.DynamicCandidates.Count}，可见性 {inspection.Visibilities.Count}；高置信字段 {confident}。先不会发布。";
             // A high-confidence draft is approved and published at once without a review window; a
             // failure there keeps the stage, so Publish can still be tried.
             if (draft.HighConfidence)

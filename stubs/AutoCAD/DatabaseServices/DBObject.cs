@@ -20,7 +20,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public long Handle;
         public Transaction OpenedIn;
         public bool WriteEnabled;
-        public bool NotifyEnabled;
     }
 
     public abstract class DBObject : RXObject
@@ -188,7 +187,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var list = new List<FieldInfo>();
                 for (var t = type; t is not null && t != typeof(RXObject); t = t.BaseType)
                     list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .Where(x => x.FieldType != typeof(DbLink) && !x.IsNotSerialized));
+                        .Where(x => x.FieldType != typeof(DbLink)));
                 return Fields[type] = list.ToArray();
             }
         }

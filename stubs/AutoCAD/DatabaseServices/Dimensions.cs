@@ -252,8 +252,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (hits.Count == 0) throw new Runtime.Exception(ErrorStatus.InvalidInput, "The lines of an angular dimension are parallel.");
             var c = hits[0];
             double d1 = PieceMath.Angle(_e1 - _s1), d2 = PieceMath.Angle(_e2 - _s2), t = PieceMath.Norm(PieceMath.Angle(_arc - c));
-            foreach (var a in new[] { d1, d1 + Math.PI })
-                foreach (var b in new[] { d2, d2 + Math.PI })
+            foreach (var a in new[] { d1, d1 + Math.PI, d2, d2 + Math.PI })
+                foreach (var b in a == d1 || a == d1 + Math.PI ? new[] { d2, d2 + Math.PI } : new[] { d1, d1 + Math.PI })
                 {
                     double a0 = PieceMath.Norm(a), sweep = PieceMath.Norm(b - a);
                     if (sweep < Math.PI && PieceMath.Norm(t - a0) <= sweep + 1e-12) return (c, c.DistanceTo(_arc), a0, a0 + sweep);
@@ -376,8 +376,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private bool _dogleg = true, _landing = true;
         private LeaderType _lineType = LeaderType.StraightLeader;
         private Dictionary<string, string> _attributes = new Dictionary<string, string>();
-        private string _text = "";
         private Point3d _textLocation;
+        private MText _mtext;
 
         public MLeader() { }
         public int AddLeader() { BeginWrite(); return _leaders++; }
@@ -403,6 +403,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId MLeaderStyle { get => _style; set => Set(ref _style, value); }
         public Point3d TextLocation { get => _textLocation; set => Set(ref _textLocation, value); }
 
+        /// <summary>A copy of the text content (empty when none); setting stores a copy.</summary>
+        public MText MText
+        {
+            get => _mtext is null ? new MText() : (MText)_mtext.Clone();
+            set { BeginWrite(); _mtext = value is null ? null : (MText)value.Clone(); if (_mtext is not null) _textLocation = _mtext.Location; }
+        }
+
         public void SetBlockAttribute(ObjectId attdefId, AttributeReference attr)
         {
             if (attdefId.Target is not AttributeDefinition def) throw new Runtime.Exception(ErrorStatus.InvalidInput);
@@ -424,6 +431,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private IEnumerable<Entity> Content()
         {
+            if (_content == ContentType.MTextContent && _mtext is not null && _mtext.Contents.Length > 0) yield return (MText)_mtext.Clone();
             if (_content != ContentType.BlockContent || _blockContent.Target is not BlockTableRecord b) yield break;
             var m = BlockTransform;
             foreach (var id in b.Entities)
@@ -456,6 +464,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var l in _lines) l.Points = l.Points.Select(p => p.TransformBy(m)).ToList();
             _blockPosition = _blockPosition.TransformBy(m);
             _textLocation = _textLocation.TransformBy(m);
+            if (_mtext is not null) { var t = (MText)_mtext.Clone(); t.Transform(m); _mtext = t; }
             _scale *= m.GetScale();
         }
     }

@@ -505,7 +505,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void Transform(Matrix3d m)
         {
             var minor = (_center + MinorAxis).TransformBy(m);
-            _center = _center.TransformBy(m) is var c ? c : c;
+            _center = _center.TransformBy(m);
             var major = _majorAxis.TransformBy(m);
             _normal = major.CrossProduct(minor - _center).GetNormal();
             _ratio = (minor - _center).Length / major.Length;

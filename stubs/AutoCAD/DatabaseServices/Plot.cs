@@ -79,7 +79,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private ObjectId _block;
         private int _tabOrder;
         public Layout(bool modelType) : base(modelType) { }
-        private Layout() : base(false) { }
         public string LayoutName { get => _layoutName; set => Set(ref _layoutName, value); }
         public ObjectId BlockTableRecordId { get => _block; set => Set(ref _block, value); }
         public int TabOrder { get => _tabOrder; set => Set(ref _tabOrder, value); }

@@ -92,8 +92,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Works out Position from AlignmentPoint (Position is always derived in this stand-in).</summary>
         public void AdjustAlignment(Database alignmentDb) { if (!LeftBase) { BeginWrite(); _position = Position; } }
 
-        private double StyleScale => _style.Target is TextStyleTableRecord s && s.XScale > 0 ? 1 : 1;
-        internal double Width => PieceMath.TextWidth(_text, _height, _widthFactor * StyleScale);
+        internal double Width => PieceMath.TextWidth(_text, _height, _widthFactor);
 
         internal override void OnDefaults(Database db) { _style = db.Textstyle; _height = db.Textsize; }
         internal override void OnAppended(Database db)
