@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal void ExportCsv()
         {
-            if (doc.Parts.Length == 0) { status.Text = "还没有常用零件可导出。"; return; }
+            if (Document.Parts.Length == 0) { Status.Text = "还没有常用零件可导出。"; return; }
             var save = new SaveFileDialog
             {
                 Title = "导出常用零件",
@@ -41,17 +41,17 @@ public partial class MainWindow : Window
             };
             // ShowDialog returns false or null when the user cancels, so anything but true ends
             // quietly.
-            if (save.ShowDialog(owner) != true) return;
+            if (save.ShowDialog(Owner) != true) return;
             try
             {
                 File.WriteAllBytes(save.FileName,
                     CommonContent.EncodeCsv(CommonContent.ExportBom(
-                        doc.Parts.Select(p => (p, ""))
+                        Document.Parts.Select(p => (p, ""))
                     )));
-                status.Text = $"已导出 {doc.Parts.Length} 个常用零件。";
+                Status.Text = $"已导出 {Document.Parts.Length} 个常用零件。";
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            { status.Text = "导出失败：" + ex.Message; }
+            { Status.Text = "导出失败：" + ex.Message; }
         }
 
         /// <summary>
@@ -60,8 +60,8 @@ public partial class MainWindow : Window
         /// </summary>
         internal void OpenMoreMenu(object sender, RoutedEventArgs e)
         {
-            moreMenu.PlacementTarget = more;
-            moreMenu.IsOpen = true;
+            MoreMenu.PlacementTarget = More;
+            MoreMenu.IsOpen = true;
         }
     }
 
@@ -83,24 +83,24 @@ public partial class MainWindow : Window
         /// </summary>
         internal void AddRow(object sender, RoutedEventArgs e)
         {
-            strip.grid.CommitEdit(DataGridEditingUnit.Cell, true);
-            strip.grid.CommitEdit(DataGridEditingUnit.Row, true);
-            var row = new BomEditRow(CommonContent.Row(part, strip.rows.Select(r => r.Sequence)), null, "");
-            strip.rows.Add(row);
-            strip.grid.SelectedItem = row;
-            strip.grid.ScrollIntoView(row);
-            strip.status.Text = $"已加第 {row.Sequence} 行「{CommonContent.Caption(part)}」；DWG 尚未修改。";
+            strip.Grid.CommitEdit(DataGridEditingUnit.Cell, true);
+            strip.Grid.CommitEdit(DataGridEditingUnit.Row, true);
+            var row = new BomEditRow(CommonContent.Row(part, strip.Rows.Select(r => r.Sequence)), null, "");
+            strip.Rows.Add(row);
+            strip.Grid.SelectedItem = row;
+            strip.Grid.ScrollIntoView(row);
+            strip.Status.Text = $"已加第 {row.Sequence} 行「{CommonContent.Caption(part)}」；DWG 尚未修改。";
         }
 
         /// <summary>
         /// -1 and +1 are offsets applied to the chip's index; each move goes through Save, which
         /// persists and then redraws the chips.
         /// </summary>
-        internal void MoveLeft() => strip.Save(CommonContent.MovePart(strip.doc, index, -1));
+        internal void MoveLeft() => strip.Save(CommonContent.MovePart(strip.Document, index, -1));
 
-        internal void MoveRight() => strip.Save(CommonContent.MovePart(strip.doc, index, 1));
+        internal void MoveRight() => strip.Save(CommonContent.MovePart(strip.Document, index, 1));
 
-        internal void Remove() => strip.Save(CommonContent.RemovePart(strip.doc, index));
+        internal void Remove() => strip.Save(CommonContent.RemovePart(strip.Document, index));
     }
 
     /// <summary>

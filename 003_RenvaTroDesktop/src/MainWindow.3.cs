@@ -533,7 +533,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class BomPartStrip
+    private sealed partial class CommonPartsStrip
     {
         /// <summary>
         /// Same Save, Render and import pattern as the title strip, but each entry is a single
@@ -580,21 +580,21 @@ public partial class MainWindow
 
             for (var index = 0; index < Document.Parts.Length; index++)
             {
-                // One BomPartChip per entry keeps the index and part for its click and menu
+                // One CommonPartChip per entry keeps the index and part for its click and menu
                 // handlers.
-                var actions = new BomPartChip
+                var actions = new CommonPartChip
                 {
-                    Strip = this,
-                    Index = index,
-                    Part = Document.Parts[index],
+                    strip = this,
+                    index = index,
+                    part = Document.Parts[index],
                 };
-                var part = actions.Part;
+                var part = actions.part;
                 var chip = Chip(
                     Colors,
                     CommonContent.Caption(part),
                     CommonContent.Detail(part),
                     $"代号：{part.Code}\n名称：{part.Name}\n数量：{part.Quantity}\n材料：{part.Material}\n单件重量：{part.UnitWeight}\n备注：{part.Remark}");
-                chip.Click += actions.Fill_Click;
+                chip.Click += actions.AddRow;
 
                 var menu = new ContextMenu();
                 menu.Items.Add(Item("左移", actions.MoveLeft));

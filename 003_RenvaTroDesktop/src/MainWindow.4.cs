@@ -192,7 +192,8 @@ public partial class MainWindow : Window
             {
                 // Tools that need a selection only get a read-only probe of the selection here,
                 // not a local plan.
-                await SubmitAsync(target, "只读选择预览", ct => _executor.ProbeSelectionAsync(target, tool, parameters, ct));
+                var probe = new SelectionToolScope { parameters = parameters, scope = new ToolRouteScope { tool = tool, owner = this, target = target } };
+                await SubmitAsync(target, "只读选择预览", probe.ReadSelectionAndPrepareAsync);
                 return;
             }
 

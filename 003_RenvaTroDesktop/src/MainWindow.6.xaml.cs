@@ -134,8 +134,11 @@ public partial class MainWindow : Window
         // single tool; Single throws unless exactly one catalog entry has that id. Single steps
         // use the live session and document id, so Document must be non-null here. The final flag
         // is true only for conversation plans from the cloud planner.
-        await SubmitAsync(_status, plan.Steps.Count > 1 ? $"绘图：{plan.Steps.Count}步" : ToolCatalog.Definitions.Single(t => t.Id == plan.Step.ToolId).Name, async _ =>
-            ownFinalResult = await (plan.Steps.Count == 1 ? _tools.ExecuteAsync(plan.ProcessId, plan.Step.ToolId, plan.Step.Arguments, _status.SessionId, _status.Document!.Id, _ => { }, ownFinalResult is null ? PlanPresentation.ResultProgress : null, _lifetime.Token) : _tools.ExecutePlanAsync(plan, _lifetime.Token, ownFinalResult is null ? PlanPresentation.ResultProgress : null)),
+        // PlanExecutionScope runs the plan (through the conversation for its own plans, otherwise
+        // through the plan runner) with view follow, step markers and the result card.
+        var execution = new PlanExecutionScope { plan = plan, owner = this, conversationPlan = conversationPlan };
+        await SubmitAsync(_status, plan.Steps.Count > 1 ? $"绘图：{plan.Steps.Count}步" : ToolCatalog.Definitions.Single(t => t.Id == plan.Step.ToolId).Name, async token =>
+            ownFinalResult = await execution.ExecutePlanAsync(token),
             conversationPlan && _conversation.Snapshot.Provider == "云端规划");
         // Local plans are archived as failed only when no result came back and the window is still
         // open.

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
     internal static string InstalledAssemblySha256(Type type) =>
         Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(type.Assembly.Location)));
 
-    private void BindBomEditor(
+    private (RoutedEventHandler Add, RoutedEventHandler Remove, RoutedEventHandler Export, Func<bool> Changed) BindBomEditor(
         System.Windows.Controls.DataGrid grid,
         ObservableCollection<BomEditRow> rows,
         BomDataDocument current,
@@ -222,5 +222,8 @@ public partial class MainWindow : Window
                 feedback.Text = "导出失败：" + exception.Message;
             }
         }
+
+        // The dialog's add, remove and Excel buttons and its unsaved-change check use these.
+        return (AddRow, RemoveRow, Export, ChangedFromSource);
     }
 }

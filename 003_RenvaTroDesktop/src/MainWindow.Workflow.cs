@@ -60,7 +60,7 @@ public partial class MainWindow
         }
         // The delegate is stored so the same instance can be removed later; a new lambda would not
         // unsubscribe.
-        _workflowObserver = snapshot => PresentWorkflow(snapshot);
+        _workflowObserver = new WorkflowBinding { window = this, runner = runner }.OnWorkflowSnapshot;
         runner.Changed += _workflowObserver;
         PresentWorkflow(runner.Snapshot);
     }

@@ -54,6 +54,8 @@ public partial class MainWindow : Window
     {
         _account = new AccountSession(new GalmeniaClient(_accountHttp), new WindowsCredentialStore(), null);
         _recharge = new AccountRechargeSession(_account);
+        // The planning session may use the cloud planner only while this account allows AI.
+        _conversation = new PlanningConversationSession(remoteAccess: new AccountPlanningAccessGate(_account));
         _account.Changed += AccountChanged;
         // Comparing with == true makes the gate return false both when _account is null and when
         // the snapshot cannot write.
@@ -213,7 +215,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Cancelled by AccountChanged whenever the account generation changes.
     /// </summary>
-    private readonly PlanningConversationSession _conversation = new();
+    private PlanningConversationSession _conversation = new();
     private readonly HttpClient _planningHttp = new();
     private string _conversationPlanId;
     /// <summary>

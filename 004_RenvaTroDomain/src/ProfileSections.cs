@@ -358,7 +358,7 @@ public static class ProfileSections
 
     private static IReadOnlyList<ProfileSection> LoadAngles()
     {
-        // Each angle row is width, thickness and area. Spec and Label share the same L-form, and
+        // Each angle row is width, thickness and inner radius r. Spec and Label share the same L-form, and
         // both width slots take the leg size.
         var table = Rows("profile-equal-angle.csv")
             .Select(r =>

@@ -109,4 +109,23 @@ public class DomainPlanningTests
         Assert.Null(RevolveDrawingTools.RequestProblem(Sleeve(25), messages));
         Assert.Equal("套筒外径、内径或长度与用户明确值不一致", RevolveDrawingTools.RequestProblem(Sleeve(20), messages));
     }
+
+    [Fact]
+    public void ProfileSentencePlanIsRepairedParsedAndLaidOutFromTheTable()
+    {
+        // The planner fills the 型材 form with an empty name; the session's RepairPlan completes it
+        // before the plan is parsed, and the plug-in lays the end view out from the section table.
+        var messages = Ask("画一根等边角钢 L50×5，长 1000");
+        Assert.Equal("型材", PlanningToolRouting.Select(messages).Name);
+        var notes = new List<string>();
+        var planJson = ProfileDrawingTools.RepairPlan("""{"steps":[{"toolId":"drawing.profile.create","arguments":{"kind":"angle","spec":"L50×5","length":1000,"name":""}}]}""", notes);
+        var prepared = ToolPlanFactory.Parse(Ready(), planJson, null, ToolPlanFactory.MaximumBatchSteps);
+        Assert.True(prepared.Ready, prepared.ErrorCode + " " + prepared.Message);
+        var step = Assert.Single(prepared.Plan!.Steps);
+        Assert.True(ToolCatalog.Validate(step.ToolId, step.Arguments).Valid, step.ToolId);
+        Assert.True(ProfileDrawingTools.Decode(step.Arguments, out var profile).Valid);
+        var layout = ProfileLayouts.Layout(profile!);
+        Assert.Equal(("L50×5", 5.5), (layout.Section.Label, layout.Section.InnerRadius));
+        Assert.NotEmpty(layout.Outline);
+    }
 }
