@@ -327,7 +327,7 @@ public partial class MainWindow
         WorkflowRunner runner;
         try
         {
-            var workflow = SheetWorkflowExecutor.Create(target, arguments, string.IsNullOrWhiteSpace(_compactRequest) ? plan.Summary : _compactRequest, plan.Id);
+            var workflow = SheetWorkflowExecutor.Create(target, arguments, string.IsNullOrWhiteSpace(_compactRequest) ? PlanPresentation.Step(plan.Step) : _compactRequest, plan.Id);
             runner = new WorkflowRunner(workflow, new SheetWorkflowExecutor(arguments, callbacks.ReadStatusAsync, callbacks.ExecuteAsync, callbacks.RecordResultAsync));
             AttachWorkflow(runner);
         }
@@ -475,7 +475,7 @@ public partial class MainWindow
                 status.Text = "没有改动。";
                 return;
             }
-            var check = DraftTitleTools.Decode(DraftTitleTools.WriteId, JsonSerializer.SerializeToElement(new DraftTitleWriteArguments(values), GeometryArguments.Options), out _);
+            var check = DraftTitleTools.Decode(DraftTitleTools.WriteId, JsonSerializer.SerializeToElement(new DraftTitleWriteArguments(values), ToolArgumentJson), out _);
             if (!check.Valid)
             {
                 status.Text = check.Message;
@@ -491,7 +491,7 @@ public partial class MainWindow
             return;
         }
         await RunFormToolAsync(target, DraftTitleTools.WriteId,
-            JsonSerializer.SerializeToElement(new DraftTitleWriteArguments(changed), GeometryArguments.Options),
+            JsonSerializer.SerializeToElement(new DraftTitleWriteArguments(changed), ToolArgumentJson),
             $"标题栏：更新 {changed.Count} 项");
     }
 
@@ -633,7 +633,7 @@ public partial class MainWindow
             await RunFormToolAsync(target, BomTools.RepairConsistencyId, JsonSerializer.SerializeToElement(new { }), "明细表：按 DWG 数据修复表格与球标");
         else if (editor.replacement is { } replacement)
             await RunFormToolAsync(target, BomTools.SaveTableId,
-                JsonSerializer.SerializeToElement(new BomTableSaveArguments(replacement), GeometryArguments.Options),
+                JsonSerializer.SerializeToElement(new BomTableSaveArguments(replacement), ToolArgumentJson),
                 $"明细表：保存 {replacement.Length} 行并重绘");
 
         Button Action(string text, RoutedEventHandler handler)
@@ -654,6 +654,9 @@ public partial class MainWindow
             return header;
         }
     }
+
+    /// <summary>Tool arguments the way the tools read them: camelCase names.</summary>
+    private static readonly JsonSerializerOptions ToolArgumentJson = new(JsonSerializerDefaults.Web);
 
     /// <summary>Chip colours for the preset strips, from the current theme brushes.</summary>
     private StripColors Strip()
@@ -731,10 +734,10 @@ public partial class MainWindow
     private string Field(string key) => _drawingFields.TryGetValue(key, out var box) ? box.Text.Trim() : "";
 
     private CadPoint Point3(string key) =>
-        ParsePoint(Field(key), out var point) ? point : throw new FormatException($"{Label(key)}格式为 X,Y，小数使用点号。");
+        ParsePoint(Field(key), out var point) ? point : throw new FormatException($"{FieldLabel(key)}格式为 X,Y，小数使用点号。");
 
     private double Number(string key) =>
-        TryParseInvariantDouble(Field(key), out var value) ? value : throw new FormatException($"{Label(key)}须为有限数值，小数使用点号。");
+        TryParseInvariantDouble(Field(key), out var value) ? value : throw new FormatException($"{FieldLabel(key)}须为有限数值，小数使用点号。");
 
     private CadPoint[] ParsePoints()
     {
@@ -746,7 +749,7 @@ public partial class MainWindow
     }
 
     /// <summary>The label shown beside a drawing field, for error messages.</summary>
-    private string Label(string key) =>
+    private string FieldLabel(string key) =>
         _drawingFields.TryGetValue(key, out var box) && box.Parent is Grid row && row.Children[0] is TextBlock label ? label.Text : key;
 }
 

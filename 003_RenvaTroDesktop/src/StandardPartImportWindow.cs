@@ -270,7 +270,7 @@ internal sealed class StandardPartImportWindow : Window
             var confident = draft.Fields.Count(field => field.Confidence == StandardPartMappingConfidence.Exact);
             _publish.IsEnabled = stage is not null;
             _status.Text =
-                $"隔离副本分析完成：参数行 {profile.Rows.Length}/10000，规格列 {profile.Headers.Length}/256；动态候选：尺寸 {inspection.DynamicCandidates.Count}，可见性 {inspection.Visibilities.Count}；高置信字段 {confident}。先不会发布。";
+                $"隔离副本分析完成：参数行 {profile.Rows.Length}/10000，规格列 {profile.Headers.Length}/256；动态候选：尺寸 {inspection.Parameters.Count(p => !p.ReadOnly)}，可见性 {inspection.Parameters.Count(p => p.AllowedValues is { Length: > 0 })}；高置信字段 {confident}。先不会发布。";
             // A high-confidence draft is approved and published at once without a review window; a
             // failure there keeps the stage, so Publish can still be tried.
             if (draft.HighConfidence)
