@@ -105,7 +105,7 @@ internal static class PlateDrawingExecutor
             Entity entity = edge.Center is { } c
                 ? new Arc(P(c), Vector3d.ZAxis, edge.Radius, edge.StartDegrees * Math.PI / 180, edge.EndDegrees * Math.PI / 180)
                 : new Line(P(edge.Start), P(edge.End));
-            outline.Add((Append(entity, ""), edge));
+            outline.Add((Append(entity, "1轮廓实线层"), edge));
         }
         foreach (ExampleCircle circle in layout.Holes)
             circles.Add(Append(new Circle(P(circle.Center), Vector3d.ZAxis, circle.Radius), "1轮廓实线层"));

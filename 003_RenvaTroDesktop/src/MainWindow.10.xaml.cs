@@ -342,7 +342,7 @@ public partial class MainWindow : Window
                 // The success prefix is five characters long, so [5..] keeps only the summary text
                 // after it.
                 var summary = result.Success && owner.PlanPreview.Text.StartsWith("执行成功：", StringComparison.Ordinal) ? owner.PlanPreview.Text[5..] : owner.PlanPreview.Text;
-                owner._drawingTask?.Update(result.Success ? DrawingTaskStatus.Completed : TaskFeedback.FailureStatus(result.ErrorCode, progress.lastCompleted), summary, result.ErrorCode);
+                owner._drawingTask?.Update(result.Success ? DrawingTaskStatus.Succeeded : TaskFeedback.FailureStatus(result.ErrorCode, progress.lastCompleted), summary, result.ErrorCode);
                 if (owner._compactSteps.Count > 1)
                 {
                     owner.PlanPreview.Text += "\n" + string.Join("\n", owner._compactSteps);
@@ -353,9 +353,9 @@ public partial class MainWindow : Window
                 var title = owner._drawingTask?.Snapshot.Status switch
                 {
                     DrawingTaskStatus.PartiallyCompleted => "部分完成",
-                    DrawingTaskStatus.NeedsReview => "结果待核对",
-                    DrawingTaskStatus.Stopped => "已停止",
-                    DrawingTaskStatus.Completed => "绘图已完成",
+                    DrawingTaskStatus.Unknown => "结果待核对",
+                    DrawingTaskStatus.Cancelled => "已停止",
+                    DrawingTaskStatus.Succeeded => "绘图已完成",
                     _ => "暂时无法完成"
                 };
                 // The immediate-execution flag is true only for a direct single-step plan with no

@@ -214,8 +214,8 @@ public partial class MainWindow : Window
     /// Succeeded, Cancelled and running states are excluded.
     /// </summary>
     private bool CanResumeSheetWorkflow => _sheetWorkflowPlan is not null &&
-        _workflowRunner?.Snapshot.State is WorkflowState.Paused or WorkflowState.ChangesPending
-            or WorkflowState.Failed or WorkflowState.Expired;
+        _workflowRunner?.Snapshot.State is WorkflowState.Partial or WorkflowState.ChangesPending
+            or WorkflowState.Blocked or WorkflowState.Expired;
 
     /// <summary>
     /// Returns silently if anything else is busy or the runner is running. The three flags set here
@@ -234,7 +234,7 @@ public partial class MainWindow : Window
             // leaves the workflow Succeeded, nothing is rerun.
             foreach (var stage in runner.Snapshot.Stages.Where(s => s.State == WorkflowStageState.Running))
                 await runner.ReconcileAsync(stage.Id, _lifetime.Token);
-            if (runner.Snapshot.State == WorkflowState.Succeeded) return;
+            if (runner.Snapshot.State == WorkflowState.Completed) return;
             // A resume response means the plugin still holds a follow session for this plan and
             // its state is reused; otherwise a fresh follow is begun.
             var startupState = await ViewControlAsync(plan, "resume", _lifetime.Token);
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
                 // Always ends the follow session, passing whether the run ended Cancelled, even
                 // when RunAsync throws.
                 await EndViewFollowAsync(plan,
-                    runner.Snapshot.State == WorkflowState.Cancelled);
+                    runner.Snapshot.State == WorkflowState.Stopped);
             }
         }
         finally

@@ -443,15 +443,18 @@ public partial class MainWindow : Window
             && drawing.Snapshot.PlanId is string planRef
             && (planRef == snapshot.Plan?.Id || planRef == executed?.Id || planRef == _conversationPlanId)
             ? drawing.Snapshot.Id : null;
+        // The scope matches the snapshot's entries and those of its drawing task, so the card
+        // that the drawing task wrote is replaced rather than left beside the new one.
+        var scope = new TaskChatScope { snapshot = snapshot, drawingId = drawingId, now = DateTimeOffset.Now };
 
-        int insertionIndex = local.Messages.FindIndex(m => m.TaskId == snapshot.Id);
-        local.Messages.RemoveAll(m => m.TaskId == snapshot.Id);
+        int insertionIndex = local.Messages.FindIndex(scope.MatchesTask);
+        local.Messages.RemoveAll(scope.MatchesTaskHistory);
         // A task not yet in the list gets -1 here and is appended at the end.
         if (insertionIndex < 0 || insertionIndex > local.Messages.Count)
             insertionIndex = local.Messages.Count;
-        DateTimeOffset now = DateTimeOffset.Now;
+        DateTimeOffset now = scope.now;
         var messages = snapshot.Messages
-            .Select(message => new LocalChatEntry(message.Role, message.Content, snapshot.Id, now))
+            .Select(scope.ToChatEntry)
             .ToList();
         // A cloud plan that is ready and passes the automatic-execution policy shows an
         // "executing" line instead of the snapshot message.
@@ -548,7 +551,7 @@ public partial class MainWindow : Window
             succeeded ? SavedRevolveParameters(plan) : null));
         SaveLocalWorkspace();
         RenderStoredChat();
-        if (_drawingTask?.Snapshot.Status == DrawingTaskStatus.Executed) PlanResultPanel.Visibility = Visibility.Collapsed;
+        if (_drawingTask?.Snapshot.Status == DrawingTaskStatus.Succeeded) PlanResultPanel.Visibility = Visibility.Collapsed;
     }
 
     private void RenderStoredChat()

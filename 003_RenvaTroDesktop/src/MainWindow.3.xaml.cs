@@ -60,7 +60,7 @@ public partial class MainWindow
             isTaskAssistant && _hasTaskGeometry,
             string.Join("\n", message.Steps ?? Array.Empty<string>()),
             isTaskAssistant && _pendingPlan is not null && _compactState?.Kind == CompactTaskKind.Confirmation,
-            isTaskAssistant && _drawingTask?.Snapshot.Status is DrawingTaskStatus.WaitingForUser or DrawingTaskStatus.Failed,
+            isTaskAssistant && _drawingTask?.Snapshot.Status is DrawingTaskStatus.NeedsInput or DrawingTaskStatus.Failed,
             isTaskAssistant && CanResumeSheetWorkflow);
         // A state without a start time uses the current UTC time, so the elapsed display starts
         // from zero.

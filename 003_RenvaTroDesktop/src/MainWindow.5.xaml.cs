@@ -40,7 +40,7 @@ public partial class MainWindow
         // have geometry and its status must be Completed. It is saved at once and runs before the
         // dismissed check, so a completion is recorded even while the checklist is hidden.
         if (!_onboarding.FirstDrawingDone && _hasTaskGeometry &&
-            _drawingTask?.Snapshot.Status == DrawingTaskStatus.Completed)
+            _drawingTask?.Snapshot.Status == DrawingTaskStatus.Succeeded)
         {
             _onboarding = _onboarding with { FirstDrawingDone = true };
             _onboardingStore.Save(_onboarding);

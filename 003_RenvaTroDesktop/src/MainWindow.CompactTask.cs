@@ -71,18 +71,18 @@ public partial class MainWindow
         // Running only while executing or while the workflow runner runs.
         var status = state.Kind switch
         {
-            CompactTaskKind.Question => DrawingTaskStatus.WaitingForInput,
-            CompactTaskKind.Confirmation => DrawingTaskStatus.AwaitingConfirmation,
+            CompactTaskKind.Question => DrawingTaskStatus.NeedsInput,
+            CompactTaskKind.Confirmation => DrawingTaskStatus.NeedsConfirmation,
             CompactTaskKind.Success => DrawingTaskStatus.Succeeded,
             CompactTaskKind.Attention => _outcomeUnknown
-                ? DrawingTaskStatus.OutcomeUnknown
+                ? DrawingTaskStatus.Unknown
                 : _stopAfterCurrentStep
-                    ? DrawingTaskStatus.Stopped
+                    ? DrawingTaskStatus.Cancelled
                     : _drawingTask.Snapshot.Steps?.Any(step => step.Completed) == true
                         ? DrawingTaskStatus.PartiallyCompleted
                         : DrawingTaskStatus.Failed,
             _ => _executing || _workflowRunner?.IsRunning == true
-                ? DrawingTaskStatus.Running
+                ? DrawingTaskStatus.Drawing
                 : DrawingTaskStatus.Pending
         };
 
@@ -104,8 +104,8 @@ public partial class MainWindow
             {
                 _compactSteps[index] = _compactSteps[index].Replace("● 执行中", status switch
                 {
-                    DrawingTaskStatus.Stopped => "■ 已停止",
-                    DrawingTaskStatus.OutcomeUnknown => "? 结果待核对",
+                    DrawingTaskStatus.Cancelled => "■ 已停止",
+                    DrawingTaskStatus.Unknown => "? 结果待核对",
                     _ => "! 未完成"
                 });
             }

@@ -123,7 +123,11 @@ public partial class MainWindow
             }
             // A refused read (for example a new session) is re-read without the old session.
             if (error is InvalidDataException) _session = null;
-            if (!DiscoverCadInstances().Contains(processId)) _processId = null;
+            try
+            {
+                if (!DiscoverCadInstances().Contains(processId)) _processId = null;
+            }
+            catch (Exception discovery) when (discovery is IOException or UnauthorizedAccessException) { }
             ClearStatus("未连接", text);
         }
         finally
@@ -156,12 +160,15 @@ public partial class MainWindow
         PreparePlanButton.IsEnabled = false;
         var shownBefore = PlanPreview.Text;
         AddLog($"{label}：已发送到 CAD");
+        using var operationScope = OperationTrace.Begin(_taskChatId);
+        var elapsed = System.Diagnostics.Stopwatch.StartNew();
         try
         {
             var result = await action(_lifetime.Token);
+            OperationTrace.Record(OperationEvent.TaskState, null, null, result.Success ? OperationResult.Success : OperationResult.Failed,
+                elapsed.ElapsedMilliseconds, target.ProcessId, cadState: target.Readiness);
             if (_closed) return;
             AddLog($"{label}：{(result.Success ? "完成" : "未完成")} · {TaskFeedback.Clean(result.Message)}");
-            if (result.Success && result.EntityHandle is not null) _hasTaskGeometry = true;
             // Plan execution reports through its own scope; a plain tool call is reported here.
             if (PlanPreview.Text == shownBefore)
             {
@@ -171,16 +178,17 @@ public partial class MainWindow
                 if (_compactTaskActive)
                 {
                     _drawingTask?.RecordEntity(result.EntityHandle);
-                    _drawingTask?.Update(result.Success ? DrawingTaskStatus.Completed : TaskFeedback.FailureStatus(result.ErrorCode ?? "", 0), PlanPreview.Text, result.ErrorCode);
+                    _drawingTask?.Update(result.Success ? DrawingTaskStatus.Succeeded : TaskFeedback.FailureStatus(result.ErrorCode ?? "", 0), PlanPreview.Text, result.ErrorCode);
                     ShowCompactTask(new CompactTaskState(result.Success ? CompactTaskKind.Success : CompactTaskKind.Attention,
                         result.Success ? label + "已完成" : "暂时无法完成", PlanPreview.Text, PlanPreview.Text), !result.Success);
                 }
             }
-            RefreshOnboarding();
         }
         catch (Exception error) when (error is IOException or TimeoutException or OperationCanceledException
             or InvalidDataException or UnauthorizedAccessException or JsonException)
         {
+            OperationTrace.Record(OperationEvent.TaskState, null, null, OperationResult.Unknown,
+                elapsed.ElapsedMilliseconds, target.ProcessId, cadState: target.Readiness);
             if (_closed) return;
             // The request may already have reached CAD, so nothing is retried and the outcome is
             // left for the user to check.
@@ -346,7 +354,7 @@ public partial class MainWindow
             }
             finally
             {
-                await EndViewFollowAsync(plan, runner.Snapshot.State == WorkflowState.Succeeded);
+                await EndViewFollowAsync(plan, runner.Snapshot.State == WorkflowState.Completed);
             }
         }
         finally
@@ -354,12 +362,12 @@ public partial class MainWindow
             _sheetWorkflowStarting = false;
         }
         var snapshot = runner.Snapshot;
-        return snapshot.State == WorkflowState.Succeeded
+        return snapshot.State == WorkflowState.Completed
             ? ToolExecutionResult.Completed(snapshot.Summary)
             : ToolExecutionResult.Failed(snapshot.State switch
             {
-                WorkflowState.Cancelled => "plan_cancelled",
-                WorkflowState.Uncertain => "outcome_unknown",
+                WorkflowState.Stopped => "plan_cancelled",
+                WorkflowState.Unknown => "outcome_unknown",
                 _ => "workflow_incomplete",
             }, snapshot.Summary);
     }
@@ -667,10 +675,11 @@ public partial class MainWindow
             Find("AppMutedBrush", Brushes.Gray), Find("AppAccentBrush", Brushes.SteelBlue));
     }
 
+    /// <summary>Scrolls to the newest card once it is laid out, while the chat follows the latest.</summary>
     private void FollowLatestChat()
     {
         if (!_followLatestChat) return;
-        TaskChatScroll.ScrollToEnd();
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, TaskChatScroll.ScrollToEnd);
         JumpToLatestButton.Visibility = Visibility.Collapsed;
     }
 

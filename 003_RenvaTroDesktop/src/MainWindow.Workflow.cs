@@ -113,10 +113,10 @@ public partial class MainWindow
                 {
                     WorkflowStageState.Completed => "✓ 已完成",
                     WorkflowStageState.Running => "● 执行中",
-                    WorkflowStageState.Attention => "等待补充",
-                    WorkflowStageState.Uncertain => "结果待核对",
+                    WorkflowStageState.NeedsInput => "等待补充",
+                    WorkflowStageState.Unknown => "结果待核对",
                     WorkflowStageState.Failed => "未完成",
-                    WorkflowStageState.Paused => "已暂停",
+                    WorkflowStageState.Blocked => "已暂停",
                     WorkflowStageState.Cancelled => "已停止",
                     _ => "待执行"
                 };
@@ -128,24 +128,24 @@ public partial class MainWindow
         var compactStatus = snapshot.State switch
         {
             WorkflowState.Completed => DrawingTaskStatus.Succeeded,
-            WorkflowState.NeedsAttention => DrawingTaskStatus.Attention,
-            WorkflowState.Uncertain => DrawingTaskStatus.Uncertain,
-            WorkflowState.Failed => DrawingTaskStatus.Failed,
-            WorkflowState.Cancelled => DrawingTaskStatus.Stopped,
-            WorkflowState.Paused => DrawingTaskStatus.Paused,
-            WorkflowState.Running => DrawingTaskStatus.Running,
+            WorkflowState.NeedsInput => DrawingTaskStatus.NeedsInput,
+            WorkflowState.Unknown => DrawingTaskStatus.Unknown,
+            WorkflowState.Blocked => DrawingTaskStatus.Failed,
+            WorkflowState.Stopped => DrawingTaskStatus.Cancelled,
+            WorkflowState.Partial => DrawingTaskStatus.Paused,
+            WorkflowState.Running => DrawingTaskStatus.Drawing,
             _ => DrawingTaskStatus.Draft
         };
         _drawingTask.Update(compactStatus, snapshot.Summary);
-        _outcomeUnknown = snapshot.State == WorkflowState.Uncertain;
+        _outcomeUnknown = snapshot.State == WorkflowState.Unknown;
         _compactTaskActive = snapshot.State == WorkflowState.Running;
         // Failed, uncertain, paused and cancelled all show as Attention.
         var compactKind = snapshot.State switch
         {
             WorkflowState.Completed => CompactTaskKind.Success,
-            WorkflowState.NeedsAttention => CompactTaskKind.Question,
+            WorkflowState.NeedsInput => CompactTaskKind.Question,
             WorkflowState.Running => CompactTaskKind.Running,
-            WorkflowState.Pending => CompactTaskKind.Information,
+            WorkflowState.Ready => CompactTaskKind.Information,
             _ => CompactTaskKind.Attention
         };
         var compactTitle = snapshot.State == WorkflowState.Running

@@ -1,5 +1,5 @@
 /*
- * Wires the user account into the main window and declares the window's state and element fields.
+ * Wires the user account into the main window and declares the window's state fields.
  * InitializeAccountAsync builds the account session, subscribes to its Changed event, and installs
  * the two write gates on ToolClient. It then restores the saved account and starts a loop that
  * refreshes the account every 30 seconds. AccountChanged moves every notification onto the UI

@@ -1,0 +1,297 @@
+/*
+ * The plug-in's jobs as the desktop and the user reach them: StatusPlugin started on the AutoCAD
+ * stand-in (PluginHost), each tool family sent through Transport's ToolClient over the real pipe
+ * and read back from the drawing, and the typed commands run with their prompts answered.
+ */
+using System.Text.Json;
+using RenvaTro.Contracts;
+using RenvaTro.Domain;
+using RenvaTro.Transport;
+using Xunit;
+
+namespace RenvaTro.Tests;
+
+[Collection("plug-in")]
+public sealed class PluginTests(PluginHost cad)
+{
+    private static JsonElement Encode<T>(T value) => JsonSerializer.SerializeToElement(value, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+
+    private async Task<ToolExecutionResult> Done(string toolId, object arguments)
+    {
+        var result = arguments is string text ? await cad.Tool(toolId, text) : await cad.Tool(toolId, (JsonElement)arguments);
+        Assert.True(result.Success, $"{toolId}: {result.ErrorCode} {result.Message}");
+        return result;
+    }
+
+    private async Task<string> Selected(params string[] handles)
+    {
+        await cad.Select(handles);
+        var selection = ToolClient.DecodeSelection(await Done("cad.selection.read", "{}"));
+        Assert.Equal(handles.Order(), selection.Objects.Select(item => item.Handle).Order());
+        return selection.SelectionId;
+    }
+
+    [Fact]
+    public async Task BasicGeometryIsDrawnAndARequestForAnotherDrawingIsRefused()
+    {
+        await cad.NewDrawing();
+        var line = await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}""");
+        await Done("draw.circle", """{"center":{"x":50,"y":50},"radius":20}""");
+        await Done("draw.rectangle", """{"first":{"x":0,"y":0},"opposite":{"x":100,"y":60}}""");
+        await Done("draw.polyline", """{"points":[{"x":0,"y":80},{"x":40,"y":100},{"x":80,"y":80}]}""");
+        await Done("draw.arc", """{"center":{"x":50,"y":50},"radius":30,"startDegrees":0,"endDegrees":90}""");
+        await Done("draw.path", """{"start":{"x":120,"y":0},"segments":[{"dx":40,"dy":0},{"dx":0,"dy":30,"radius":30}]}""");
+
+        var drawn = await cad.Entities();
+        Assert.Equal("Line", drawn.Single(item => item.Handle == line.EntityHandle).Type);
+        Assert.Equal(["Arc", "Circle", "Line", "Polyline", "Polyline", "Polyline"], drawn.Select(item => item.Type).Order());
+
+        var stale = await new ToolClient().ExecuteAsync(cad.Status.ProcessId, new ToolInvocation(1, Guid.NewGuid().ToString("N"),
+            "draw.line", cad.Status.SessionId, "another-drawing", DrawLineTool.Encode(new(new(0, 0), new(5, 5)))));
+        Assert.False(stale.Success);
+        Assert.Equal(6, (await cad.Entities()).Length);
+    }
+
+    [Fact]
+    public async Task ExtendedDrawingAddsEveryKindAndRelatesToAReferenceLine()
+    {
+        await cad.NewDrawing();
+        var reference = await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}""");
+        var circle = await Done("draw.circle", """{"center":{"x":200,"y":50},"radius":20}""");
+        await Done("draw.point", """{"position":{"x":10,"y":10}}""");
+        await Done("draw.xline", """{"first":{"x":0,"y":0},"through":{"x":1,"y":1}}""");
+        await Done("draw.ellipse", """{"center":{"x":50,"y":120},"majorDiameter":60,"minorDiameter":30}""");
+        await Done("draw.spline", """{"points":[{"x":0,"y":150},{"x":30,"y":170},{"x":60,"y":150}]}""");
+        await Done("draw.donut", """{"center":{"x":150,"y":120},"innerDiameter":10,"outerDiameter":20}""");
+        await Done("draw.hatch", """{"boundary":[{"x":120,"y":0},{"x":160,"y":0},{"x":160,"y":30},{"x":120,"y":30}]}""");
+        await Done("draw.text", """{"position":{"x":0,"y":200},"content":"端盖"}""");
+        await Done("draw.mtext", """{"position":{"x":0,"y":220},"content":"技术要求"}""");
+        await Done("draw.parallel", $$"""{"referenceHandle":"{{reference.EntityHandle}}","distance":20}""");
+        await Done("draw.perpendicular", $$"""{"referenceHandle":"{{reference.EntityHandle}}","foot":{"x":50,"y":0},"length":30}""");
+        await Done("draw.offset", $$"""{"handle":"{{circle.EntityHandle}}","distance":5}""");
+
+        var drawn = await cad.Entities();
+        Assert.Contains(drawn, item => item.Type == "DBText" && item.Text == "端盖");
+        Assert.Contains(drawn, item => item.Type == "MText" && item.Text.Contains("技术要求"));
+        foreach (var type in new[] { "DBPoint", "Xline", "Ellipse", "Spline", "Hatch" })
+            Assert.Contains(drawn, item => item.Type == type);
+        Assert.Equal(3, drawn.Count(item => item.Type == "Line"));
+        Assert.Equal(2, drawn.Count(item => item.Type == "Circle"));
+    }
+
+    [Fact]
+    public async Task SelectionIsReadAndEditedThroughItsId()
+    {
+        await cad.NewDrawing();
+        var first = await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}""");
+        var second = await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":0,"y":60}}""");
+
+        await Done("edit.move", Encode(new { @base = new CadPoint(0, 0), destination = new CadPoint(10, 10), selectionId = await Selected(first.EntityHandle!, second.EntityHandle!) }));
+        await Done("edit.copy", Encode(new { @base = new CadPoint(0, 0), destination = new CadPoint(200, 0), selectionId = await Selected(first.EntityHandle!) }));
+        Assert.Equal(3, (await cad.Entities()).Length);
+        await Done("edit.fillet", Encode(new { firstHandle = first.EntityHandle, secondHandle = second.EntityHandle, size = 5.0, selectionId = await Selected(first.EntityHandle!, second.EntityHandle!) }));
+        Assert.Contains(await cad.Entities(), item => item.Type == "Arc");
+        await Done("edit.delete", Encode(new { selectionId = await Selected(second.EntityHandle!) }));
+        Assert.DoesNotContain(await cad.Entities(), item => item.Handle == second.EntityHandle);
+    }
+
+    [Fact]
+    public async Task GbLayersAndDimensionStyleAreSetUpAndALinearDimensionUsesThem()
+    {
+        await cad.NewDrawing();
+        await Done("gb.layers.setup", "{}");
+        await Done("gb.dimensions.setup", "{}");
+        await Done("dim.linear", """{"start":{"x":0,"y":0},"end":{"x":80,"y":0},"linePoint":{"x":40,"y":-15}}""");
+
+        Assert.Contains("1轮廓实线层", await cad.Layers());
+        Assert.Contains("3中心线层", await cad.Layers());
+        var dimension = Assert.Single(await cad.Entities());
+        Assert.Equal("RotatedDimension", dimension.Type);
+    }
+
+    [Fact]
+    public async Task FrameIsCreatedReadAndResizedAndTheTitleBlockKeepsWrittenValues()
+    {
+        await cad.NewDrawing();
+        await Done("frame.geometry.create", """{"paper":"A3","orientation":"landscape","scale":1,"draftTitle":true}""");
+        await Done("title.draft.write", """{"values":{"DWG_NAME":"轴承座","DWG_CODE":"RT-101"}}""");
+
+        var title = await Done("title.draft.read", "{}");
+        Assert.Contains("轴承座", title.Data!.Value.GetRawText());
+        Assert.Contains("A3", (await Done("frame.geometry.read", "{}")).Data!.Value.GetRawText());
+        await Done("frame.geometry.modify", """{"paper":"A4","orientation":"portrait"}""");
+        Assert.Contains("A4", (await Done("frame.geometry.read", "{}")).Data!.Value.GetRawText());
+        Assert.Contains("RT-101", (await Done("title.draft.read", "{}")).Data!.Value.GetRawText());
+    }
+
+    [Fact]
+    public async Task ParametricPartsAreDrawnAndAPlateIsUpdatedInPlace()
+    {
+        foreach (var (tool, arguments) in new (string, JsonElement)[]
+        {
+            ("drawing.profile.create", Encode(new { kind = "angle", spec = "L50×5", length = 1000 })),
+            ("drawing.bend.create", BendDrawingTools.Encode(WelcomeExamples.BracketArguments)),
+            ("drawing.revolve.create", RevolveDrawingTools.Encode(WelcomeExamples.ShaftArguments)),
+            ("drawing.assembly.bolted", BoltedJoint.Encode(WelcomeExamples.AssemblyArguments)),
+            ("drawing.plate.create", PlateDrawingTools.Encode(WelcomeExamples.PlateArguments)),
+        })
+        {
+            await cad.NewDrawing();
+            await Done(tool, arguments);
+            Assert.Contains(await cad.Entities(), item => item.Layer == "1轮廓实线层");
+        }
+
+        var outline = (await cad.Entities()).First(item => item.Layer == "1轮廓实线层");
+        await cad.Select(outline.Handle);
+        var part = (await Done("drawing.part.read", "{}")).Data!.Value;
+        var before = (await cad.Entities()).Length;
+        await Done("drawing.part.update", Encode(new
+        {
+            targetId = part.GetProperty("targetId").GetString(),
+            expectedRevision = part.GetProperty("revision").GetInt32(),
+            stateToken = part.GetProperty("stateToken").GetString(),
+            plate = new { w = 240.0 },
+        }));
+        Assert.Contains("240", (await Done("drawing.part.read", "{}")).Data!.Value.GetRawText());
+        Assert.True((await cad.Entities()).Length >= before / 2);
+    }
+
+    [Fact]
+    public async Task FlangeSheetRunsStageByStageOnReceipts()
+    {
+        await cad.NewDrawing();
+        SheetDrawingTools.Decode("drawing.sheet.create", JsonDocument.Parse("""
+            {"frame":{"paper":"A3","orientation":"landscape","scale":1},
+             "title":{"DWG_NAME":"法兰","DWG_CODE":"RT-005","MATERIAL":"HT200"},
+             "flange":{"center":{"x":120,"y":170},"outerDiameter":100,"innerDiameter":60,"holeCount":4,"holeDiameter":10,"pitchDiameter":80,"thickness":16},
+             "dimensions":{},
+             "information":{"items":[{"source":"flange","row":{"sequence":"1","code":"RT-005","name":"法兰","quantity":"1","material":"HT200"}}],
+                            "technicalRequirements":["未注倒角 C1。"]}}
+            """).RootElement, out var sheet, out _);
+        var target = new WorkflowTarget(cad.Status.ProcessId, cad.Status.SessionId, cad.Status.Document!.Id);
+        var runner = new WorkflowRunner(SheetWorkflowExecutor.Create(target, sheet!, "法兰零件图"), new SheetWorkflowExecutor(sheet!,
+            (_, token) => new StatusClient().ReadAsync(target.ProcessId, target.SessionId, token),
+            (at, tool, id, arguments, token) => new ToolClient().ExecuteAsync(at.ProcessId,
+                new ToolInvocation(1, id, tool, at.SessionId, at.DocumentId, arguments), token)));
+
+        var done = await runner.RunAsync();
+        Assert.True(done.State == WorkflowState.Completed, done.Summary + string.Join(" ", done.Stages.Select(stage => stage.Message)));
+        Assert.All(done.Stages, stage => Assert.Equal(WorkflowStageState.Completed, stage.State));
+        var drawn = await cad.Entities();
+        Assert.Equal(6, drawn.Count(item => item.Type == "Circle"));
+        Assert.Contains(drawn, item => item.Type.EndsWith("Dimension"));
+    }
+
+    [Fact]
+    public async Task BomRowsAreEditedDrawnAndBalloonsReordered()
+    {
+        await cad.NewDrawing();
+        await Done("drawing.assembly.bolted", BoltedJoint.Encode(WelcomeExamples.AssemblyArguments));
+        var rows = (await Done("bom.read", "{}")).Data!.Value.GetRawText();
+        Assert.Contains("压板", rows);
+
+        await Done("bom.add", """{"code":"GB/T 93","name":"弹簧垫圈","quantity":"2","material":"65Mn"}""");
+        Assert.Contains("弹簧垫圈", (await Done("bom.read", "{}")).Data!.Value.GetRawText());
+        await Done("bom.table.draw", "{}");
+        Assert.Contains(await cad.Entities(), item => item.Text.Contains("弹簧垫圈"));
+        await Done("bom.balloons.order", """{"direction":"counterclockwise"}""");
+        Assert.True((await Done("bom.consistency.check", "{}")).Success);
+    }
+
+    [Fact]
+    public async Task StandardPartsAreInsertedAloneAndInARow()
+    {
+        await cad.NewDrawing();
+        await Done("standard.builtin.insert", """{"id":"hex-bolt-m12x60-v1","x":100,"y":100}""");
+        var single = (await cad.Entities()).Length;
+        Assert.True(single > 0);
+        await Done("standard.builtin.row", """
+            {"items":[{"id":"hex-bolt-m10x60-v1","count":2}],
+             "region":{"left":0,"bottom":-200,"right":400,"top":200},
+             "anchor":{"left":60,"bottom":40,"right":140,"top":160}}
+            """);
+        Assert.True((await cad.Entities()).Length > single);
+    }
+
+    [Fact]
+    public async Task SelectedEdgesAndDimensionsAreAnnotated()
+    {
+        await cad.NewDrawing();
+        var edge = (await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}""")).EntityHandle!;
+        await Done("dim.selected", Encode(new { selectionId = await Selected(edge) }));
+        var dimension = (await cad.Entities()).Single(item => item.Type.EndsWith("Dimension"));
+        await Done("dim.tolerance", Encode(new { selectionId = await Selected(dimension.Handle), tolerance = "H7" }));
+        await Done("annot.roughness", Encode(new { selectionId = await Selected(edge), value = "Ra 3.2" }));
+        await Done("annot.datum", Encode(new { selectionId = await Selected(edge), letter = "A" }));
+        await Done("annot.gtol", Encode(new { selectionId = await Selected(edge), spec = "平行度 0.02 A" }));
+
+        var drawn = await cad.Entities();
+        Assert.Contains("H7", drawn.Single(item => item.Handle == dimension.Handle).Text);
+        Assert.True(drawn.Length > 5);
+    }
+
+    [Fact]
+    public async Task FollowedTaskIsExportedToPdfAndUndone()
+    {
+        var file = Path.Combine(cad.Folder, "follow.dwg");
+        await cad.NewDrawing(file);
+        var task = Guid.NewGuid().ToString("N");
+        Assert.True((await cad.Tool(ViewFollowControl.Id, ViewFollowControl.Encode(new(task, "capabilities")))).Success);
+        await Done(ViewFollowControl.Id, ViewFollowControl.Encode(new(task, "begin")));
+        await Done("frame.geometry.create", """{"paper":"A4","orientation":"landscape","scale":1}""");
+        await Done("draw.circle", """{"center":{"x":100,"y":100},"radius":30}""");
+        await Done(ViewFollowControl.Id, ViewFollowControl.Encode(new(task, "finish")));
+
+        await Done(ViewFollowControl.Id, ViewFollowControl.Encode(new(task, "export_pdf")));
+        var pdf = Assert.Single(Directory.GetFiles(cad.Folder, "*.pdf"));
+        Assert.StartsWith("%PDF", File.ReadAllText(pdf));
+        await Done(ViewFollowControl.Id, ViewFollowControl.Encode(new(task, "undo")));
+        Assert.Empty(await cad.Entities());
+        Assert.Equal("nothing_to_undo", (await cad.Tool(ViewFollowControl.Id, ViewFollowControl.Encode(new(task, "undo")))).ErrorCode);
+    }
+
+    [Fact]
+    public async Task StatusAccountAndNewGbCommandsRunWhenTyped()
+    {
+        await cad.NewDrawing();
+        Assert.Contains($"PID={Environment.ProcessId}", await cad.Command("RENVATRO_STATUS"));
+        Assert.Contains("account_valid", await cad.Command("RENVATRO_ACCOUNT"));
+
+        var before = cad.Status.Document!.Id;
+        await cad.Command("RENVATRO_NEW_GB");
+        await cad.DrawingChanged();
+        Assert.NotEqual(before, cad.Status.Document!.Id);
+        Assert.Contains("1轮廓实线层", await cad.Layers());
+    }
+
+    [Fact]
+    public async Task TypedAnnotationCommandsMarkEdgesAndDimensions()
+    {
+        await cad.NewDrawing();
+        var edge = (await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}""")).EntityHandle!;
+        await Done("dim.linear", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0},"linePoint":{"x":50,"y":-20}}""");
+        var dimension = (await cad.Entities()).Single(item => item.Type.EndsWith("Dimension")).Handle;
+
+        var count = (await cad.Entities()).Length;
+        await cad.Command("CCD", "30,0", "20,20", "3.2");
+        Assert.True((await cad.Entities()).Length > count);
+        await cad.Command("CADTOL", dimension, "H7", "");
+        Assert.Contains("H7", (await cad.Entities()).Single(item => item.Handle == dimension).Text);
+        count = (await cad.Entities()).Length;
+        await cad.Command("JZ", edge, "60,15", "A");
+        Assert.True((await cad.Entities()).Length > count);
+        count = (await cad.Entities()).Length;
+        await cad.Command("CADGTOL", edge, "平行度 0.02 A", "70,25");
+        Assert.True((await cad.Entities()).Length > count);
+    }
+
+    [Fact]
+    public async Task TypedBalloonCommandsReorderAndSyncTheBom()
+    {
+        await cad.NewDrawing();
+        await Done("drawing.assembly.bolted", BoltedJoint.Encode(WelcomeExamples.AssemblyArguments));
+        var output = await cad.Command("CadOrderBalloons", "A") + await cad.Command("CadSyncBalloonSeq");
+        Assert.DoesNotContain("出错", output);
+        Assert.True((await Done("bom.consistency.check", "{}")).Success);
+    }
+}
