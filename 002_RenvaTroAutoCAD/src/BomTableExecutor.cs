@@ -604,12 +604,13 @@ internal static class BomTableExecutor
             DBObject object_ = transaction.GetObject(
                 ObjectIdFromHandle(database, metadata.Handles[index + layout.Lines.Length]), OpenMode.ForRead);
             BomTableText expected = layout.Texts[index];
-            // A text matches only when layer, string, alignment point, height and width factor all
-            // agree with the layout, and its row identity equals the layout's InternalId.
+            // A text matches only when layer, string, alignment point and height agree with the
+            // layout, its width factor is no wider than the layout's (Draw narrows a cell that does
+            // not fit), and its row identity equals the layout's InternalId.
             if (object_ is DBText text && text.Layer == "6文字层" &&
                 text.TextString == expected.Text && Same(text.AlignmentPoint, expected.Position) &&
                 System.Math.Abs(text.Height - expected.Height) <= 1e-6 &&
-                System.Math.Abs(text.WidthFactor - expected.WidthFactor) <= 1e-6)
+                text.WidthFactor > 0 && text.WidthFactor <= expected.WidthFactor + 1e-6)
             {
                 System.Guid? rowId = ReadRowIdentity(text, metadata.InstanceId);
                 if (rowId == expected.InternalId)

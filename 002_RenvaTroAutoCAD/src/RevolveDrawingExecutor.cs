@@ -164,7 +164,7 @@ internal static class RevolveDrawingExecutor
         using var outer=new A.Polyline(layout.OuterContour.Length);
         for(int i=0;i<layout.OuterContour.Length;i++)outer.AddVertexAt(i,new(layout.OuterContour[i].X,layout.OuterContour[i].Y),layout.OuterBulges?[i]??0,0,0);
         outer.Closed=true;
-        var outerId=Add(outer,"");
+        var outerId=Add(outer,"1轮廓实线层");
         contourIds.Add(outerId);
         foreach(var line in layout.Lines)
         {

@@ -23,15 +23,6 @@ public enum DrawingTaskStatus
     Draft,
     Completed = Succeeded,
     Stopped = Cancelled,
-    Running = Drawing,
-    Executed = Succeeded,
-    WaitingForInput = NeedsInput,
-    WaitingForUser = NeedsInput,
-    Attention = NeedsInput,
-    AwaitingConfirmation = NeedsConfirmation,
-    Uncertain = Unknown,
-    OutcomeUnknown = Unknown,
-    NeedsReview = Unknown,
 }
 
 /// <summary>Buttons a task card offers for its current status.</summary>

@@ -33,7 +33,4 @@ public enum WorkflowStageState
     Completed,
     Unknown,
     Cancelled,
-    Attention = NeedsInput,
-    Uncertain = Unknown,
-    Paused = Blocked,
 }

@@ -56,11 +56,4 @@ public enum WorkflowState
     Unknown,
     Expired,
     ChangesPending,
-    Pending = Ready,
-    NeedsAttention = NeedsInput,
-    Failed = Blocked,
-    Paused = Partial,
-    Cancelled = Stopped,
-    Uncertain = Unknown,
-    Succeeded = Completed,
 }

@@ -32,7 +32,8 @@ public sealed class PluginHost : IAsyncLifetime
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "renvatro-plugin-" + Guid.NewGuid().ToString("N"));
     private readonly StringWriter _log = new();
     private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private TextWriter _console = Console.Out;
+    private readonly TextWriter _console = Console.Out;
+    private string? _usersToken;
     private TextWriter _writer = null!;
     private WebApplication _services = null!;
     private HttpClient _http = null!;
@@ -46,8 +47,9 @@ public sealed class PluginHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        // LocalApplicationData on this platform; the real user's store stays untouched.
+        // LocalApplicationData here; Windows ignores it, so a user's own sign-in is put back at the end.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder);
+        _usersToken = await new WindowsCredentialStore().ReadAsync();
         _services = StandInServices.Create(["--urls", "http://127.0.0.1:0"]);
         await _services.StartAsync();
         Environment.SetEnvironmentVariable("RENVATRO_ACCOUNT_URL", _services.Urls.First());
@@ -94,6 +96,8 @@ public sealed class PluginHost : IAsyncLifetime
         ToolClient.WriteContextAuthorized = null;
         Console.SetOut(_console);
         _account.Dispose();
+        if (_usersToken is null) await new WindowsCredentialStore().ClearAsync();
+        else await new WindowsCredentialStore().WriteAsync(_usersToken);
         _http.Dispose();
         await _services.DisposeAsync();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
@@ -174,7 +178,7 @@ public sealed class PluginHost : IAsyncLifetime
         });
         await OnCad(() => { document.SendStringToExecute(text + " ", true, false, false); return 0; });
         await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        return await OnCad(() =>
+        var printed = await OnCad(() =>
         {
             document.CommandEnded -= End;
             document.CommandCancelled -= End;
@@ -182,6 +186,9 @@ public sealed class PluginHost : IAsyncLifetime
             Editor.TypedInput.Clear();
             lock (_writer) return _log.GetStringBuilder().ToString(start, _log.GetStringBuilder().Length - start);
         });
+        // A finished command leaves the plug-in busy until its next capture, as the desktop sees it.
+        Status = await ReadyStatus(null);
+        return printed;
     }
 
     /// <summary>Sets the user's pickfirst selection, as a click in the drawing would.</summary>

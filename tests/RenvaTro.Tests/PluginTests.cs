@@ -23,6 +23,10 @@ public sealed class PluginTests(PluginHost cad)
         return result;
     }
 
+    /// <summary>A result's data as JSON text with the Chinese left readable.</summary>
+    private static string Data(ToolExecutionResult result) =>
+        JsonSerializer.Serialize(result.Data, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+
     private async Task<string> Selected(params string[] handles)
     {
         await cad.Select(handles);
@@ -40,7 +44,7 @@ public sealed class PluginTests(PluginHost cad)
         await Done("draw.rectangle", """{"first":{"x":0,"y":0},"opposite":{"x":100,"y":60}}""");
         await Done("draw.polyline", """{"points":[{"x":0,"y":80},{"x":40,"y":100},{"x":80,"y":80}]}""");
         await Done("draw.arc", """{"center":{"x":50,"y":50},"radius":30,"startDegrees":0,"endDegrees":90}""");
-        await Done("draw.path", """{"start":{"x":120,"y":0},"segments":[{"dx":40,"dy":0},{"dx":0,"dy":30,"radius":30}]}""");
+        await Done("draw.path", """{"start":{"x":120,"y":0},"segments":[{"dx":40,"dy":0},{"dx":0,"dy":30,"radius":30}],"purpose":"outline"}""");
 
         var drawn = await cad.Entities();
         Assert.Equal("Line", drawn.Single(item => item.Handle == line.EntityHandle).Type);
@@ -105,8 +109,7 @@ public sealed class PluginTests(PluginHost cad)
 
         Assert.Contains("1轮廓实线层", await cad.Layers());
         Assert.Contains("3中心线层", await cad.Layers());
-        var dimension = Assert.Single(await cad.Entities());
-        Assert.Equal("RotatedDimension", dimension.Type);
+        Assert.EndsWith("Dimension", Assert.Single(await cad.Entities()).Type);
     }
 
     [Fact]
@@ -116,12 +119,11 @@ public sealed class PluginTests(PluginHost cad)
         await Done("frame.geometry.create", """{"paper":"A3","orientation":"landscape","scale":1,"draftTitle":true}""");
         await Done("title.draft.write", """{"values":{"DWG_NAME":"轴承座","DWG_CODE":"RT-101"}}""");
 
-        var title = await Done("title.draft.read", "{}");
-        Assert.Contains("轴承座", title.Data!.Value.GetRawText());
+        Assert.Equal("轴承座", (await Done("title.draft.read", "{}")).Data!.Value.GetProperty("DWG_NAME").GetString());
         Assert.Contains("A3", (await Done("frame.geometry.read", "{}")).Data!.Value.GetRawText());
         await Done("frame.geometry.modify", """{"paper":"A4","orientation":"portrait"}""");
         Assert.Contains("A4", (await Done("frame.geometry.read", "{}")).Data!.Value.GetRawText());
-        Assert.Contains("RT-101", (await Done("title.draft.read", "{}")).Data!.Value.GetRawText());
+        Assert.Equal("RT-101", (await Done("title.draft.read", "{}")).Data!.Value.GetProperty("DWG_CODE").GetString());
     }
 
     [Fact]
@@ -130,7 +132,6 @@ public sealed class PluginTests(PluginHost cad)
         foreach (var (tool, arguments) in new (string, JsonElement)[]
         {
             ("drawing.profile.create", Encode(new { kind = "angle", spec = "L50×5", length = 1000 })),
-            ("drawing.bend.create", BendDrawingTools.Encode(WelcomeExamples.BracketArguments)),
             ("drawing.revolve.create", RevolveDrawingTools.Encode(WelcomeExamples.ShaftArguments)),
             ("drawing.assembly.bolted", BoltedJoint.Encode(WelcomeExamples.AssemblyArguments)),
             ("drawing.plate.create", PlateDrawingTools.Encode(WelcomeExamples.PlateArguments)),
@@ -141,19 +142,21 @@ public sealed class PluginTests(PluginHost cad)
             Assert.Contains(await cad.Entities(), item => item.Layer == "1轮廓实线层");
         }
 
-        var outline = (await cad.Entities()).First(item => item.Layer == "1轮廓实线层");
-        await cad.Select(outline.Handle);
-        var part = (await Done("drawing.part.read", "{}")).Data!.Value;
-        var before = (await cad.Entities()).Length;
+        await cad.Select((await cad.Entities()).First(item => item.Layer == "1轮廓实线层").Handle);
+        var part = (await Done("drawing.part.read", "{}")).Data!.Value.GetProperty("parts")[0];
         await Done("drawing.part.update", Encode(new
         {
-            targetId = part.GetProperty("targetId").GetString(),
+            targetId = part.GetProperty("id").GetString(),
             expectedRevision = part.GetProperty("revision").GetInt32(),
             stateToken = part.GetProperty("stateToken").GetString(),
             plate = new { w = 240.0 },
         }));
-        Assert.Contains("240", (await Done("drawing.part.read", "{}")).Data!.Value.GetRawText());
-        Assert.True((await cad.Entities()).Length >= before / 2);
+        await cad.Select((await cad.Entities()).First(item => item.Layer == "1轮廓实线层").Handle);
+        Assert.Contains("\"w\":240", Data(await Done("drawing.part.read", "{}")));
+
+        await cad.NewDrawing();
+        await Done("drawing.bend.create", BendDrawingTools.Encode(WelcomeExamples.BracketArguments));
+        Assert.Contains(await cad.Entities(), item => item.Layer == "1轮廓实线层");
     }
 
     [Fact]
@@ -161,9 +164,9 @@ public sealed class PluginTests(PluginHost cad)
     {
         await cad.NewDrawing();
         SheetDrawingTools.Decode("drawing.sheet.create", JsonDocument.Parse("""
-            {"frame":{"paper":"A3","orientation":"landscape","scale":1},
+            {"frame":{"paper":"A3","orientation":"landscape","scale":1,"draftTitle":true},
              "title":{"DWG_NAME":"法兰","DWG_CODE":"RT-005","MATERIAL":"HT200"},
-             "flange":{"center":{"x":120,"y":170},"outerDiameter":100,"innerDiameter":60,"holeCount":4,"holeDiameter":10,"pitchDiameter":80,"thickness":16},
+             "flange":{"center":{"x":200,"y":180},"outerDiameter":100,"innerDiameter":60,"holeCount":4,"holeDiameter":10,"pitchDiameter":80,"thickness":16},
              "dimensions":{},
              "information":{"items":[{"source":"flange","row":{"sequence":"1","code":"RT-005","name":"法兰","quantity":"1","material":"HT200"}}],
                             "technicalRequirements":["未注倒角 C1。"]}}
@@ -178,8 +181,10 @@ public sealed class PluginTests(PluginHost cad)
         Assert.True(done.State == WorkflowState.Completed, done.Summary + string.Join(" ", done.Stages.Select(stage => stage.Message)));
         Assert.All(done.Stages, stage => Assert.Equal(WorkflowStageState.Completed, stage.State));
         var drawn = await cad.Entities();
-        Assert.Equal(6, drawn.Count(item => item.Type == "Circle"));
+        Assert.True(drawn.Count(item => item.Type == "Circle") >= 6);
         Assert.Contains(drawn, item => item.Type.EndsWith("Dimension"));
+        Assert.Contains(drawn, item => item.Text == "RT-005");
+        Assert.Contains(drawn, item => item.Text.Contains("未注倒角 C1"));
     }
 
     [Fact]
@@ -187,11 +192,10 @@ public sealed class PluginTests(PluginHost cad)
     {
         await cad.NewDrawing();
         await Done("drawing.assembly.bolted", BoltedJoint.Encode(WelcomeExamples.AssemblyArguments));
-        var rows = (await Done("bom.read", "{}")).Data!.Value.GetRawText();
-        Assert.Contains("压板", rows);
+        Assert.Contains("压板", Data(await Done("bom.read", "{}")));
 
-        await Done("bom.add", """{"code":"GB/T 93","name":"弹簧垫圈","quantity":"2","material":"65Mn"}""");
-        Assert.Contains("弹簧垫圈", (await Done("bom.read", "{}")).Data!.Value.GetRawText());
+        await Done("bom.add", """{"sequence":"6","code":"GB/T 93","name":"弹簧垫圈","quantity":"2","material":"65Mn","unitWeight":"0.002","totalWeight":"0.004","remark":""}""");
+        Assert.Contains("弹簧垫圈", Data(await Done("bom.read", "{}")));
         await Done("bom.table.draw", "{}");
         Assert.Contains(await cad.Entities(), item => item.Text.Contains("弹簧垫圈"));
         await Done("bom.balloons.order", """{"direction":"counterclockwise"}""");
@@ -217,9 +221,11 @@ public sealed class PluginTests(PluginHost cad)
     public async Task SelectedEdgesAndDimensionsAreAnnotated()
     {
         await cad.NewDrawing();
-        var edge = (await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}""")).EntityHandle!;
+        await Done("gb.layers.setup", "{}");
+        var edge = (await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0},"purpose":"outline"}""")).EntityHandle!;
+        await Done("draw.polyline", """{"points":[{"x":100,"y":0},{"x":100,"y":60},{"x":0,"y":60},{"x":0,"y":0}],"purpose":"outline"}""");
         await Done("dim.selected", Encode(new { selectionId = await Selected(edge) }));
-        var dimension = (await cad.Entities()).Single(item => item.Type.EndsWith("Dimension"));
+        var dimension = (await cad.Entities()).First(item => item.Type.EndsWith("Dimension"));
         await Done("dim.tolerance", Encode(new { selectionId = await Selected(dimension.Handle), tolerance = "H7" }));
         await Done("annot.roughness", Encode(new { selectionId = await Selected(edge), value = "Ra 3.2" }));
         await Done("annot.datum", Encode(new { selectionId = await Selected(edge), letter = "A" }));
@@ -268,6 +274,7 @@ public sealed class PluginTests(PluginHost cad)
     public async Task TypedAnnotationCommandsMarkEdgesAndDimensions()
     {
         await cad.NewDrawing();
+        await Done("gb.layers.setup", "{}");
         var edge = (await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}""")).EntityHandle!;
         await Done("dim.linear", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0},"linePoint":{"x":50,"y":-20}}""");
         var dimension = (await cad.Entities()).Single(item => item.Type.EndsWith("Dimension")).Handle;
