@@ -5,7 +5,8 @@
  * any BOM table, or at a picked top-left point when there is no such frame; the scale comes from
  * that frame. The dialog runs with no transaction open, and the note is written and marked in one
  * transaction afterwards. The TechDialog constructor lays out the searchable favourites tree, the
- * numbered text box with symbol buttons, and the height, save, delete, OK and cancel controls.
+ * numbered text box with the common-set strip and symbol buttons over it, and the height, save,
+ * delete, OK and cancel controls.
  */
 using System;
 using System.Drawing;
@@ -144,6 +145,9 @@ public static partial class TechNoteCommands
             // Docking fills in reverse add order: the text box takes what the others leave.
             Controls.Add(_content);
             Controls.Add(symbols);
+            // Named groups of items over the symbols: a click replaces the list, the menu can append.
+            Controls.Add(new CommonSetStrip<string>("技术要求", CommonContent.LoadTechSets, CommonContent.Save,
+                CurrentItems, SetItems, "替换当前技术要求", "接在后面", false, CommonSets.ExportTech, CommonSets.ImportTech));
             Controls.Add(footer);
             Controls.Add(left);
 

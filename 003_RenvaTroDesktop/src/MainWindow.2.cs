@@ -255,10 +255,10 @@ public partial class MainWindow : Window
             }
             finally
             {
-                // Always ends the follow session, passing whether the run ended Cancelled, even
-                // when RunAsync throws.
+                // Always ends the follow session, passing whether the run completed, even when
+                // RunAsync throws.
                 await EndViewFollowAsync(plan,
-                    runner.Snapshot.State == WorkflowState.Stopped);
+                    runner.Snapshot.State == WorkflowState.Completed);
             }
         }
         finally
@@ -375,13 +375,14 @@ public partial class MainWindow : Window
     private void InitializeTray()
     {
         // The restart server asks whether exit may proceed. When refused while no window or mini
-        // bar is visible, the assistant is restored so the busy task is in view.
-        _restartServer = new AssistantRestartServer(() =>
+        // bar is visible, the assistant is restored so the busy task is in view. Its pipe loop
+        // runs off the UI thread, so both calls go through the dispatcher.
+        _restartServer = new AssistantRestartServer(() => Dispatcher.Invoke(() =>
         {
             var accepted = CanExitAssistant;
             if (!accepted && !IsVisible && _miniBar?.IsVisible != true) RestoreAssistant();
             return accepted;
-        }, ExitFromTray);
+        }), () => Dispatcher.Invoke(ExitFromTray));
         _restartServer.Start();
         try
         {

@@ -139,9 +139,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Mini-bar entry points are async void wrappers; both pass true as the last argument to
-    /// FrameControlAsync.
+    /// FrameControlAsync. frame_fit takes "on" (fit now); the follow tool refuses it without one.
     /// </summary>
-    internal async void FitFrameFromMiniBar() { await FrameControlAsync("frame_fit", null, true); }
+    internal async void FitFrameFromMiniBar() { await FrameControlAsync("frame_fit", "on", true); }
 
     internal async void SetAutoFrameFromMiniBar(bool enabled)
     {

@@ -70,7 +70,7 @@ public partial class MainWindow
                 shown.Current == OnboardingStep.SignIn, shown.SignedIn ? "账号" : "登录",
                 () => OpenAccountClicked(this, new RoutedEventArgs()));
             AddStep(2, "连接 AutoCAD 2026", "打开 AutoCAD 2026 并新建一张图纸，助手会自动连接并核验插件。", shown.CadReady,
-                shown.Current == OnboardingStep.ConnectCad, "查看 CAD 状态", () => ToggleConnectionPanelClicked(this, new RoutedEventArgs()));
+                shown.Current == OnboardingStep.ConnectCad, "查看 CAD 状态", () => ToggleConnectionPanelClicked(CadStatusButton, new RoutedEventArgs()));
             AddStep(3, "画出第一张图",
                 "点“试试示例”填入一句话“设计一根减速器输出轴……”，再点“发送”：程序按国标规则算出各段尺寸、公差、键槽和技术要求，画出带图框和标题栏的零件图；不调用大模型。",
                 shown.FirstDrawingDone, shown.Current == OnboardingStep.FirstDrawing, "试试示例", TryOnboardingExample);

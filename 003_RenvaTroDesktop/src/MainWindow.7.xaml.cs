@@ -174,13 +174,15 @@ public partial class MainWindow : Window
                 {
                     item.Tag = familyId;
                     item.Cursor = Cursors.Hand;
+                    // Selected before the handler is attached: setting IsSelected raises Selected,
+                    // which would rebuild the drawer again and again.
+                    if (familyId == _drawerFamilyId) item.IsSelected = true;
                     item.Selected += (_, _) =>
                     {
                         _drawerFamilyId = familyId;
                         _drawerEmptyCategory = null;
                         RefreshStandardDrawer();
                     };
-                    if (familyId == _drawerFamilyId) item.IsSelected = true;
                 }
                 else
                 {

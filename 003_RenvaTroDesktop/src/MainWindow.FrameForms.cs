@@ -151,6 +151,8 @@ public partial class MainWindow
                     draftTitle = title.IsChecked == true,
                     additional = additional.IsChecked == true
                 };
+                // Names the task on the task card and in the chat.
+                summary = $"{(existing is null ? "创建图框" : "修改图框")}：{selected} {(isLandscape ? "横向" : "竖向")} {DrawingScale.Text((double)drawingScale)}";
                 // Setting DialogResult closes the modal dialog and makes ShowDialog return true.
                 dialog.DialogResult = true;
             }

@@ -278,6 +278,20 @@ public partial class MainWindow
             return;
         }
         var answer = _conversation.Snapshot.State == PlanningTaskState.Blocked;
+        if (!answer)
+        {
+            // A new task refreshes the account first, so the decision and its reason follow the
+            // current state; a denial sends nothing.
+            PlanningAccess access;
+            try { access = await _account.VerifyPlanningAccessAsync(_lifetime.Token); }
+            catch (OperationCanceledException) { return; }
+            if (_closed || _planning || _executing) return;
+            if (!access.Allowed)
+            {
+                PlanPreview.Text = access.Message;
+                return;
+            }
+        }
         _planning = true;
         PreparePlanButton.IsEnabled = false;
         CancelCloudTaskButton.IsEnabled = true;

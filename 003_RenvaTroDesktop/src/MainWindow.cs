@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         // pending-refresh marker. AuthenticationExpired shows an expired notice, and every other
         // state shows a login prompt. The ! operator assumes Identity is set whenever CanWrite is
         // true. Example: state Checking, CanWrite true, username "a", quota 12 gives "a · 12 次".
-        AccountButton.Content = snapshot.State == AccountState.Unavailable
+        AccountButton.Content = snapshot.State is AccountState.Ready or AccountState.Unavailable
             ? snapshot.CanWrite
                 ? $"{snapshot.Identity!.Username} · {snapshot.Identity.QuotaRemaining} 次"
                 : "账号待核验"

@@ -107,7 +107,11 @@ internal sealed class MiniBarWindow : Window
         root.Children.Add(_card);
         Content = root;
         _dismiss.Tick += (_, _) => { _dismiss.Stop(); _card.Visibility = Visibility.Collapsed; };
-        IsVisibleChanged += (_, _) => { if (IsVisible && !_placed) PlaceAtBottom(); };
+        IsVisibleChanged += (_, _) =>
+        {
+            if (IsVisible) _autoFrame.IsChecked = _owner.AutoFrameEnabled;
+            if (IsVisible && !_placed) PlaceAtBottom();
+        };
     }
 
     /// <summary>The work area of the monitor the window is on, in WPF units.</summary>
@@ -152,6 +156,8 @@ internal sealed class MiniBarWindow : Window
     internal void ShowResult(string text, string title, bool canUndo = false)
     {
         _dismiss.Stop();
+        // A frame result may have switched automatic framing, or refused the switch.
+        _autoFrame.IsChecked = _owner.AutoFrameEnabled;
         _title.Text = title;
         _summary.Text = text;
         _steps.Text = "";

@@ -277,7 +277,7 @@ public static class BendLayouts
         var roundNotes = rounds.ToList(); var xs=new List<double>(); var ys=new List<double>();
         // Only the first point drawn for each hole gets a diameter note. It carries the count
         // N×Rows when that exceeds 1 (N=2 and Rows=2 give "4×<>"), with the leader at 45°.
-        var flatHoles=holes.Where(h=>h.Row==0);
+        var flatHoles=holes;
         foreach (var h in flatHoles)
         {
             bool needsRound = h.Row==0;

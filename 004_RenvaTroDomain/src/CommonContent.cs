@@ -1,6 +1,7 @@
 /*
  * Keeps the user's common content on this computer and edits it: saved title-block presets,
- * favourite technical-requirement items, favourite parts-list parts and named parts-list sets.
+ * favourite technical-requirement items and named groups of them, favourite parts-list parts and
+ * named parts-list sets.
  * Each kind is one JSON file under the per-user application data folder, shared by the desktop
  * and the CAD plug-in. Load returns the factory content when the file is missing and throws
  * IOException (InvalidDataException) or JsonException when it is unreadable, so callers can say
@@ -36,6 +37,7 @@ public static class CommonContent
     private static string TechItemsPath => Path.Combine(Folder, "tech-items.json");
     private static string PartsPath => Path.Combine(Folder, "bom-parts.json");
     private static string BomSetsPath => Path.Combine(Folder, "bom-sets.json");
+    private static string TechSetsPath => Path.Combine(Folder, "tech-sets.json");
 
     // ════ 存取 ════
 
@@ -72,10 +74,19 @@ public static class CommonContent
         return document;
     }
 
+    /// <summary>Named groups of technical-requirement items, for the TechDialog's common-set strip.</summary>
+    public static NamedSetDocument<string> LoadTechSets()
+    {
+        var document = Load<NamedSetDocument<string>>(TechSetsPath) ?? CommonSets.Empty<string>();
+        if (!CommonSets.Valid(document)) throw new InvalidDataException("常用技术要求组文件版本或内容无效。");
+        return document;
+    }
+
     public static void Save(TitlePresetDocument document) => Write(TitlesPath, document);
     public static void Save(TechItemDocument document) => Write(TechItemsPath, document);
     public static void Save(BomPartDocument document) => Write(PartsPath, document);
     public static void Save(NamedSetDocument<BomPartPreset> document) => Write(BomSetsPath, document);
+    public static void Save(NamedSetDocument<string> document) => Write(TechSetsPath, document);
 
     /// <summary>Null when the file does not exist yet.</summary>
     private static T? Load<T>(string path) where T : class =>

@@ -4,7 +4,8 @@
  * requests; it reports progress as (completed, total, step name), awaits afterStep after each
  * success, and stops at the first failure without retrying anything. Failure codes are turned into
  * the ones TaskFeedback understands: a changed session or document gives plan_context_changed and
- * a tool the plug-in lacks gives plugin_update_required; an unknown outcome keeps its code.
+ * a tool the plug-in lacks gives plugin_update_required; an unknown outcome keeps its code. The
+ * awaits keep the caller's context, because the desktop's progress and afterStep update its window.
  */
 using RenvaTro.Contracts;
 using RenvaTro.Domain;
@@ -40,7 +41,7 @@ public sealed class ToolPlanRunner
                 return Stopped(index, "plan_cancelled", "已停止，后续步骤未发送。");
             progress?.Invoke(index, total, name);
             var result = await _client.ExecuteAsync(plan.ProcessId, new ToolInvocation(1, Guid.NewGuid().ToString("N"),
-                step.ToolId, plan.SessionId, plan.DocumentId, step.Arguments), cancellationToken).ConfigureAwait(false);
+                step.ToolId, plan.SessionId, plan.DocumentId, step.Arguments), cancellationToken);
             if (!result.Success)
             {
                 var code = result.ErrorCode switch
@@ -53,7 +54,7 @@ public sealed class ToolPlanRunner
             }
             if (result.Message.Length > 0) messages.Add(result.Message);
             last = result;
-            if (afterStep is not null) await afterStep(index + 1, result).ConfigureAwait(false);
+            if (afterStep is not null) await afterStep(index + 1, result);
         }
         progress?.Invoke(total, total, name);
         return ToolExecutionResult.Completed(string.Join("\n", messages), last?.EntityHandle, last?.Data);

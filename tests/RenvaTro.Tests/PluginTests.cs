@@ -163,7 +163,7 @@ public sealed class PluginTests(PluginHost cad)
     public async Task FlangeSheetRunsStageByStageOnReceipts()
     {
         await cad.NewDrawing();
-        SheetDrawingTools.Decode("drawing.sheet.create", JsonDocument.Parse("""
+        var decoded = SheetDrawingTools.Decode("drawing.sheet.create", JsonDocument.Parse("""
             {"frame":{"paper":"A3","orientation":"landscape","scale":1,"draftTitle":true},
              "title":{"DWG_NAME":"法兰","DWG_CODE":"RT-005","MATERIAL":"HT200"},
              "flange":{"center":{"x":200,"y":180},"outerDiameter":100,"innerDiameter":60,"holeCount":4,"holeDiameter":10,"pitchDiameter":80,"thickness":16},
@@ -171,6 +171,7 @@ public sealed class PluginTests(PluginHost cad)
              "information":{"items":[{"source":"flange","row":{"sequence":"1","code":"RT-005","name":"法兰","quantity":"1","material":"HT200"}}],
                             "technicalRequirements":["未注倒角 C1。"]}}
             """).RootElement, out var sheet, out _);
+        Assert.True(decoded.Valid, decoded.Message);
         var target = new WorkflowTarget(cad.Status.ProcessId, cad.Status.SessionId, cad.Status.Document!.Id);
         var runner = new WorkflowRunner(SheetWorkflowExecutor.Create(target, sheet!, "法兰零件图"), new SheetWorkflowExecutor(sheet!,
             (_, token) => new StatusClient().ReadAsync(target.ProcessId, target.SessionId, token),
@@ -199,7 +200,7 @@ public sealed class PluginTests(PluginHost cad)
         await Done("bom.table.draw", "{}");
         Assert.Contains(await cad.Entities(), item => item.Text.Contains("弹簧垫圈"));
         await Done("bom.balloons.order", """{"direction":"counterclockwise"}""");
-        Assert.True((await Done("bom.consistency.check", "{}")).Success);
+        Assert.True((await Done("bom.consistency.check", "{}")).Data!.Value.GetProperty("IsConsistent").GetBoolean());
     }
 
     [Fact]
@@ -207,14 +208,13 @@ public sealed class PluginTests(PluginHost cad)
     {
         await cad.NewDrawing();
         await Done("standard.builtin.insert", """{"id":"hex-bolt-m12x60-v1","x":100,"y":100}""");
-        var single = (await cad.Entities()).Length;
-        Assert.True(single > 0);
+        Assert.Single(await cad.Entities(), item => item.Type == "BlockReference");
         await Done("standard.builtin.row", """
             {"items":[{"id":"hex-bolt-m10x60-v1","count":2}],
              "region":{"left":0,"bottom":-200,"right":400,"top":200},
              "anchor":{"left":60,"bottom":40,"right":140,"top":160}}
             """);
-        Assert.True((await cad.Entities()).Length > single);
+        Assert.Equal(3, (await cad.Entities()).Count(item => item.Type == "BlockReference"));
     }
 
     [Fact]
@@ -233,7 +233,8 @@ public sealed class PluginTests(PluginHost cad)
 
         var drawn = await cad.Entities();
         Assert.Contains("H7", drawn.Single(item => item.Handle == dimension.Handle).Text);
-        Assert.True(drawn.Length > 5);
+        Assert.Equal(2, drawn.Count(item => item.Type == "MLeader"));
+        Assert.Contains(drawn, item => item.Type == "FeatureControlFrame");
     }
 
     [Fact]
@@ -279,17 +280,14 @@ public sealed class PluginTests(PluginHost cad)
         await Done("dim.linear", """{"start":{"x":0,"y":0},"end":{"x":100,"y":0},"linePoint":{"x":50,"y":-20}}""");
         var dimension = (await cad.Entities()).Single(item => item.Type.EndsWith("Dimension")).Handle;
 
-        var count = (await cad.Entities()).Length;
-        await cad.Command("CCD", "30,0", "20,20", "3.2");
-        Assert.True((await cad.Entities()).Length > count);
+        Assert.Contains("已标注 Ra 3.2", await cad.Command("CCD", "30,0", "20,20", "3.2"));
+        Assert.Single(await cad.Entities(), item => item.Type == "MLeader");
         await cad.Command("CADTOL", dimension, "H7", "");
         Assert.Contains("H7", (await cad.Entities()).Single(item => item.Handle == dimension).Text);
-        count = (await cad.Entities()).Length;
-        await cad.Command("JZ", edge, "60,15", "A");
-        Assert.True((await cad.Entities()).Length > count);
-        count = (await cad.Entities()).Length;
+        Assert.Contains("已标注基准 A", await cad.Command("JZ", edge, "60,15", "A"));
+        Assert.Equal(2, (await cad.Entities()).Count(item => item.Type == "MLeader"));
         await cad.Command("CADGTOL", edge, "平行度 0.02 A", "70,25");
-        Assert.True((await cad.Entities()).Length > count);
+        Assert.Contains(await cad.Entities(), item => item.Type == "FeatureControlFrame");
     }
 
     [Fact]
@@ -297,8 +295,10 @@ public sealed class PluginTests(PluginHost cad)
     {
         await cad.NewDrawing();
         await Done("drawing.assembly.bolted", BoltedJoint.Encode(WelcomeExamples.AssemblyArguments));
-        var output = await cad.Command("CadOrderBalloons", "A") + await cad.Command("CadSyncBalloonSeq");
-        Assert.DoesNotContain("出错", output);
-        Assert.True((await Done("bom.consistency.check", "{}")).Success);
+        var before = Data(await Done("bom.read", "{}"));
+        Assert.Contains("按逆时针重新编号", await cad.Command("CadOrderBalloons", "A"));
+        Assert.NotEqual(before, Data(await Done("bom.read", "{}")));
+        Assert.Contains("匹配 5", await cad.Command("CadSyncBalloonSeq"));
+        Assert.True((await Done("bom.consistency.check", "{}")).Data!.Value.GetProperty("IsConsistent").GetBoolean());
     }
 }

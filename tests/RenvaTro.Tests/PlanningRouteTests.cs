@@ -1,0 +1,86 @@
+/*
+ * The planning routes as the desktop reaches them: a PlanningConversationSession with the
+ * desktop's account gate, started on the plug-in's status (PluginHost) with the signed-in
+ * account's cloud provider pointed at the planner stand-in (stubs/Services, the host's own
+ * instance). A shaft sentence goes to the local designer and its plan is drawn, a planner reply
+ * typed as the task comes back through the cloud link, and a sentence no designer reads is asked
+ * about.
+ */
+using RenvaTro.Contracts;
+using RenvaTro.Domain;
+using RenvaTro.Transport;
+using Xunit;
+
+namespace RenvaTro.Tests;
+
+[Collection("plug-in")]
+public sealed class PlanningRouteTests(PluginHost cad) : IAsyncLifetime
+{
+    private HttpClient _http = null!;
+    private AccountSession _account = null!;
+
+    /// <summary>The desktop's AccountPlanningAccessGate: the cloud only while the account may use AI.</summary>
+    private sealed class AccountGate(AccountSession account) : IPlanningAccessGate
+    {
+        public PlanningAccess Authorize() => account.Snapshot.CanUseAi ? PlanningAccess.Permit() : PlanningAccess.Deny("账号未登录。");
+        public string? SessionIdentity => $"{account.Snapshot.Generation}:{account.Snapshot.Identity?.UserId}";
+    }
+
+    public async Task InitializeAsync()
+    {
+        var services = Environment.GetEnvironmentVariable("RENVATRO_ACCOUNT_URL")!;
+        Environment.SetEnvironmentVariable("RENVATRO_PLANNING_URL", services);
+        _http = new HttpClient { BaseAddress = new Uri(services), Timeout = TimeSpan.FromSeconds(8) };
+        _account = new AccountSession(new GalmeniaClient(_http), new WindowsCredentialStore(Path.Combine(cad.Folder, "planning.token")));
+        await _account.RegisterAsync("赵工", $"zhao{Guid.NewGuid():N}@example.cn", "secret1");
+    }
+
+    public Task DisposeAsync()
+    {
+        _account.Dispose();
+        _http.Dispose();
+        Environment.SetEnvironmentVariable("RENVATRO_PLANNING_URL", null);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Starts a task as PrepareNaturalLanguageAsync does.</summary>
+    private async Task<(PlanningConversationSession, PlanningTaskSnapshot)> Start(string text)
+    {
+        await cad.NewDrawing();
+        var session = new PlanningConversationSession(remoteAccess: new AccountGate(_account));
+        return (session, await session.StartAsync(cad.Status, text, _account.CreatePlanningProvider(_http)));
+    }
+
+    [Fact]
+    public async Task ShaftSentenceIsDesignedLocallyAndDrawn()
+    {
+        var (session, snapshot) = await Start(WelcomeExamples.Items[0].Prompt);
+        Assert.True(snapshot.State == PlanningTaskState.Ready, snapshot.ErrorCode + " " + snapshot.Message);
+        Assert.Equal("drawing.revolve.create", snapshot.Plan!.Step.ToolId);
+        Assert.Equal(0, session.RemoteDispatchCount);
+
+        var result = await session.ExecuteAsync();
+        Assert.True(result.Success, result.ErrorCode + " " + result.Message);
+        Assert.Equal(PlanningTaskState.Completed, session.Snapshot.State);
+        Assert.Contains(await cad.Entities(), item => item.Layer == "1轮廓实线层");
+    }
+
+    [Fact]
+    public async Task PlannerReplyComesBackThroughTheCloudLink()
+    {
+        var (session, snapshot) = await Start("""
+            {"kind":"plan","message":"画一条直线。","plan":{"steps":[{"toolId":"draw.line","arguments":{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}}]}}
+            """);
+        Assert.True(snapshot.State == PlanningTaskState.Ready, snapshot.ErrorCode + " " + snapshot.Message);
+        Assert.Equal("draw.line", snapshot.Plan!.Step.ToolId);
+        Assert.True(session.RemoteDispatchCount > 0);
+    }
+
+    [Fact]
+    public async Task SentenceNoDesignerReadsIsAskedAbout()
+    {
+        var (_, snapshot) = await Start("帮我把这张图弄得好看一点");
+        Assert.Equal(PlanningTaskState.Blocked, snapshot.State);
+        Assert.Contains("规划服务替身读不懂这句话", snapshot.Message);
+    }
+}
