@@ -146,8 +146,8 @@ public static class AutoFrameFollow
     {
         /// <summary>
         /// Built fresh on each read from the three lock fields. Prepare passes it to
-        /// AutoFrame.Decide, and compares it with no locks to decide whether a frame on an empty
-        /// drawing may be erased.
+        /// AutoFrame.Decide, and uses Locks.Any to decide whether a frame on an empty drawing may
+        /// be erased.
         /// </summary>
         internal FrameLocks Locks => new(Paper, Orientation, Scale);
     }
@@ -989,7 +989,7 @@ public static class AutoFrameFollow
         if (content is null)
         {
             // Nothing drawn: an automatic frame with no locks is removed; otherwise wait for drawing.
-            if (current is not null && !explicitRequest && state.Locks == new FrameLocks())
+            if (current is not null && !explicitRequest && !state.Locks.Any)
             {
                 return new Plan(state, current, frame, null, true, null, null);
             }

@@ -337,7 +337,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Runs a drawing.sheet.create plan as a staged workflow (frame, part, views, dimensions,
-    /// bolts), each stage verified before the next; the outcome maps to one tool result.
+    /// bolts), each stage verified before the next; the outcome maps to one tool result, with the
+    /// stopped and unknown codes the planning conversation reads.
     /// </summary>
     private async Task<ToolExecutionResult> ExecuteSheetWorkflowAsync(ToolPlan plan, CancellationToken cancellationToken)
     {
@@ -380,8 +381,8 @@ public partial class MainWindow
             ? ToolExecutionResult.Completed(snapshot.Summary)
             : ToolExecutionResult.Failed(snapshot.State switch
             {
-                WorkflowState.Stopped => "plan_cancelled",
-                WorkflowState.Unknown => "outcome_unknown",
+                WorkflowState.Stopped => "workflow_stopped",
+                WorkflowState.Unknown => "workflow_unknown",
                 _ => "workflow_incomplete",
             }, snapshot.Summary);
     }

@@ -143,11 +143,11 @@ public partial class MainWindow : Window
     }
     private void UpdateAccountButton(AccountSnapshot snapshot)
     {
-        // Unverified and Checking both show the username and remaining quota when the account can
-        // write, and a waiting message otherwise. Refreshing shows the username with a
-        // pending-refresh marker. AuthenticationExpired shows an expired notice, and every other
+        // Ready, Unavailable and Verifying show the username and remaining quota when the account
+        // can write, and a waiting message otherwise (the second Verifying branch is never reached).
+        // ExpiredOrDisabled shows an expired notice, and every other
         // state shows a login prompt. The ! operator assumes Identity is set whenever CanWrite is
-        // true. Example: state Checking, CanWrite true, username "a", quota 12 gives "a · 12 次".
+        // true. Example: state Ready, CanWrite true, username "a", quota 12 gives "a · 12 次".
         AccountButton.Content = snapshot.State is AccountState.Ready or AccountState.Unavailable
             ? snapshot.CanWrite
                 ? $"{snapshot.Identity!.Username} · {snapshot.Identity.QuotaRemaining} 次"
