@@ -141,6 +141,8 @@ public static class LeaderNoteCommands
         leader.ArrowSize = TextNote.ModelHeight(LeaderNote.ArrowSize(spec.End), scale);
         leader.EnableLanding = true;
         leader.EnableDogleg = true;
+        leader.DoglegLength = TextNote.ModelHeight(LeaderNote.Dogleg, scale);
+        leader.LandingGap = TextNote.ModelHeight(LeaderNote.TextGap, scale);
     }
 
     /// <summary>

@@ -374,6 +374,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private BlockConnectionType _connection;
         private ContentType _content = ContentType.MTextContent;
         private bool _dogleg = true, _landing = true;
+        private double _doglegLength = 2.5, _landingGap = 1;
         private LeaderType _lineType = LeaderType.StraightLeader;
         private Dictionary<string, string> _attributes = new Dictionary<string, string>();
         private Point3d _textLocation;
@@ -398,6 +399,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ContentType ContentType { get => _content; set => Set(ref _content, value); }
         public bool EnableDogleg { get => _dogleg; set => Set(ref _dogleg, value); }
         public bool EnableLanding { get => _landing; set => Set(ref _landing, value); }
+        public double DoglegLength { get => _doglegLength; set => Set(ref _doglegLength, value); }
+        public double LandingGap { get => _landingGap; set => Set(ref _landingGap, value); }
         public LeaderType LeaderLineType { get => _lineType; set => Set(ref _lineType, value); }
         public double Scale { get => _scale; set => Set(ref _scale, value); }
         public ObjectId MLeaderStyle { get => _style; set => Set(ref _style, value); }
