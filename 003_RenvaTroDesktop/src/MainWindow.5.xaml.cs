@@ -458,7 +458,7 @@ public partial class MainWindow
                 CompactTaskKind.Attention, "确认已过期", expiredReason, expiredReason, false, null, false, null, null, false, false, null, 0, 0, 0, false), true);
         }
         // Runs on every status update: execution is allowed only with a pending plan and the CAD
-        // readiness at ReadOnly.
+        // readiness at Ready.
         ExecutePlanButton.IsEnabled = _pendingPlan is not null && status.Readiness == CadReadiness.Ready;
     }
 
@@ -521,7 +521,7 @@ public partial class MainWindow
             // 等状态真正回来再核：读取中（切标签页等）也要防目标窗口换了后草案误写到新窗口
             var idle = Stopwatch.StartNew();
             // Polls every 100 ms for up to 3 s while a status exists whose readiness is not
-            // ReadOnly. A null status ends the wait at once and then fails the check below.
+            // Ready. A null status ends the wait at once and then fails the check below.
             while (!_closed && _status is { Readiness: not CadReadiness.Ready } && idle.Elapsed < TimeSpan.FromSeconds(3))
                 await Task.Delay(100);
             var current = _status;

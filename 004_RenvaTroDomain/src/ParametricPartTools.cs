@@ -113,9 +113,6 @@ public static class ParametricPartTools
     }
 
     /// <summary>
-    /// Without a notes list, the refit and repair notes are discarded.
-    /// </summary>
-    /// <summary>
     /// Reads drawing.part.update arguments: an object without repeated fields, the three identity
     /// values Apply compares, at most one kind of parameter patch, and at least one change. The
     /// values themselves are checked by Apply against the recorded part.
@@ -144,6 +141,9 @@ public static class ParametricPartTools
         }
     }
 
+    /// <summary>
+    /// Without a notes list, the refit and repair notes are discarded.
+    /// </summary>
     public static JsonElement Apply(ParametricPartSnapshot target, ParametricPartUpdate update) => Apply(target, update, null);
 
     /// <summary>

@@ -30,6 +30,5 @@ public enum PlanningTaskState
 /// <summary>Only Remote runs under the planning deadline; the desktop labels a local provider "开发模拟".</summary>
 public enum PlanningProviderMode
 {
-    Remote,
-    Simulation
+    Remote
 }

@@ -20,7 +20,6 @@ namespace RenvaTro.Domain;
 /// </summary>
 public static partial class PlateDrawingTools
 {
-    public const string Id = "drawing.plate.create";
     /// <summary>Upper limits shared by Validate and the notes of PartRepair.</summary>
     public const double MaxSize = 100000;
     public const int MaxHoles = 256;

@@ -244,7 +244,7 @@ public static class ShaftDesignRules
             7 => Step(d, new[] { (10.0, 10), (18.0, 12), (30.0, 15), (50.0, 20), (120.0, 25), (250.0, 30) }, "GB/T 1184 圆跳动7级") / 1000d,
             _ => throw new ArgumentOutOfRangeException(nameof(grade)),
         };
-        // Both the runout and keyway-symmetry lookups set Assumed to true, which sets them apart
+        // Both the runout and keyway-symmetry lookups set Practice to true, which sets them apart
         // from the plain table values.
         return new RuleValue<double>(value, $"{Gb1184} 表B4 {grade}级（经验定级）", Practice: true);
     }

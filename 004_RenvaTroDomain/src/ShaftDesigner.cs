@@ -110,7 +110,7 @@ public static class ShaftDesigner
         Note("轴承位公差", bearingFit.Value, bearingFit.Source);
         Note("齿轮位配合", "H7/" + gearFit + (input.GearRemovable ? "（常拆）" : ""), "经验");
         // The bearing seat Ra uses the grade read from the chosen bearing fit, while the gear seat
-        // uses a fixed grade 6. Both pass roller: true, whereas the shaft extension below passes
+        // uses a fixed grade 6. Both pass ground: true, whereas the shaft extension below passes
         // false.
         var bearingRa = ShaftDesignRules.MatingRa(d, Grade(bearingFit.Value), ground: true);
         var gearRa = ShaftDesignRules.MatingRa(dg, 6, ground: true);

@@ -72,26 +72,6 @@ public sealed class ToolClient
             string.Concat(requestIdPrefix.Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + "-" + Guid.NewGuid().ToString("N"),
             toolId, sessionId, documentId, ExtendedDrawingTools.Encode(arguments)), cancellationToken);
 
-    /// <summary>
-    /// Runs a single step as a one-step plan would: started gets the request id before it is sent,
-    /// and progress reports 0/1 before and 1/1 after a success.
-    /// </summary>
-    public async Task<ToolExecutionResult> ExecuteAsync(int processId, string toolId, JsonElement arguments, string sessionId,
-        string documentId, Action<string> started, Action<int, int, string>? progress, CancellationToken cancellationToken = default)
-    {
-        var name = ToolCatalog.Definitions.FirstOrDefault(tool => tool.Id == toolId)?.Name ?? toolId;
-        var invocation = new ToolInvocation(1, Guid.NewGuid().ToString("N"), toolId, sessionId, documentId, arguments);
-        progress?.Invoke(0, 1, name);
-        started(invocation.RequestId);
-        var result = await ExecuteAsync(processId, invocation, cancellationToken).ConfigureAwait(false);
-        if (result.Success) progress?.Invoke(1, 1, name);
-        return result;
-    }
-
-    public Task<ToolExecutionResult> ExecutePlanAsync(ToolPlan plan, CancellationToken cancellationToken = default,
-        Action<int, int, string>? progress = null) =>
-        new ToolPlanRunner().ExecuteAsync(plan, cancellationToken, null, null, progress);
-
     public Task<ToolExecutionResult> DrawLineAsync(CadStatus target, DrawLineArguments arguments, CancellationToken cancellationToken = default) =>
         SendAsync(target, DrawLineTool.Id, DrawLineTool.Encode(arguments), cancellationToken);
 

@@ -19,10 +19,6 @@ public sealed record WorkflowEvent(
     string? Message,
     DateTimeOffset At);
 
-/// <summary>
-/// The desktop's names are aliases: a stage waiting for input needs attention, an unconfirmed one
-/// is uncertain, and a stage held behind a failure is paused.
-/// </summary>
 public enum WorkflowStageState
 {
     Pending,

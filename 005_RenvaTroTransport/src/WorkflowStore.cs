@@ -39,11 +39,6 @@ public interface IWorkflowExecutor
         => Task.FromResult(new WorkflowCheck(true, "", null));
 }
 
-/// <summary>
-/// The desktop's names are aliases of the runner's states: Pending is Ready, NeedsAttention is
-/// NeedsInput, Failed is Blocked, Paused is Partial (some outcomes done, the rest held),
-/// Cancelled is Stopped, Uncertain is Unknown and Succeeded is Completed.
-/// </summary>
 public enum WorkflowState
 {
     Ready,

@@ -111,32 +111,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form formToShow) =>
             formToShow.ShowDialog();
-
-        /// <summary>
-        /// Stand-in entry for the host program: a double click at a world point. As on screen, the
-        /// entity under it becomes the implied selection first (when PICKFIRST is on); after the
-        /// event the host's own editor for that entity is asked for (a BeginDoubleClick handler may
-        /// veto it through DocumentLockModeChanged; the stand-in has no such editor).
-        /// </summary>
-        public static void RaiseBeginDoubleClick(Point3d location)
-        {
-            var document = DocumentManager.MdiActiveDocument;
-            string native = null;
-            if (document is not null && Convert.ToInt32(Core.Application.GetSystemVariable("PICKFIRST")) == 1)
-            {
-                var id = document.Editor.Nearest(location, _ => true, out _);
-                document.Editor.SetImpliedSelection(id.IsNull ? Array.Empty<ObjectId>() : new[] { id });
-                native = id.IsNull ? null : id.GetObject(OpenMode.ForRead) switch
-                {
-                    BlockReference => "EATTEDIT",
-                    MText => "MTEDIT",
-                    DBText => "TEXTEDIT",
-                    _ => null,
-                };
-            }
-            BeginDoubleClick?.Invoke(null, new BeginDoubleClickEventArgs(location));
-            if (native is not null) document.SendStringToExecute(native + " ", false, false, false);
-        }
     }
 
     public sealed class PreferencesObject

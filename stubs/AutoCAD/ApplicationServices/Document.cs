@@ -18,12 +18,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public enum DocumentLockMode
     {
-        NotLocked = 0,
-        AutoWrite = 1,
-        ProtectedAutoWrite = 2,
         Read = 4,
-        Write = 8,
-        ExclusiveWrite = 16,
     }
 
     public sealed class DocumentLock : IDisposable

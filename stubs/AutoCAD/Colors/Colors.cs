@@ -17,7 +17,6 @@ namespace Autodesk.AutoCAD.Colors
         public short ColorIndex { get; }
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
 
         public static Color FromColorIndex(ColorMethod method, short index) => method switch
         {
@@ -43,12 +42,8 @@ namespace Autodesk.AutoCAD.Colors
         public TransparencyMethod TransparencyMethod { get; }
         public byte Alpha { get; }
         public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
-        public bool IsByBlock => TransparencyMethod == TransparencyMethod.ByBlock;
-        public bool IsByAlpha => TransparencyMethod == TransparencyMethod.ByAlpha;
         public bool Equals(Transparency o) => o.TransparencyMethod == TransparencyMethod && o.Alpha == Alpha;
         public override bool Equals(object obj) => obj is Transparency t && Equals(t);
         public override int GetHashCode() => HashCode.Combine(TransparencyMethod, Alpha);
-        public static bool operator ==(Transparency a, Transparency b) => a.Equals(b);
-        public static bool operator !=(Transparency a, Transparency b) => !a.Equals(b);
     }
 }

@@ -18,7 +18,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly BlockReference _owner;
         internal AttributeCollection(BlockReference owner) { _owner = owner; }
         public int Count => _owner.Attributes.Count(id => !id.IsErased);
-        public ObjectId this[int index] => _owner.Attributes.Where(id => !id.IsErased).ElementAt(index);
         public ObjectId AppendAttribute(AttributeReference attributeToAdd)
         {
             if (_owner.Link is null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
@@ -53,8 +52,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string PropertyName => Data.Name;
         public bool ReadOnly => Data.ReadOnly;
         public DynamicBlockReferencePropertyUnitsType UnitsType => Data.Units;
-        public bool Show => true;
-        public string Description => Data.Name;
         public object[] GetAllowedValues() => (object[])Data.Allowed.Clone();
         public object Value
         {
@@ -74,8 +71,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly BlockReference _owner;
         internal DynamicBlockReferencePropertyCollection(BlockReference owner) { _owner = owner; }
-        public int Count => _owner.Dynamic.Count;
-        public DynamicBlockReferenceProperty this[int index] => new DynamicBlockReferenceProperty(_owner, index);
         public IEnumerator<DynamicBlockReferenceProperty> GetEnumerator() =>
             Enumerable.Range(0, _owner.Dynamic.Count).Select(i => new DynamicBlockReferenceProperty(_owner, i)).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -191,22 +186,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d[] _p = new Point3d[4];
         private double _thickness;
         private Vector3d _normal = Vector3d.ZAxis;
-        public Solid() { }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3) { _p = new[] { pointer1, pointer2, pointer3, pointer3 }; }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3, Point3d pointer4) { _p = new[] { pointer1, pointer2, pointer3, pointer4 }; }
         public Point3d GetPointAt(short index) => index >= 0 && index < 4 ? _p[index] : throw new Runtime.Exception(ErrorStatus.InvalidIndex);
-        public void SetPointAt(short index, Point3d point) { GetPointAt(index); BeginWrite(); _p[index] = point; }
-        public double Thickness { get => _thickness; set => Set(ref _thickness, value); }
-        public Vector3d Normal { get => _normal; set => Set(ref _normal, value.GetNormal()); }
         // Solid corners go 1-2-4-3 around the outline.
         internal override IEnumerable<Piece> Pieces() => PieceMath.Outline(new[] { _p[0], _p[1], _p[3], _p[2] });
         internal override void Transform(Matrix3d m) => _p = _p.Select(p => p.TransformBy(m)).ToArray();
     }
 
     [Flags]
-    public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16, NotClosed = 32, SelfIntersecting = 64, TextIsland = 128, Duplicate = 256 }
-    public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
-    public enum HatchStyle { Normal = 0, Outer = 1, Ignore = 2 }
+    public enum HatchLoopTypes { External = 1, Polyline = 2 }
+    public enum HatchPatternType { UserDefined = 0, PreDefined = 1 }
+    public enum HatchStyle { Normal = 0 }
 
     internal sealed class HatchLoopData : ICopyable
     {
@@ -246,8 +237,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Elevation { get => _elevation; set => Set(ref _elevation, value); }
         public Vector3d Normal { get => _normal; set => Set(ref _normal, value.GetNormal()); }
         public Point2d Origin => _origin;
-        public HatchStyle HatchStyle { get => _style; set => Set(ref _style, value); }
-        public bool IsSolidFill => _patternName.Equals("SOLID", StringComparison.OrdinalIgnoreCase);
 
         public void SetHatchPattern(HatchPatternType patType, string patName) { BeginWrite(); _patternType = patType; _patternName = patName ?? ""; }
 
@@ -262,7 +251,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public HatchLoop GetLoopAt(int loopIndex) => loopIndex >= 0 && loopIndex < _loops.Count ? new HatchLoop(_loops[loopIndex]) : throw new Runtime.Exception(ErrorStatus.InvalidIndex);
-        public void RemoveLoopAt(int loopIndex) { GetLoopAt(loopIndex); BeginWrite(); _loops.RemoveAt(loopIndex); }
         public void EvaluateHatch(bool underEstimateNumLines) { if (_loops.Count == 0) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Hatch has no loops."); }
 
         private Point3d To3d(Point2d p) => new Point3d(p.X, p.Y, _elevation).TransformBy(Matrix3d.PlaneToWorld(_normal));

@@ -17,13 +17,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Handle(long value) { Value = value; }
         public long Value { get; }
-        public bool IsNull => Value == 0;
         public override string ToString() => Value.ToString("X", CultureInfo.InvariantCulture);
         public bool Equals(Handle other) => Value == other.Value;
         public override bool Equals(object obj) => obj is Handle h && Equals(h);
         public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
     }
 
     public readonly struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
@@ -38,9 +35,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => _db is null || _handle == 0;
         public bool IsValid => !IsNull && _db.Lookup(_handle) is not null;
         public bool IsErased => !IsNull && (_db.Lookup(_handle)?.IsErased ?? true);
-        public bool IsEffectivelyErased => IsErased;
         public RXClass ObjectClass => IsNull || _db.Lookup(_handle) is not DBObject o ? null : RXObject.GetClass(o.GetType());
-        public long OldIdPtr => _handle;
         internal DBObject Target => IsNull ? null : _db.Lookup(_handle);
 
         /// <summary>Opens the object in the database's top transaction, or returns it as it is when none is open.</summary>
@@ -75,15 +70,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { }
     }
 
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
-    public enum FileOpenMode { OpenTryForReadShare = 0, OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3 }
-    public enum DwgVersion { Current = 1, AC1800 = 23, AC1024 = 29, AC1027 = 31, AC1032 = 33, Newest = 33 }
-    public enum DuplicateRecordCloning { NotApplicable = 0, Ignore = 1, Replace = 2, XrefMangleName = 3, MangleName = 4 }
-    public enum FindFileHint { Default = 0, FontFile = 1, CompiledShapeFile = 2, TrueTypeFontFile = 3, EmbeddedImageFile = 4, XRefDrawing = 5, PatternFile = 6 }
-    public enum MeasurementValue { English = 0, Metric = 1 }
-    public enum AnnotativeStates { NotApplicable = 0, False = 1, True = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
+    public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndAllShare = 3 }
+    public enum DwgVersion { Current = 1, Newest = 33 }
+    public enum DuplicateRecordCloning { MangleName = 4 }
+    public enum FindFileHint { Default = 0, TrueTypeFontFile = 3 }
+    public enum MeasurementValue { Metric = 1 }
+    public enum AnnotativeStates { False = 1, True = 2 }
     public enum Intersect { OnBothOperands = 0, ExtendThis = 1, ExtendArgument = 2, ExtendBoth = 3 }
-    public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Miles = 3, Millimeters = 4, Centimeters = 5, Meters = 6 }
+    public enum UnitsValue { Undefined = 0, Millimeters = 4 }
 
     public enum LineWeight
     {
@@ -98,17 +93,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>Group codes. ExtendedAsciiString/ExtendedReal are the names the plug-in uses for 1000/1040.</summary>
     public enum DxfCode
     {
-        Invalid = -9999, Start = 0, Text = 1, XTextString = 3, ShapeName = 2, LayerName = 8,
-        Real = 40, Int16 = 70, Int32 = 90, BinaryChunk = 310, SoftPointerId = 330, HardPointerId = 340,
+        Text = 1, BinaryChunk = 310,
         ExtendedDataAsciiString = 1000, ExtendedAsciiString = 1000, ExtendedDataRegAppName = 1001,
-        ExtendedDataControlString = 1002, ExtendedDataLayerName = 1003, ExtendedDataBinaryChunk = 1004,
-        ExtendedDataHandle = 1005, ExtendedDataXCoordinate = 1010, ExtendedDataReal = 1040, ExtendedReal = 1040,
-        ExtendedDataDist = 1041, ExtendedDataScale = 1042, ExtendedDataInteger16 = 1070, ExtendedDataInteger32 = 1071,
+        ExtendedReal = 1040,
     }
 
     public readonly struct TypedValue : IEquatable<TypedValue>
     {
-        public TypedValue(int typeCode) { TypeCode = (short)typeCode; Value = null; }
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
         public short TypeCode { get; }
         public object Value { get; }
@@ -183,7 +174,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             MinPoint = new Point2d(Math.Min(minX, maxX), Math.Min(minY, maxY));
             MaxPoint = new Point2d(Math.Max(minX, maxX), Math.Max(minY, maxY));
         }
-        public Extents2d(Point2d min, Point2d max) : this(min.X, min.Y, max.X, max.Y) { }
         public Point2d MinPoint { get; }
         public Point2d MaxPoint { get; }
     }
@@ -209,10 +199,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database DestinationDatabase { get; internal set; }
         public DuplicateRecordCloning DuplicateRecordCloning { get; internal set; }
         public void Add(IdPair pair) => _pairs[pair.Key] = pair;
-        public bool Contains(ObjectId key) => _pairs.ContainsKey(key);
         /// <summary>The pair for a source id; a pair that is not cloned (Value Null) when the id was not mapped.</summary>
         public IdPair Lookup(ObjectId key) => _pairs.TryGetValue(key, out var pair) ? pair : new IdPair(key, ObjectId.Null, false);
-        public IdPair this[ObjectId key] => _pairs[key];
         public IEnumerator<IdPair> GetEnumerator() => _pairs.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -38,10 +38,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void SetOwner(ObjectId owner) => _ownerId = owner;
         public bool IsErased => _erased;
         public bool IsUndoing => false;
-        public bool IsNewObject => Link is null;
         /// <summary>Objects outside a database are always writable; stored ones once opened for write.</summary>
         public bool IsWriteEnabled => Link is null || Link.WriteEnabled;
-        public bool IsReadEnabled => true;
         public bool IsModified { get; internal set; }
         public ObjectId ExtensionDictionary => _extensionDictionary;
         public AnnotativeStates Annotative { get => _annotative; set { BeginWrite(); _annotative = value; } }
@@ -64,9 +62,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Link.WriteEnabled = true;
             Link.Database.RaiseOpenedForModify(this);
         }
-
-        public void DowngradeOpen() { if (Link is not null) Link.WriteEnabled = false; }
-        public void UpgradeFromNotify() => UpgradeOpen();
 
         public void Erase() => Erase(true);
         public void Erase(bool erasing)
@@ -169,7 +164,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void Close() { if (Link is not null) { Link.WriteEnabled = false; Link.OpenedIn = null; } }
-        public void Cancel() { Close(); }
 
         protected override void DeleteUnmanagedObject() { }
     }

@@ -55,9 +55,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId DimStyleTableId => Roots[4];
         public ObjectId RegAppTableId => Roots[5];
         public ObjectId NamedObjectsDictionaryId => Roots[6];
-        public ObjectId ViewTableId => Roots[7];
         public ObjectId MLeaderStyleDictionaryId => NamedEntry("ACAD_MLEADERSTYLE");
-        public ObjectId LayoutDictionaryId => NamedEntry("ACAD_LAYOUT");
 
         public UnitsValue Insunits { get => Header.Insunits; set => Header.Insunits = value; }
         public MeasurementValue Measurement { get => Header.Measurement; set => Header.Measurement = value; }
@@ -76,7 +74,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool LineWeightDisplay { get => Header.LineWeightDisplay; set => Header.LineWeightDisplay = value; }
         public bool TileMode { get => Header.TileMode; set => Header.TileMode = value; }
         public string Filename => _filename;
-        public string OriginalFileName => _filename;
         public bool NeedsRecovery => false;
         public bool UndoRecording { get; private set; } = true;
         public void DisableUndoRecording(bool disable) => UndoRecording = !disable;
@@ -93,9 +90,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // ---- object store -------------------------------------------------------------------------
 
         internal DBObject Lookup(long handle) => Objects.TryGetValue(handle, out var o) ? o : null;
-
-        /// <summary>Stand-in helper: every object id in the database (erased ones too).</summary>
-        public IEnumerable<ObjectId> AllObjectIds() => Objects.Keys.OrderBy(h => h).Select(h => new ObjectId(this, h)).ToList();
 
         public bool TryGetObjectId(Handle handle, out ObjectId id)
         {
@@ -256,9 +250,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _filename = Path.GetFullPath(fileName);
         }
 
-        public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string password) =>
-            ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, allowCPConversion, password);
-
         public void CloseInput(bool closeFile) { }
 
         public void SaveAs(string fileName, DwgVersion version)
@@ -266,8 +257,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             DwgFile.Write(this, fileName);
             _filename = Path.GetFullPath(fileName);
         }
-
-        public void SaveAs(string fileName, bool bBakAndRename, DwgVersion version, object security) => SaveAs(fileName, version);
 
         // ---- cloning ------------------------------------------------------------------------------
 
@@ -322,10 +311,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => ((SymbolTable)db.BlockTableId.Target)[BlockTableRecord.ModelSpace];
-        public static ObjectId GetBlockPaperSpaceId(Database db) => ((SymbolTable)db.BlockTableId.Target)[BlockTableRecord.PaperSpace];
-        public static ObjectId GetLinetypeContinuousId(Database db) => db.ContinuousLinetype;
-        public static ObjectId GetLinetypeByLayerId(Database db) => db.ByLayerLinetype;
-        public static ObjectId GetLinetypeByBlockId(Database db) => db.ByBlockLinetype;
-        public static bool IsBlockModelSpaceName(string name) => string.Equals(name, BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -26,7 +26,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected Dimension(string text, ObjectId style) { _text = text ?? ""; _style = style; }
 
         public ObjectId DimensionStyle { get => _style; set => Set(ref _style, value); }
-        public string DimensionStyleName => _style.Target is SymbolTableRecord r ? r.Name : "";
         public string DimensionText { get => _text; set => Set(ref _text, value ?? ""); }
         public Vector3d Normal { get => _normal; set => Set(ref _normal, value.GetNormal()); }
         public double TextRotation { get => _textRotation; set => Set(ref _textRotation, value); }
@@ -54,15 +53,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Dimtmove { get => (int)Get("Dimtmove", s => s.Dimtmove); set => Put("Dimtmove", value); }
         public bool Dimtih { get => Get("Dimtih", s => s.Dimtih ? 1 : 0) != 0; set => Put("Dimtih", value ? 1 : 0); }
         public bool Dimtoh { get => Get("Dimtoh", s => s.Dimtoh ? 1 : 0) != 0; set => Put("Dimtoh", value ? 1 : 0); }
-        public bool Dimse1 { get => Get("Dimse1", s => s.Dimse1 ? 1 : 0) != 0; set => Put("Dimse1", value ? 1 : 0); }
-        public bool Dimse2 { get => Get("Dimse2", s => s.Dimse2 ? 1 : 0) != 0; set => Put("Dimse2", value ? 1 : 0); }
-        public string Dimpost { get => Style.Dimpost; }
 
         /// <summary>The measured value: a length for linear dimensions, a radius or diameter otherwise.</summary>
         public abstract double Measurement { get; }
 
         public void RecomputeDimensionBlock(bool forceUpdate) { }
-        public void GenerateLayout() { }
 
         internal virtual string FormattedMeasurement()
         {
@@ -153,7 +148,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private double _rotation;
         private Point3d _x1, _x2, _dimLine;
-        public RotatedDimension() : base("", ObjectId.Null) { }
         public RotatedDimension(double rotation, Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
             : base(dimensionText, dimensionStyle) { _rotation = rotation; _x1 = line1Point; _x2 = line2Point; _dimLine = dimensionLinePoint; }
         public double Rotation { get => _rotation; set => Set(ref _rotation, value); }
@@ -176,12 +170,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class AlignedDimension : Dimension
     {
         private Point3d _x1, _x2, _dimLine;
-        public AlignedDimension() : base("", ObjectId.Null) { }
         public AlignedDimension(Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
             : base(dimensionText, dimensionStyle) { _x1 = line1Point; _x2 = line2Point; _dimLine = dimensionLinePoint; }
         public Point3d XLine1Point { get => _x1; set => Set(ref _x1, value); }
         public Point3d XLine2Point { get => _x2; set => Set(ref _x2, value); }
-        public Point3d DimLinePoint { get => _dimLine; set => Set(ref _dimLine, value); }
         public override double Measurement => _x1.DistanceTo(_x2);
         private Vector3d Offset()
         {
@@ -198,12 +190,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private Point3d _center, _chord;
         private double _leader;
-        public RadialDimension() : base("", ObjectId.Null) { }
         public RadialDimension(Point3d center, Point3d chordPoint, double leaderLength, string dimensionText, ObjectId dimensionStyle)
             : base(dimensionText, dimensionStyle) { _center = center; _chord = chordPoint; _leader = leaderLength; }
         public Point3d Center { get => _center; set => Set(ref _center, value); }
         public Point3d ChordPoint { get => _chord; set => Set(ref _chord, value); }
-        public double LeaderLength { get => _leader; set => Set(ref _leader, value); }
         public override double Measurement => _center.DistanceTo(_chord);
         internal override string Prefix => "R";
         internal override bool ArrowAtA => false;
@@ -218,12 +208,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private Point3d _chord, _far;
         private double _leader;
-        public DiametricDimension() : base("", ObjectId.Null) { }
         public DiametricDimension(Point3d chordPoint, Point3d farChordPoint, double leaderLength, string dimensionText, ObjectId dimensionStyle)
             : base(dimensionText, dimensionStyle) { _chord = chordPoint; _far = farChordPoint; _leader = leaderLength; }
         public Point3d ChordPoint { get => _chord; set => Set(ref _chord, value); }
         public Point3d FarChordPoint { get => _far; set => Set(ref _far, value); }
-        public double LeaderLength { get => _leader; set => Set(ref _leader, value); }
         public override double Measurement => _chord.DistanceTo(_far);
         internal override string Prefix => "%%c";
         private Vector3d Out => (_chord - _far).Length > 0 ? (_chord - _far).GetNormal() : Vector3d.XAxis;
@@ -236,14 +224,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class LineAngularDimension2 : Dimension
     {
         private Point3d _s1, _e1, _s2, _e2, _arc;
-        public LineAngularDimension2() : base("", ObjectId.Null) { }
         public LineAngularDimension2(Point3d line1Start, Point3d line1End, Point3d line2Start, Point3d line2End, Point3d arcPoint, string dimensionText, ObjectId dimensionStyle)
             : base(dimensionText, dimensionStyle) { _s1 = line1Start; _e1 = line1End; _s2 = line2Start; _e2 = line2End; _arc = arcPoint; }
-        public Point3d XLine1Start { get => _s1; set => Set(ref _s1, value); }
-        public Point3d XLine1End { get => _e1; set => Set(ref _e1, value); }
-        public Point3d XLine2Start { get => _s2; set => Set(ref _s2, value); }
-        public Point3d XLine2End { get => _e2; set => Set(ref _e2, value); }
-        public Point3d ArcPoint { get => _arc; set => Set(ref _arc, value); }
 
         /// <summary>Vertex where the two lines meet, and the start/end angles of the sector that holds ArcPoint.</summary>
         private (Point3d Center, double Radius, double A0, double A1) Sector()
@@ -327,12 +309,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool AppendVertex(Point3d vertex) { BeginWrite(); _v.Add(vertex); return true; }
         public void SetVertexAt(int index, Point3d point) { VertexAt(index); BeginWrite(); _v[index] = point; }
         public Point3d VertexAt(int index) => index >= 0 && index < _v.Count ? _v[index] : throw new Runtime.Exception(ErrorStatus.InvalidIndex);
-        public void RemoveLastVertex() { BeginWrite(); _v.RemoveAt(_v.Count - 1); }
         public ObjectId DimensionStyle { get => _style; set => Set(ref _style, value); }
         public double Dimscale { get => _dimscale; set => Set(ref _dimscale, value); }
         public double Dimasz { get => double.IsNaN(_dimasz) ? (_style.Target as DimStyleTableRecord)?.Dimasz ?? 2.5 : _dimasz; set => Set(ref _dimasz, value); }
         public bool HasArrowHead { get => _hasArrow; set => Set(ref _hasArrow, value); }
-        public Vector3d Normal => _normal;
         public override double EndParam => Math.Max(0, _v.Count - 1);
         public override Point3d GetPointAtParameter(double value)
         {
@@ -353,8 +333,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void Transform(Matrix3d m) { _v = _v.Select(p => p.TransformBy(m)).ToList(); _dimscale *= m.GetScale(); }
     }
 
-    public enum LeaderType { StraightLeader = 0, SplineLeader = 1, InVisibleLeader = 2 }
-    public enum BlockConnectionType { ConnectExtents = 0, ConnectBase = 1, InsertionPoint = 1 }
+    public enum LeaderType { StraightLeader = 0 }
+    public enum BlockConnectionType { ConnectExtents = 0, InsertionPoint = 1 }
 
     internal sealed class LeaderLineData : ICopyable
     {
@@ -386,9 +366,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private LeaderLineData Line(int index) => index >= 0 && index < _lines.Count ? _lines[index] : throw new Runtime.Exception(ErrorStatus.InvalidIndex);
         public void AddFirstVertex(int leaderLineIndex, Point3d point) { var l = Line(leaderLineIndex); BeginWrite(); l.Points.Insert(0, point); }
         public void AddLastVertex(int leaderLineIndex, Point3d point) { var l = Line(leaderLineIndex); BeginWrite(); l.Points.Add(point); }
-        public Point3d GetFirstVertex(int leaderLineIndex) => Line(leaderLineIndex).Points[0];
-        public Point3d GetLastVertex(int leaderLineIndex) => Line(leaderLineIndex).Points[^1];
-        public int LeaderLineCount => _lines.Count;
 
         public double ArrowSize { get => _arrowSize; set => Set(ref _arrowSize, value); }
         public ObjectId ArrowSymbolId { get => _arrowSymbol; set => Set(ref _arrowSymbol, value); }
@@ -404,7 +381,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public LeaderType LeaderLineType { get => _lineType; set => Set(ref _lineType, value); }
         public double Scale { get => _scale; set => Set(ref _scale, value); }
         public ObjectId MLeaderStyle { get => _style; set => Set(ref _style, value); }
-        public Point3d TextLocation { get => _textLocation; set => Set(ref _textLocation, value); }
 
         /// <summary>A copy of the text content (empty when none); setting stores a copy.</summary>
         public MText MText
@@ -418,15 +394,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (attdefId.Target is not AttributeDefinition def) throw new Runtime.Exception(ErrorStatus.InvalidInput);
             BeginWrite();
             _attributes[def.Tag] = attr.TextString;
-        }
-
-        public AttributeReference GetBlockAttribute(ObjectId attdefId)
-        {
-            if (attdefId.Target is not AttributeDefinition def) throw new Runtime.Exception(ErrorStatus.InvalidInput);
-            var a = new AttributeReference();
-            a.SetAttributeFromBlock(def, BlockTransform);
-            if (_attributes.TryGetValue(def.Tag, out var text)) a.TextString = text;
-            return a;
         }
 
         private Matrix3d BlockTransform => Matrix3d.Displacement(_blockPosition.GetAsVector())
@@ -481,11 +448,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private double _dimgap = double.NaN, _dimscale = double.NaN, _dimtxt = double.NaN;
 
         public FeatureControlFrame() { }
-        public FeatureControlFrame(string text, Point3d location, Vector3d normal, Vector3d direction) { _text = text; _location = location; _normal = normal; _direction = direction; }
         public string Text { get => _text; set => Set(ref _text, value ?? ""); }
         public Point3d Location { get => _location; set => Set(ref _location, value); }
-        public Vector3d Direction { get => _direction; set => Set(ref _direction, value.GetNormal()); }
-        public Vector3d Normal { get => _normal; set => Set(ref _normal, value.GetNormal()); }
         public ObjectId DimensionStyle { get => _style; set => Set(ref _style, value); }
         private DimStyleTableRecord Style => _style.Target as DimStyleTableRecord;
         public double Dimgap { get => double.IsNaN(_dimgap) ? Style?.Dimgap ?? 0.625 : _dimgap; set => Set(ref _dimgap, value); }

@@ -175,10 +175,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double LinetypeScale { get => _linetypeScale; set => Set(ref _linetypeScale, value); }
         public Transparency Transparency { get => _transparency; set => Set(ref _transparency, value); }
         public bool Visible { get => _visible; set => Set(ref _visible, value); }
-        public ObjectId BlockId => OwnerId;
-        public string BlockName => OwnerId.Target is BlockTableRecord b ? b.Name : "";
-
-        public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
         public void SetDatabaseDefaults(Database db)
         {
             if (db is null) return;
@@ -208,7 +204,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal virtual IEnumerable<Point3d> ExtentPoints() => Pieces().SelectMany(p => p.Bounds());
 
         public Extents3d GeometricExtents => Extents3d.Of(ExtentPoints());
-        public Extents3d Bounds => GeometricExtents;
 
         internal abstract void Transform(Matrix3d m);
 
@@ -236,9 +231,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         if (!points.Cast<Point3d>().Any(q => q.DistanceTo(p) < 1e-9)) points.Add(p);
         }
 
-        public void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, long thisGraphicSystemMarker, long otherGraphicSystemMarker) =>
-            IntersectWith(entityPointer, intersectType, points, IntPtr.Zero, IntPtr.Zero);
-
         internal Entity Styled(Entity piece)
         {
             piece._layerId = _layerId; piece._layerName = _layerName; piece._linetypeId = _linetypeId; piece._linetypeName = _linetypeName;
@@ -254,7 +246,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double StartParam => 0;
         public abstract double EndParam { get; }
         public virtual bool Closed { get => false; set => throw new Runtime.Exception(ErrorStatus.NotApplicable); }
-        public virtual bool IsPeriodic => false;
 
         public abstract Point3d GetPointAtParameter(double value);
 
@@ -268,11 +259,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Vector3d GetFirstDerivative(Point3d point) => GetFirstDerivative(GetParameterAtPoint(point));
-        public Vector3d GetSecondDerivative(double value)
-        {
-            var h = Math.Max(1e-5, Math.Abs(EndParam - StartParam) * 1e-5);
-            return (GetFirstDerivative(Math.Min(EndParam, value + h)) - GetFirstDerivative(Math.Max(StartParam, value - h))) / (2 * h);
-        }
 
         /// <summary>Parameter of a point on the curve; eInvalidInput when the point is not on it.</summary>
         public virtual double GetParameterAtPoint(Point3d point)
@@ -283,7 +269,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public virtual Point3d GetClosestPointTo(Point3d givenPoint, bool extend) => GetPointAtParameter(ClosestParameter(givenPoint, extend));
-        public Point3d GetClosestPointTo(Point3d givenPoint, Vector3d direction, bool extend) => GetClosestPointTo(givenPoint, extend);
 
         /// <summary>Closest parameter by sampling and refinement (curves with a closed form override it).</summary>
         internal virtual double ClosestParameter(Point3d p, bool extend)
@@ -318,8 +303,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return length;
         }
-
-        public double GetDistAtPoint(Point3d point) => GetDistanceAtParameter(GetParameterAtPoint(point));
         public virtual double GetLength() => GetDistanceAtParameter(EndParam);
 
         /// <summary>Offset copies; positive distances go to the right of the direction of travel (outward for circles and arcs).</summary>
@@ -342,16 +325,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d _start, _end;
         private double _thickness;
         private Vector3d _normal = Vector3d.ZAxis;
-        public Line() { }
         public Line(Point3d pointer1, Point3d pointer2) { _start = pointer1; _end = pointer2; }
 
         public override Point3d StartPoint { get => _start; set => Set(ref _start, value); }
         public override Point3d EndPoint { get => _end; set => Set(ref _end, value); }
         public double Thickness { get => _thickness; set => Set(ref _thickness, value); }
-        public Vector3d Normal { get => _normal; set => Set(ref _normal, value); }
         public double Length => _start.DistanceTo(_end);
         public Vector3d Delta => _end - _start;
-        public double Angle => PieceMath.Norm(Math.Atan2(_end.Y - _start.Y, _end.X - _start.X));
         public override double EndParam => Length;
         public override Point3d GetPointAtParameter(double value) => Length == 0 ? _start : _start + Delta.GetNormal() * value;
         public override Vector3d GetFirstDerivative(double value) => Delta.GetNormal();
@@ -388,13 +368,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d _center;
         private double _radius, _thickness;
         private Vector3d _normal = Vector3d.ZAxis;
-        public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { _center = center; _normal = normal.GetNormal(); _radius = radius; }
 
         public Point3d Center { get => _center; set => Set(ref _center, value); }
         public double Radius { get => _radius; set { if (value <= 0) throw new Runtime.Exception(ErrorStatus.InvalidInput); Set(ref _radius, value); } }
-        public double Diameter { get => 2 * _radius; set => Radius = value / 2; }
-        public double Circumference => 2 * Math.PI * _radius;
         public double Thickness { get => _thickness; set => Set(ref _thickness, value); }
         public Vector3d Normal { get => _normal; set => Set(ref _normal, value.GetNormal()); }
         public override bool Closed => true;
@@ -426,7 +403,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d _center;
         private double _radius, _thickness, _startAngle, _endAngle;
         private Vector3d _normal = Vector3d.ZAxis;
-        public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle) : this(center, Vector3d.ZAxis, radius, startAngle, endAngle) { }
         public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle)
         { _center = center; _normal = normal.GetNormal(); _radius = radius; _startAngle = PieceMath.Norm(startAngle); _endAngle = PieceMath.Norm(endAngle); }
@@ -438,7 +414,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double StartAngle { get => _startAngle; set => Set(ref _startAngle, PieceMath.Norm(value)); }
         public double EndAngle { get => _endAngle; set => Set(ref _endAngle, PieceMath.Norm(value)); }
         public double TotalAngle { get { var t = _endAngle - _startAngle; return t <= 0 ? t + 2 * Math.PI : t; } }
-        public double Length => TotalAngle * _radius;
         public override double StartParam => _startAngle;
         public override double EndParam => _startAngle + TotalAngle;
         public override Point3d GetPointAtParameter(double value) => CircleMath.On(_center, _normal, _radius, value);
@@ -480,7 +455,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d _center;
         private Vector3d _normal = Vector3d.ZAxis, _majorAxis = Vector3d.XAxis;
         private double _ratio = 1, _startAngle, _endAngle = 2 * Math.PI;
-        public Ellipse() { }
         public Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
         {
             _center = center; _normal = unitNormal.GetNormal(); _majorAxis = majorAxis; _ratio = radiusRatio; _startAngle = startAngle; _endAngle = endAngle;
@@ -489,13 +463,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d Center { get => _center; set => Set(ref _center, value); }
         public Vector3d Normal => _normal;
-        public Vector3d MajorAxis => _majorAxis;
         public Vector3d MinorAxis => _normal.CrossProduct(_majorAxis) * _ratio;
         public double MajorRadius => _majorAxis.Length;
-        public double MinorRadius => _majorAxis.Length * _ratio;
-        public double RadiusRatio { get => _ratio; set => Set(ref _ratio, value); }
-        public double StartAngle => _startAngle;
-        public double EndAngle => _endAngle;
         public override bool Closed => Math.Abs(_endAngle - _startAngle - 2 * Math.PI) < 1e-12;
         public override double StartParam => _startAngle;
         public override double EndParam => _endAngle;
@@ -520,18 +489,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private int _degree = 3;
         private double _fitTolerance;
         private KnotParameterizationEnum _knots = KnotParameterizationEnum.Chord;
-        public Spline() { }
         public Spline(Point3dCollection point, bool periodic, KnotParameterizationEnum knotParam, int degree, double fitTolerance)
         {
             _fit = point.Cast<Point3d>().ToList(); _periodic = periodic; _knots = knotParam; _degree = degree; _fitTolerance = fitTolerance;
             if (_fit.Count < 2) throw new Runtime.Exception(ErrorStatus.InvalidInput, "A spline needs two fit points.");
         }
-
-        public int NumFitPoints => _fit.Count;
-        public Point3d GetFitPointAt(int index) => _fit[index];
-        public int Degree => _degree;
         public override bool Closed => _periodic;
-        public override bool IsPeriodic => _periodic;
         public override double EndParam => _periodic ? _fit.Count : _fit.Count - 1;
 
         /// <summary>Catmull-Rom through the fit points, parameter i at fit point i.</summary>
@@ -558,7 +521,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Vector3d _dir = Vector3d.XAxis;
         public Point3d BasePoint { get => _base; set => Set(ref _base, value); }
         public Vector3d UnitDir { get => _dir; set => Set(ref _dir, value.GetNormal()); }
-        public Point3d SecondPoint { get => _base + _dir; set => UnitDir = value - _base; }
         public override double StartParam => -1e9;
         public override double EndParam => 1e9;
         public override Point3d GetPointAtParameter(double value) => _base + _dir * value;
@@ -572,8 +534,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private Point3d _base;
         private Vector3d _dir = Vector3d.XAxis;
-        public Point3d BasePoint { get => _base; set => Set(ref _base, value); }
-        public Vector3d UnitDir { get => _dir; set => Set(ref _dir, value.GetNormal()); }
         public override double EndParam => 1e9;
         public override Point3d GetPointAtParameter(double value) => _base + _dir * value;
         internal override IEnumerable<Piece> Pieces() { yield return Piece.Seg(_base, _base + _dir * 1e9); }
@@ -585,7 +545,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private Point3d _position;
         private double _thickness;
-        public DBPoint() { }
         public DBPoint(Point3d position) { _position = position; }
         public Point3d Position { get => _position; set => Set(ref _position, value); }
         public double Thickness { get => _thickness; set => Set(ref _thickness, value); }
@@ -671,8 +630,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => _v.Count > 0 && _v.All(x => x.StartWidth == _v[0].StartWidth && x.EndWidth == _v[0].StartWidth) ? _v[0].StartWidth : 0;
             set { BeginWrite(); _v = _v.Select(x => new PolyVertex(x.Point, x.Bulge, value, value)).ToList(); }
         }
-        public double Length => GetLength();
-        public bool HasBulges => _v.Any(x => x.Bulge != 0);
 
         private PolyVertex V(int i) => i >= 0 && i < _v.Count ? _v[i] : throw new Runtime.Exception(ErrorStatus.InvalidIndex);
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
@@ -680,12 +637,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (index < 0 || index > _v.Count) throw new Runtime.Exception(ErrorStatus.InvalidIndex);
             BeginWrite(); _v.Insert(index, new PolyVertex(pt, bulge, startWidth, endWidth));
         }
-        public void RemoveVertexAt(int index) { V(index); BeginWrite(); _v.RemoveAt(index); }
         public Point2d GetPoint2dAt(int index) => V(index).Point;
         public Point3d GetPoint3dAt(int index) => To3d(V(index).Point);
         public void SetPointAt(int index, Point2d pt) { var x = V(index); BeginWrite(); _v[index] = new PolyVertex(pt, x.Bulge, x.StartWidth, x.EndWidth); }
         public double GetBulgeAt(int index) => V(index).Bulge;
-        public void SetBulgeAt(int index, double bulge) { var x = V(index); BeginWrite(); _v[index] = new PolyVertex(x.Point, bulge, x.StartWidth, x.EndWidth); }
         public double GetStartWidthAt(int index) => V(index).StartWidth;
         public double GetEndWidthAt(int index) => V(index).EndWidth;
 

@@ -14,16 +14,15 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
+    public enum PlotPaperUnit { Millimeters = 1 }
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
-    public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
+    public enum PlotType { Extents = 1, Window = 4 }
 
     public readonly struct CustomScale
     {
         public CustomScale(double numerator, double denominator) { Numerator = numerator; Denominator = denominator; }
         public double Numerator { get; }
         public double Denominator { get; }
-        public double GetScale() => Denominator == 0 ? 0 : Numerator / Denominator;
     }
 
     public class PlotSettings : DBObject
@@ -41,16 +40,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool ModelType => _modelType;
         public string PlotConfigurationName => _device;
         public string CanonicalMediaName => _media;
-        public string CurrentStyleSheet => _styleSheet;
-        public PlotPaperUnit PlotPaperUnits => _units;
         public PlotRotation PlotRotation => _rotation;
-        public PlotType PlotType => _plotType;
         public Extents2d PlotWindowArea => _window;
-        public bool UseStandardScale => _useStandardScale;
-        public bool PlotCentered => _centered;
-        public CustomScale CustomPrintScale => _scale;
-        /// <summary>Paper width and height in millimetres as the media name gives them (before rotation).</summary>
-        public Point2d PlotPaperSize => PlotSettingsValidator.MediaSize(_media);
 
         public void CopyFrom(DBObject other)
         {
@@ -81,7 +72,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Layout(bool modelType) : base(modelType) { }
         public string LayoutName { get => _layoutName; set => Set(ref _layoutName, value); }
         public ObjectId BlockTableRecordId { get => _block; set => Set(ref _block, value); }
-        public int TabOrder { get => _tabOrder; set => Set(ref _tabOrder, value); }
     }
 
     public sealed class PlotSettingsValidator

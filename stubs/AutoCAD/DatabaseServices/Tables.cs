@@ -24,7 +24,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             .FirstOrDefault(r => !r.IsErased && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
 
         public bool Has(string key) => Find(key) is not null;
-        public bool Has(ObjectId id) => Records.Contains(id) && !id.IsErased;
 
         public ObjectId this[string key] => Find(key)?.ObjectId ?? throw new Runtime.Exception(ErrorStatus.KeyNotFound, key);
 
@@ -60,8 +59,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
         internal void SetNameRaw(string name) => _name = name;
-        public bool IsDependent => _name.Contains('|');
-        public bool IsResolved => true;
     }
 
     public sealed class BlockTable : SymbolTable { }
@@ -86,20 +83,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Origin { get => _origin; set => Set(ref _origin, value); }
         public UnitsValue Units { get => _units; set => Set(ref _units, value); }
         public ObjectId LayoutId { get => _layoutId; set => Set(ref _layoutId, value); }
-        public string Comments { get => _comments; set => Set(ref _comments, value); }
         public bool IsLayout => !_layoutId.IsNull;
         public bool IsAnonymous => Name.StartsWith("*", StringComparison.Ordinal) && !IsLayout;
         public bool IsFromExternalReference => false;
         internal List<DynamicPropertyData> DynamicProperties = new List<DynamicPropertyData>();
-        public bool IsDynamicBlock => DynamicProperties.Count > 0;
-
-        /// <summary>Stand-in helper for building templates: a dynamic property that new references of this block carry.</summary>
-        public void DefineDynamicProperty(string name, object value, DynamicBlockReferencePropertyUnitsType units, bool readOnly, params object[] allowedValues)
-        {
-            BeginWrite();
-            DynamicProperties.Add(new DynamicPropertyData { Name = name, Value = value, Units = units, ReadOnly = readOnly, Allowed = allowedValues ?? Array.Empty<object>() });
-        }
-        public bool HasAttributeDefinitions => Entities.Any(id => id.Target is AttributeDefinition && !id.IsErased);
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -169,8 +156,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsPlottable { get => _plottable; set => Set(ref _plottable, value); }
         public LineWeight LineWeight { get => _lineWeight; set => Set(ref _lineWeight, value); }
         public ObjectId LinetypeObjectId { get => _linetype; set => Set(ref _linetype, value); }
-        public Transparency Transparency { get => _transparency; set => Set(ref _transparency, value); }
-        public string Description { get => _description; set => Set(ref _description, value); }
 
         internal override void OnAppended(Database db)
         {
@@ -187,7 +172,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string BigFontFileName { get => _bigFontFileName; set => Set(ref _bigFontFileName, value ?? ""); }
         public double TextSize { get => _textSize; set => Set(ref _textSize, value); }
         public double XScale { get => _xScale; set => Set(ref _xScale, value); }
-        public double ObliquingAngle { get => _obliquingAngle; set => Set(ref _obliquingAngle, value); }
     }
 
     /// <summary>One dash of a linetype: length, and an optional shape or text.</summary>
@@ -207,16 +191,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private string _description = "";
 
         public string AsciiDescription { get => _description; set => Set(ref _description, value ?? ""); }
-        public string Comments { get => _description; set => AsciiDescription = value; }
         public int NumDashes { get => _dashes.Count; set { BeginWrite(); while (_dashes.Count < value) _dashes.Add(new LinetypeDash(0)); if (_dashes.Count > value) _dashes.RemoveRange(value, _dashes.Count - value); } }
         public double PatternLength => _dashes.Sum(d => Math.Abs(d.Length));
-        public bool IsScaledToFit => false;
 
         internal void SetDashes(IEnumerable<LinetypeDash> dashes) { BeginWrite(); _dashes = dashes.ToList(); }
 
         private LinetypeDash Dash(int index) => index >= 0 && index < _dashes.Count ? _dashes[index] : throw new Runtime.Exception(ErrorStatus.InvalidIndex);
         public double DashLengthAt(int index) => Dash(index).Length;
-        public void SetDashLengthAt(int index, double value) { var d = Dash(index); BeginWrite(); _dashes[index] = new LinetypeDash(value, d.Shape, d.Text, d.Style); }
         public int ShapeNumberAt(int index) => Dash(index).Shape;
         /// <summary>Throws NotApplicable for a dash without a shape or text.</summary>
         public ObjectId ShapeStyleAt(int index) => Dash(index) is { Shape: 0, Text: null } ? throw new Runtime.Exception(ErrorStatus.NotApplicable) : Dash(index).Style;
@@ -430,7 +411,6 @@ A,15.875,-3.175,3.175,-3.175,3.175,-3.175
         private IEnumerable<KeyValuePair<string, ObjectId>> Live => Entries.Where(e => !e.Value.IsErased);
         public int Count => Live.Count();
         public bool Contains(string searchKey) => Entries.TryGetValue(searchKey, out var id) && !id.IsErased;
-        public bool Contains(ObjectId id) => Live.Any(e => e.Value == id);
 
         public ObjectId GetAt(string entryName) =>
             Entries.TryGetValue(entryName, out var id) && !id.IsErased ? id : throw new Runtime.Exception(ErrorStatus.KeyNotFound, entryName);
@@ -448,13 +428,6 @@ A,15.875,-3.175,3.175,-3.175,3.175,-3.175
             if (newValue.Link.Database == Link.Database && newValue.OwnerId != ObjectId) newValue.SetOwner(ObjectId);
             Entries[searchKey] = id;
             return id;
-        }
-
-        public void Remove(string key) { BeginWrite(); Entries.Remove(key); }
-        public void Remove(ObjectId id)
-        {
-            BeginWrite();
-            foreach (var key in Entries.Where(e => e.Value == id).Select(e => e.Key).ToList()) Entries.Remove(key);
         }
 
         public string NameAt(ObjectId id) => Live.FirstOrDefault(e => e.Value == id).Key;
@@ -486,7 +459,6 @@ A,15.875,-3.175,3.175,-3.175,3.175,-3.175
         private LineWeight _leaderLineWeight = LineWeight.ByBlock;
         private string _name = "Standard";
 
-        public string Name { get => _name; set => Set(ref _name, value); }
         public double ArrowSize { get => _arrowSize; set => Set(ref _arrowSize, value); }
         public ObjectId ArrowSymbolId { get => _arrowSymbolId; set => Set(ref _arrowSymbolId, value); }
         public ContentType ContentType { get => _contentType; set => Set(ref _contentType, value); }
@@ -512,7 +484,7 @@ A,15.875,-3.175,3.175,-3.175,3.175,-3.175
         }
     }
 
-    public enum ContentType { NoneContent = 0, BlockContent = 1, MTextContent = 2, ToleranceContent = 3 }
+    public enum ContentType { BlockContent = 1, MTextContent = 2 }
 
     // ---- associativity (the stand-in keeps no associative networks) -------------------------------
 

@@ -37,7 +37,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DBText() { }
 
         private bool LeftBase => _h == TextHorizontalMode.TextLeft && _v == TextVerticalMode.TextBase;
-        public bool IsDefaultAlignment => LeftBase;
 
         /// <summary>For left/base text the insertion point; otherwise worked out from AlignmentPoint.</summary>
         public Point3d Position
@@ -57,11 +56,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get => _height; set => Set(ref _height, value); }
         public double Rotation { get => _rotation; set => Set(ref _rotation, value); }
         public double WidthFactor { get => _widthFactor; set => Set(ref _widthFactor, value); }
-        public double Oblique { get => _oblique; set => Set(ref _oblique, value); }
         public double Thickness { get => _thickness; set => Set(ref _thickness, value); }
         public string TextString { get => _text; set => Set(ref _text, value ?? ""); }
         public ObjectId TextStyleId { get => _style; set => Set(ref _style, value); }
-        public string TextStyleName => _style.Target is SymbolTableRecord r ? r.Name : "";
         public Vector3d Normal { get => _normal; set => Set(ref _normal, value.GetNormal()); }
         public TextHorizontalMode HorizontalMode { get => _h; set => Set(ref _h, value); }
         public TextVerticalMode VerticalMode { get => _v; set => Set(ref _v, value); }
@@ -128,17 +125,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public MText() { }
         public Point3d Location { get => _location; set => Set(ref _location, value); }
         public string Contents { get => _contents; set => Set(ref _contents, value ?? ""); }
-        public string Text => string.Join("\n", Lines());
         public double TextHeight { get => _height; set => Set(ref _height, value); }
         public double Width { get => _width; set => Set(ref _width, value); }
-        public double Height => ActualHeight;
         public double Rotation { get => _rotation; set => Set(ref _rotation, value); }
         public Vector3d Direction
         {
             get => new Vector3d(Math.Cos(_rotation), Math.Sin(_rotation), 0);
             set => Rotation = PieceMath.Norm(PieceMath.Angle(value));
         }
-        public double LineSpacingFactor { get => _lineSpacingFactor; set => Set(ref _lineSpacingFactor, value); }
         public AttachmentPoint Attachment { get => _attachment; set => Set(ref _attachment, value); }
         public ObjectId TextStyleId { get => _style; set => Set(ref _style, value); }
         public Vector3d Normal { get => _normal; set => Set(ref _normal, value.GetNormal()); }
@@ -233,11 +227,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private string _tag = "";
         private bool _invisible, _isMText, _lockPosition;
         public AttributeReference() { }
-        public AttributeReference(Point3d position, string text, string tag, ObjectId style) { Position = position; TextString = text; _tag = tag; TextStyleId = style; }
         public string Tag { get => _tag; set => Set(ref _tag, (value ?? "").ToUpperInvariant()); }
         public bool Invisible { get => _invisible; set => Set(ref _invisible, value); }
         public bool IsMTextAttribute { get => _isMText; set => Set(ref _isMText, value); }
-        public bool LockPositionInBlock => _lockPosition;
         public bool HasFields => false;
 
         /// <summary>Takes the definition's text properties, placed through the block reference's transform.</summary>

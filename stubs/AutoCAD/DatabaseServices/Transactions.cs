@@ -18,7 +18,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Database Database { get; }
 
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
-        public int NumberOfActiveTransactions => _stack.Count;
 
         public virtual Transaction StartTransaction()
         {
@@ -28,16 +27,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public virtual OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(this);
-
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) =>
             (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).GetObject(id, mode, openErased);
-
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) =>
-            (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).AddNewlyCreatedDBObject(obj, add);
-
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
 
         internal void Pop(Transaction tx)
         {
@@ -56,7 +47,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private bool _ended;
 
         internal Transaction(TransactionManager manager, Transaction parent) { _manager = manager; Parent = parent; }
-        public TransactionManager TransactionManager => _manager;
         internal virtual bool Stacked => true;
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);

@@ -69,11 +69,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class PromptCornerOptions : PromptOptions
     {
-        public PromptCornerOptions(string message, Point3d basePoint) : base(message)
-        {
-            BasePoint = basePoint;
-            UseBasePoint = true;
-        }
 
         protected PromptCornerOptions(string message) : base(message) { }
 

@@ -15,10 +15,8 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public static Point2d Origin => new Point2d(0, 0);
         public double GetDistanceTo(Point2d p) => Math.Sqrt((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y));
         public bool IsEqualTo(Point2d p) => GetDistanceTo(p) <= 1e-10;
-        public Point3d To3d(double z = 0) => new Point3d(X, Y, z);
         public bool Equals(Point2d p) => X == p.X && Y == p.Y;
         public override bool Equals(object obj) => obj is Point2d p && Equals(p);
         public override int GetHashCode() => HashCode.Combine(X, Y);
@@ -30,7 +28,6 @@ namespace Autodesk.AutoCAD.Geometry
     public readonly struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Point3d(double[] xyz) { X = xyz[0]; Y = xyz[1]; Z = xyz.Length > 2 ? xyz[2] : 0; }
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
@@ -39,8 +36,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
         public bool IsEqualTo(Point3d p) => DistanceTo(p) <= 1e-10;
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
-        public Point2d Convert2d() => new Point2d(X, Y);
-        public double[] ToArray() => new[] { X, Y, Z };
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
@@ -72,26 +67,15 @@ namespace Autodesk.AutoCAD.Geometry
             var a = GetNormal(); var b = v.GetNormal();
             return a.Length > 0 && b.Length > 0 && a.CrossProduct(b).Length <= 1e-10;
         }
-        public bool IsPerpendicularTo(Vector3d v) => Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= 1e-10;
-        public double GetAngleTo(Vector3d v)
-        {
-            var d = Length * v.Length;
-            return d == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(v) / d)));
-        }
         public Vector3d TransformBy(Matrix3d m) => m.ApplyVector(this);
-        public Vector3d GetPerpendicularVector() => Math.Abs(X) < 1.0 / 64 && Math.Abs(Y) < 1.0 / 64
-            ? YAxis.CrossProduct(this).GetNormal() : ZAxis.CrossProduct(this).GetNormal();
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
-        public static Vector3d operator *(double s, Vector3d a) => a * s;
         public static Vector3d operator /(Vector3d a, double s) => new Vector3d(a.X / s, a.Y / s, a.Z / s);
         public bool Equals(Vector3d v) => X == v.X && Y == v.Y && Z == v.Z;
         public override bool Equals(object obj) => obj is Vector3d v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-        public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
-        public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
 
@@ -111,7 +95,6 @@ namespace Autodesk.AutoCAD.Geometry
         private Matrix3d(double[] m) { _m = m; }
         private double[] M => _m ?? IdentityArray();
         private static double[] IdentityArray() => new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-        public double this[int row, int column] => M[row * 4 + column];
         public static Matrix3d Identity => new Matrix3d(IdentityArray());
         public double[] ToArray() => (double[])M.Clone();
         public static Matrix3d FromArray(double[] a) => new Matrix3d((double[])a.Clone());
@@ -136,15 +119,6 @@ namespace Autodesk.AutoCAD.Geometry
             };
             var rot = new Matrix3d(r);
             return Displacement(center.GetAsVector()) * rot * Displacement(-center.GetAsVector());
-        }
-
-        public static Matrix3d Mirroring(Point3d a, Point3d b)
-        {
-            // mirror across the vertical plane through the 2d line a-b
-            var d = new Vector3d(b.X - a.X, b.Y - a.Y, 0).GetNormal();
-            double cx = d.X * d.X - d.Y * d.Y, sx = 2 * d.X * d.Y;
-            var m = new Matrix3d(new double[] { cx, sx, 0, 0, sx, -cx, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-            return Displacement(a.GetAsVector()) * m * Displacement(-a.GetAsVector());
         }
 
         /// <summary>Plane (ECS) to world for the given normal, by the arbitrary axis rule.</summary>
@@ -179,9 +153,6 @@ namespace Autodesk.AutoCAD.Geometry
                 }
             return new Matrix3d(r);
         }
-
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
 
         public Matrix3d Inverse()
         {
@@ -231,8 +202,6 @@ namespace Autodesk.AutoCAD.Geometry
             var det = m[0] * (m[5] * m[10] - m[6] * m[9]) - m[1] * (m[4] * m[10] - m[6] * m[8]) + m[2] * (m[4] * m[9] - m[5] * m[8]);
             return Math.Pow(Math.Abs(det), 1.0 / 3.0);
         }
-
-        public Vector3d Translation => new Vector3d(M[3], M[7], M[11]);
         public bool IsMirroring => M[0] * (M[5] * M[10] - M[6] * M[9]) - M[1] * (M[4] * M[10] - M[6] * M[8]) + M[2] * (M[4] * M[9] - M[5] * M[8]) < 0;
     }
 
@@ -241,7 +210,6 @@ namespace Autodesk.AutoCAD.Geometry
         public LineSegment2d(Point2d start, Point2d end) { StartPoint = start; EndPoint = end; }
         public Point2d StartPoint { get; }
         public Point2d EndPoint { get; }
-        public double Length => StartPoint.GetDistanceTo(EndPoint);
     }
 
     public sealed class CircularArc2d
@@ -257,7 +225,7 @@ namespace Autodesk.AutoCAD.Geometry
         public bool IsClockWise { get; }
     }
 
-    public enum KnotParameterizationEnum { Chord = 0, SqrtChord = 1, Uniform = 2, Custom = 15 }
+    public enum KnotParameterizationEnum { Chord = 0 }
 
     /// <summary>List base for the stand-in's geometry collections.</summary>
     public class GeometryList<T> : IList<T>, IList
@@ -289,7 +257,6 @@ namespace Autodesk.AutoCAD.Geometry
         public void RemoveAt(int index) => Items.RemoveAt(index);
         public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
-        public T[] ToArray() => Items.ToArray();
     }
 
     public sealed class Point2dCollection : GeometryList<Point2d>

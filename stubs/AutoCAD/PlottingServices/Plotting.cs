@@ -20,15 +20,11 @@ namespace Autodesk.AutoCAD.PlottingServices
     {
         NotPlotting = 0,
         ForegroundPlotting = 1,
-        BackgroundPlotting = 2,
     }
 
     public enum MatchingPolicy
     {
-        MatchDisabled = 0,
         MatchEnabled = 1,
-        MatchEnabledCustom = 2,
-        MatchEnabledTmpCustom = 3,
     }
 
     public static class PlotFactory

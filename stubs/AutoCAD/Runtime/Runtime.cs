@@ -52,10 +52,8 @@ namespace Autodesk.AutoCAD.Runtime
 
     public enum ErrorStatus
     {
-        OK = 0,
         NotApplicable,
         KeyNotFound,
-        DuplicateKey,
         DuplicateRecordName,
         WasErased,
         NotOpenForWrite,
@@ -68,9 +66,7 @@ namespace Autodesk.AutoCAD.Runtime
         NotInDatabase,
         AlreadyInDb,
         WrongDatabase,
-        LockViolation,
         InvalidContext,
-        NotInitializedYet,
     }
 
     /// <summary>The host's exception, carrying an ErrorStatus.</summary>
@@ -86,9 +82,6 @@ namespace Autodesk.AutoCAD.Runtime
     public enum CommandFlags
     {
         Modal = 0,
-        Transparent = 1,
-        UsePickSet = 2,
-        Redraw = 4,
         NoHistory = 0x100,
         Session = 0x200000,
     }
