@@ -184,8 +184,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class Solid : Entity
     {
         private Point3d[] _p = new Point3d[4];
-        private double _thickness;
-        private Vector3d _normal = Vector3d.ZAxis;
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3) { _p = new[] { pointer1, pointer2, pointer3, pointer3 }; }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3, Point3d pointer4) { _p = new[] { pointer1, pointer2, pointer3, pointer4 }; }
         public Point3d GetPointAt(short index) => index >= 0 && index < 4 ? _p[index] : throw new Runtime.Exception(ErrorStatus.InvalidIndex);
@@ -197,7 +195,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     [Flags]
     public enum HatchLoopTypes { External = 1, Polyline = 2 }
     public enum HatchPatternType { UserDefined = 0, PreDefined = 1 }
-    public enum HatchStyle { Normal = 0 }
 
     internal sealed class HatchLoopData : ICopyable
     {
@@ -223,7 +220,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private bool _patternDouble, _associative;
         private Vector3d _normal = Vector3d.ZAxis;
         private Point2d _origin;
-        private HatchStyle _style = HatchStyle.Normal;
 
         public Hatch() { }
         public int NumberOfLoops => _loops.Count;

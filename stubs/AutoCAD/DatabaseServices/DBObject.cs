@@ -163,8 +163,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return copy;
         }
 
-        public void Close() { if (Link is not null) { Link.WriteEnabled = false; Link.OpenedIn = null; } }
-
         protected override void DeleteUnmanagedObject() { }
     }
 

@@ -65,7 +65,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId MLeaderstyle { get => Header.MLeaderstyle; set => Header.MLeaderstyle = Checked(value, typeof(MLeaderStyle)); }
         public ObjectId CurrentSpaceId => Header.CurrentSpaceId;
         public ObjectId ByLayerLinetype => Header.ByLayerLinetype;
-        public ObjectId ByBlockLinetype => Header.ByBlockLinetype;
         public ObjectId ContinuousLinetype => Header.ContinuousLinetype;
         public double Dimscale { get => Header.Dimscale; set => Header.Dimscale = value; }
         public double Dimlfac { get => Header.Dimlfac; set => Header.Dimlfac = value; }

@@ -302,7 +302,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private ObjectId _style;
         private double _dimscale = 1, _dimasz = double.NaN;
         private bool _hasArrow = true;
-        private Vector3d _normal = Vector3d.ZAxis;
         public Leader() { }
 
         public int NumVertices => _v.Count;
@@ -444,7 +443,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private string _text = "";
         private Point3d _location;
         private ObjectId _style;
-        private Vector3d _direction = Vector3d.XAxis, _normal = Vector3d.ZAxis;
+        private Vector3d _direction = Vector3d.XAxis;
         private double _dimgap = double.NaN, _dimscale = double.NaN, _dimtxt = double.NaN;
 
         public FeatureControlFrame() { }

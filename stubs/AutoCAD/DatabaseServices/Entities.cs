@@ -291,20 +291,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return best;
         }
 
-        public virtual double GetDistanceAtParameter(double value)
-        {
-            double length = 0; var prev = GetPointAtParameter(StartParam);
-            const int n = 256;
-            for (var i = 1; i <= n; i++)
-            {
-                var t = StartParam + (value - StartParam) * i / n;
-                var p = GetPointAtParameter(t);
-                length += p.DistanceTo(prev); prev = p;
-            }
-            return length;
-        }
-        public virtual double GetLength() => GetDistanceAtParameter(EndParam);
-
         /// <summary>Offset copies; positive distances go to the right of the direction of travel (outward for circles and arcs).</summary>
         public virtual DBObjectCollection GetOffsetCurves(double offsetDist) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
 
@@ -380,7 +366,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Point3d GetPointAtParameter(double value) => CircleMath.On(_center, _normal, _radius, value);
         public override Vector3d GetFirstDerivative(double value) => CircleMath.Tangent(_normal, _radius, value);
         internal override double ClosestParameter(Point3d p, bool extend) => CircleMath.AngleOf(_center, _normal, p);
-        public override double GetDistanceAtParameter(double value) => (value - StartParam) * _radius;
         public override DBObjectCollection GetOffsetCurves(double d)
         {
             if (_radius + d <= 0) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Offset collapses the circle.");
@@ -418,7 +403,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override double EndParam => _startAngle + TotalAngle;
         public override Point3d GetPointAtParameter(double value) => CircleMath.On(_center, _normal, _radius, value);
         public override Vector3d GetFirstDerivative(double value) => CircleMath.Tangent(_normal, _radius, value);
-        public override double GetDistanceAtParameter(double value) => (value - StartParam) * _radius;
         internal override double ClosestParameter(Point3d p, bool extend)
         {
             var a = CircleMath.AngleOf(_center, _normal, p);
@@ -726,21 +710,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return best;
         }
-
-        public override double GetDistanceAtParameter(double value)
-        {
-            double length = 0;
-            for (var i = 0; i < Segments && i < value; i++)
-            {
-                var u = Math.Min(1, value - i);
-                Point2d a = _v[i].Point, b = Next(i);
-                if (_v[i].Bulge == 0) length += a.GetDistanceTo(b) * u;
-                else { var (_, r, _, _) = Bulge.Arc(a, b, _v[i].Bulge); length += r * Math.Abs(4 * Math.Atan(_v[i].Bulge)) * u; }
-            }
-            return length;
-        }
-
-        public override double GetLength() => GetDistanceAtParameter(EndParam);
 
         internal IReadOnlyList<BulgeVertex> BulgeVertices => _v.Select(x => new BulgeVertex(x.Point, x.Bulge)).ToList();
 

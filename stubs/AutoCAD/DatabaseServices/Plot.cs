@@ -68,7 +68,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private string _layoutName = "";
         private ObjectId _block;
-        private int _tabOrder;
         public Layout(bool modelType) : base(modelType) { }
         public string LayoutName { get => _layoutName; set => Set(ref _layoutName, value); }
         public ObjectId BlockTableRecordId { get => _block; set => Set(ref _block, value); }
@@ -100,16 +99,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 yield return $"ISO_{name}_{Mm(l, s)}";
                 yield return $"ISO_{name}_{Mm(s, l)}";
             }
-        }
-
-        /// <summary>Width and height in millimetres read from a media name "..._(W_x_H_MM)".</summary>
-        internal static Point2d MediaSize(string media)
-        {
-            var open = media?.LastIndexOf('(') ?? -1;
-            if (open < 0) return new Point2d(0, 0);
-            var parts = media.Substring(open + 1).TrimEnd(')').Replace("_MM", "").Split("_x_");
-            return parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var w)
-                && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var h) ? new Point2d(w, h) : new Point2d(0, 0);
         }
 
         private static StringCollection Of(IEnumerable<string> items) { var c = new StringCollection(); c.AddRange(items.ToArray()); return c; }

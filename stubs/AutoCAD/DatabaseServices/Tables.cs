@@ -78,7 +78,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d _origin;
         private UnitsValue _units = UnitsValue.Undefined;
         private ObjectId _layoutId;
-        private string _comments = "";
 
         public Point3d Origin { get => _origin; set => Set(ref _origin, value); }
         public UnitsValue Units { get => _units; set => Set(ref _units, value); }
@@ -146,8 +145,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private bool _frozen, _locked, _off, _plottable = true;
         private LineWeight _lineWeight = LineWeight.ByLineWeightDefault;
         private ObjectId _linetype;
-        private Transparency _transparency = new Transparency(TransparencyMethod.ByAlpha);
-        private string _description = "";
 
         public Color Color { get => _color; set => Set(ref _color, value); }
         public bool IsFrozen { get => _frozen; set => Set(ref _frozen, value); }
@@ -166,7 +163,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class TextStyleTableRecord : SymbolTableRecord
     {
         private string _fileName = "txt.shx", _bigFontFileName = "";
-        private double _textSize, _xScale = 1, _obliquingAngle;
+        private double _textSize, _xScale = 1;
 
         public string FileName { get => _fileName; set => Set(ref _fileName, value ?? ""); }
         public string BigFontFileName { get => _bigFontFileName; set => Set(ref _bigFontFileName, value ?? ""); }

@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class DBText : Entity
     {
         private Point3d _position, _alignment;
-        private double _height = 2.5, _rotation, _widthFactor = 1, _oblique, _thickness;
+        private double _height = 2.5, _rotation, _widthFactor = 1, _thickness;
         private string _text = "";
         private ObjectId _style;
         private TextHorizontalMode _h;

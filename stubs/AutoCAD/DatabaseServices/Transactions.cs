@@ -27,8 +27,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public virtual OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(this);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) =>
-            (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).GetObject(id, mode, openErased);
 
         internal void Pop(Transaction tx)
         {

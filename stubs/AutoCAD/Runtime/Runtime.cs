@@ -61,7 +61,6 @@ namespace Autodesk.AutoCAD.Runtime
         InvalidInput,
         FileNotFound,
         FilerError,
-        NoActiveTransactions,
         InvalidIndex,
         NotInDatabase,
         AlreadyInDb,
