@@ -109,6 +109,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public static event EventHandler<BeginDoubleClickEventArgs> BeginDoubleClick;
 
+        /// <summary>Stand-in entry for the host program: a user's double-click at the point.</summary>
+        public static void RaiseBeginDoubleClick(Point3d location) =>
+            BeginDoubleClick?.Invoke(null, new BeginDoubleClickEventArgs(location));
+
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form formToShow) =>
             formToShow.ShowDialog();
     }

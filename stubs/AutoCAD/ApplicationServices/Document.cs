@@ -75,19 +75,22 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal readonly Dictionary<string, string> Variables = new(StringComparer.OrdinalIgnoreCase);
         internal readonly Dictionary<Type, object> CommandObjects = new();
         internal int LockCount;
+        private readonly string _name;
+        private readonly bool _named;
 
         internal Document(Database database, string name, bool named)
         {
             Database = database;
-            Name = name;
-            IsNamedDrawing = named;
+            _name = name;
+            _named = named;
             Editor = new Editor(this);
         }
 
         public Database Database { get; }
         public Editor Editor { get; }
-        public string Name { get; }
-        public bool IsNamedDrawing { get; }
+        /// <summary>A drawing saved under a file name (Database.SaveAs) is named by it from then on, as after CAD's SAVEAS.</summary>
+        public string Name => Database.SavedAs ? Database.Filename : _name;
+        public bool IsNamedDrawing => _named || Database.SavedAs;
 
         /// <summary>Global name of the running command, empty when none runs.</summary>
         public string CommandInProgress { get; private set; } = "";

@@ -255,7 +255,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             DwgFile.Write(this, fileName);
             _filename = Path.GetFullPath(fileName);
+            SavedAs = true;
         }
+
+        internal bool SavedAs { get; private set; }
 
         // ---- cloning ------------------------------------------------------------------------------
 
