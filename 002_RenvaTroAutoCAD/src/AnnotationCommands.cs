@@ -334,9 +334,10 @@ public static class AnnotationCommands
                 // still gives a drop of 15.
                 var drop = System.Math.Max(distance, 6 * headHeight);
                 var end = new CadPoint(foot.X + toTarget.X * drop, foot.Y + toTarget.Y * drop);
-                // The side is +1 when the click is at or to the right of the leader end (within
-                // 1e-9) and -1 otherwise. It is passed to both Hook and PlaceFrame.
-                var side = target.X >= end.X - 1e-9 ? 1 : -1;
+                // The side is +1 when the click is to the right of the leader end and -1 when to
+                // its left (within 1e-9); a click level with the end takes the side the leader
+                // runs to. It is passed to both Hook and PlaceFrame.
+                var side = System.Math.Abs(target.X - end.X) > 1e-9 ? System.Math.Sign(target.X - end.X) : toTarget.X >= -1e-9 ? 1 : -1;
                 var (frame, frameLength, _, direction) = RenvaTro.AutoCAD.GeometricAnnotationExecutor.CreateFrame(
                     database, create, specification, headHeight, "gtol-manual");
                 // The frame is anchored at the hook tip returned by Hook, not at the leader end.

@@ -64,10 +64,10 @@ public static partial class EditingExecutor
                     Matrix3d.Scaling(scale.Factor, Point(scale.Center)), false, preflight, "缩放");
             case MirrorArguments mirror:
             {
-                // A half turn about the axis line maps the XY plane onto itself mirrored across it.
+                // Mirroring in the plane through the axis line and Z keeps the XY plane and each normal.
                 var axis = Point(mirror.AxisEnd) - Point(mirror.AxisStart);
                 return Transform(database, transaction, entities,
-                    Matrix3d.Rotation(Math.PI, axis.GetNormal(), Point(mirror.AxisStart)), mirror.KeepOriginal, preflight, "镜像");
+                    Matrix3d.Mirroring(new Plane(Point(mirror.AxisStart), axis.CrossProduct(Vector3d.ZAxis))), mirror.KeepOriginal, preflight, "镜像");
             }
             case DeleteArguments:
                 if (preflight) return ToolExecutionResult.Completed("预检通过。");

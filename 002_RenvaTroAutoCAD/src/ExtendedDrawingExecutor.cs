@@ -208,6 +208,7 @@ public static class ExtendedDrawingExecutor
                     {
                         created.Add(Add(database, transaction, entity, arguments));
                         entity.TextStyleId = styleId;
+                        entity.Height = text.Height;
                         // 0.7 repeats the XScale that EnsureTextStyles gives the styles it
                         // creates.
                         entity.WidthFactor = 0.7;
@@ -236,6 +237,7 @@ public static class ExtendedDrawingExecutor
                     {
                         created.Add(Add(database, transaction, entity, arguments));
                         entity.TextStyleId = styleId;
+                        entity.TextHeight = text.Height;
                         var radians = text.RotationDegrees * Math.PI / 180;
                         entity.Normal = AcadVector.ZAxis;
                         // Direction uses the same angle as Rotation, so the text baseline follows

@@ -565,11 +565,12 @@ public static class SelectedAnnotationExecutor
             // The direction comes from the outward normal, and Hook derives the frame's attachment
             // point from the knee.
             var direction = PlateAnnotationExecutor.Direction(side.Normal);
+            // created counts frames, so the leader that PlaceFrame returns after each is left out.
             if (edgeMade is { } edgeMade1)
                 created.AddRange(GeometricAnnotationExecutor.PlaceFrame(db, tx, edgeMade1.Frame, edgeMade1.Width, edgeMade1.Normal,
                     GeometricAnnotationExecutor.Hook(edgeSpot.Value.Knee, side.Normal, direction, edgeScale), direction,
                     edgeSpot.Value.Anchor, edgeScale, "gtol-selected", GeometricTolerance.Display(spec),
-                    edgeSpot.Value.Knee).Select(x => x.Handle.ToString()));
+                    edgeSpot.Value.Knee).Take(1).Select(x => x.Handle.ToString()));
             drawing.Add(edgeSpot.Value.Box);
         }
         // Fails and quotes up to three reasons if nothing could be placed, in preflight as well as

@@ -25,7 +25,7 @@ namespace RenvaTro.Tests;
 [CollectionDefinition("plug-in", DisableParallelization = true)]
 public sealed class PluginCollection : ICollectionFixture<PluginHost>;
 
-public sealed record Drawn(string Handle, string Type, string Layer, string Text);
+public sealed record Drawn(string Handle, string Type, string Layer, string Text, Extents3d? Box = null);
 
 public sealed class PluginHost : IAsyncLifetime
 {
@@ -215,10 +215,16 @@ public sealed class PluginHost : IAsyncLifetime
                 BlockReference block => block.Name,
                 Dimension dimension => dimension.DimensionText,
                 _ => "",
-            })).ToArray();
+            }, Box(entity))).ToArray();
         transaction.Commit();
         return entities;
     });
+
+    private static Extents3d? Box(Entity entity)
+    {
+        try { return entity.GeometricExtents; }
+        catch (Autodesk.AutoCAD.Runtime.Exception) { return null; }
+    }
 
     /// <summary>The names of the active drawing's layers.</summary>
     public Task<string[]> Layers() => OnCad(() =>

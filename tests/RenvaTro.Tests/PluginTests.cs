@@ -68,15 +68,17 @@ public sealed class PluginTests(PluginHost cad)
         await Done("draw.spline", """{"points":[{"x":0,"y":150},{"x":30,"y":170},{"x":60,"y":150}]}""");
         await Done("draw.donut", """{"center":{"x":150,"y":120},"innerDiameter":10,"outerDiameter":20}""");
         await Done("draw.hatch", """{"boundary":[{"x":120,"y":0},{"x":160,"y":0},{"x":160,"y":30},{"x":120,"y":30}]}""");
-        await Done("draw.text", """{"position":{"x":0,"y":200},"content":"端盖"}""");
-        await Done("draw.mtext", """{"position":{"x":0,"y":220},"content":"技术要求"}""");
+        await Done("draw.text", """{"position":{"x":0,"y":200},"content":"端盖","height":10}""");
+        await Done("draw.mtext", """{"position":{"x":0,"y":220},"content":"技术要求","height":7}""");
         await Done("draw.parallel", $$"""{"referenceHandle":"{{reference.EntityHandle}}","distance":20}""");
         await Done("draw.perpendicular", $$"""{"referenceHandle":"{{reference.EntityHandle}}","foot":{"x":50,"y":0},"length":30}""");
         await Done("draw.offset", $$"""{"handle":"{{circle.EntityHandle}}","distance":5}""");
 
         var drawn = await cad.Entities();
-        Assert.Contains(drawn, item => item.Type == "DBText" && item.Text == "端盖");
-        Assert.Contains(drawn, item => item.Type == "MText" && item.Text.Contains("技术要求"));
+        var text = drawn.Single(item => item.Type == "DBText" && item.Text == "端盖").Box!.Value;
+        Assert.Equal(10, text.MaxPoint.Y - text.MinPoint.Y, 6);
+        var mtext = drawn.Single(item => item.Type == "MText" && item.Text.Contains("技术要求")).Box!.Value;
+        Assert.Equal(7, mtext.MaxPoint.Y - mtext.MinPoint.Y, 6);
         foreach (var type in new[] { "DBPoint", "Xline", "Ellipse", "Spline", "Hatch" })
             Assert.Contains(drawn, item => item.Type == type);
         Assert.Equal(3, drawn.Count(item => item.Type == "Line"));
@@ -97,6 +99,11 @@ public sealed class PluginTests(PluginHost cad)
         Assert.Contains(await cad.Entities(), item => item.Type == "Arc");
         await Done("edit.delete", Encode(new { selectionId = await Selected(second.EntityHandle!) }));
         Assert.DoesNotContain(await cad.Entities(), item => item.Handle == second.EntityHandle);
+
+        // A mirrored circle keeps its normal, so it can be offset like the original.
+        var circle = await Done("draw.circle", """{"center":{"x":50,"y":50},"radius":20}""");
+        var mirrored = await Done("edit.mirror", Encode(new { axisStart = new CadPoint(100, 0), axisEnd = new CadPoint(100, 100), keepOriginal = true, selectionId = await Selected(circle.EntityHandle!) }));
+        await Done("draw.offset", $$"""{"handle":"{{mirrored.EntityHandle}}","distance":5}""");
     }
 
     [Fact]
@@ -229,7 +236,7 @@ public sealed class PluginTests(PluginHost cad)
         await Done("dim.tolerance", Encode(new { selectionId = await Selected(dimension.Handle), tolerance = "H7" }));
         await Done("annot.roughness", Encode(new { selectionId = await Selected(edge), value = "Ra 3.2" }));
         await Done("annot.datum", Encode(new { selectionId = await Selected(edge), letter = "A" }));
-        await Done("annot.gtol", Encode(new { selectionId = await Selected(edge), spec = "平行度 0.02 A" }));
+        Assert.Contains("已标注 1 个形位公差框格", (await Done("annot.gtol", Encode(new { selectionId = await Selected(edge), spec = "平行度 0.02 A" }))).Message);
 
         var drawn = await cad.Entities();
         Assert.Contains("H7", drawn.Single(item => item.Handle == dimension.Handle).Text);
@@ -286,8 +293,10 @@ public sealed class PluginTests(PluginHost cad)
         Assert.Contains("H7", (await cad.Entities()).Single(item => item.Handle == dimension).Text);
         Assert.Contains("已标注基准 A", await cad.Command("JZ", edge, "60,15", "A"));
         Assert.Equal(2, (await cad.Entities()).Count(item => item.Type == "MLeader"));
-        await cad.Command("CADGTOL", edge, "平行度 0.02 A", "70,25");
-        Assert.Contains(await cad.Entities(), item => item.Type == "FeatureControlFrame");
+        // On an edge whose outside is to the left, the frame stands left of its leader's end.
+        var left = (await Done("draw.line", """{"start":{"x":0,"y":0},"end":{"x":0,"y":60}}""")).EntityHandle!;
+        await cad.Command("CADGTOL", left, "平行度 0.02 A", "-50,25");
+        Assert.True((await cad.Entities()).Single(item => item.Type == "FeatureControlFrame").Box!.Value.MaxPoint.X <= -50 + 1e-6);
     }
 
     [Fact]

@@ -121,6 +121,19 @@ namespace Autodesk.AutoCAD.Geometry
             return Displacement(center.GetAsVector()) * rot * Displacement(-center.GetAsVector());
         }
 
+        /// <summary>Reflection in the plane: p - 2((p - origin)·n)n.</summary>
+        public static Matrix3d Mirroring(Plane plane)
+        {
+            var n = plane.Normal; var d = 2 * plane.PointOnPlane.GetAsVector().DotProduct(n);
+            return new Matrix3d(new double[]
+            {
+                1 - 2 * n.X * n.X, -2 * n.X * n.Y, -2 * n.X * n.Z, d * n.X,
+                -2 * n.Y * n.X, 1 - 2 * n.Y * n.Y, -2 * n.Y * n.Z, d * n.Y,
+                -2 * n.Z * n.X, -2 * n.Z * n.Y, 1 - 2 * n.Z * n.Z, d * n.Z,
+                0, 0, 0, 1,
+            });
+        }
+
         /// <summary>Plane (ECS) to world for the given normal, by the arbitrary axis rule.</summary>
         public static Matrix3d PlaneToWorld(Vector3d normal)
         {
@@ -203,6 +216,13 @@ namespace Autodesk.AutoCAD.Geometry
             return Math.Pow(Math.Abs(det), 1.0 / 3.0);
         }
         public bool IsMirroring => M[0] * (M[5] * M[10] - M[6] * M[9]) - M[1] * (M[4] * M[10] - M[6] * M[8]) + M[2] * (M[4] * M[9] - M[5] * M[8]) < 0;
+    }
+
+    public sealed class Plane
+    {
+        public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal.GetNormal(); }
+        public Point3d PointOnPlane { get; }
+        public Vector3d Normal { get; }
     }
 
     public sealed class LineSegment2d
