@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         _account = new AccountSession(new GalmeniaClient(_accountHttp), new WindowsCredentialStore(), null);
         _recharge = new AccountRechargeSession(_account);
         // The planning session may use the cloud planner only while this account allows AI.
-        _conversation = new PlanningConversationSession(remoteAccess: new AccountPlanningAccessGate(_account));
+        _conversation = new PlanningConversationSession(remoteAccess: new AccountPlanningAccessGate(_account), allowMultiStep: true);
         _account.Changed += AccountChanged;
         // Comparing with == true makes the gate return false both when _account is null and when
         // the snapshot cannot write.

@@ -59,10 +59,13 @@ public sealed partial class PlanningConversationSession
                 && data.TryGetProperty("parts", out var list)
                     ? list.Deserialize<ParametricPartSnapshot[]>(PartsJson)
                     : null;
+            var scope = PlanningToolRouting.Select(history, selected.Objects.Length, parts);
+            // The context carries the parts only when the request is routed to change one of them
+            // (the part-update routes), so a new part may still be drawn beside them.
             Volatile.Write(ref _snapshot, Snapshot with
             {
                 Context = new PlanningContext(current.Document.Name, selected.CurrentLayer, selected.LayerCount,
-                    selected.Objects, parts)
+                    selected.Objects, scope.Tools is [{ Id: ParametricPartTools.UpdateId }] ? parts : null)
             });
             int maximumSteps = _allowMultiStep ? ToolPlanFactory.MaximumBatchSteps : 1;
 
@@ -76,7 +79,6 @@ public sealed partial class PlanningConversationSession
 
             // 2. The rule-based designers read their own sentences without a model; what they
             // build is checked like any plan but is not bound by the model's step limit.
-            var scope = PlanningToolRouting.Select(history, selected.Objects.Length, parts);
             RecordScope(scope);
             int local = ToolPlanFactory.MaximumBatchSteps;
             switch (scope.Name)

@@ -2,9 +2,10 @@
  * The planning routes as the desktop reaches them: a PlanningConversationSession with the
  * desktop's account gate, started on the plug-in's status (PluginHost) with the signed-in
  * account's cloud provider pointed at the planner stand-in (stubs/Services, the host's own
- * instance). A shaft sentence goes to the local designer and its plan is drawn, a planner reply
- * typed as the task comes back through the cloud link, and a sentence no designer reads is asked
- * about.
+ * instance). A shaft sentence goes to the local designer and its plan is drawn, a plate and a
+ * second shaft are drawn beside it and a typed change updates the plate; a planner reply typed as
+ * the task comes back through the cloud link and runs every step, BOM rows are added and their
+ * table drawn, and a sentence no designer reads is asked about.
  */
 using RenvaTro.Contracts;
 using RenvaTro.Domain;
@@ -44,36 +45,66 @@ public sealed class PlanningRouteTests(PluginHost cad) : IAsyncLifetime
     }
 
     /// <summary>Starts a task as PrepareNaturalLanguageAsync does.</summary>
-    private async Task<(PlanningConversationSession, PlanningTaskSnapshot)> Start(string text)
+    private async Task<(PlanningConversationSession, PlanningTaskSnapshot)> Start(string text, string? frame = null)
     {
         await cad.NewDrawing();
-        var session = new PlanningConversationSession(remoteAccess: new AccountGate(_account));
-        return (session, await session.StartAsync(cad.Status, text, _account.CreatePlanningProvider(_http)));
+        if (frame is not null) await cad.Tool("frame.geometry.create", frame);
+        var session = new PlanningConversationSession(remoteAccess: new AccountGate(_account), allowMultiStep: true);
+        return (session, await Next(session, text));
     }
 
-    [Fact]
-    public async Task ShaftSentenceIsDesignedLocallyAndDrawn()
-    {
-        var (session, snapshot) = await Start(WelcomeExamples.Items[0].Prompt);
-        Assert.True(snapshot.State == PlanningTaskState.Ready, snapshot.ErrorCode + " " + snapshot.Message);
-        Assert.Equal("drawing.revolve.create", snapshot.Plan!.Step.ToolId);
-        Assert.Equal(0, session.RemoteDispatchCount);
+    /// <summary>Starts the next task of the session on the drawing as it stands.</summary>
+    private Task<PlanningTaskSnapshot> Next(PlanningConversationSession session, string text) =>
+        session.StartAsync(cad.Status, text, _account.CreatePlanningProvider(_http));
 
+    private async Task Run(PlanningConversationSession session, PlanningTaskSnapshot snapshot)
+    {
+        Assert.True(snapshot.State == PlanningTaskState.Ready, snapshot.ErrorCode + " " + snapshot.Message);
         var result = await session.ExecuteAsync();
         Assert.True(result.Success, result.ErrorCode + " " + result.Message);
-        Assert.Equal(PlanningTaskState.Completed, session.Snapshot.State);
-        Assert.Contains(await cad.Entities(), item => item.Layer == "1轮廓实线层");
     }
 
     [Fact]
-    public async Task PlannerReplyComesBackThroughTheCloudLink()
+    public async Task PartsAreDesignedBesideAShaftAndATypedChangeUpdatesThePlate()
+    {
+        var (session, snapshot) = await Start(WelcomeExamples.Items[0].Prompt);
+        await Run(session, snapshot);
+        Assert.Equal("drawing.revolve.create", snapshot.Plan!.Step.ToolId);
+        Assert.Equal(0, session.RemoteDispatchCount);
+        Assert.Equal(PlanningTaskState.Completed, session.Snapshot.State);
+        Assert.Contains(await cad.Entities(), item => item.Layer == "1轮廓实线层");
+
+        await Run(session, await Next(session, WelcomeExamples.PlatePrompt));
+        await Run(session, await Next(session, WelcomeExamples.Items[0].Prompt));
+        await Run(session, snapshot = await Next(session, "板厚改为12，圆角改为R10"));
+        Assert.Equal("drawing.part.update", snapshot.Plan!.Step.ToolId);
+        var parts = (await cad.Tool("drawing.part.read", "{}")).Data!.Value.GetProperty("parts").EnumerateArray()
+            .Select(part => part.GetProperty("parameters")).ToArray();
+        Assert.Equal(3, parts.Select(part => part.GetProperty("origin").GetProperty("x").GetDouble()).Distinct().Count());
+        var plate = Assert.Single(parts, part => part.TryGetProperty("w", out _));
+        Assert.Equal(10, plate.GetProperty("r").GetDouble());
+        Assert.Equal("板厚 12。", plate.GetProperty("tech")[0].GetString());
+    }
+
+    [Fact]
+    public async Task PlannerReplyComesBackThroughTheCloudLinkAndRunsEveryStep()
     {
         var (session, snapshot) = await Start("""
-            {"kind":"plan","message":"画一条直线。","plan":{"steps":[{"toolId":"draw.line","arguments":{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}}]}}
+            {"kind":"plan","message":"画一条直线和一个圆。","plan":{"steps":[{"toolId":"draw.line","arguments":{"start":{"x":0,"y":0},"end":{"x":100,"y":0}}},{"toolId":"draw.circle","arguments":{"center":{"x":50,"y":50},"radius":20}}]}}
             """);
-        Assert.True(snapshot.State == PlanningTaskState.Ready, snapshot.ErrorCode + " " + snapshot.Message);
-        Assert.Equal("draw.line", snapshot.Plan!.Step.ToolId);
         Assert.True(session.RemoteDispatchCount > 0);
+        await Run(session, snapshot);
+        Assert.Equal(["Line", "Circle"], (await cad.Entities()).Select(item => item.Type));
+    }
+
+    [Fact]
+    public async Task BomRowsSentenceAddsTheRowsAndDrawsTheTable()
+    {
+        var (session, snapshot) = await Start("明细表添加：1 底座 1件 HT200；2 压板 2件 45；3 螺栓 GB/T 5782 M10×50 4件",
+            """{"paper":"A3","orientation":"landscape","scale":1,"draftTitle":true}""");
+        await Run(session, snapshot);
+        Assert.Equal(3, (await cad.Tool("bom.read", "{}")).Data!.Value.GetProperty("rows").GetArrayLength());
+        Assert.Contains(await cad.Entities(), item => item.Text == "螺栓 M10×50");
     }
 
     [Fact]
