@@ -27,6 +27,18 @@ public class ToolCatalogTests
     }
 
     [Fact]
+    public void FrameFormPayloadWithOriginPointIsPreparedForCreateAndModify()
+    {
+        // The shape and serializer options of the desktop's frame settings form.
+        var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
+        var form = JsonSerializer.SerializeToElement(new { paper = "A3", orientation = "landscape", scale = 2m, origin = new CadPoint(10, 20), binding = true, divisions = true, centerMarks = true, draftTitle = true, additional = false }, options);
+        foreach (var tool in new[] { "frame.geometry.create", "frame.geometry.modify" })
+            Assert.True(ToolPlanFactory.Prepare(Ready(), tool, form).Ready, tool);
+        var separate = JsonSerializer.SerializeToElement(new { paper = "A3", originX = 10, originY = 20 }, options);
+        Assert.Equal("invalid_arguments", ToolPlanFactory.Prepare(Ready(), "frame.geometry.create", separate).ErrorCode);
+    }
+
+    [Fact]
     public void RepeatedFieldIsFoundInsideNestedArraysOnly()
     {
         Assert.True(ToolCatalog.HasDuplicateFields(Json("""{"segments":[{"dx":1},{"dx":2,"dx":3}]}""")));
