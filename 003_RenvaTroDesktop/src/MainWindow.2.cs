@@ -304,7 +304,13 @@ public partial class MainWindow : Window
     private void StandardPartImportClicked(object sender, RoutedEventArgs e) =>
         OpenStandardPartImportPanel(null);
 
-    private void OpenStandardPartImportPanel(string? suggestedName)
+    /// <summary>
+    /// Opens the import window with that published library part selected, where its specification
+    /// is previewed and inserted.
+    /// </summary>
+    private void SelectLibraryPart(string versionId) => OpenStandardPartImportPanel(null, versionId);
+
+    private void OpenStandardPartImportPanel(string? suggestedName, string? selectVersionId = null)
     {
         if (_closed) return;
         // Both callbacks read _status when invoked, not when the dialog opens, so readiness is
@@ -326,7 +332,7 @@ public partial class MainWindow : Window
             if (state?.Readiness != CadReadiness.Ready)
                 return ToolExecutionResult.Failed("cad_not_ready", "请先连接空闲的 AutoCAD 并核对当前图纸。");
             return await _tools.InsertStandardPartAsync(state, arguments, default);
-        });
+        }, selectVersionId);
         // Modal: this method returns only after the import window closes.
         window.ShowDialog();
     }

@@ -343,10 +343,8 @@ public partial class MainWindow : Window
                 };
                 select.Click += (_, _) =>
                 {
-                    // The library part is opened in the import window, where its specification is
-                    // previewed and inserted.
                     ResultBox.Text = "自定义库规格已载入；确认参数后可预览或放入图纸。";
-                    OpenStandardPartImportPanel(asset.Version.Name);
+                    SelectLibraryPart(asset.Version.VersionId);
                 };
                 item.Children.Add(select);
                 AddDrawerCard(item);

@@ -82,7 +82,7 @@ internal sealed class StandardPartImportWindow : Window
 
     public StandardPartImportWindow(Window? owner, string? suggestedName,
         Func<string, Task<TemplateInspection>> inspectTemplate,
-        Func<StandardPartInsertArguments, Task<ToolExecutionResult>> insertPart)
+        Func<StandardPartInsertArguments, Task<ToolExecutionResult>> insertPart, string? selectVersionId = null)
     {
         Owner = owner;
         Title = "标准件导入检查";
@@ -169,7 +169,7 @@ internal sealed class StandardPartImportWindow : Window
             if (_busy) { eventArgs.Cancel = true; return; }
             ClearAnalysis();
         };
-        RefreshLibrary();
+        RefreshLibrary(selectVersionId);
     }
 
     /// <summary>
