@@ -2,7 +2,9 @@
  * Opens AutoCAD at startup when the "auto-open AutoCAD" preference is on. Nothing happens while an
  * acad process already runs. Otherwise the newest installed release is found through the
  * registry keys AutoCAD writes (CurVer under HKCU/HKLM, then AcadLocation of that product) and
- * acad.exe is started. The returned text is a tray notice, or null when nothing needs saying.
+ * acad.exe is started with RENVATRO_NEW_DRAWING naming the plug-in's GB template in the per-user
+ * RenvaTro folder, so its StartupDrawing opens a new GB drawing. The returned text is a tray
+ * notice, or null when nothing needs saying.
  */
 using System.Diagnostics;
 using Microsoft.Win32;
@@ -20,7 +22,8 @@ internal static class CadLauncher
         if (path is null) return "未找到已安装的 AutoCAD，请手动打开。";
         try
         {
-            using var started = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(path)! });
+            using var started = Process.Start(new ProcessStartInfo(path) { WorkingDirectory = Path.GetDirectoryName(path)!,
+                Environment = { ["RENVATRO_NEW_DRAWING"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenvaTro", "Templates", "RenvaTro-GB.dwt") } });
             return "正在打开 AutoCAD…";
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or IOException or InvalidOperationException)
