@@ -616,6 +616,9 @@ public static partial class RevolveDrawingTools
         // End view: the outer circle, the chamfer's inner edge circle, and the bore circle unless
         // a bore keyway draws it as an arc.
         double endCut = RevolveEdges.EndCut(p, fromRight);
+        // What the end view adds to the shared lists, so that hiding it removes that alone.
+        HashSet<object> endViewItems = new(ReferenceEqualityComparer.Instance);
+        int linesBefore = CL.Count, roundsBefore = ROUND.Count, linearBefore = linear.Count;
         CC.Add(new(endAt, endSegment.D / 2, "1轮廓实线层"));
         if (endCut > 0) CC.Add(new(endAt, endSegment.D / 2 - endCut, "1轮廓实线层"));
         if (endSegment.Bore > 0 && boreKey == null) CC.Add(new(endAt, endSegment.Bore / 2, "1轮廓实线层"));
@@ -746,6 +749,7 @@ public static partial class RevolveDrawingTools
         }
         CL.Add(new(new(endAt.X - endRadius - 5 * s, endAt.Y), new(endAt.X + endRadius + 5 * s, endAt.Y), CENTER)); // 横中心线
         CL.Add(new(new(endAt.X, endAt.Y - endRadius - 5 * s), new(endAt.X, endAt.Y + endRadius + 5 * s), CENTER));    // 竖中心线
+        endViewItems.UnionWith([.. CL.Skip(linesBefore), .. ROUND.Skip(roundsBefore), .. linear.Skip(linearBefore)]);
         RevolveEndNotch? END = null;
         double endOffset = 0;
         foreach (RevolveKeyway k in p.Keyways ?? [])
@@ -783,6 +787,7 @@ public static partial class RevolveDrawingTools
                     CL.Add(new(new(endAt.X - KH, endAt.Y + inner), new(endAt.X - KH, endAt.Y + KF), OUTLINE));
                     CL.Add(new(new(endAt.X - KH, endAt.Y + KF), new(endAt.X + KH, endAt.Y + KF), OUTLINE));
                     CL.Add(new(new(endAt.X + KH, endAt.Y + KF), new(endAt.X + KH, endAt.Y + inner), OUTLINE));
+                    endViewItems.UnionWith(CL.TakeLast(3));
                 }
             }
             // Middle segments whose diameter text sits outside push the keyway length dimension
@@ -815,9 +820,12 @@ public static partial class RevolveDrawingTools
             // In the external view the observed face's bore is dimensioned in the end view at
             // 150°; the main view skipped it through boreFrontier.
             if (observedFace.Bore > 0 && !SECTION)
+            {
                 ROUND.Add(new(endAt, observedFace.Bore / 2,
                     new CadPoint(endAt.X + (endRadius + 10 * s) * Math.Cos(150 * Math.PI / 180), endAt.Y + (endRadius + 10 * s) * Math.Sin(150 * Math.PI / 180)),
                     true, BoreTail(p, observedFace.Bore) is { Length: > 0 } t ? "<>" + t : ""));
+                endViewItems.Add(ROUND[^1]);
+            }
         }
         // A labelled section gets arrows and letters on both sides of the end view, plus a
         // "name-name" title above the main view.
@@ -936,18 +944,15 @@ public static partial class RevolveDrawingTools
                 CLABEL.Add(new(request.Name, Section(request.Position - 4 * s, sign * (radius + 6 * s)), 5));  // 字母靠箭头内侧。
             }
         }
-        // The end view's area is a square of half-size endRadius + 20*s around its centre.
-        bool InEndView(CadPoint point) =>
-            Math.Abs(point.X - endAt.X) <= endRadius + 20 * s && Math.Abs(point.Y - endAt.Y) <= endRadius + 20 * s;
         // Runs after every end-view item is added, so hiding the end view removes all of them
-        // together.
+        // together and leaves the main view's items near it.
         if (!ShowsEndView(p))
         {
             CC.Clear();
             END = null;
-            CL.RemoveAll(line => InEndView(line.Start) && InEndView(line.End));
-            ROUND.RemoveAll(note => InEndView(note.Position));
-            linear.RemoveAll(note => InEndView(note.Position));
+            CL.RemoveAll(endViewItems.Contains);
+            ROUND.RemoveAll(endViewItems.Contains);
+            linear.RemoveAll(endViewItems.Contains);
         }
         string? boreRequest = p.CenterHole;
         // Centre holes: two thin 30° lines form the cone at the left face, and a 15° leader ends

@@ -73,6 +73,9 @@ public sealed class PlanningRouteTests(PluginHost cad) : IAsyncLifetime
         Assert.Equal(0, session.RemoteDispatchCount);
         Assert.Equal(PlanningTaskState.Completed, session.Snapshot.State);
         Assert.Contains(await cad.Entities(), item => item.Layer == "1轮廓实线层");
+        // The shaft is drawn whole (its last bearing seat dimensioned), so a typed change can update it.
+        await Run(session, snapshot = await Next(session, "轴承跨距改 120"));
+        Assert.Equal("drawing.part.update", snapshot.Plan!.Step.ToolId);
 
         await Run(session, await Next(session, WelcomeExamples.PlatePrompt));
         await Run(session, await Next(session, WelcomeExamples.Items[0].Prompt));
