@@ -7,13 +7,15 @@
  *    bearer tokens; the profile answers for a live token and 401 for any other. A reset code is
  *    printed on this console instead of being mailed; a reset or a password change revokes the
  *    account's tokens and issues a new one.
- *  - Billing answers unpaid: tiers are listed, an order is created but never becomes paid, and
- *    every redeem key is refused.
+ *  - Billing answers unpaid: tiers are listed, an order is created but never becomes paid (its
+ *    payment code is a blank placeholder image), and every redeem key is refused.
  *  - Planning (POST /api/v1/chat/completions): a plain stand-in for the language model, no canned
- *    plans. It checks the bearer against the live tokens and answers in the chat-completion
- *    envelope. When the last user message is itself a planner reply (a JSON object with kind,
- *    message and optionally plan) that text is the content; otherwise the content is a
- *    clarification naming the tools the request offered.
+ *    plans. It checks the bearer against the live tokens and charges the account one use per
+ *    planning task (the X-Galmenia-Task header; the task's later requests are not charged again),
+ *    refusing a new task with 402 quota_exceeded once none is left. It answers in the
+ *    chat-completion envelope. When the last user message is itself a planner reply (a JSON
+ *    object with kind, message and optionally plan) that text is the content; otherwise the
+ *    content is a clarification naming the tools the request offered.
  *  - Gateway probe: GET / answers 200.
  */
 using System.Security.Cryptography;
@@ -33,6 +35,9 @@ public static class StandInServices
         new("standard", 29.9m, 400, "标准包", "常用", "400 次 AI 规划", false),
     ];
 
+    // A blank 1x1 PNG standing in for the payment code.
+    private static readonly byte[] BlankQr = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==");
+
     public static void Main(string[] args) => Create(args).Run();
 
     public static WebApplication Create(string[] args)
@@ -43,6 +48,7 @@ public static class StandInServices
         var tokens = new Dictionary<string, string>(StringComparer.Ordinal);
         var resetCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var orders = new Dictionary<string, Order>(StringComparer.Ordinal);
+        var chargedTasks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         IResult Error(int status, string message) => Results.Json(new { detail = message }, statusCode: status);
         object Identity(Account a) => new { a.UserId, a.Username, a.Email, a.QuotaTotal, a.QuotaUsed, QuotaRemaining = a.QuotaTotal - a.QuotaUsed, Status = "active" };
@@ -166,11 +172,25 @@ public static class StandInServices
             }
         });
 
+        // Read by the desktop's image loader, which sends no bearer.
+        app.MapGet("/api/v1/pay/orders/{id}/qr", (string id) =>
+        {
+            lock (sync) return orders.ContainsKey(id) ? Results.File(BlankQr, "image/png") : Error(404, "订单不存在。");
+        });
+
         app.MapPost("/api/v1/chat/completions", (HttpRequest request, JsonElement body) =>
         {
             lock (sync)
-                if (Bearer(request) is null)
+            {
+                if (Bearer(request) is not { } account)
                     return Results.Json(new { detail = new { message = "登录已失效，请重新登录。", code = "unauthorized" } }, statusCode: 401);
+                // One use per planning task: its later requests (answers, corrections) are not charged
+                // again; a request naming no task is a task of its own.
+                var task = request.Headers["X-Galmenia-Task"].ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString();
+                if (!chargedTasks.Contains(task) && account.QuotaUsed >= account.QuotaTotal)
+                    return Results.Json(new { detail = new { message = "可用额度已耗尽，请充值后继续使用。", code = "quota_exceeded" } }, statusCode: 402);
+                if (chargedTasks.Add(task)) accounts[account.Email] = account with { QuotaUsed = account.QuotaUsed + 1 };
+            }
             var messages = body.TryGetProperty("messages", out var list) && list.ValueKind == JsonValueKind.Array ? list.EnumerateArray().ToArray() : [];
             var lastUser = messages.LastOrDefault(m => Text(m, "role") == "user");
             var content = PlannerReply(lastUser.ValueKind == JsonValueKind.Object ? Text(lastUser, "content") : "")

@@ -3,8 +3,8 @@
  * desktop's account gate, started on the plug-in's status (PluginHost) with the signed-in
  * account's cloud provider pointed at the planner stand-in (stubs/Services, the host's own
  * instance). A shaft sentence goes to the local designer and its plan is drawn, a planner reply
- * typed as the task comes back through the cloud link, and a sentence no designer reads is asked
- * about.
+ * typed as the task comes back through the cloud link, a sentence no designer reads is asked
+ * about, and each cloud task uses one of the account's quota until planning is refused.
  */
 using RenvaTro.Contracts;
 using RenvaTro.Domain;
@@ -82,5 +82,25 @@ public sealed class PlanningRouteTests(PluginHost cad) : IAsyncLifetime
         var (_, snapshot) = await Start("帮我把这张图弄得好看一点");
         Assert.Equal(PlanningTaskState.Blocked, snapshot.State);
         Assert.Contains("规划服务替身读不懂这句话", snapshot.Message);
+    }
+
+    [Fact]
+    public async Task EachCloudTaskUsesOneQuotaUntilPlanningIsRefused()
+    {
+        var provider = _account.CreatePlanningProvider(_http);
+        Task<string> Ask(string task) => provider.PlanAsync(
+            new([new("user", "画一个圆")], new("a.dwg", "0", 1, []), [], "", task, Guid.NewGuid().ToString()), default);
+        var before = _account.Snapshot.Identity!.QuotaRemaining;
+        // A task's second request (an answer, a correction) is not charged again.
+        var first = Guid.NewGuid().ToString("N");
+        await Ask(first);
+        await Ask(first);
+        await _account.RefreshAsync();
+        Assert.Equal(before - 1, _account.Snapshot.Identity!.QuotaRemaining);
+        for (var left = before - 1; left > 0; left--) await Ask(Guid.NewGuid().ToString("N"));
+
+        var (_, snapshot) = await Start("帮我把这张图弄得好看一点");
+        Assert.Equal(PlanningTaskState.Failed, snapshot.State);
+        Assert.Equal("quota_exceeded", snapshot.ErrorCode);
     }
 }
