@@ -1,7 +1,8 @@
 /*
- * The desktop's recharge flow over AccountSession. It holds at most one order: a still-open order
- * for the same tier is resumed instead of creating another, QueryAsync reads its payment state, and
- * FinishOrder forgets it once it is paid or ended. When a create request fails without a clear
+ * The desktop's recharge flow over AccountSession. It holds at most one order, tied to the account
+ * that made it (another account signed in sees none): a still-open order for the same tier is
+ * resumed instead of creating another, QueryAsync reads its payment state, and FinishOrder forgets
+ * it once it is paid or ended. When a create request fails without a clear
  * answer from the service (network fault, timeout, cancellation) the order may exist anyway, so
  * creation stays blocked as uncertain until the order is finished, avoiding a double payment.
  */
@@ -9,7 +10,9 @@ namespace RenvaTro.Transport;
 
 public sealed class AccountRechargeSession(AccountSession session)
 {
-    public PayOrder? Order { get; private set; }
+    private PayOrder? _order;
+    private long? _owner;
+    public PayOrder? Order => _owner == session.Snapshot.Identity?.UserId ? _order : null;
     public bool Paid { get; private set; }
     public bool Terminal { get; private set; }
     public bool CreationUncertain { get; private set; }
@@ -24,7 +27,7 @@ public sealed class AccountRechargeSession(AccountSession session)
         try
         {
             var order = await session.CreateOrderAsync(tier, token);
-            (Order, Paid, Terminal) = (order, false, false);
+            (_order, _owner, Paid, Terminal) = (order, session.Snapshot.Identity?.UserId, false, false);
             return order;
         }
         catch (Exception exception) when (exception is not GalmeniaException)
@@ -45,6 +48,6 @@ public sealed class AccountRechargeSession(AccountSession session)
 
     public void FinishOrder()
     {
-        (Order, Paid, Terminal, CreationUncertain) = (null, false, false, false);
+        (_order, Paid, Terminal, CreationUncertain) = (null, false, false, false);
     }
 }

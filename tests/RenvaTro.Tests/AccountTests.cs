@@ -1,7 +1,8 @@
 /*
  * The account jobs against the account stand-in (stubs/Services, started in this process on a
  * free loopback port): the desktop's AccountSession signing up, in, back from the store, changing
- * the password and out, and the plug-in's AccountWriteLease over the same per-user store.
+ * the password and out, the recharge order kept for the account that made it, and the plug-in's
+ * AccountWriteLease over the same per-user store.
  */
 using Microsoft.AspNetCore.Builder;
 using RenvaTro.Services;
@@ -62,6 +63,23 @@ public sealed class AccountTests : IAsyncLifetime
         Assert.True(desktop.Snapshot.CanUseAi);
         await desktop.LogoutAsync();
         Assert.Null(await Store().ReadAsync());
+    }
+
+    [Fact]
+    public async Task RechargeOrderIsResumedOnlyForTheAccountThatMadeIt()
+    {
+        using var desktop = new AccountSession(new GalmeniaClient(_http), Store());
+        var recharge = new AccountRechargeSession(desktop);
+        await desktop.RegisterAsync("周工", "zhou@example.cn", "secret1");
+        var tier = (await desktop.GetTiersAsync())[0];
+        var first = await recharge.CreateOrResumeAsync(tier, default);
+        Assert.True((await _http.GetAsync(first.QrUrl)).IsSuccessStatusCode);
+        Assert.Same(first, await recharge.CreateOrResumeAsync(tier, default));
+
+        await desktop.LogoutAsync();
+        await desktop.RegisterAsync("吴工", "wu@example.cn", "secret1");
+        Assert.Null(recharge.Order);
+        Assert.NotEqual(first.OrderId, (await recharge.CreateOrResumeAsync(tier, default)).OrderId);
     }
 
     [Fact]
