@@ -313,7 +313,9 @@ public static class AnnotationCommands
                     var curve = (Curve)tx.GetObject(subject.ObjectId, OpenMode.ForRead);
                     var footPoint = curve.GetClosestPointTo(subject.PickedPoint.TransformBy(transform), false);
                     var toward = curve.GetFirstDerivative(footPoint);
-                    (foot, tangent) = (new Point3d(footPoint.X, footPoint.Y, 0), new Vector3d(toward.X, toward.Y, 0).GetNormal());
+                    var flat = new Vector3d(toward.X, toward.Y, 0);
+                    if (flat.Length < 1e-9) return;
+                    (foot, tangent) = (new Point3d(footPoint.X, footPoint.Y, 0), flat.GetNormal());
                     tx.Commit();
                 }
 
