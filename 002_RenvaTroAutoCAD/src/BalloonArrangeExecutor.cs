@@ -85,7 +85,7 @@ internal static class BalloonArrangeExecutor
             bool circleStays = b.Block.Position.DistanceTo(new(l.BubbleCenter.X, l.BubbleCenter.Y, b.Block.Position.Z)) < 1e-6;
             // The balloon is skipped only when both the circle and the leader end are already
             // within 1e-6; otherwise both are rewritten, each keeping its own Z.
-            if (circleStays && b.Leader.EndPoint.DistanceTo(new(l.LeaderEnd.X, l.LeaderEnd.Y, 0)) < 1e-6)
+            if (circleStays && b.Leader.EndPoint.DistanceTo(new(l.LeaderEnd.X, l.LeaderEnd.Y, b.Leader.EndPoint.Z)) < 1e-6)
                 continue;
 
             b.Block.UpgradeOpen();
