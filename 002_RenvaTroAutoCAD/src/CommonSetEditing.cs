@@ -155,7 +155,13 @@ internal sealed class CommonSetStrip<T> : Panel
     private void Render()
     {
         _chips.SuspendLayout();
+        var old = _chips.Controls.Cast<Control>().ToArray();
         _chips.Controls.Clear();
+        foreach (var c in old)
+        {
+            c.ContextMenuStrip?.Dispose();
+            c.Dispose();
+        }
         var doc = Load();
         // Only a placeholder label is shown when nothing is stored, and the loop below adds
         // nothing.
