@@ -82,7 +82,7 @@ public static partial class EditingExecutor
 
     public static ToolExecutionResult Read(Document document, Transaction transaction, string documentId)
     {
-        var ids = CurrentIds(document);
+        var ids = _pickfirstBeforeCommand ?? CurrentIds(document);
         // The limit is checked before any object is opened, so a selection of 257 ids fails at
         // once.
         if (ids.Length > 256) throw new CadOperationException("selection_limit", "本次最多读取 256 个对象，请分组选择。");
