@@ -47,6 +47,10 @@ internal static class FrameFollow
     /// _updating is raised while OnCommandEnded makes its own edits, so the reactors skip them.
     /// </summary>
     private static bool _active, _updating;
+    /// <summary>
+    /// How many commands are running, nested or transparent ones included.
+    /// </summary>
+    private static int _depth;
 
     /// <summary>
     /// Displacements shorter than this count as no move at all.
@@ -77,6 +81,8 @@ internal static class FrameFollow
         document.CommandEnded -= OnCommandEnded;
         document.CommandCancelled -= OnCommandStopped;
         document.CommandFailed -= OnCommandStopped;
+        // A command that closes its own document may never report its end.
+        _depth = 0;
     }
 
     /// Commands that edit the annotation's own geometry, or undo and redo: re-balancing it from here
@@ -99,15 +105,18 @@ internal static class FrameFollow
 
     private static void OnCommandStarting(object sender, CommandEventArgs args)
     {
-        // Each command starts from empty sets, whatever the previous command left behind.
+        // Each outermost command starts from empty sets, whatever the previous command left behind.
+        if (_depth++ > 0) return;
         Clear();
         _active = !Ignored(args.GlobalCommandName);
     }
 
     private static void OnCommandStopped(object sender, CommandEventArgs args)
     {
-        // A cancelled or failed command is never followed: its records are dropped and recording
-        // stops.
+        // A cancelled or failed outermost command is never followed: its records are dropped and
+        // recording stops.
+        _depth = Math.Max(0, _depth - 1);
+        if (_depth > 0) return;
         Clear();
         _active = false;
     }
@@ -179,6 +188,8 @@ internal static class FrameFollow
         Dictionary<ObjectId, Snapshot> before;
         HashSet<ObjectId> moved;
         HashSet<ObjectId> appended;
+        _depth = Math.Max(0, _depth - 1);
+        if (_depth > 0) return;
         // Each set is copied and cleared under its own lock, so the work below runs on a stable
         // copy.
         lock (Before) { before = new Dictionary<ObjectId, Snapshot>(Before); Before.Clear(); }
