@@ -243,6 +243,7 @@ public static class GbEnvironment
         // The new document is made active first so that ApplyDocumentVariables passes its
         // active-document check.
         Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = document;
-        ApplyDocumentVariables(document.Database);
+        using (document.LockDocument())
+            ApplyDocumentVariables(document.Database);
     }
 }
