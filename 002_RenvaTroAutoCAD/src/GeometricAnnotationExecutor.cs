@@ -675,6 +675,7 @@ internal static class GeometricAnnotationExecutor
                         "gtol-" + side, GeometricTolerance.Display(kind), needle.Value.Knee)
                     .Select(x => x.Handle.ToString()));
                 boxes.Add(needle.Value.Box);
+                standing.Add(needle.Value.Box);
                 obstacles.Add(needle.Value.Box);
             }
             else
