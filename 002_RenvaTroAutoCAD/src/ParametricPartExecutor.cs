@@ -302,10 +302,11 @@ internal static class ParametricPartExecutor
         else if (data.Kind == "revolve") {
             if (!RevolveDrawingTools.Decode(data.Parameters, out var args).Valid)
                 throw new ArgumentException("原回转体参数记录无效");
-            // A revolve check needs one polyline on the outline layer. If none is found, it throws
-            // ArgumentException.
-            var outline = drawn.Select(id => tx.GetObject(id, OpenMode.ForRead)).OfType<Polyline>()
-                .SingleOrDefault(entity => entity.Layer == "1轮廓实线层");
+            // A revolve check needs one polyline on the outline layer. If none or several are found,
+            // it throws ArgumentException.
+            var outlines = drawn.Select(id => tx.GetObject(id, OpenMode.ForRead)).OfType<Polyline>()
+                .Where(entity => entity.Layer == "1轮廓实线层").ToArray();
+            var outline = outlines.Length == 1 ? outlines[0] : null;
             if (outline == null) throw new ArgumentException("原回转体外轮廓缺失或不唯一");
             RevolveDrawingExecutor.VerifyFeatureCoverage(tx, args,
                 RevolveDrawingTools.Layout(args), drawn, outline.ObjectId, requireCurrentPresentation);
@@ -405,8 +406,13 @@ internal static class ParametricPartExecutor
             var edited = FilledValue("DWG_NAME");
             return edited != null && edited != oldName ? edited : name;
         }
-        // A filled material in the title block always wins over the parameter value.
-        string? KeepMaterial(string? material) => FilledValue("MATERIAL") ?? material;
+        // A material typed into the title block wins only when it differs from the old parameter
+        // material.
+        string? KeepMaterial(string? material, string? oldMaterial)
+        {
+            var edited = FilledValue("MATERIAL");
+            return edited != null && edited != oldMaterial ? edited : material;
+        }
         // The old entities are erased before the redraw, so the new drawing can take the same
         // place without overlapping its own old copy.
         foreach (var id in ids) ((Entity)tx.GetObject(id, OpenMode.ForWrite)).Erase();
@@ -420,8 +426,9 @@ internal static class ParametricPartExecutor
             // Title values are kept only when the part draws a frame and filled values were read.
             if (filled != null && part != null && part.Frame)
             {
+                PlateDrawingTools.Decode(before.Parameters, out PlateDrawingArguments? oldPart);
                 part = part with { Title = KeepFilled(part.Title), Name = KeepName(part.Name),
-                    Material = KeepMaterial(part.Material) };
+                    Material = KeepMaterial(part.Material, oldPart?.Material) };
                 drawParameters = PlateDrawingTools.Encode(part);
             }
             redrawn = PlateDrawingExecutor.Draw(db, tx, part!,
@@ -442,8 +449,9 @@ internal static class ParametricPartExecutor
             RevolveDrawingTools.Decode(parameters, out var part);
             if (filled != null && part != null && part.Frame)
             {
+                RevolveDrawingTools.Decode(before.Parameters, out var oldPart);
                 part = part with { Title = KeepFilled(part.Title), Name = KeepName(part.Name),
-                    Material = KeepMaterial(part.Material) };
+                    Material = KeepMaterial(part.Material, oldPart?.Material) };
                 drawParameters = RevolveDrawingTools.Encode(part);
             }
             redrawn = RevolveDrawingExecutor.Draw(db, tx, part!,
@@ -464,7 +472,11 @@ internal static class ParametricPartExecutor
         var bounds = Bounds(db, tx, handles);
         foreach (var part in parts.Where(model => model != target))
         {
-            var otherBounds = Bounds(db, tx, part.Data.Handles);
+            var present = part.Data.Handles.Where(handle => {
+                try { return !Resolve(db, handle).IsNull; }
+                catch (ArgumentException) { return false; } }).ToArray();
+            if (present.Length == 0) continue;
+            var otherBounds = Bounds(db, tx, present);
             if (bounds.MinPoint.X < otherBounds.MaxPoint.X - .000001 &&
                 bounds.MaxPoint.X > otherBounds.MinPoint.X + .000001 &&
                 bounds.MinPoint.Y < otherBounds.MaxPoint.Y - .000001 &&

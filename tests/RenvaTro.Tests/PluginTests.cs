@@ -149,8 +149,13 @@ public sealed class PluginTests(PluginHost cad)
             Assert.Contains(await cad.Entities(), item => item.Layer == "1轮廓实线层");
         }
 
+        // Another part that lost an entity to the user does not stop the plate's update.
+        var plate = (await cad.Entities()).Select(item => item.Handle).ToHashSet();
+        await Done("drawing.profile.create", Encode(new { kind = "angle", spec = "L50×5", length = 1000 }));
+        var angle = (await cad.Entities()).First(item => item.Layer == "1轮廓实线层" && !plate.Contains(item.Handle));
+        await Done("edit.delete", Encode(new { selectionId = await Selected(angle.Handle) }));
         await cad.Select((await cad.Entities()).First(item => item.Layer == "1轮廓实线层").Handle);
-        var part = (await Done("drawing.part.read", "{}")).Data!.Value.GetProperty("parts")[0];
+        var part = (await Done("drawing.part.read", "{}")).Data!.Value.GetProperty("parts").EnumerateArray().Last();
         await Done("drawing.part.update", Encode(new
         {
             targetId = part.GetProperty("id").GetString(),
