@@ -41,7 +41,7 @@ internal static class PdfExporter
             return ToolExecutionResult.Failed("pdf_busy", "CAD 正在打印，请稍后再试。");
         }
 
-        var directory = Path.GetDirectoryName(database.Filename);
+        var directory = Path.GetDirectoryName(doc.Name);
 
         if (string.IsNullOrEmpty(directory) || !Directory.Exists(directory))
         {
@@ -103,7 +103,7 @@ internal static class PdfExporter
                 });
 
                 // Pick a free output name next to the drawing and make sure the folder is writable.
-                var source = Path.GetFileNameWithoutExtension(database.Filename);
+                var source = Path.GetFileNameWithoutExtension(doc.Name);
                 // NextName is given a predicate telling whether a candidate name already exists in
                 // the drawing's folder.
                 pdfPath = Path.Combine(directory, PdfFacts.NextName(source, name => File.Exists(Path.Combine(directory, name))));
