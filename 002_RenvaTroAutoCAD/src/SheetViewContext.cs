@@ -22,13 +22,13 @@ internal static class SheetViewContext
     private const string Key = "RENVATRO_SHEET_VIEWS_V1";
     internal const string AppName = "RENVATRO_SHEET_VIEW_V1";
     /// <summary>
-    /// Yields the base key first when present, then every suffixed key in dictionary order, so Read
-    /// returns the base record whenever one exists.
+    /// Yields the base key first when present, then every suffixed key in creation (handle) order, so
+    /// Read returns the base record whenever one exists.
     /// </summary>
     static IEnumerable<string> Keys(DBDictionary root)
     {
         if (root.Contains(Key)) yield return Key;
-        foreach (DBDictionaryEntry entry in root)
+        foreach (var entry in root.Cast<DBDictionaryEntry>().OrderBy(e => e.Value.Handle.Value))
             if (entry.Key.StartsWith(Key + "#", StringComparison.Ordinal)) yield return entry.Key;
     }
     internal static SheetViewRecord[] All(Database db, Transaction tx)
