@@ -31,7 +31,7 @@ internal static class StandardPartTransferRecovery
         {
             // Type and erased state are checked on a read-only open first. A layout block aborts
             // the cleanup instead of being removed.
-            if (transaction.GetObject(pair.Value, OpenMode.ForRead) is BlockTableRecord { IsErased: false } definition)
+            if (transaction.GetObject(pair.Value, OpenMode.ForRead, true) is BlockTableRecord { IsErased: false } definition)
             {
                 if (definition.IsLayout) throw new InvalidOperationException("复制映射意外包含布局块定义，拒绝清理。");
                 ((BlockTableRecord)transaction.GetObject(pair.Value, OpenMode.ForWrite)).Erase(true);
@@ -41,7 +41,7 @@ internal static class StandardPartTransferRecovery
         {
             // Block definitions were handled in the previous pass, so this one covers the
             // remaining record types, such as layers and styles.
-            if (transaction.GetObject(pair.Value, OpenMode.ForRead) is SymbolTableRecord { IsErased: false } record and not BlockTableRecord)
+            if (transaction.GetObject(pair.Value, OpenMode.ForRead, true) is SymbolTableRecord { IsErased: false } record and not BlockTableRecord)
             {
                 var erasable = (SymbolTableRecord)transaction.GetObject(pair.Value, OpenMode.ForWrite);
                 erasable.Erase(true);
