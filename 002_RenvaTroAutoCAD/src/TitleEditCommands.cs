@@ -147,6 +147,7 @@ public static class TitleEditCommands
         /// </summary>
         private readonly WinForms.Label _status = new() { AutoSize = false, Height = 34, Dock = WinForms.DockStyle.Bottom, ForeColor = Color.DimGray };
         private readonly WinForms.FlowLayoutPanel _presets;
+        private readonly List<IDisposable> _chipParts = new();
         private WinForms.ComboBox? _scale;
         /// <summary>
         /// Baseline for ChosenScale. It stays empty when the sheet has no scale, but then _scale is
@@ -293,12 +294,22 @@ public static class TitleEditCommands
         private static TitlePresetDocument LoadForEdit()
             => CommonContent.LoadTitles();
 
+        private void RunPresetAction(Action action)
+        {
+            try { action(); }
+            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+            { _status.Text = "常用标题栏读取失败：" + ex.Message; }
+        }
+
         /// <summary>Common TK-block layouts you can save once and apply in one click instead of retyping.</summary>
         private void WirePresets()
         {
             // Removes the old chips and the save and link controls, since everything is added
             // again below.
+            var old = _presets.Controls.Cast<WinForms.Control>().Concat<IDisposable>(_chipParts).ToArray();
+            _chipParts.Clear();
             _presets.Controls.Clear();
+            if (old.Length > 0) BeginInvoke(() => { foreach (var part in old) part.Dispose(); });
             TitlePresetDocument document;
             // An unreadable store falls back to the factory list so the strip is never empty
             // because of a bad file, and the reason is shown.
@@ -320,7 +331,9 @@ public static class TitleEditCommands
                 };
                 // The tooltip lists each saved value under its field label, or under the raw tag
                 // when no field has that tag.
-                new WinForms.ToolTip().SetToolTip(button, string.Join("\n", preset.Values.Select(v =>
+                var tip = new WinForms.ToolTip();
+                _chipParts.Add(tip);
+                tip.SetToolTip(button, string.Join("\n", preset.Values.Select(v =>
                     (TitleBlockData.Fields.FirstOrDefault(f => f.Tag == v.Key)?.Label ?? v.Key) + "：" + v.Value)));
                 // Fill the boxes; OK is what writes them into the drawing.
                 button.Click += (_, _) =>
@@ -337,9 +350,10 @@ public static class TitleEditCommands
                 var name = preset.Name;
                 var isDefault = name == document.DefaultName;
                 var menu = new WinForms.ContextMenuStrip();
+                _chipParts.Add(menu);
                 menu.Items.Add("填入", null, (_, _) => { button.PerformClick(); });
                 menu.Items.Add(new WinForms.ToolStripSeparator());
-                menu.Items.Add("改名…", null, (_, _) =>
+                menu.Items.Add("改名…", null, (_, _) => RunPresetAction(() =>
                 {
                     // Null means the prompt was cancelled; an unchanged name does nothing.
                     var next = NamePrompt.Ask(this, "改名", "新名字", name, Font);
@@ -352,7 +366,7 @@ public static class TitleEditCommands
                     if (latest.Presets.Any(p => p.Name == next))
                     { _status.Text = $"已有「{next}」，换个名字。"; return; }
                     SavePresets(CommonContent.Rename(latest, name, next), "已改名。");
-                });
+                }));
                 menu.Items.Add("用当前内容覆盖", null, (_, _) =>
                 {
                     if (WinForms.MessageBox.Show(this, $"用当前填写的内容覆盖「{name}」吗？", "常用标题栏", WinForms.MessageBoxButtons.YesNo)
@@ -360,22 +374,22 @@ public static class TitleEditCommands
                     // Overwrites the preset with the current box contents; an ArgumentException
                     // from Replace appears as a status message.
                     try { SavePresets(CommonContent.Replace(LoadForEdit(), name, Values), $"「{name}」已更新。"); }
-                    catch (ArgumentException ex) { _status.Text = ex.Message; }
+                    catch (Exception ex) when (ex is ArgumentException or System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException) { _status.Text = ex.Message; }
                 });
                 // Toggle: on the default chip it clears the default by passing null, and on any
                 // other chip it makes that chip the default.
                 menu.Items.Add(isDefault ? "取消默认" : "设为默认（新建图框自动用它）", null,
-                    (_, _) => SavePresets(CommonContent.SetDefault(LoadForEdit(), isDefault ? null : name), isDefault ? "已取消默认。" : $"「{name}」设为默认。"));
-                menu.Items.Add("前移", null, (_, _) => SavePresets(CommonContent.Move(LoadForEdit(), name, -1), "已前移。"));
-                menu.Items.Add("后移", null, (_, _) => SavePresets(CommonContent.Move(LoadForEdit(), name, 1), "已后移。"));
+                    (_, _) => RunPresetAction(() => SavePresets(CommonContent.SetDefault(LoadForEdit(), isDefault ? null : name), isDefault ? "已取消默认。" : $"「{name}」设为默认。")));
+                menu.Items.Add("前移", null, (_, _) => RunPresetAction(() => SavePresets(CommonContent.Move(LoadForEdit(), name, -1), "已前移。")));
+                menu.Items.Add("后移", null, (_, _) => RunPresetAction(() => SavePresets(CommonContent.Move(LoadForEdit(), name, 1), "已后移。")));
                 menu.Items.Add(new WinForms.ToolStripSeparator());
-                menu.Items.Add("删除", null, (_, _) =>
+                menu.Items.Add("删除", null, (_, _) => RunPresetAction(() =>
                 {
                     // Deletes only after an explicit Yes.
                     if (WinForms.MessageBox.Show(this, $"删除常用标题栏「{name}」？", "常用标题栏", WinForms.MessageBoxButtons.YesNo)
                         == WinForms.DialogResult.Yes)
                         SavePresets(CommonContent.Remove(LoadForEdit(), name), "已删除。");
-                });
+                }));
                 button.ContextMenuStrip = menu;
                 _presets.Controls.Add(button);
             }
@@ -412,7 +426,10 @@ public static class TitleEditCommands
             export.LinkClicked += (_, _) =>
             {
                 // An empty store stops before the file picker opens.
-                var document = CommonContent.LoadTitles();
+                TitlePresetDocument document;
+                try { document = CommonContent.LoadTitles(); }
+                catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+                { _status.Text = "导出失败：" + ex.Message; return; }
                 if (document.Presets.Length == 0) { _status.Text = "还没有常用标题栏可导出。"; return; }
                 using var picker = new WinForms.SaveFileDialog { Title = "导出常用标题栏", Filter = "CSV 文件 (*.csv)|*.csv", DefaultExt = ".csv", AddExtension = true, FileName = "常用标题栏.csv" };
                 if (picker.ShowDialog(this) != WinForms.DialogResult.OK) return;
