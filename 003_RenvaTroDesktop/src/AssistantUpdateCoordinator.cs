@@ -53,10 +53,11 @@ internal sealed class AssistantRestartServer : IDisposable
                 await connection.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
                 // The reply is written without first reading anything; the client's single byte 1
                 // is read afterwards and serves as the exit confirmation.
-                await connection.WriteAsync(new byte[] { (byte)(_canExit() ? 1 : 0) }, _stop.Token).ConfigureAwait(false);
+                bool canExit = _canExit();
+                await connection.WriteAsync(new byte[] { (byte)(canExit ? 1 : 0) }, _stop.Token).ConfigureAwait(false);
                 // A busy answer ends this conversation without reading, and the loop opens a new
                 // pipe.
-                if (!_canExit()) continue;
+                if (!canExit) continue;
                 byte[] confirmation = new byte[1];
                 // Exits only when exactly one byte of value 1 arrives; an empty read from a client
                 // that has gone away leaves the instance running.
