@@ -97,14 +97,14 @@ internal sealed class LocalWorkspaceStore(string? path = null)
             Normalize(state);
             return state;
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
         {
             _preserveOriginal = true;
             Warning = "本地历史文件无法读取；原文件会保留恢复副本。";
             // A backup is used only if its schema is 2 or lower; otherwise, or if reading it
             // fails, empty state is returned with the warning kept.
             try { var backup = Read(_path + ".bak"); if (backup is not null && backup.SchemaVersion <= 2) { Normalize(backup); Warning += "已读取上一次备份。"; return backup; } }
-            catch (Exception backupError) when (backupError is IOException or UnauthorizedAccessException or JsonException) { }
+            catch (Exception backupError) when (backupError is IOException or UnauthorizedAccessException or JsonException or InvalidDataException) { }
             return new();
         }
     }
