@@ -62,10 +62,10 @@ public partial class MainWindow : Window
                 File.WriteAllBytes(saveBom.FileName, CommonContent.EncodeCsv(CommonContent.ExportBom(ordered.Select(row => (CommonContent.Part(new BomRowDraft(row.Sequence, row.Code, row.Name, row.Quantity, row.Material, row.UnitWeight, null, row.Remark)), row.TotalWeight)))));
                 feedback.Text = $"已导出 {ordered.Length} 行（不含序号）；DWG 未修改。";
             }
-            catch (Exception error) when (error is ArgumentException or IOException or UnauthorizedAccessException)
+            catch (Exception error) when (error is ArgumentException or KeyNotFoundException or IOException or UnauthorizedAccessException)
             {
-                // Only argument, I/O and permission errors are turned into feedback; any other
-                // exception propagates.
+                // Only argument, missing-key, I/O and permission errors are turned into feedback;
+                // any other exception propagates.
                 feedback.Text = "导出失败：" + error.Message;
             }
         }

@@ -210,14 +210,14 @@ public partial class MainWindow : Window
             {
                 // Export the edited rows rather than the original document.
                 var draft = BomData.Replace(current, rows.Select(row => row.ToReplacement()).ToArray());
-                // An ArgumentException, IOException or UnauthorizedAccessException from building
-                // the draft or writing the file is shown in the feedback text; any other exception
-                // propagates.
+                // An ArgumentException, KeyNotFoundException, IOException or
+                // UnauthorizedAccessException from building the draft or writing the file is shown
+                // in the feedback text; any other exception propagates.
                 File.WriteAllBytes(dialog.FileName, BomExcelWorkbook.Export(draft));
                 feedback.Text = $"已导出 {draft.Rows.Length} 行；DWG 未修改。";
             }
             catch (Exception exception) when (
-                exception is ArgumentException or IOException or UnauthorizedAccessException)
+                exception is ArgumentException or KeyNotFoundException or IOException or UnauthorizedAccessException)
             {
                 feedback.Text = "导出失败：" + exception.Message;
             }
