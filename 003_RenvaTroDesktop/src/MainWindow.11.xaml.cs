@@ -213,7 +213,11 @@ public partial class MainWindow : Window
                     if (cur.Length == 0) { status.Text = "表里没有内容可存。"; return; }
                     if (MessageBox.Show(owner, "用当前表覆盖「" + name + "」吗？", "常用明细表",
                             MessageBoxButton.YesNo) == MessageBoxResult.Yes)
-                    { Save(CommonSets.Put(doc, name, cur)); status.Text = "「" + name + "」已更新。"; }
+                    {
+                        var updated = CommonSets.Put(doc, name, cur);
+                        Save(updated);
+                        if (Equals(doc, updated)) status.Text = "「" + name + "」已更新。";
+                    }
                 }));
                 menu.Items.Add(Item("左移", () => Save(CommonSets.Move(doc, name, -1))));
                 menu.Items.Add(Item("右移", () => Save(CommonSets.Move(doc, name, 1))));
@@ -239,7 +243,9 @@ public partial class MainWindow : Window
             if (problem is not null) { status.Text = problem; return; }
             if (CommonSets.Has(doc, name) && MessageBox.Show(owner, "已有「" + name + "」，用当前表覆盖它吗？",
                     "常用明细表", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-            Save(CommonSets.Put(doc, name, cur));
+            var updated = CommonSets.Put(doc, name, cur);
+            Save(updated);
+            if (!Equals(doc, updated)) return;
             status.Text = $"已存为「{name}」（{cur.Length} 行，不含序号）。";
         }
 
@@ -280,6 +286,7 @@ public partial class MainWindow : Window
                 }
                 var (next, added, replaced, skipped) = CommonSets.Merge(doc, imported, replace);
                 Save(next);
+                if (!Equals(doc, next)) return;
                 // Merge supplies the counts, and the overwritten and skipped clauses appear only
                 // when above zero, so 3 added and 0 replaced reads as one clause.
                 status.Text = $"导入 {added} 组"
