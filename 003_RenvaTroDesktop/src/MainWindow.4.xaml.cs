@@ -101,6 +101,7 @@ public partial class MainWindow
                 if (ids.Count == 1 && !_processId.HasValue) await ConnectInstanceAsync(ids[0]);
                 foreach (var id in ids)
                 {
+                    if (_closed) return;
                     var label = $"CAD 实例 {id}";
                     // The label becomes the instance's active document name, or a
                     // no-active-drawing text when the instance reports none. If the read fails
