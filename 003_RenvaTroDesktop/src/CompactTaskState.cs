@@ -43,7 +43,7 @@ internal sealed class ConnectionEvidenceStore
             {
                 Directory.CreateDirectory(_directory);
                 var body = JsonSerializer.Serialize(new { input.AtUtc, data = record }) + Environment.NewLine;
-                var path = Path.Combine(_directory, "connections-" + DateTime.UtcNow.ToString("yyyyMMdd") + ".jsonl");
+                var path = Path.Combine(_directory, "connections-" + DateTime.UtcNow.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".jsonl");
                 // If the write would push the daily file past 1 MiB, it goes to
                 // connections-latest.json instead. For example, 1048500 bytes plus a 100-byte line
                 // exceeds 1048576.

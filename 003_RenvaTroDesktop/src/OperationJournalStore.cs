@@ -85,7 +85,7 @@ internal sealed class OperationJournalStore
             try
             {
                 Directory.CreateDirectory(_directory);
-                string day = DateTime.UtcNow.ToString("yyyyMMdd");
+                string day = DateTime.UtcNow.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 string[] paths = Enumerable.Range(0, 3)
                     .Select(i => Path.Combine(_directory, $"operations-{day}-{i}.jsonl"))
                     .ToArray();

@@ -116,7 +116,7 @@ internal sealed class PlanningDiagnosticsStore(string? directory = null)
             };
             var line = JsonSerializer.Serialize(record) + Environment.NewLine;
             Directory.CreateDirectory(_directory);
-            var path = Path.Combine(_directory, $"planning-{now:yyyyMMdd}.jsonl");
+            var path = Path.Combine(_directory, $"planning-{now.ToString("yyyyMMdd", CultureInfo.InvariantCulture)}.jsonl");
             var existing = new FileInfo(path);
             // The size limit is checked before writing: with 1,048,000 bytes already on disk, a
             // 600-byte line makes 1,048,600, which is above 1,048,576, so the record is skipped
