@@ -276,8 +276,9 @@ public static class BalloonLayout
         // can drop them below Low.
         for (var i = 1; i < wanted.Length; i++)
             wanted[i] = Math.Max(wanted[i], wanted[i - 1] + pitch);
-        for (var i = wanted.Length - 2; i >= 0; i--)
-            wanted[i] = Math.Min(wanted[i], wanted[i + 1] - pitch);
+        for (var i = wanted.Length - 1; i >= 0; i--)
+            wanted[i] = Math.Min(Math.Min(wanted[i], slots[i].High),
+                i + 1 < wanted.Length ? wanted[i + 1] - pitch : double.MaxValue);
         // A slot below Low is raised, along with the run of slots packed at pitch right after it,
         // so their spacing is kept.
         for (var i = 0; i < wanted.Length; i++)
