@@ -62,8 +62,8 @@ public static class BeginnerSentence
         // 尺寸：没给就补。只给了一个边就按常见长宽比补另一个，并写明哪条是补的。
         if (!Has(s, @"\d+(?:\.\d+)?\s*[×xX]\s*\d+(?:\.\d+)?"))
         {
-            var len = Cut(ref s, @"(?:长|长度)\s*(?:为|是|约|大概)?\s*(?<v>\d+(?:\.\d+)?)|(?<v>\d+(?:\.\d+)?)\s*(?:mm|毫米)?\s*长");
-            var wid = Cut(ref s, @"(?:宽|宽度)\s*(?:为|是|约|大概)?\s*(?<v>\d+(?:\.\d+)?)|(?<v>\d+(?:\.\d+)?)\s*(?:mm|毫米)?\s*宽");
+            var len = Cut(ref s, $@"(?:长|长度)\s*(?:为|是)?\s*(?:{Rough})?\s*(?<v>\d+(?:\.\d+)?)|(?<v>\d+(?:\.\d+)?)\s*(?:mm|毫米)?\s*长");
+            var wid = Cut(ref s, $@"(?:宽|宽度)\s*(?:为|是)?\s*(?:{Rough})?\s*(?<v>\d+(?:\.\d+)?)|(?<v>\d+(?:\.\d+)?)\s*(?:mm|毫米)?\s*宽");
             double long1, wide;
             if (len is not null && wid is not null)
             {
