@@ -120,8 +120,8 @@ public static class BendDrawingTools
     public static string[] Defaults(BendDrawingArguments p)
     {
         var list = new List<string>();
-        // Uses the actual thickness so the radius note reports R = t with the real value.
-        var t = p.Thickness ?? DefaultThickness;
+        // Clamps the thickness as Repair does, so the radius note reports the drawn R = t.
+        var t = Math.Clamp(p.Thickness ?? DefaultThickness, MinThickness, MaxThickness);
         if (p.Width == null) list.Add($"宽度未给，按 {Fmt(DefaultWidth)} mm 画");
         if (p.Thickness == null) list.Add($"板厚未给，按 t={Fmt(2)} mm 画");
         if (p.InnerRadius == null) list.Add($"折弯内半径未给，按 R=t={Fmt(t)} mm 画");
@@ -397,6 +397,7 @@ public static class BendDrawingTools
             var v = double.IsFinite(t) ? Math.Clamp(t, MinThickness, MaxThickness) : DefaultThickness;
             notes.Add($"板厚 {Fmt(t)} mm 超出 {Fmt(MinThickness)}–{Fmt(MaxThickness)} mm，按 {Fmt(v)} mm 画");
             t = v;
+            if (raw.InnerRadius == null) r = v;
         }
         if (!double.IsFinite(r) || r <= 0 || r > MaxRadius)
         {
@@ -464,7 +465,7 @@ public static class BendDrawingTools
             // A non-finite at is dropped, so the hole is centred instead.
             var fixedHole = h with { N = rows, At = h.At is { } v && double.IsFinite(v) ? Math.Round(v, 2) : null };
             // FitRows runs only when there are several rows or a pitch was given.
-            if (fixedHole.Rows > 1 || fixedHole.Pitch != null) fixedHole = FitRows(fitted, fixedHole, low, high, notes);
+            if (fixedHole.Rows != 1 || fixedHole.Pitch != null) fixedHole = FitRows(fitted, fixedHole, low, high, notes);
             var along = HoleAlong(fitted, fixedHole);
             // Checks only the first row's position here; FitRows has already handled the multi-row
             // span.
@@ -531,9 +532,10 @@ public static class BendDrawingTools
                 var defaults = Defaults(decoded);
                 BendDrawingArguments normalized;
                 // Repair is tried only when Validate fails, and it adds its own notes first.
+                var mark = notes.Count;
                 if (Validate(decoded, out var already).Valid) normalized = already!;
                 else if (Repair(decoded, notes) is { } paramsFixed) normalized = paramsFixed;
-                else continue;
+                else { notes.RemoveRange(mark, notes.Count - mark); continue; }
                 notes.AddRange(defaults);
                 // 默认值已自动提醒，去掉 assumptions 里重复说默认值的条目。
                 if (defaults.Length > 0 && normalized.Assumptions is { Length: > 0 })
