@@ -55,6 +55,7 @@ public static class BoltedJoint
         // on the holes. For example, M10 (hole 11) with pitch 60 needs ClampLength ≥ 60 + 11 + 20
         // = 91.
         if (p.Pitch + hole + 2*p.Thread > p.ClampLength) return "螺栓间距太大：孔离压板两端不足 1d";
+        if (p.Pitch < hole) return "螺栓间距太小：两个通孔相互重叠";
         // Runs last, so a missing catalogue part is reported here and Layout's later call is sure
         // to find all three parts.
         if (Fasteners(p).Error is { } missing) return missing;
