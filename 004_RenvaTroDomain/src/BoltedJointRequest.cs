@@ -126,6 +126,7 @@ public static class BoltedJointRequest
             @"(?:图号|图样代号|代号)\s*(?:为|=|＝|:|：|是|取)?\s*(?<v>[A-Za-z0-9][A-Za-z0-9\-_.]*)"
         );
         var name = r.Take(@"(?:名称|图样名称)\s*(?:为|=|＝|:|：|是|取)?\s*(?<v>[^，,；;。\s]+)");
+        _ = r.Take(@"压紧装置(?:的)?(?:装配图)?");
         _ = r.Take(@"螺栓连接(?:的)?(?:装配图)?|装配图");
         // Each filler word or run of punctuation becomes a comma, and Trim removes the commas at
         // the ends. Whatever remains is text that no pattern used.
