@@ -44,9 +44,9 @@ public static class BomRowRequest
         try
         {
             using var doc = JsonDocument.Parse(planJson);
-            // A root without steps, or with steps that is not an array or is empty, counts as
-            // empty. Malformed JSON is caught below and also counts as empty.
-            return !doc.RootElement.TryGetProperty("steps", out var steps) || steps.ValueKind != JsonValueKind.Array || steps.GetArrayLength() == 0;
+            // A root that is not an object, a root without steps, or with steps that is not an array
+            // or is empty, counts as empty. Malformed JSON is caught below and also counts as empty.
+            return doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty("steps", out var steps) || steps.ValueKind != JsonValueKind.Array || steps.GetArrayLength() == 0;
         }
         catch (JsonException) { return true; }
     }
@@ -60,10 +60,10 @@ public static class BomRowRequest
         var match = Intent.Match(text);
         // Only the text after the trigger phrase is read; without a match the whole text is read.
         // A colon within the first 16 characters, as in "明细表添加：", marks a lead-in, which is
-        // dropped.
+        // dropped, unless the text before it is a sequence number or ends in 材料 or 备注.
         var body = match.Success ? text[(match.Index + match.Length)..] : text;
         var colon = body.IndexOfAny(new[] { '：', ':' });
-        if (colon >= 0 && colon < 16) body = body[(colon + 1)..];
+        if (colon >= 0 && colon < 16 && !Regex.IsMatch(body[..colon], @"^\s*(?:第\s*)?\d+\s*$|(?:材料|备注)\s*$")) body = body[(colon + 1)..];
 
         var rows = new List<BomRowDraft>();
         var rejected = new List<string>();
