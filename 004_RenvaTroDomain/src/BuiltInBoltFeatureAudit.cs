@@ -143,6 +143,7 @@ public static class BuiltInBoltFeatureAudit {
                     var lowerRequired = new List<(CadPoint Start, CadPoint End, string Name, string Layer)>
                     {
                         (new(-hh, lowerY - sHalf), new(0, lowerY - sHalf), "历史下视图头部下轮廓", "1轮廓实线层"),
+                        (new(-hh, lowerY + sHalf), new(0, lowerY + sHalf), "历史下视图头部上轮廓", "1轮廓实线层"),
                         (new(0, lowerY - sHalf), new(0, lowerY - nominalRadius), "历史下视图头杆下台阶", "1轮廓实线层"),
                         (new(0, lowerY + nominalRadius), new(0, lowerY + sHalf), "历史下视图头杆上台阶", "1轮廓实线层"),
                         (new(-hh, lowerY + sHalf), new(-hh, lowerY - sHalf), "历史下视图头端轮廓", "1轮廓实线层"),
