@@ -42,10 +42,10 @@ return System.Array.AsReadOnly(items.ToArray());}
 /// </summary>
 public static ExampleGeometry Geometry(BuiltInParallelKeyPart p)
 {var lines=new List<ExampleSegment>();void L(CadPoint a,CadPoint b){lines.Add(new ExampleSegment(a,b));}var arcs=new List<ExampleArc>();double radius=p.Width/2.0;double x0=radius,x1=radius;
-// Type A rounds both ends with half-circle arcs centred radius in from each end. Type B rounds
+// Type A rounds both ends with half-circle arcs centred radius in from each end. Type C rounds
 // only the left end and closes the right with a vertical line. Length 20 and width 8 give straight
-// edges from x = 4 to 16 for A and 4 to 20 for B.
-if(p.Type is "A" or "B"){double left=x0,right=p.Type=="A"?p.Length-x1:p.Length;L(new CadPoint(left,radius),new CadPoint(right,radius));L(new CadPoint(right,-radius),new CadPoint(left,-radius));if(p.Type=="A")arcs.Add(new ExampleArc(new CadPoint(right,0),x1,-System.Math.PI/2,System.Math.PI/2));else L(new CadPoint(p.Length,-radius),new CadPoint(p.Length,radius));arcs.Add(new ExampleArc(new CadPoint(left,0),x0,System.Math.PI/2,3*System.Math.PI/2));}
+// edges from x = 4 to 16 for A and 4 to 20 for C.
+if(p.Type is "A" or "C"){double left=x0,right=p.Type=="A"?p.Length-x1:p.Length;L(new CadPoint(left,radius),new CadPoint(right,radius));L(new CadPoint(right,-radius),new CadPoint(left,-radius));if(p.Type=="A")arcs.Add(new ExampleArc(new CadPoint(right,0),x1,-System.Math.PI/2,System.Math.PI/2));else L(new CadPoint(p.Length,-radius),new CadPoint(p.Length,radius));arcs.Add(new ExampleArc(new CadPoint(left,0),x0,System.Math.PI/2,3*System.Math.PI/2));}
 else{L(new CadPoint(0,-radius),new CadPoint(p.Length,-radius));L(new CadPoint(p.Length,-radius),new CadPoint(p.Length,radius));L(new CadPoint(p.Length,radius),new CadPoint(0,radius));L(new CadPoint(0,radius),new CadPoint(0,-radius));}
 // The top view is a Length × Height rectangle centred on topY = −Width − 12, so width 8 places it
 // at y = −20.

@@ -227,6 +227,13 @@ public sealed class PluginTests(PluginHost cad)
              "anchor":{"left":60,"bottom":40,"right":140,"top":160}}
             """);
         Assert.Equal(3, (await cad.Entities()).Count(item => item.Type == "BlockReference"));
+
+        // GB/T 1096: a type B key is square at both ends, a type C key round at one.
+        foreach (var (id, arcs) in new[] { ("gb1096-key-b-b8-h7-l18-d22-30", 0), ("gb1096-key-c-b8-h7-l18-d22-30", 1) })
+        {
+            await Done("standard.builtin.insert", $$"""{"id":"{{id}}","x":300,"y":100}""");
+            Assert.Equal(arcs, BuiltInParallelKeys.Geometry((BuiltInParallelKeyPart)BuiltInParallelKeys.Items.Single(part => part.Id == id)).Arcs!.Length);
+        }
     }
 
     [Fact]
