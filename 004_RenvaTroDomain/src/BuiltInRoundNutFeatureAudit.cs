@@ -126,7 +126,7 @@ public static class BuiltInRoundNutFeatureAudit
             // The eight vertices cut a c-length corner off each side; for diameter 22, height 8
             // and c 0.5, the first bottom vertex is (-10.5, -4).
             var v = new[] { new CadPoint(cx - halfW + chamfer, cy - halfH), new CadPoint(cx + halfW - chamfer, cy - halfH), new CadPoint(cx + halfW, cy - halfH + chamfer), new CadPoint(cx + halfW, cy + halfH - chamfer), new CadPoint(cx + halfW - chamfer, cy + halfH), new CadPoint(cx - halfW + chamfer, cy + halfH), new CadPoint(cx - halfW, cy + halfH - chamfer), new CadPoint(cx - halfW, cy - halfH + chamfer) };
-            for (var i = 0; i < v.Length; i++) if (!Line(v[i], v[(i + 1) % v.Length], "1轮廓实线层", $"{view}外径Ø{p.OuterDiameter:0.###}/高度{h:0.###}倒角轮廓第{i + 1}边")) throw new InvalidOperationException($"{view}外径Ø{p.OuterDiameter:0.###}轮廓第{i + 1}边未通过。");
+            for (var i = 0; i < v.Length; i++) if (!Same(v[i], v[(i + 1) % v.Length]) && !Line(v[i], v[(i + 1) % v.Length], "1轮廓实线层", $"{view}外径Ø{p.OuterDiameter:0.###}/高度{h:0.###}倒角轮廓第{i + 1}边")) throw new InvalidOperationException($"{view}外径Ø{p.OuterDiameter:0.###}轮廓第{i + 1}边未通过。");
         }
         // The failure text names the specification and reports the match count reached so far.
         FeatureAuditResult Bad(string text) => new(false, $"GB/T 812 {p.Specification}缺少或错误：{text}；本次事务未提交。", f);

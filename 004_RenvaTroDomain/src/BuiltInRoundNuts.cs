@@ -66,12 +66,13 @@ public static class BuiltInRoundNuts
         var hidden = new List<ExampleSegment>();
         var arcs = new List<ExampleArc>();
         void Line(List<ExampleSegment> list, double x1, double y1, double x2, double y2) => list.Add(new(new(x1, y1), new(x2, y2)));
-        // The eight edges of a rectangle with each corner cut by c, in the audit's vertex order.
+        // The eight edges of a rectangle with each corner cut by c, in the audit's vertex order;
+        // with c = 0 the four corner edges have no length and are left out.
         void Outline(double cx, double cy, double width, double height)
         {
             double hw = width / 2, hh = height / 2;
             var v = new CadPoint[] { new(cx - hw + c, cy - hh), new(cx + hw - c, cy - hh), new(cx + hw, cy - hh + c), new(cx + hw, cy + hh - c), new(cx + hw - c, cy + hh), new(cx - hw + c, cy + hh), new(cx - hw, cy + hh - c), new(cx - hw, cy - hh + c) };
-            for (var i = 0; i < v.Length; i++) lines.Add(new(v[i], v[(i + 1) % v.Length]));
+            for (var i = 0; i < v.Length; i++) if (v[i] != v[(i + 1) % v.Length]) lines.Add(new(v[i], v[(i + 1) % v.Length]));
         }
 
         Outline(0, 0, p.OuterDiameter, h);
