@@ -46,7 +46,7 @@ public static class SocketHeadScrewFeatureAudit
                 return Fail($"端视图缺少对边{p.SocketAcrossFlats:0.###}的内六角孔边");
 
         var socketHalfFlats = p.SocketAcrossFlats / 2;
-        var socketBottom = p.HeadHeight - p.SocketDepth;
+        var socketBottom = p.SocketDepth;
         foreach (var y in new[] { 0, minorOffset })
         {
             foreach (var (a, b) in new[]

@@ -234,6 +234,10 @@ public sealed class PluginTests(PluginHost cad)
             await Done("standard.builtin.insert", $$"""{"id":"{{id}}","x":300,"y":100}""");
             Assert.Equal(arcs, BuiltInParallelKeys.Geometry((BuiltInParallelKeyPart)BuiltInParallelKeys.Items.Single(part => part.Id == id)).Arcs!.Length);
         }
+        // The socket is sunk from the head's top face at x = 0, as deep as the table's t.
+        var screw = (BuiltInSocketHeadScrewPart)BuiltInStandardParts.Find("socket-head-gb70-1-m3-l10")!;
+        await Done("standard.builtin.insert", """{"id":"socket-head-gb70-1-m3-l10","x":300,"y":100}""");
+        Assert.Equal(screw.SocketDepth, BuiltInSocketHeadScrews.Geometry(screw).HiddenLines!.Max(edge => edge.End.X), 6);
     }
 
     [Fact]
