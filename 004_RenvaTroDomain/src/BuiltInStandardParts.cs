@@ -217,7 +217,7 @@ public static class BuiltInStandardParts
             // DiameterPattern may have consumed the non-letter before m or d; skipping it makes
             // fromDiameter start at the letter that LengthPattern's first branch anchors to, so
             // "-m8x60" becomes "m8x60".
-            var dimensionLead = char.IsLetter(lower[diameterMatch.Index]) ? 0 : 1;
+            var dimensionLead = lower[diameterMatch.Index] is 'm' or 'd' ? 0 : 1;
             var fromDiameter = lower[(diameterMatch.Index + dimensionLead)..];
             // Length is only searched for after a diameter, so an id without a diameter never gets
             // a length.
