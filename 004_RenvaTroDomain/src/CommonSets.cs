@@ -101,7 +101,7 @@ public static class CommonSets
 
     /// <summary>null 取消默认。</summary>
     public static NamedSetDocument<T> SetDefault<T>(NamedSetDocument<T> doc, string? name) =>
-        doc with { DefaultName = name != null && Has(doc, name) ? name : null };
+        doc with { DefaultName = name != null && Has(doc, name) ? name.Trim() : null };
 
     /// <summary>上移 / 下移一位。</summary>
     public static NamedSetDocument<T> Move<T>(NamedSetDocument<T> doc, string name, int step)
