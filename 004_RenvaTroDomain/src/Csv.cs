@@ -1,8 +1,9 @@
 /*
  * Converts rows of strings to CSV text and back. Write passes every cell through Guard, which puts
- * a quote mark before cells starting with = or @ and wraps cells holding commas, quotes or line
- * breaks in double quotes. Read undoes the quoting and runs Unguard on every cell, so a guarded
- * value comes back as it was written.
+ * a quote mark before cells starting with =, @, tab or carriage return, or with + or - unless they
+ * are a plain number, and wraps cells holding commas, quotes or line breaks in double quotes. Read
+ * undoes the quoting and runs Unguard on every cell, so a guarded value comes back as it was
+ * written.
  */
 namespace RenvaTro.Domain;
 
@@ -17,7 +18,7 @@ public static class Csv
         + "\r\n";
 
     /// <summary>
-    /// 公式注入防护：开头 = @ 的格被 Excel 当公式算；给前面加 '，Excel 就按文字原样显示。
+    /// 公式注入防护：开头 = @ 制表符 回车、或开头 + - 又不是纯数字的格被 Excel 当公式算；给前面加 '，Excel 就按文字原样显示。
     /// </summary>
     /// <remarks>
     /// 只对会被当成公式的格做避让，其它值一字不动，这样 <see cref="Unguard"/> 能还原。
@@ -25,7 +26,8 @@ public static class Csv
     internal static string Guard(string v)
     {
         v ??= "";
-        bool asRisk = v.Length > 0 && (v[0] == '=' || v[0] == '@');
+        bool asRisk = v.Length > 0 && (v[0] == '=' || v[0] == '@' || v[0] == '\t' || v[0] == '\r' ||
+            v[0] is '+' or '-' && !double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _));
         if (asRisk)
             v = "'" + v;
         // Quoting happens after the prefix, so =a,b becomes '=a,b wrapped in double quotes, and
@@ -35,7 +37,7 @@ public static class Csv
 
     /// <summary>剥回 <see cref="Guard"/> 加的单引号。</summary>
     private static string Unguard(string v) =>
-        v.Length > 1 && v[0] == '\'' && v[1] is '=' or '@' ? v.Substring(1, v.Length - 1) : v;
+        v.Length > 1 && v[0] == '\'' && v[1] is '=' or '@' or '+' or '-' or '\t' or '\r' ? v.Substring(1, v.Length - 1) : v;
 
     /// <summary>
     /// 解析整段文本。引号内的逗号、换行和 "" 转义原样还原；不处理 BOM（调用方自己去）。
