@@ -475,7 +475,7 @@ public static class PartSentenceEdit
             "三" => 3,
             "四" => 4,
             "五" => 5,
-            _ => int.Parse(k, CultureInfo.InvariantCulture),
+            _ => int.TryParse(k.Normalize(NormalizationForm.FormKC), NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : 0,
         };
         // Only the first run of two to five numbers joined by / or ／ in the sentence is taken as
         // the segment list, e.g. "40/60/40".
