@@ -27,10 +27,10 @@ public static class ParallelKeyFeatureAudit
         var topY = p.Length + 12 + r;
         var frontY = -p.Width - 12;
         var endX = topY;
-        if (p.Type is "A" or "B")
+        if (p.Type is "A" or "C")
         {
             var left = r;
-            // Type A ends in a semicircle, so its straight sides stop at Length - r; type B runs
+            // Type A ends in a semicircle, so its straight sides stop at Length - r; type C runs
             // them to Length and closes with a straight end.
             var right = p.Type == "A" ? p.Length - r : p.Length;
             if (!TakeSegment(new(left, r), new(right, r), "1轮廓实线层")
@@ -41,12 +41,12 @@ public static class ParallelKeyFeatureAudit
                 // (right, 0), sweeping π through the right side.
                 if (!TakeArc(new(right, 0), r, -Math.PI / 2, Math.PI / 2)) return Incomplete("俯视图A型右端半圆缺失");
             }
-            else if (!TakeSegment(new(p.Length, -r), new(p.Length, r), "1轮廓实线层")) return Incomplete("俯视图B型方端缺失");
+            else if (!TakeSegment(new(p.Length, -r), new(p.Length, r), "1轮廓实线层")) return Incomplete("俯视图C型方端缺失");
             if (!TakeArc(new(left, 0), r, Math.PI / 2, Math.PI * 1.5)) return Incomplete("俯视图左端半圆缺失");
         }
         else foreach (var (a, b) in new[] { (new CadPoint(0, -r), new CadPoint(p.Length, -r)), (new CadPoint(p.Length, -r), new CadPoint(p.Length, r)),
                                             (new CadPoint(p.Length, r), new CadPoint(0, r)), (new CadPoint(0, r), new CadPoint(0, -r)) })
-            if (!TakeSegment(a, b, "1轮廓实线层")) return Incomplete("俯视图C型方端轮廓缺失");
+            if (!TakeSegment(a, b, "1轮廓实线层")) return Incomplete("俯视图B型方端轮廓缺失");
         var originY = frontY;
         var top = new[] { new CadPoint(0, originY - p.Height / 2), new CadPoint(p.Length, originY - p.Height / 2), new CadPoint(p.Length, originY + p.Height / 2), new CadPoint(0, originY + p.Height / 2) };
         for (var i = 0; i < 4; i++)
