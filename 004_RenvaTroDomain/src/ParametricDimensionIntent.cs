@@ -393,10 +393,10 @@ public sealed class ParametricDimensionIntent
             if (text.Contains("键槽", StringComparison.Ordinal) || intent.Given.Any(g => g.Path.StartsWith("keyways[0].", StringComparison.Ordinal)))
             {
                 // Labels starting with 槽 are always read; bare 宽 or 深 only when the look-back
-                // scope is not "keyway". 长 maps to l, 宽 to w, everything else to depth.
+                // scope is not "feature". 长 maps to l, 宽 to w, everything else to depth.
                 if (!MultipleKeyways(text) && !HubKeyway(text))
                     foreach (Match match in Matches(text, @"(?<label>槽总长度|槽总长|槽长度|槽长|槽宽|槽深|宽|深)\s*(?:改为|改成|为|[:：=])?\s*(?<value>" + Number + ")"))
-                        if (match.Groups["label"].Value.StartsWith("槽", StringComparison.Ordinal) || Scope(text, match.Index) != "keyway")
+                        if (match.Groups["label"].Value.StartsWith("槽", StringComparison.Ordinal) || Scope(text, match.Index) != "feature")
                         {
                             var path = match.Groups["label"].Value.Contains('长') ? "l" : match.Groups["label"].Value.Contains('宽') ? "w" : "depth";
                             intent.Set($"keyways[0].{path}", Read(match.Groups["value"].Value), match.Groups["label"].Value, index);
@@ -605,7 +605,10 @@ public sealed class ParametricDimensionIntent
     public static string Bind(string json, IReadOnlyList<PlanningMessage> messages, out string? bindingNotice)
     {
         bindingNotice = null;
-        if (JsonNode.Parse(json) is not JsonObject value || value["steps"] is not JsonArray steps) return json;
+        JsonNode? parsed;
+        try { parsed = JsonNode.Parse(json); }
+        catch (JsonException) { return json; }
+        if (parsed is not JsonObject value || value["steps"] is not JsonArray steps) return json;
         foreach (var step in steps.OfType<JsonObject>())
         {
             // Plate steps get name and BOM flags first, then the four-hole layout.

@@ -78,7 +78,9 @@ public static class ParametricPartIntent
         // 多个方向都像端部编辑时不推断宽容范围；原始语句会通过校验并交给用户选择
         if (Regex.Matches(text, EndPattern, RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100)).Count > 1)
             return planJson;
-        var root = JsonNode.Parse(planJson)?.AsObject();
+        JsonObject? root;
+        try { root = JsonNode.Parse(planJson)?.AsObject(); }
+        catch (JsonException) { return planJson; }
         // Only a plan with exactly one step, and that step a part update with object arguments, is
         // rewritten.
         if (root?["steps"] is not JsonArray { Count: 1 } steps || steps[0] is not JsonObject step || step["toolId"]?.ToString() != "drawing.part.update" || step["arguments"] is not JsonObject arguments)

@@ -74,7 +74,10 @@ public static class RevolvePlanningContract
     {
         // Text that is not an object holding a steps array passes through verbatim, so Bind never
         // fails on shapes it does not handle.
-        if (JsonNode.Parse(json) is not JsonObject request || request["steps"] is not JsonArray steps)
+        JsonNode? node;
+        try { node = JsonNode.Parse(json); }
+        catch (JsonException) { return json; }
+        if (node is not JsonObject request || request["steps"] is not JsonArray steps)
         {
             return json;
         }
