@@ -65,9 +65,9 @@ public static class PartChoice
         var timeout = TimeSpan.FromMilliseconds(100);
         int? index = null;
 
-        // The pattern is unanchored and captures a single digit, so 第二 anywhere in a sentence
-        // counts, and 第12个 reads as 1.
-        var match = Regex.Match(answer, @"第\s*(?<n>[1-9]|[一二三四五六七八九])\s*(?:个|根|张|件)?", options, timeout);
+        // The pattern is unanchored and captures all digits, so 第二 anywhere in a sentence
+        // counts, and 第12个 reads as 12.
+        var match = Regex.Match(answer, @"第\s*(?<n>[1-9][0-9]*|[一二三四五六七八九])\s*(?:个|根|张|件)?", options, timeout);
         if (match.Success)
         {
             index = int.TryParse(match.Groups["n"].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n)
