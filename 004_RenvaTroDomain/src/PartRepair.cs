@@ -436,7 +436,7 @@ public static class PartRepair
             // Opened segments take the run's first bore, capped at 60% of their own diameter
             // rounded down to 0.5: a D30 segment with bore 8 gets 8, a D10 segment gets 6.
             for (var k = left ? 0 : last + 1; k < (left ? i : segs.Count); k++)
-                segs[k] = segs[k] with { Bore = Math.Min(bore, Half(segs[k].D * 0.6)) };
+                segs[k] = segs[k] with { Bore = segs[k].Bore > 0 ? segs[k].Bore : Math.Min(bore, Half(segs[k].D * 0.6)) };
             told.Add($"第{i + 1}至{last + 1}段的内孔两头封死加工不出，已通到{(left ? "左" : "右")}端");
         }
         p = p with { Segments = segs.ToArray() };
@@ -531,6 +531,7 @@ public static class PartRepair
             // becomes Ø16 in the example.
             if (size > 0 && dia >= size) { dia = Half(size * 0.8); if (dia > 0) told.Add($"轴向孔Ø{N(bolts.D)}放不下，按Ø{N(dia)}画"); }
             // If the throat or the new diameter is not positive, the whole circle is dropped.
+            if (dia <= 0 || size <= 0) told.Add("端面孔组放不下，未画");
             p = p with { BoltCircle = dia > 0 && size > 0 ? bolts with { Pcd = circle, D = dia } : null };
         }
 
