@@ -461,10 +461,10 @@ public static class GearPartRequest
     }
 
     /// <summary>
-    /// Groups hold only digits with an optional sign or point, and the invariant culture keeps "."
-    /// as the decimal separator.
+    /// Groups hold only digits, full-width ones included, with an optional sign or point; they are
+    /// read as PartSentence reads them.
     /// </summary>
-    private static double Num(Group g) => double.Parse(g.Value, CultureInfo.InvariantCulture);
+    private static double Num(Group g) => PartSentence.Value(g);
 
     /// <summary>
     /// Prints up to three decimals with trailing zeros dropped: 20.0 gives "20", 0.018 gives

@@ -298,7 +298,7 @@ public sealed class ParametricDimensionIntent
     /// Inputs always come from groups built on the Number pattern, so the invariant parse does not
     /// meet thousands separators or exponents.
     /// </summary>
-    private static double Read(string value) => double.Parse(value, CultureInfo.InvariantCulture);
+    private static double Read(string value) => double.Parse(PartSentence.AsciiDigits(value), CultureInfo.InvariantCulture);
 
     /// <summary>
     /// 米 or m multiplies by 1000 and 厘米 or cm by 10; mm, 毫米, and an empty or absent unit group all

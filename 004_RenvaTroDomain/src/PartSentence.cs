@@ -47,7 +47,19 @@ internal sealed class PartSentence
     }
 
     /// <summary>The numeric value of a captured group.</summary>
-    public static double Value(Group g) => double.Parse(g.Value, CultureInfo.InvariantCulture);
+    public static double Value(Group g) => double.Parse(AsciiDigits(g.Value), CultureInfo.InvariantCulture);
+
+    /// <summary>Maps every Unicode decimal digit to its ASCII form.</summary>
+    internal static string AsciiDigits(string s)
+    {
+        var c = s.ToCharArray();
+        for (int i = 0; i < c.Length; i++)
+        {
+            int d = CharUnicodeInfo.GetDecimalDigitValue(c[i]);
+            if (d >= 0) c[i] = (char)('0' + d);
+        }
+        return new string(c);
+    }
 
     public static bool Has(string text, string pattern) => Regex.IsMatch(text, pattern, Options, Limit);
 

@@ -234,10 +234,10 @@ public static class PartSentenceEdit
     private static string N(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// The patterns capture only digits with an optional ".digits", so an invariant parse always
-    /// sees the same separator.
+    /// The patterns capture only digits, full-width ones included, with an optional ".digits", and
+    /// are read as PartSentence reads them.
     /// </summary>
-    private static double Value(Group g) => double.Parse(g.Value, CultureInfo.InvariantCulture);
+    private static double Value(Group g) => PartSentence.Value(g);
 
     /// <summary>要存下的 design 值。</summary>
     public static PartDesign Store(string kind, string text)
@@ -475,7 +475,7 @@ public static class PartSentenceEdit
             "三" => 3,
             "四" => 4,
             "五" => 5,
-            _ => int.TryParse(k.Normalize(NormalizationForm.FormKC), NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : 0,
+            _ => (int)Value(m.Groups["k"]),
         };
         // Only the first run of two to five numbers joined by / or ／ in the sentence is taken as
         // the segment list, e.g. "40/60/40".
@@ -493,7 +493,7 @@ public static class PartSentenceEdit
             return null;
         }
 
-        var wasLength = double.Parse(numbers[i - 1].Value, CultureInfo.InvariantCulture);
+        var wasLength = Value(numbers[i - 1]);
         var isLength = op.Apply(wasLength);
         // A result that is NaN, infinite, zero or negative refuses the whole edit.
         if (!double.IsFinite(isLength) || isLength <= 0)

@@ -65,6 +65,10 @@ public class DomainPlanningTests
         Assert.Equal("drawing.revolve.create", Assert.Single(Plan(WelcomeExamples.FlangePrompt, "法兰零件出图", FlangePartRequest.Reply).Steps).ToolId);
         Assert.Equal("drawing.plate.create", Assert.Single(Plan(WelcomeExamples.PlatePrompt, "板件零件出图", PlatePartRequest.Reply).Steps).ToolId);
         Assert.Equal("drawing.bend.create", Assert.Single(Plan(WelcomeExamples.BracketPrompt, "钣金零件出图", BendPartRequest.Reply).Steps).ToolId);
+        // Full-width digits, as a Chinese input method types them, are read as their values.
+        var typed = Assert.Single(Plan("绘制安装板：２００×１２０，板厚１５，四角R５", "板件零件出图", PlatePartRequest.Reply).Steps);
+        Assert.True(PlateDrawingTools.Decode(typed.Arguments, out var plate).Valid);
+        Assert.Equal((200.0, 120.0, 15.0, 5.0), (plate!.W, plate.H, plate.T, plate.R));
     }
 
     [Fact]
