@@ -74,11 +74,11 @@ public static class PartSentenceEdit
     private static readonly Field[] Gear =
     {
         new(
-            "模数", "(?:法向|法面)?模数|mn|\\bm\\b",
+            "模数", "(?:法向|法面)?模数|mn|(?<![A-Za-z0-9_])m(?![A-Za-z0-9_])",
             "(?:法向|法面)?模数(?:\\s*m\\s*n|\\s*m)?\\s*(?:为|=|＝|:|：|是|取)?\\s*(?<v>\\d+(?:\\.\\d+)?)|(?<![A-Za-z])m\\s*n?\\s*[=＝]\\s*(?<v>\\d+(?:\\.\\d+)?)",
             null, "module"),
         new(
-            "齿数", "齿数|\\bz\\b",
+            "齿数", "齿数|(?<![A-Za-z0-9_])z(?![A-Za-z0-9_])",
             "齿数(?:\\s*z)?\\s*(?:为|=|＝|:|：|是|取)?\\s*(?<v>\\d+)|(?<![A-Za-z])z\\s*[=＝]\\s*(?<v>\\d+)|(?<v>\\d+)\\s*个齿(?!轮)",
             null, "count1"),
         new(
@@ -341,7 +341,8 @@ public static class PartSentenceEdit
     /// module 2.5 up gives 3, and 20 up stays 20. "count" moves by 2 and "int" moves by 1, both
     /// floored at 1. "half" moves by 0.5, floored at 0.5. "count1" scales by 10% and rounds,
     /// floored at 5, so 20 gives 22 or 18. Every other step, including "length", scales by 10%,
-    /// rounds to a multiple of 5 and is floored at 5. For example, 42 up is 46.2, which becomes 45,
+    /// rounds to a multiple of 5, moves at least to the next multiple of 5 in that direction and is
+    /// floored at 5. For example, 42 up is 46.2, which becomes 45,
     /// and 42 down is 37.8, which becomes 40.
     /// </summary>
     private static double Step(string step, double value, bool up) =>
@@ -354,7 +355,9 @@ public static class PartSentenceEdit
             "count1" => Math.Max(5, Math.Round(value * (up ? 1.1 : 0.9))),
             "int" => Math.Max(1, value + (up ? 1 : -1)),
             "half" => Math.Max(0.5, value + (up ? 0.5 : -0.5)),
-            _ => Math.Max(5, Math.Round(value * (up ? 1.1 : 0.9) / 5) * 5),
+            _ => Math.Max(5, up
+                ? Math.Max(Math.Round(value * 1.1 / 5) * 5, Math.Floor(value / 5) * 5 + 5)
+                : Math.Min(Math.Round(value * 0.9 / 5) * 5, Math.Ceiling(value / 5) * 5 - 5)),
         };
 
     /// <summary>按系列取相邻一档：大一档取比原值大的最近一档，小一档取比原值小的最近一档；到头了不动。</summary>
