@@ -359,11 +359,11 @@ public static class PlanningToolRouting
         if (Match(text, "工程图|装配图|成套图纸") && !Match(text, "法兰")) return Full(messages);
 
         // The flags below each test the joined clause text independently, and several can be true
-        // at once. "A[0-4]\\b" treats a paper size such as A3 as a frame request.
-        bool frame = Match(text, "图框|图纸|A[0-4]\\b|GB.{0,10}(?:环境|图层)|初始化|标注样式|gb\\.");
+        // at once. A paper size A0 to A4, such as A3, not followed by a digit or Latin letter counts as a frame request.
+        bool frame = Match(text, "图框|图纸|A[0-4](?![0-9A-Za-z])|GB.{0,10}(?:环境|图层)|初始化|标注样式|gb\\.");
         bool title = Match(text, "标题栏|图样名称|图样代号|图号|title\\.");
         bool dimension = Match(text, "标注|公差|尺寸线|dim\\.");
-        bool bom = Match(text, "明细表|\\bBOM\\b|球标|零件清单|材料表");
+        bool bom = Match(text, "明细表|(?<![A-Za-z])BOM(?![A-Za-z])|球标|零件清单|材料表");
         bool standard = Match(text, "标准件|螺栓|螺母|垫圈|销|键|轴承|深沟球|O\\s*形?圈|O\\s*型圈|密封圈|\\bM[0-9]+|GB[/／ ]*T|standard\\.");
         bool edit = Match(text, "修改|改为|改成|删除|移动|复制|旋转|镜像|缩放|倒圆|倒角|修剪|偏移|选中|已有|现有|edit\\.");
         // Section views, auxiliary views, detail views and balloons also set the flange flag,

@@ -38,7 +38,7 @@ public static class SheetTaskReview
         new("剖视图", @"全剖视|剖视图|(?:画|绘制|生成|创建).{0,12}[A-Z][—-][A-Z]", p => p.Views?.Section is not null),
         new("局部放大图", @"局部放大|放大图", p => p.Views?.Detail is not null),
         new("孔位螺栓", @"(?:画|绘制|布置|插入|安装).{0,40}螺栓|螺栓.{0,20}(?:装在|布置|插入|端视)", p => p.Bolts is not null),
-        new("明细表", @"明细表|\bBOM\b", p => p.Information?.Items is { Length: > 0 }),
+        new("明细表", @"明细表|(?<![A-Za-z])BOM(?![A-Za-z])", p => p.Information?.Items is { Length: > 0 }),
         new("关联球标", @"球标", p => p.Information is { Balloons: true, Items: { Length: > 0 } }),
         new("技术要求", @"技术要求", p => p.Information?.TechnicalRequirements is { Length: > 0 }),
         new("标题栏填写", @"标题栏(?:里)?(?:填写|里填|中填|填|：|:)", p => p.Title is { Count: > 0 }),
