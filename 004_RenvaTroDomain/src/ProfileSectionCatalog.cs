@@ -16,7 +16,7 @@ public sealed record ProfileSection(string Kind, string Spec, string Label, doub
     public double AreaCm2 => Kind switch
     {
         "angle"  => (WebThickness * (2.0 * Width - WebThickness) + 0.215 * (InnerRadius * InnerRadius - 2.0 * OuterRadius * OuterRadius)) / 100.0,
-        "channel" => (Height * WebThickness + 2.0 * FlangeThickness * (Width - WebThickness) + 0.339 * (InnerRadius * InnerRadius - OuterRadius * OuterRadius)) / 100.0,
+        "channel" => (Height * WebThickness + 2.0 * FlangeThickness * (Width - WebThickness) + 0.349 * (InnerRadius * InnerRadius - OuterRadius * OuterRadius)) / 100.0,
         "sqtube" => (2.0 * WebThickness * (2.0 * Width - 2.0 * WebThickness) - (4.0 - Math.PI) * (OuterRadius * OuterRadius - InnerRadius * InnerRadius)) / 100.0,
         "flat"   => Width * Height / 100.0,
         _        => throw new InvalidOperationException("未知型材类别"),
