@@ -33,7 +33,7 @@ public static class RemainingSourcePartFeatureAudit
                 // There are three views: the front view centred on y=0, a copy shifted down by
                 // height+keyway+8, and a height-sized square starting at x=width+8 with the hole
                 // centred at (width+8, 0).
-                R(0,-height/2,width,height);R(0,-height/2-keyway-8,width,height);R(width+8,-height/2,height,height);Hole(width+8,0,radius);
+                R(0,-height/2,width,height);R(0,-height/2-height-keyway-8,width,height);R(width+8,-height/2,height,height);Hole(width+8,0,radius);
                 // The slot width bw is clamped to [0.2, height/3] when C allows; with A=6 and C=1,
                 // bw=min(2, 1)=1.
                 double bw=Math.Max(.2,Math.Min(height/3,p.C));R(0,-bw/2,Math.Max(.2,p.C),bw);R(width+8-bw/2,-bw/2,bw,bw);
