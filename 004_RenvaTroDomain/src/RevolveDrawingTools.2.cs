@@ -301,7 +301,7 @@ public static partial class RevolveDrawingTools
             var b = Build(p, null, ps, default).Bounds;
             return ((b.Right - b.Left) / ps, (b.Top - b.Bottom) / ps);
         });
-        (FrameOptions Options, double Scale, CadPoint Center)? fallback = null;
+        (FrameOptions Options, double Scale, CadPoint Center, RevolveGearTable? Gears)? fallback = null;
         // Scales form the outer loop, so an earlier candidate scale on a larger sheet beats a
         // later scale on a smaller one.
         foreach (var scale in candidates)
@@ -385,7 +385,7 @@ public static partial class RevolveDrawingTools
                         LayoutBox noteBox = TechnicalBox(p, options, scale);
                         // Only the first combination that fits is kept, for use if no later one
                         // can also clear the keep-outs or place the parts.
-                        fallback ??= (options, scale, contentCenter);
+                        fallback ??= (options, scale, contentCenter, gears);
                         // With no accessory parts, ClearOfKeepOuts may shift the centred views;
                         // when it finds no position, the next orientation, paper or scale is
                         // tried.
@@ -476,6 +476,7 @@ public static partial class RevolveDrawingTools
             {
                 TechnicalBox = TechnicalBox(p, chosen.Options, chosen.Scale),
                 TableBox = TableBox(p, chosen.Options),
+                GearTable = chosen.Gears,
                 Notes = new[]
                 {
                     p.Parts is { Length: > 0 }
