@@ -360,7 +360,7 @@ public static partial class RevolveDrawingTools
                 // A bore hidden from both ends gets a mark at its middle with width 0.
                 if (!(tailFits || headFits))
                     marks.Add(new RevolveRoughnessMark(i, true, RoughnessSymbol.Normalize(seg.BoreRa), D((x + e) / 2, seg.Bore / 2), side, 0,
-                        D((x + e) / 2, seg.Bore / 2), opposite, null));
+                        null, D((x + e) / 2, seg.Bore / 2), opposite));
                 else
                     marks.Add(new RevolveRoughnessMark(i, true, RoughnessSymbol.Normalize(seg.BoreRa), anchor,
                         stacked ? new CadPoint(0, towardTail ? -1 : 1) : new CadPoint(towardTail ? -1 : 1, 0), 0,
