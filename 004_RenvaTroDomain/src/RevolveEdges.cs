@@ -118,7 +118,7 @@ public static class RevolveEdges
             // chamfer tries every chamfer size before any fillet, and the "to is null" condition
             // stops at the first fit.
             foreach (var kind in e.Kind == "chamfer" ? new[] { "chamfer", "fillet" } : new[] { "fillet" })
-                for (var s = Math.Floor(e.Size * 2 - 1) / 2; s >= 0.499999999 && to is null; s -= 0.5)
+                for (var s = (Math.Ceiling(e.Size * 2) - 1) / 2; s >= 0.499999999 && to is null; s -= 0.5)
                     if (Fits(e with { Kind = kind, Size = s }))
                         to = e with { Kind = kind, Size = s };
             if (to is not null)
