@@ -230,10 +230,10 @@ public static class RevolvePlanningContract
                         if (cyl["type"] is JsonValue tv && tv.TryGetValue<string>(out var t) && t == "open") cyl.Remove("type");
                         var ass = arguments["assumptions"] as JsonArray ?? new JsonArray();
                         if (arguments["assumptions"] == null) arguments["assumptions"] = ass;
-                        // Earlier keyway notes are removed first so the centring note is not
-                        // contradicted; the snapshot taken with ToArray lets items be removed
-                        // while iterating.
-                        foreach (var stale in ass.Where(n => n is JsonValue jv && jv.TryGetValue<string>(out var asmp) && asmp.Contains("键槽")).ToArray()) ass.Remove(stale);
+                        // Earlier keyway notes other than centring notes are removed first so the
+                        // centring notes are not contradicted; the snapshot taken with ToArray lets
+                        // items be removed while iterating.
+                        foreach (var stale in ass.Where(n => n is JsonValue jv && jv.TryGetValue<string>(out var asmp) && asmp.Contains("键槽") && !asmp.StartsWith("键槽未给位置，按闭口槽居中", StringComparison.Ordinal)).ToArray()) ass.Remove(stale);
                         if (ass.Count < 6) ass.Add($"键槽未给位置，按闭口槽居中于第{si + 1}段（距该段左端{gap:0.###}mm）");
                     }
 
