@@ -152,7 +152,7 @@ public static class ShaftDesignRequest
         var missing = new List<string>();
         if (!bearingLiteral.Success) missing.Add("轴承型号（如 6207）");
         if (!hub.Success) missing.Add(intermediate ? "两个齿轮的轮毂宽（如 50 和 80）" : "齿轮轮毂宽度（如 50）");
-        else if (intermediate && mateFace is null) missing.Add(info.Module == null ? "第二个齿轮的轮毂宽（中间轴装两个齿轮，如“轮毂宽 50 和 80”）" : "小齿轮齿宽（如“齿宽 60”）");
+        else if (intermediate && mateFace is null) missing.Add(info.Module == null || info.Teeth == null ? "第二个齿轮的轮毂宽（中间轴装两个齿轮，如“轮毂宽 50 和 80”）" : "小齿轮齿宽（如“齿宽 60”）");
         // The problem always starts with this fixed prefix, and the missing items are joined with
         // 、.
         if (missing.Count > 0) return (null, "设计减速器轴还需要：" + string.Join("、", missing) + "。请补充后我按国标规则设计并出图。");
@@ -444,7 +444,7 @@ public static class ShaftDesignRequest
         var diameter = Find(text, @"(?:轴端|轴伸|外伸端|伸出端|最小直径)(?:直径)?" + Sep + @"[ØΦφ⌀]?\s*" + Number);
         if (diameter.Success)
         {
-            var v = Num(diameter); Changed("轴端直径", Opt(old.EndDiameter, "倒推"), "Ø" + N(v));
+            var v = Num(diameter); Changed("轴端直径", old.EndDiameter is { } od ? "Ø" + N(od) : "倒推", "Ø" + N(v));
             // An explicit end diameter clears power and speed, so the new diameter is used
             // directly instead of being derived.
             b = b with { EndDiameter = v, PowerKw = null, Speed = null };
@@ -454,9 +454,9 @@ public static class ShaftDesignRequest
         var power = Find(text, Number + @"\s*(?:kW|千瓦)");
         if (power.Success && Num(power) is var newPower) { Changed("功率", Opt(old.PowerKw, "未给") + "kW", N(newPower) + "kW"); b = b with { PowerKw = newPower }; }
         var rpm = Find(text, Number + @"\s*(?:r/min|rpm|转/分|转每分|转/min)");
-        if (rpm.Success && Num(rpm) is var nr) { Changed("转速", Opt(old.Speed, "未给"), N(nr) + "r/min"); b = b with { Speed = nr }; }
+        if (rpm.Success && Num(rpm) is var nr) { Changed("转速", Opt(old.Speed, "未给") + "r/min", N(nr) + "r/min"); b = b with { Speed = nr }; }
         // 功率或转速改了而轴端直径没改：旧直径随旧功率转速而定，去掉让程序重新算
-        if (b.EndDiameter is not null && (b.PowerKw != old.PowerKw || b.Speed != old.Speed) && b.EndDiameter == old.EndDiameter) b = b with { EndDiameter = null };
+        if (!diameter.Success && b.EndDiameter is not null && (b.PowerKw != old.PowerKw || b.Speed != old.Speed) && b.EndDiameter == old.EndDiameter) b = b with { EndDiameter = null };
         // 没写载荷/密封就保留旧值
         if (Match(text, "轻载|载荷较?轻")) { Changed("载荷", Load(old.Load), "轻载"); b = b with { Load = ShaftLoad.Light }; }
         else if (Match(text, "重载|载荷较?重|冲击")) { Changed("载荷", Load(old.Load), "重载"); b = b with { Load = ShaftLoad.Heavy }; }
@@ -542,7 +542,7 @@ public static class ShaftDesignRequest
            // 删除/选段、图框、比例尺、标题栏这类指令属于其它工具
            && !Match(text, "第\\s*[0-9一二三四五六七八九十]+\\s*段|图框|比例尺|标题栏|名称|材料")
            // 只要能从句子里读出至少一处改动，就算在改设计——不能因为换词就变成新画一张
-           && ReadChangeCore(text, Probe).Mentioned.Count > 0;
+           && (ReadChangeCore(text, Probe).Mentioned.Count > 0 || ReadChangeCore(text, Probe with { Intermediate = true }).Mentioned.Count > 0);
 
     /// <summary>
     /// Any user turn counts, not just the last one.

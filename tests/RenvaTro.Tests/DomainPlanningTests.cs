@@ -46,6 +46,15 @@ public class DomainPlanningTests
     }
 
     [Fact]
+    public void AShaftChangeKeepsTheEndDiameterItRestates()
+    {
+        var old = ShaftDesignRequest.Read(WelcomeExamples.Items[0].Prompt + "，功率 7.5kW，转速 300r/min").Input!;
+        var (changed, notes) = ShaftDesignRequest.ReadChange("轴承改为 6212，轴端直径 45", old);
+        Assert.Equal(45, changed.EndDiameter);
+        Assert.DoesNotContain(notes, note => note.StartsWith("轴端直径", StringComparison.Ordinal));
+    }
+
+    [Fact]
     public void GearSentenceBecomesRevolveStep()
     {
         var plan = Plan(WelcomeExamples.GearPrompt, "齿轮零件出图", (m, notes) => GearPartRequest.Reply(m, notes, []));
