@@ -201,9 +201,9 @@ public sealed class StandardPartAssetCatalog
             return null;
         }
         var asset = ReadCurrent(directory);
-        // Compared ignoring case because the key uppercases the name: "m8 bolt" and "M8 Bolt" map
-        // to the same directory.
-        if (!string.Equals(asset.Version.Name, name.Trim(), StringComparison.OrdinalIgnoreCase))
+        // Compared through the key because it normalizes and uppercases the name: "m8 bolt" and
+        // "M8 Bolt", or full-width and half-width forms, map to the same directory.
+        if (!string.Equals(StandardPartAssetKey.ForName(asset.Version.Name), StandardPartAssetKey.ForName(name.Trim()), StringComparison.Ordinal))
         {
             throw new InvalidDataException("标准件库名称与资产目录不一致。");
         }
