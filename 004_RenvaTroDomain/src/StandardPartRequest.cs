@@ -82,7 +82,7 @@ public static partial class StandardPartRequest
     private static partial Regex ExplicitNamePattern();
 
     [GeneratedRegex(
-        @"\b(?:GB/T|GBT|GB)\s*\d+(?:\.\d+)?(?:-\d{4})?\b",
+        @"(?<![A-Za-z0-9_])(?:GB/T|GBT|GB)\s*\d+(?:\.\d+)?(?:-\d{4})?(?![A-Za-z0-9_])",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex StandardCodePattern();
 }
