@@ -56,7 +56,7 @@ public static class StandardPartSelection
                 BuiltInORingPart o => new StandardPartSelectionRow(p, f.StandardCode, f.Name, "已录入规格", D(o.InsideDiameter), D(o.SectionDiameter), D(o.OutsideDiameter), $"O形圈 {f.StandardCode} {o.Specification}"),
                 BuiltInStraightPinPart p1 => new StandardPartSelectionRow(p, f.StandardCode, f.Name, "已录入规格", D(p1.Diameter), D(p1.Length), D(p1.EndDiameter), $"{f.Name} {f.StandardCode} {p1.Specification}"),
                 BuiltInParallelKeyPart k => new StandardPartSelectionRow(p, f.StandardCode, f.Name, "已录入规格", D(k.Width), D(k.Height), D(k.Length), $"平键 {k.Type}型 {k.Specification}"),
-                BuiltInDeepGrooveBearingPart b => new StandardPartSelectionRow(p, f.StandardCode, f.Name, "已录入外形尺寸", D(b.BoreDiameter), D(b.OutsideDiameter), D(b.Width), $"深沟球轴承 {b.BearingCode} d{b.BoreDiameter:0.###}×D{b.OutsideDiameter:0.###}×B{b.Width:0.###}"),
+                BuiltInDeepGrooveBearingPart b => new StandardPartSelectionRow(p, f.StandardCode, f.Name, "已录入外形尺寸", D(b.BoreDiameter), D(b.OutsideDiameter), D(b.Width), $"深沟球轴承 {b.BearingCode} d{D(b.BoreDiameter)}×D{D(b.OutsideDiameter)}×B{D(b.Width)}"),
                 BuiltInSlottedSpringPinPart d => new StandardPartSelectionRow(p, f.StandardCode, f.Name, "已录入规格", D(d.NominalDiameter), D(d.Length), D(d.OutsideDiameterMax), $"弹性圆柱销 {f.StandardCode} {d.Specification}"),
                 BuiltInMachineScrewPart s => new StandardPartSelectionRow(p, f.StandardCode, f.Name, "标准表规格", D(s.Diameter), D(s.Length), D(s.HeadDiameter), $"螺钉 {f.StandardCode} {s.Specification}"),
                 BuiltInRemainingSourcePart r => new StandardPartSelectionRow(p, f.StandardCode, f.Name, "源表规格", D(r.A), D(r.B), D(r.C), $"{f.Name} {f.StandardCode} {r.Specification}"),
@@ -92,7 +92,7 @@ public static class StandardPartSelection
     /// "12.5", 1.23456 gives "1.235".
     /// </summary>
     internal static string D(double n) => n.ToString("0.###", CultureInfo.InvariantCulture);
-    internal static string Norm(string value) => string.Concat(value.Where(c => !char.IsWhiteSpace(c))).Replace('×', 'x');
+    internal static string Norm(string value) => string.Concat(value.Where(c => !char.IsWhiteSpace(c))).Replace('×', 'x').Replace('*', 'x');
 }
 
 public sealed record StandardPartSourceRow(string SectionName, int SourceRowNumber, IReadOnlyDictionary<string, string> Fields)
