@@ -62,7 +62,7 @@ public static class StructuredInputParser
                 case "draw.circle": count(2); args = new DrawCircleArguments(point(0), number(1), null, null); break;
                 case "draw.rectangle": count(2); args = new DrawRectangleArguments(point(0), point(1), null, null); break;
                 case "draw.polyline": case "draw.polyline.closed":
-                    if (parts.Length < 2 || parts.Length > 128) throw new FormatException("请给出 2 至 128 个坐标；闭合多段线至少3点。");
+                    if (parts.Length < 2 || parts.Length > 128 || (tool == "draw.polyline.closed" && parts.Length < 3)) throw new FormatException("请给出 2 至 128 个坐标；闭合多段线至少3点。");
                     // The closed flag comes from the pseudo-tool suffix, and the tool is then
                     // folded back to draw.polyline, so callers only ever see the one polyline
                     // tool.
