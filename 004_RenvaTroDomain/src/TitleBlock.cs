@@ -78,7 +78,7 @@ public static class TitleKeyRepair {
     public static string? TagFor(string key) {
         var k = key.Trim().Replace(" ", "").Replace("（", "(").Replace("）", ")");
         var plain = k.Replace("_", "").Replace("-", "");
-        var known = TitleBlockData.Fields.FirstOrDefault(f => f.Tag.Equals(k, StringComparison.OrdinalIgnoreCase) || f.Label == k || f.Label.Replace("签名", "") == k || f.Label.Replace("标记", "") == k);
+        var known = TitleBlockData.Fields.FirstOrDefault(f => f.Tag.Equals(k, StringComparison.OrdinalIgnoreCase) || (f.Label == k && !(f.Additional && Aliases.ContainsKey(k))) || f.Label.Replace("签名", "") == k || f.Label.Replace("标记", "") == k);
         if (known is not null) return known.Tag;
         if (k.StartsWith("图样代号", StringComparison.Ordinal)) return "DWG_CODE";
         return Aliases.GetValueOrDefault(k) ?? Aliases.GetValueOrDefault(plain) ?? TitleBlockData.Fields.FirstOrDefault(f => f.Tag.Replace("_", "").Equals(plain, StringComparison.OrdinalIgnoreCase))?.Tag;
