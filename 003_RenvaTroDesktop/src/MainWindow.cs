@@ -143,13 +143,14 @@ public partial class MainWindow : Window
     }
     private void UpdateAccountButton(AccountSnapshot snapshot)
     {
-        // Ready, Unavailable and Verifying show the username and remaining quota when the account
-        // can write, and a waiting message otherwise (the second Verifying branch is never reached).
+        // Ready and Unavailable show the username and remaining quota when an identity is known,
+        // and a waiting message for a restored sign-in not yet checked; Verifying does the same
+        // when the account can write (the second Verifying branch is never reached).
         // ExpiredOrDisabled shows an expired notice, and every other
         // state shows a login prompt. The ! operator assumes Identity is set whenever CanWrite is
         // true. Example: state Ready, CanWrite true, username "a", quota 12 gives "a · 12 次".
         AccountButton.Content = snapshot.State is AccountState.Ready or AccountState.Unavailable
-            ? snapshot.CanWrite
+            ? snapshot.Identity is not null
                 ? $"{snapshot.Identity!.Username} · {snapshot.Identity.QuotaRemaining} 次"
                 : "账号待核验"
             : snapshot.State == AccountState.Verifying

@@ -63,8 +63,8 @@ public sealed class AccountSession : IDisposable
     /// </summary>
     private long _generation;
     /// <summary>
-    /// The bearer in use, set only by EstablishAsync after the profile check and the store write
-    /// both succeed.
+    /// The bearer in use, set by EstablishAsync after the profile check and the store write both
+    /// succeed, or kept unconfirmed when the check of a restored token fails without an auth error.
     /// </summary>
     private string? _token;
     private AccountSnapshot _snapshot = new(AccountState.SignedOut, null, null, 0);
@@ -135,7 +135,7 @@ public sealed class AccountSession : IDisposable
             return;
         }
         // EstablishAsync re-verifies the saved token and revokes it if the server refuses it.
-        await EstablishAsync(saved, cancellationToken);
+        await EstablishAsync(saved, cancellationToken, true);
     }
 
     /// <summary>
@@ -330,11 +330,11 @@ public sealed class AccountSession : IDisposable
     }
 
     /// <summary>
-    /// Only a token the profile endpoint accepts is written to the store and made current. A
-    /// rejected or failing token revokes the session and the error is rethrown. Cancellation
-    /// propagates without revoking.
+    /// Only a token the profile endpoint accepts is written to the store. A rejected token revokes
+    /// the session; any other failure keeps a restored token as Unavailable and revokes a new one.
+    /// The error is rethrown. Cancellation propagates without revoking.
     /// </summary>
-    private async Task EstablishAsync(string bearer, CancellationToken token)
+    private async Task EstablishAsync(string bearer, CancellationToken token, bool restoring = false)
     {
         Publish(AccountState.Verifying, null, "正在验证账号…");
         long generation = _generation;
@@ -345,18 +345,25 @@ public sealed class AccountSession : IDisposable
             if (generation != _generation)
                 throw new OperationCanceledException("账号已切换，旧登录结果已丢弃。");
             await _credentials.WriteAsync(bearer, token);
+            if (generation != _generation)
+                throw new OperationCanceledException("账号已切换，旧登录结果已丢弃。");
             _token = bearer;
             Publish(AccountState.Ready, identity, null, _clock.GetLocalNow());
         }
         catch (OperationCanceledException) { throw; }
         catch (GalmeniaException ex) when (ex.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
+            if (generation != _generation) throw;
             await RevokeAsync("服务器拒绝了这次登录。");
             throw;
         }
         catch (Exception ex)
         {
-            await RevokeAsync($"账号验证未通过：{ex.Message}");
+            if (generation != _generation) throw;
+            // A new token is not in the store yet, so only a restored one is kept.
+            if (!restoring) { await RevokeAsync($"账号验证未通过：{ex.Message}"); throw; }
+            _token = bearer;
+            Publish(AccountState.Unavailable, null, $"账号验证未通过：{ex.Message}");
             throw;
         }
     }

@@ -66,6 +66,18 @@ public sealed class AccountTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ASavedSignInOutlivesAStartWhileTheServiceIsDown()
+    {
+        using (var desktop = new AccountSession(new GalmeniaClient(_http), Store()))
+            await desktop.RegisterAsync("陈工", "chen@example.cn", "secret1");
+        await _services.StopAsync();
+        using var restarted = new AccountSession(new GalmeniaClient(_http), Store());
+        await Assert.ThrowsAsync<HttpRequestException>(() => restarted.RestoreAsync());
+        Assert.Equal(AccountState.Unavailable, restarted.Snapshot.State);
+        Assert.NotNull(await Store().ReadAsync());
+    }
+
+    [Fact]
     public async Task RechargeOrderIsResumedOnlyForTheAccountThatMadeIt()
     {
         using var desktop = new AccountSession(new GalmeniaClient(_http), Store());
