@@ -100,7 +100,13 @@ public sealed class AccountWriteLease
             {
                 // Re-reading catches a login or logout during the network call; granting the lease
                 // then would bind it to an unchecked credential.
-                var current = await _store.ReadAsync(token).ConfigureAwait(false);
+                string? current;
+                try { current = await _store.ReadAsync(token).ConfigureAwait(false); }
+                catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+                {
+                    Revoke(new(false, "account_credential_unreadable", "本机登录凭证无法读取，请重新登录。未修改图纸。"));
+                    return Last();
+                }
                 if (current != credential)
                 {
                     Revoke(new(false, "account_changed", "账号已变化，等待重新核验。"));
