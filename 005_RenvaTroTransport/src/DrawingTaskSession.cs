@@ -53,13 +53,14 @@ public sealed class DrawingTask
         // Progress after a terminal status is ignored entirely, including its step changes.
         if (Terminal(Snapshot.Status)) return;
         var steps = (Snapshot.Steps ?? Array.Empty<DrawingTaskStep>()).ToList();
-        // Marks the first completed steps done, then writes the current step at index completed.
+        // Marks the first completed steps done, then writes the current step at index completed,
+        // or appends it when fewer steps are recorded.
         // For example, completed 2 and total 5 with two steps marks both done and appends step 3
         // as pending. When completed equals total, no pending step is added.
         for (var i = 0; i < steps.Count; i++) if (i < completed) steps[i] = steps[i] with { Completed = true };
         if (completed < total)
         {
-            if (steps.Count == completed) steps.Add(new DrawingTaskStep(completed + 1, name, false));
+            if (steps.Count <= completed) steps.Add(new DrawingTaskStep(completed + 1, name, false));
             else steps[completed] = new DrawingTaskStep(completed + 1, name, false);
         }
         Snapshot = Snapshot with { Status = DrawingTaskStatus.Drawing, Summary = $"正在{name} · {completed}/{total}", Steps = steps.ToArray() };
