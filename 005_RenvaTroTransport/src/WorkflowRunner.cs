@@ -128,7 +128,7 @@ public sealed class WorkflowRunner
                 var missing = (stage.RequiredInputs ?? []).Concat(_stages[stage.Id].MissingInputs).Distinct(StringComparer.Ordinal).Where(k => !_inputs.ContainsKey(k)).ToArray();
                 // All stages are checked for inputs before any stage runs, so a run never stops
                 // for input partway through.
-                if (missing.Length > 0) { _stages[stage.Id] = _stages[stage.Id] with { State = WorkflowStageState.NeedsInput, MissingInputs = Array.AsReadOnly(missing), Message = "请补充：" + string.Join("、", missing) }; return Publish(WorkflowState.NeedsInput, _stages[stage.Id].Message + "。本次尚未继续绘图。"); }
+                if (missing.Length > 0) { _stages[stage.Id] = _stages[stage.Id] with { State = WorkflowStageState.NeedsInput, MissingInputs = Array.AsReadOnly(_stages[stage.Id].MissingInputs.Union(missing, StringComparer.Ordinal).ToArray()), Message = "请补充：" + string.Join("、", missing) }; return Publish(WorkflowState.NeedsInput, _stages[stage.Id].Message + "。本次尚未继续绘图。"); }
             }
             Publish(WorkflowState.Running, "正在核对图纸、参数与可用工具；尚未绘图。");
             // Preflight sees the whole plan, the selected outcomes and a copy of the inputs; a
