@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             };
             // A cancelled or closed dialog returns false or null, and both end the handler without
             // writing anything.
-            if (saveBom.ShowDialog(abx) != true) return;
+            if (saveBom.ShowDialog(owner) != true) return;
             try
             {
                 // Invalid grid content makes Replace throw before any bytes are written, so the
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
                 CheckFileExists = true,
                 Multiselect = false
             };
-            if (openBom.ShowDialog(abx) != true) return;
+            if (openBom.ShowDialog(owner) != true) return;
             try
             {
                 var (presets, skipped) = CommonContent.ImportBom(CommonContent.DecodeCsv(File.ReadAllBytes(openBom.FileName)));
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
                 CheckFileExists = true,
                 Multiselect = false
             };
-            if (openBom.ShowDialog(abx) != true) return;
+            if (openBom.ShowDialog(owner) != true) return;
             try
             {
                 var imported = BomExcelWorkbook.Import(File.ReadAllBytes(openBom.FileName));
@@ -148,7 +148,7 @@ public partial class MainWindow : Window
             {
                 // Each call gets a fresh GUID in "N" format (32 hex digits, no hyphens) and an
                 // empty JSON object as its parameters.
-                var result = await abx._tools.ExecuteAsync(target.ProcessId, new ToolInvocation(1, Guid.NewGuid().ToString("N"), "bom.consistency.check", target.SessionId, target.Document.Id, JsonSerializer.SerializeToElement(new { })));
+                var result = await owner._tools.ExecuteAsync(target.ProcessId, new ToolInvocation(1, Guid.NewGuid().ToString("N"), "bom.consistency.check", target.SessionId, target.Document.Id, JsonSerializer.SerializeToElement(new { })));
                 // The early return still passes through finally, so the check button is
                 // re-enabled.
                 if (!result.Success || result.Data is null) { auditOutput.Text = "校验失败：" + result.Message; return; }

@@ -591,7 +591,7 @@ public partial class MainWindow
         var auditOutput = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MaxHeight = 90, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         var editor = new MainWindowDataEditor
         {
-            grid = grid, abx = this, current = current, rows = rows, feedback = feedback, check = check,
+            grid = grid, owner = this, current = current, rows = rows, feedback = feedback, check = check,
             repair = repair, target = target, auditOutput = auditOutput, dialog = dialog,
         };
         var handlers = BindBomEditor(grid, rows, current, feedback, check, repair, target, auditOutput);
@@ -783,7 +783,7 @@ public partial class MainWindow
     private sealed partial class MainWindowDataEditor
     {
         public DataGrid grid = null!;
-        public MainWindow abx = null!;
+        public MainWindow owner = null!;
         public BomDataDocument current = null!;
         public ObservableCollection<BomEditRow> rows = null!;
         public TextBlock feedback = null!;
