@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         if (plan.Steps.Count == 1 && plan.Step.ToolId == "drawing.sheet.create")
         {
             var result = conversationPlan
-                ? await _conversation.ExecuteAsync(_lifetime.Token, (Func<bool>?)null, (Action<int, int, string>?)null, (Func<int, ToolExecutionResult, Task>?)null, ExecuteSheetWorkflowAsync)
+                ? await _conversation.ExecuteAsync(_lifetime.Token, null, null, null, ExecuteSheetWorkflowAsync)
                 : await ExecuteSheetWorkflowAsync(plan, _lifetime.Token);
             if (conversationPlan) RefreshConversationRecords();
             if (conversationPlan && result.Success) AppendTaskNotes(_conversation.Snapshot.Message);
@@ -178,8 +178,8 @@ public partial class MainWindow : Window
                 // call passes the time check at once.
                 process.Exited += (_, _) =>
                 {
-                    if (_closed || ((System.Windows.Threading.DispatcherObject)this).Dispatcher.HasShutdownStarted) return;
-                    ((System.Windows.Threading.DispatcherObject)this).Dispatcher.BeginInvoke((Delegate)(() =>
+                    if (_closed || Dispatcher.HasShutdownStarted) return;
+                    Dispatcher.BeginInvoke((Delegate)(() =>
                     {
                         if (_updateCadWatchers.Remove(id, out var watched)) watched.Dispose();
                         if (_closed) return;
