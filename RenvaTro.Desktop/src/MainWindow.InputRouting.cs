@@ -35,8 +35,7 @@ public partial class MainWindow : Window
         {
             if (_status is { } status)
             {
-                var welcomePreparation = ToolPlanFactory.Prepare(status, welcome.ToolId, welcome.Arguments);
-                await CompleteLocalPreparationAsync(welcomePreparation);
+                await CompleteLocalPreparationAsync(ToolPlanFactory.Prepare(status, welcome.ToolId, welcome.Arguments));
             }
             else PlanPreview.Text = "请先连接 CAD，再准备示例计划。";
             return;
