@@ -523,7 +523,7 @@ public partial class MainWindow
         // are dropped, so the row number in an error counts only non-blank lines.
         var lines = PolylinePoints.Text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // The count is checked before the point array is allocated.
-        if (lines.Length > 1024) { AddLog("点数过多，最多 1024 点。"); return; }
+        if (lines.Length > DrawPolylineTool.MaximumPoints) { AddLog("点数过多，最多 1024 点。"); return; }
         var points = new CadPoint[lines.Length];
         for (var index = 0; index < lines.Length; index++)
         {
