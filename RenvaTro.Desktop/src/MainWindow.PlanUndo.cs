@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WpfAppBox = System.Windows.Controls.TextBox;
 using RenvaTro.Contracts;
 using RenvaTro.Domain;
 using RenvaTro.Transport;
