@@ -8,31 +8,24 @@
 namespace RenvaTro.Domain;
 
 /// <summary>
-/// DEPRECATED legacy 2D authority (Invariant 8f) — no longer the producer for
-/// new cases. New default = <see cref="BuiltInBoltGeometry3D"/> (real 3D solids).
-///
-/// Authoritative 2D source for the source-standard built-in bolt (Invariant 8f):
-/// dimensions come only from <see cref="BuiltInHexBoltPart"/> (plan 5.7a);
-/// transient geometry/view structures stay internal (no new deliverable JSON).
+/// 2D geometry of the source-standard built-in bolt: dimensions come only from
+/// <see cref="BuiltInHexBoltPart"/>; transient geometry/view structures stay internal (no new
+/// deliverable JSON).
 /// </summary>
 public static class BuiltInBoltGeometry
 {
-    /// <summary>SUPERSEDED v3 (three-face; left-view depth x=W−shoulder; no
-    /// head↔body gap). Retained for byte-exact historical reproducibility of
-    /// the released 0.3.x case_001.dxf (Invariant 3 / Integrity 8e).</summary>
+    /// <summary>Superseded three-face convention (left-view depth x=W−shoulder; no
+    /// head↔body gap). Retained so drawings made under it are reproduced byte for
+    /// byte.</summary>
     public const string LegacyConvention = "hex-bolt-three-face-2d-v2";
 
-    /// <summary>SUPERSEDED v3 three-view drawing (front/left/top). Retained
-    /// for legacy-reproducibility.</summary>
+    /// <summary>Superseded three-view drawing (front/left/top). Retained so drawings
+    /// made under it are reproduced.</summary>
     public const string LegacyThreeViewConvention = "hex-bolt-first-angle-three-view-v3";
 
-    /// <summary>Two-view drawing convention (plan 2.0 b.6): front view +
-    /// projected top hexagon at the v3 validated left-view center (W+gap, 0)
-    /// with the v3 bbox shift −(headX+gap)+30+headX/2 applied. B9 (int-review
-    /// 2026-07-30, trustworthiness): no direct deliverable generator; v4 value
-    /// consumers: solve bbox (control.py top_view_center) and the dimension
-    /// index↔measurement map (rebuild.rebuild_measurements v4 branch) — the v4
-    /// layout is pinned by test_drawing_validator TestBoltLayoutV4.</summary>
+    /// <summary>Two-view drawing convention: front view + projected top hexagon at
+    /// the three-view convention's left-view center (W+gap, 0) with its bbox shift
+    /// −(headX+gap)+30+headX/2 applied.</summary>
     public const string Convention = "hex-bolt-first-angle-two-view-v4";
 
     public static ExampleGeometry Build(BuiltInHexBoltPart p)
@@ -54,7 +47,7 @@ public static class BuiltInBoltGeometry
         Seg(shoulderX, -hx, 0, -hx);
         Seg(left, f, shoulderX, hx);
         Seg(shoulderX, hx, 0, hx);
-        // PlanReview s3 fix #4: head back face (true hexagon, not a bare spline gap).
+        // Head back face (true hexagon, not a bare spline gap).
         Seg(left, -f, left, f);
         // Head/shank face at x=0 and the inner hexagon edges.
         Seg(0, -hx, 0, -r); Seg(0, r, 0, hx);
@@ -104,9 +97,9 @@ public static class BuiltInBoltGeometry
         Seg(shankEnd, -r, shankEnd, r);
 
         // Thread: nominal thread-outer silhouette (thin).
-        // PlanReview s3 fix #8: the thin thread outer also ends at the chamfer
-        // start (L-t) so no thin edge crosses the chamfer band; it meets the
-        // boundary plane at its own un-chamfered outer radius.
+        // The thin thread outer also ends at the chamfer start (L-t) so no thin
+        // edge crosses the chamfer band; it meets the boundary plane at its own
+        // un-chamfered outer radius.
         double threadEnd = Math.Min(p.Length, p.Length - t + r - thread);
         Seg(shankEnd, -thread, threadEnd, -thread, thin: true);
         Seg(shankEnd, thread, threadEnd, thread, thin: true);
