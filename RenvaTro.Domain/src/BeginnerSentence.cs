@@ -64,20 +64,20 @@ public static class BeginnerSentence
         {
             var len = Cut(ref s, $@"(?:长|长度)\s*(?:为|是)?\s*(?:{Rough})?\s*(?<v>\d+(?:\.\d+)?)|(?<v>\d+(?:\.\d+)?)\s*(?:mm|毫米)?\s*长");
             var wid = Cut(ref s, $@"(?:宽|宽度)\s*(?:为|是)?\s*(?:{Rough})?\s*(?<v>\d+(?:\.\d+)?)|(?<v>\d+(?:\.\d+)?)\s*(?:mm|毫米)?\s*宽");
-            double long1, wide;
+            double length, wide;
             if (len is not null && wid is not null)
             {
-                long1 = V(len.Groups["v"]);
+                length = V(len.Groups["v"]);
                 wide = V(wid.Groups["v"]);
             }
             else if (len is not null || wid is not null)
             {
-                long1 = V((len ?? wid)!.Groups["v"]);
+                length = V((len ?? wid)!.Groups["v"]);
                 // The other side is 0.6 of the given side, rounded to tens with banker's rounding
                 // and at least 10. For example, 150 gives 90, 125 gives 80 (7.5 rounds to 8), and
                 // 12 gives 10.
-                wide = Math.Max(10, Math.Round(long1 * 0.6 / 10) * 10);
-                notes.Add($"只给了 {N(long1)}，另一边按 {N(wide)} 画（约 0.6 倍）");
+                wide = Math.Max(10, Math.Round(length * 0.6 / 10) * 10);
+                notes.Add($"只给了 {N(length)}，另一边按 {N(wide)} 画（约 0.6 倍）");
             }
             else
             {
@@ -90,11 +90,11 @@ public static class BeginnerSentence
                 // This uses the original text because the block word may already sit inside a cut
                 // fragment.
                 var block = Has(text, "块|垫铁");
-                (long1, wide) = block ? (80, 50) : (200, 120);
-                notes.Add($"未给尺寸，按 {N(long1)}×{N(wide)} 画");
+                (length, wide) = block ? (80, 50) : (200, 120);
+                notes.Add($"未给尺寸，按 {N(length)}×{N(wide)} 画");
             }
             // Inserting at index 0 puts the size clause ahead of the hole clause.
-            parts.Insert(0, "尺寸" + N(long1) + "×" + N(wide));
+            parts.Insert(0, "尺寸" + N(length) + "×" + N(wide));
         }
         s = Regex.Replace(s, Rough, "", Options, Limit);
         s = Regex.Replace(s, @"板子|(?<![腹钣底盖垫钢铁铝平安装连接支撑固定矩形])板(?![件子材厚])", "板件", Options, Limit);

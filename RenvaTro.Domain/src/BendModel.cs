@@ -169,9 +169,9 @@ public static class BendGeometry
                 var b = Box(j);
                 // Overlap is strict by Eps on both axes, so boxes that only touch along a side are
                 // not reported.
-                var tomorrowA = a.Left < b.Right - Eps && b.Left < a.Right - Eps;
-                var tomorrowB = a.Bottom < b.Top - Eps && b.Bottom < a.Top - Eps;
-                if (tomorrowA && tomorrowB) return true;
+                var overlapX = a.Left < b.Right - Eps && b.Left < a.Right - Eps;
+                var overlapY = a.Bottom < b.Top - Eps && b.Bottom < a.Top - Eps;
+                if (overlapX && overlapY) return true;
             }
         return false;
     }

@@ -37,7 +37,7 @@ public static class BuiltInSocketHeadScrews
   // Lengths up to g are fully threaded, and lengths below f are also forced to full thread. Other
   // lengths use b_ref, capped at len minus 1.5d; for example, d=6, len=50, b=24 gives min(24, 41)
   // = 24. Dots in the Id numbers become 'p'.
-  foreach(var len in LengthSeries.Where(x=>x>=lo&&x<=hi)){double throadLead=len<=g?len:Math.Min(b,len-1.5*d);if(len<f)throadLead=len;if(throadLead<=0||throadLead>len)throw new InvalidDataException($"GB/T70.1 M{d}×{len}源字段不能构成有效螺纹长度。");var id="socket-head-gb70-1-m"+d.ToString("0.###",CultureInfo.InvariantCulture).Replace('.','p')+"-l"+len.ToString("0.###",CultureInfo.InvariantCulture).Replace('.','p');items.Add(new BuiltInSocketHeadScrewPart(id,$"M{d:0.###} × {len:0.###}",d,pitch,len,dk,k,dsMax,dsMin,s3,t,throadLead,e,$"standard-data:{table.FileName}#{row.SourceRowNumber};head-style:smooth"));}}
+  foreach(var len in LengthSeries.Where(x=>x>=lo&&x<=hi)){double threadLength=len<=g?len:Math.Min(b,len-1.5*d);if(len<f)threadLength=len;if(threadLength<=0||threadLength>len)throw new InvalidDataException($"GB/T70.1 M{d}×{len}源字段不能构成有效螺纹长度。");var id="socket-head-gb70-1-m"+d.ToString("0.###",CultureInfo.InvariantCulture).Replace('.','p')+"-l"+len.ToString("0.###",CultureInfo.InvariantCulture).Replace('.','p');items.Add(new BuiltInSocketHeadScrewPart(id,$"M{d:0.###} × {len:0.###}",d,pitch,len,dk,k,dsMax,dsMin,s3,t,threadLength,e,$"standard-data:{table.FileName}#{row.SourceRowNumber};head-style:smooth"));}}
   return Array.AsReadOnly(items.ToArray());
  }
  public static IReadOnlyList<BuiltInPart> Items{get;}=Load();

@@ -84,7 +84,7 @@ public static class BuiltInSourceHexBolts {
             foreach (var length in d.Lengths.Where(length => length >= low && length <= high && length > head)) {
                 // Partial-thread bolts use b_ref capped at the length (b_ref 46 at length 40 gives
                 // 40); a missing b_ref gives the full length.
-                var thread_length = d.FullThread ? length : Math.Min(length, availableAtBReference ?? length);
+                var threadLength = d.FullThread ? length : Math.Min(length, availableAtBReference ?? length);
                 // This display text is formatted with the current culture, unlike the id below.
                 var pitchText = hasPitch ? $"×{pitch:0.###}" : "";
                 var requestedSize = $"M{thread:0.###}{pitchText} × {length:0.###}";
@@ -92,7 +92,7 @@ public static class BuiltInSourceHexBolts {
                 // "hex-head-bolt-gb5785-m10-p1.25-l40-v2"; a row without pitch gives "-psource".
                 var id = $"{d.FamilyId}-m{thread.ToString("0.###", CultureInfo.InvariantCulture).Replace('.', 'p')}-p{(pitch?.ToString("0.###", CultureInfo.InvariantCulture) ?? "source")}-l{length.ToString("0.###", CultureInfo.InvariantCulture).Replace('.', 'p')}-v2";
                 // When rows repeat a thread and length, the first row's part is kept.
-                if (seen.Add(id)) parts.Add(new BuiltInHexBoltPart(id, requestedSize, thread, length, across.Value, head.Value, thread_length, $"standard-data:{table.FileName}#{row.SourceRowNumber};length-series:{d.Prefix}source-PDF;head-size:source-PDF-table-s", d.FamilyId, table.StandardCode, pitch));
+                if (seen.Add(id)) parts.Add(new BuiltInHexBoltPart(id, requestedSize, thread, length, across.Value, head.Value, threadLength, $"standard-data:{table.FileName}#{row.SourceRowNumber};length-series:{d.Prefix}source-PDF;head-size:source-PDF-table-s", d.FamilyId, table.StandardCode, pitch));
             }
         }
         // A family that expands to no parts fails loading.

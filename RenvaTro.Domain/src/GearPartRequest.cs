@@ -142,7 +142,7 @@ public static class GearPartRequest
         var hole = left.Take(@"(?:内孔|轴孔|孔径|内径|中心孔|(?<![沉螺通])孔)(?:直径)?\s*(?:为|=|＝|:|：|是|取)?\s*[ØΦφ⌀]?\s*(?<v>\d+(?:\.\d+)?)\s*(?<fit>[A-Za-z]{1,2}\d{1,2})?");
         // The keyway is searched for only when no 无/不带 phrase was found.
         var keyway = none is null ? left.Take(@"(?:带|开|有|加)?(?:轮毂)?键槽") : null;
-        var module_ = left.Take(@"(?:法向|法面)?模数(?:\s*m\s*n|\s*m)?\s*(?:为|=|＝|:|：|是|取)?\s*(?<v>\d+(?:\.\d+)?)") ?? left.Take(@"(?<![A-Za-z])m\s*n?\s*[=＝]\s*(?<v>\d+(?:\.\d+)?)");
+        var module = left.Take(@"(?:法向|法面)?模数(?:\s*m\s*n|\s*m)?\s*(?:为|=|＝|:|：|是|取)?\s*(?<v>\d+(?:\.\d+)?)") ?? left.Take(@"(?<![A-Za-z])m\s*n?\s*[=＝]\s*(?<v>\d+(?:\.\d+)?)");
         // (?![\d.]) rejects decimal tooth counts such as 20.5, and 个齿(?!轮) avoids matching 个齿轮.
         var z = left.Take(@"齿数(?:\s*z)?\s*(?:为|=|＝|:|：|是|取)?\s*(?<v>\d+)(?![\d.])") ?? left.Take(@"(?<![A-Za-z])z\s*[=＝]\s*(?<v>\d+)(?![\d.])") ?? left.Take(@"(?<v>\d+)\s*个齿(?!轮)");
         var beta = left.Take(@"(?:螺旋角(?:\s*β)?|β\s*[=＝])\s*(?:为|=|＝|:|：|是|取)?\s*(?<v>\d+(?:\.\d+)?)\s*(?:°|度|%%d)?(?:\s*(?<min>\d+(?:\.\d+)?)\s*(?:['′’]|分))?");
@@ -176,8 +176,8 @@ public static class GearPartRequest
         var assumed = new List<string>();
         var basis = new List<string>();
 
-        var m = module_ is not null ? Num(module_.Groups["v"]) : 2d;
-        if (module_ is null)
+        var m = module is not null ? Num(module.Groups["v"]) : 2d;
+        if (module is null)
         {
             assumed.Add("未给模数，按 m=2 画（GB/T 1357 第一系列，常用）");
         }
@@ -222,7 +222,7 @@ public static class GearPartRequest
             }
         }
 
-        var grade_ = grade is not null ? (int)Num(grade.Groups["v"]) : 7;
+        var accuracyGrade = grade is not null ? (int)Num(grade.Groups["v"]) : 7;
         if (grade is null)
         {
             assumed.Add("未给精度等级，按 GB/T 10095.1-2022 7 级（一般减速器常用 7～8 级）");
@@ -232,16 +232,16 @@ public static class GearPartRequest
         // and the hand stays null for spur gears.
         var geometry = new RevolveGear(
             m, zCount, pressure is not null ? Angle(pressure) : 20d, shift is not null ? Num(shift.Groups["v"]) : 0d,
-            null, null, null, helixAngle, handness, grade_);
+            null, null, null, helixAngle, handness, accuracyGrade);
         var pitch = RevolveGears.Pitch(geometry);
         var tip = RevolveGears.Tip(geometry);
         var root = RevolveGears.Root(geometry);
         // The default width is 10·m rounded, with a minimum of 4: m=2 gives 20, while m=0.3 gives
         // 3, raised to 4.
-        var width_ = width is not null ? Num(width.Groups["v"]) : Math.Max(4d, Math.Round(10 * m));
+        var faceWidth = width is not null ? Num(width.Groups["v"]) : Math.Max(4d, Math.Round(10 * m));
         if (width is null)
         {
-            assumed.Add("未给齿宽，按 b≈10mn=" + N(width_) + " 画（常用 8～12 倍模数，经验）");
+            assumed.Add("未给齿宽，按 b≈10mn=" + N(faceWidth) + " 画（常用 8～12 倍模数，经验）");
         }
 
         double bore;
@@ -307,7 +307,7 @@ public static class GearPartRequest
                 var outerD = Math.Floor((root - 2 * addendum) / 5) * 5;
                 // Simplifies to round(0.7·width)/2, so width 20 gives 7 per side and leaves a 6 mm
                 // web.
-                var web2 = Math.Round((width_ - 0.3 * width_) / 2 * 2) / 2;
+                var web2 = Math.Round((faceWidth - 0.3 * faceWidth) / 2 * 2) / 2;
                 // Recesses need at least 10 of diameter difference and a depth of 2; the example
                 // above (35 to 55, depth 7) qualifies.
                 if (outerD - innerD >= 10 && web2 >= 2)
@@ -351,7 +351,7 @@ public static class GearPartRequest
         RevolveGeometric[]? geometrics = null;
         // The runout is looked up by pitch diameter and grade; outside the table it is omitted,
         // with an assumption noted.
-        var runout = BlankRunout(pitch, grade_);
+        var runout = BlankRunout(pitch, accuracyGrade);
         if (runout is not null)
         {
             // Toleranced to datum A, which is declared on the bore axis in the drawing arguments.
@@ -364,13 +364,13 @@ public static class GearPartRequest
         }
 
         // A single segment spans the gear width, at the tip diameter, around the bore.
-        RevolveSegment[] segments = [new RevolveSegment(width_, tip, bore, "h11", null, null, boreFit, null, null, "Ra 3.2", "Ra 1.6")];
+        RevolveSegment[] segments = [new RevolveSegment(faceWidth, tip, bore, "h11", null, null, boreFit, null, null, "Ra 3.2", "Ra 1.6")];
         // Trailing punctuation is trimmed before the defaulted module and tooth count are
         // appended, so the stored sentence states every value that was used.
         var design = PartSentenceEdit.Store(
             "sentence-gear",
             text.TrimEnd('。', '.', ' ')
-                + (module_ is null ? "，模数" + N(m) : "")
+                + (module is null ? "，模数" + N(m) : "")
                 + (z is null ? $"，齿数{zCount}" : ""));
         // The chamfer defaults to 1.5 when none is said.
         var drawing = new RevolveDrawingArguments(
@@ -411,10 +411,10 @@ public static class GearPartRequest
             return null;
         }
 
-        var summary = $"{name}：{(helix ? "mn" : "m")} {N(m)}，z {zCount}" + (helix ? "，β " + N(helixAngle) + "° " + (handness == "right" ? "右旋" : "左旋") : "") + $"，齿宽 {N(width_)}，内孔 Ø{N(bore)}{boreFit}" + (keyway is not null ? " 带键槽" : "") + (recesses is { Length: > 0 } ? $"，腹板凹槽 Ø{N(recesses[0].Inner)}～Ø{N(recesses[0].Outer)} 深 {N(recesses[0].Depth)}" + (recesses.Length > 1 ? "（两侧）" : "（单侧）") : "") + $"，{grade_} 级；da {N(Math.Round(tip, 2))}";
+        var summary = $"{name}：{(helix ? "mn" : "m")} {N(m)}，z {zCount}" + (helix ? "，β " + N(helixAngle) + "° " + (handness == "right" ? "右旋" : "左旋") : "") + $"，齿宽 {N(faceWidth)}，内孔 Ø{N(bore)}{boreFit}" + (keyway is not null ? " 带键槽" : "") + (recesses is { Length: > 0 } ? $"，腹板凹槽 Ø{N(recesses[0].Inner)}～Ø{N(recesses[0].Outer)} 深 {N(recesses[0].Depth)}" + (recesses.Length > 1 ? "（两侧）" : "（单侧）") : "") + $"，{accuracyGrade} 级；da {N(Math.Round(tip, 2))}";
         // Inserted at the front so the geometry line comes before the runout and grade lines.
         basis.Insert(0, $"分度圆 d=mn·z{(helix ? "/cosβ" : "")}={N(Math.Round(pitch, 3))}，齿顶圆 da=d+2mn(1+x)={N(Math.Round(tip, 3))}，齿根圆 df={N(Math.Round(root, 3))}（GB/T 1356 基本齿廓）");
-        basis.Add($"精度：GB/T 10095.1-2022 {grade_} 级，参数表列检验项目（5.3 公式、5.2.3 圆整）");
+        basis.Add($"精度：GB/T 10095.1-2022 {accuracyGrade} 级，参数表列检验项目（5.3 公式、5.2.3 圆整）");
 
         return new Reading(drawing, assumed, basis, summary);
     }
