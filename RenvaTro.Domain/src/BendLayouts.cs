@@ -212,7 +212,7 @@ public static class BendLayouts
         // The top view sits one clear row below the enlarged inner bound, so it
         // can never run into the side view or its dimensions.
         var topTop=innerBounds.Bottom-6*s; var (topVisible, topHidden) = BendGeometry.TopView(section,topTop,width);
-        var dim2d=topVisible.ToList(); var dim2dHidden=topHidden.ToList();
+        var thick=topVisible.ToList(); var thin=topHidden.ToList();
         // Circles appear in the top view only for holes on horizontal legs. A hole whose leg
         // reaches the section's top at that X is drawn on 1轮廓实线层 with a center cross; otherwise it
         // goes on 4虚线层 with no cross.
@@ -234,8 +234,8 @@ public static class BendLayouts
         labels.Add(null);
         var top=new PlateBounds(b.Left-17*s,topTop-width-4*s,b.Right+4*s,topTop);
         var content=Union(innerBounds,top); var flatLength=BendDrawingTools.FlatLength(p);
-        // roundChain is the height the stacked bend-line dimensions need above the flat pattern.
-        var roundLines=BendGeometry.BendLines(p); var roundChain=(10+8*(roundLines.Length-1)+5)*s;
+        // bendChain is the height the stacked bend-line dimensions need above the flat pattern.
+        var bendLines=BendGeometry.BendLines(p); var bendChain=(10+8*(bendLines.Length-1)+5)*s;
         double flatX; double flatY;
         if (beside)
         {
@@ -247,23 +247,23 @@ public static class BendLayouts
         {
             // Default mode: the flat pattern goes below the top view, leaving room
             // for the bend-line chain above it.
-            flatX = b.Left - 17*s; flatY = top.Bottom-4*s-roundChain-7*s-width;
+            flatX = b.Left - 17*s; flatY = top.Bottom-4*s-bendChain-7*s-width;
         }
         // The flat pattern is a flatLength by width rectangle whose lower-left corner is at flatX,
         // flatY.
         var flatBounds=new PlateBounds(flatX,flatY,flatX+flatLength,flatY+width);
-        dim2d.AddRange(new[]{
+        thick.AddRange(new[]{
             new PlateEdge(new(flatBounds.Left,flatBounds.Bottom),new(flatBounds.Right,flatBounds.Bottom)),
             new PlateEdge(new(flatBounds.Right,flatBounds.Bottom),new(flatBounds.Right,flatBounds.Top)),
             new PlateEdge(new(flatBounds.Right,flatBounds.Top),new(flatBounds.Left,flatBounds.Top)),
             new PlateEdge(new(flatBounds.Left,flatBounds.Top),new(flatBounds.Left,flatBounds.Bottom))
         });
         var turns=BendGeometry.Turns(p);
-        for (int k=0;k<roundLines.Length;k++)
+        for (int k=0;k<bendLines.Length;k++)
         {
             // Each bend line is dimensioned from the flat pattern's left edge, stacked above its
             // top edge at 10+8k mm. The sign of Turns chooses the up-fold or down-fold label.
-            double x=flatX+roundLines[k]; dim2d.Add(new PlateEdge(new(x,flatBounds.Bottom),new(x,flatBounds.Top)));
+            double x=flatX+bendLines[k]; thick.Add(new PlateEdge(new(x,flatBounds.Bottom),new(x,flatBounds.Top)));
             linear.Add(new PlateLinearNote(new(flatBounds.Left,flatBounds.Top),new(x,flatBounds.Top),new((flatBounds.Left+x)/2,flatBounds.Top+(10+8*k)*s),"horizontal"));
             labels.Add("<> " + (turns[k] > 0 ? "上折" : "下折") + "90°");
         }
@@ -318,17 +318,17 @@ public static class BendLayouts
             labels.Add(null);
         }
         double yChainWidth=(10+8*(o-1)+6)*s;
-        var roundBottom=new CadPoint((flatBounds.Left+flatBounds.Right)/2,flatBounds.Top+roundChain+1*s);
+        var flatLabel=new CadPoint((flatBounds.Left+flatBounds.Right)/2,flatBounds.Top+bendChain+1*s);
         // Encloses the flat pattern with its chains on every side, with at least 14 mm below it.
-        var roundBounds=new PlateBounds(flatBounds.Left-4*s,flatBounds.Bottom-Math.Max(14*s,xChainHeight),flatBounds.Right+yChainWidth,roundBottom.Y+6*s);
-        foreach (var r in roundNotes) roundBounds=Grow(roundBounds,r.Position,8*s);
+        var flatArea=new PlateBounds(flatBounds.Left-4*s,flatBounds.Bottom-Math.Max(14*s,xChainHeight),flatBounds.Right+yChainWidth,flatLabel.Y+6*s);
+        foreach (var r in roundNotes) flatArea=Grow(flatArea,r.Position,8*s);
         // These bounds are what Layout measures and fits against the frame.
-        var bounds=Union(content,roundBounds);
+        var bounds=Union(content,flatArea);
         // The note block's anchor depends only on the frame, the scale and the note height, not on
         // the views.
         var noteOrigin=TechnicalNoteLayout.Top(frame,s,TechnicalHeight(lines));
-        return new BendLayout(frame,s,p,section,dim2d.ToArray(),dim2dHidden.ToArray(),
-            linear.ToArray(),labels.ToArray(),roundNotes.ToArray(),bounds,roundBottom,noteOrigin,
+        return new BendLayout(frame,s,p,section,thick.ToArray(),thin.ToArray(),
+            linear.ToArray(),labels.ToArray(),roundNotes.ToArray(),bounds,flatLabel,noteOrigin,
             lines,DrawingTitle(p),flatLength,flatBounds,circles.ToArray(),visible.ToArray(),centers.ToArray());
     }
     /// <summary>

@@ -39,7 +39,7 @@ public static class BendPartRequest
 
     private static Reading? ReadAll(string text)
     {
-        var (script, unit, partCode) = ShaftDesignRequest.ReadSheet(text);
+        var (paper, scale, orientation) = ShaftDesignRequest.ReadSheet(text);
         var scope = new PartSentence(text);
         // Hole phrase: an optional face or "第k段", a count n, a diameter d, and an optional grid of
         // per-row count, row count and row pitch.
@@ -110,7 +110,7 @@ public static class BendPartRequest
             InnerRadius: internalRadius is null ? null : PartSentence.Value(internalRadius.Groups["v"]),
             Thickness: thick is null ? null : PartSentence.Value(thick.Groups["v"]),
             Width: width is null ? null : PartSentence.Value(width.Groups["v"]), Name: drawingName,
-            Material: material, Paper: script, Scale: unit, Orientation: partCode,
+            Material: material, Paper: paper, Scale: scale, Orientation: orientation,
             Title: PartSentence.Code(metadata.DwgNo), Holes: bendHoles, Design: stored);
         // The round trip through Encode and Decode, followed by Validate, means only arguments the
         // tool accepts produce a Reading.

@@ -52,14 +52,14 @@ public static class BuiltInMachineScrews
             (double lo,double hi) range(string key){var t=(r.Get(key)??"").Split('~');if(t.Length!=2)throw new InvalidDataException($"{def.StandardCode}源行{r.SourceRowNumber}的{key}无效。");return(double.Parse(t[0],CultureInfo.InvariantCulture),double.Parse(t[1],CultureInfo.InvariantCulture));}
             var dA=double.Parse((r.Get("thread_spec_d")??"").TrimStart('M'),CultureInfo.InvariantCulture);
             var (lo,hi)=range("l_range");var full=range("full_thread_l_range");
-            bool pan=def.Head==MachineScrewHead.Pan,dl=def.Drive==MachineScrewDrive.Slot;
+            bool pan=def.Head==MachineScrewHead.Pan,slot=def.Drive==MachineScrewDrive.Slot;
             // Columns are read only when the head or drive uses them, and unused dimensions stay
             // 0, so a pan table needs no theoretical-diameter column and a cross-recess table
             // needs no slot columns.
             double dk=pan?num("dk_max"):num("dk_actual_max");
             double dkt=pan?0:num("dk_theoretical_max");
-            double rf=pan?(dl?num("rf_ref"):num("rf_approx")):0;
-            double n=dl?num("n_nominal"):0,tmin=dl?num("t_min"):0,hm=dl?0:num("h_m_ref");
+            double rf=pan?(slot?num("rf_ref"):num("rf_approx")):0;
+            double n=slot?num("n_nominal"):0,tmin=slot?num("t_min"):0,hm=slot?0:num("h_m_ref");
             foreach(var l in LengthSeries.Where(x=>x>=lo&&x<=hi))
             {
                 var s=dA.ToString("0.###",CultureInfo.InvariantCulture);

@@ -78,13 +78,13 @@ public static class BuiltInSourceHexBolts {
             var low = Optional(row, "l_min"); var high = Optional(row, "l_max");
             // Rows lacking any dimension are skipped rather than rejected.
             if (across is null || head is null || low is null || high is null) continue;
-            var availableAtBReference = Optional(row, "b_ref");
+            var bReference = Optional(row, "b_ref");
             // Example: l_min 30, l_max 100 and head 7.5 over LongLengths give 30, 35, …, 70, 80,
             // 90, 100; the head test also drops lengths not longer than the head.
             foreach (var length in d.Lengths.Where(length => length >= low && length <= high && length > head)) {
                 // Partial-thread bolts use b_ref capped at the length (b_ref 46 at length 40 gives
                 // 40); a missing b_ref gives the full length.
-                var threadLength = d.FullThread ? length : Math.Min(length, availableAtBReference ?? length);
+                var threadLength = d.FullThread ? length : Math.Min(length, bReference ?? length);
                 // This display text is formatted with the current culture, unlike the id below.
                 var pitchText = hasPitch ? $"×{pitch:0.###}" : "";
                 var requestedSize = $"M{thread:0.###}{pitchText} × {length:0.###}";

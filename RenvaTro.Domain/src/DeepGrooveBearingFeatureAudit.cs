@@ -86,14 +86,14 @@ public static class DeepGrooveBearingFeatureAudit
             if(uMax-uMin<=1e-9*root2)continue; double a=v-ballV,b=ballR*ballR-a*a;
             // The chord from cut0 to cut1 is removed, and any piece left on either side is
             // emitted.
-            if(b<=0){yield return(Stamped(uMin,v),Stamped(uMax,v));continue;} double c=Math.Sqrt(b),cut0=ballU-c,cut1=ballU+c;
-            if(cut0-uMin>1e-9*root2) yield return(Stamped(uMin,v),Stamped(Math.Min(cut0,uMax),v));
-            if(uMax-cut1>1e-9*root2) yield return(Stamped(Math.Max(cut1,uMin),v),Stamped(uMax,v));
+            if(b<=0){yield return(FromRotated(uMin,v),FromRotated(uMax,v));continue;} double c=Math.Sqrt(b),cut0=ballU-c,cut1=ballU+c;
+            if(cut0-uMin>1e-9*root2) yield return(FromRotated(uMin,v),FromRotated(Math.Min(cut0,uMax),v));
+            if(uMax-cut1>1e-9*root2) yield return(FromRotated(Math.Max(cut1,uMin),v),FromRotated(uMax,v));
         }
     }
     internal static bool Same(CadPoint a, CadPoint b) => Math.Abs(a.X - b.X) < 1e-6 && Math.Abs(a.Y - b.Y) < 1e-6;
     /// <summary>
     /// Maps (u,v) back to x,y. It is the inverse of the rotation.
     /// </summary>
-    internal static CadPoint Stamped(double u, double v) => new((u - v) / Math.Sqrt(2), (u + v) / Math.Sqrt(2));
+    internal static CadPoint FromRotated(double u, double v) => new((u - v) / Math.Sqrt(2), (u + v) / Math.Sqrt(2));
 }

@@ -249,16 +249,16 @@ public static class DesignDrawingCompiler
         // Does nothing when there are neither parts nor notes. Otherwise, an invalid frame is an
         // error here, unlike in ArrangeViews.
         if ((proposal.Parts?.Length ?? 0) == 0 && proposal.Notes is null) return;
-        FrameOptions? vp = null;
+        FrameOptions? options = null;
         var frame = steps.FirstOrDefault(s => s.ToolId == "frame.geometry.create");
         if (frame is not null)
         {
-            var check = FrameTools.Decode(frame.ToolId, frame.Arguments, out vp, out _);
+            var check = FrameTools.Decode(frame.ToolId, frame.Arguments, out options, out _);
             if (!check.Valid) throw new ArgumentException(check.Message);
         }
-        // A null vp is passed through when the plan has no frame step, so CompositeLayout decides
+        // A null options is passed through when the plan has no frame step, so CompositeLayout decides
         // the area in that case.
-        var area = CompositeLayout.For(vp);
+        var area = CompositeLayout.For(options);
         var byView = new Dictionary<string, LayoutBox>(StringComparer.Ordinal);
         foreach (var view in views.Where(v => v.Steps.Length > 0))
         {

@@ -157,15 +157,15 @@ namespace RenvaTro.Domain
             }
             else if (circle != null) return null; // 孔数与孔径未给则不出
 
-            var mats = mat ?? "HT200";
+            var material = mat ?? "HT200";
             if (mat == null) assumed.Add("未给材料，按 HT200");
             // Whether the material counts as cast picks both the technical-requirement list and
             // the Ra 12.5 or Ra 6.3 face finish.
-            var cast = PartSentence.Cast(mats);
+            var cast = PartSentence.Cast(material);
             var r = new RevolveDrawingArguments(
                 axial,
                 Name: title ?? "法兰",
-                Material: mats,
+                Material: material,
                 Chamfer: chamfer == null ? 0 : PartSentence.Value(chamfer.Groups["v"]),
                 BoltCircle: bolts,
                 Keyways: null,
@@ -201,7 +201,7 @@ namespace RenvaTro.Domain
             // when one was given.
             var summary = $"{r.Name}：凸缘 Ø{PartSentence.N(od)}×{PartSentence.N(thk)}" + (hub == null ? "" : $"，轮毂 Ø{PartSentence.N(PartSentence.Value(hub.Groups["d"]))}×{PartSentence.N(PartSentence.Value(hub.Groups["l"]))}")
                 + (id > 0 ? "，内孔 Ø" + PartSentence.N(id) + boreFit : "") + (bolts is null ? "" : $"，{bolts.N}×Ø{PartSentence.N(bolts.D)} 孔均布于 Ø{PartSentence.N(bolts.Pcd)}")
-                + "，" + mats;
+                + "，" + material;
             return new Reading(r, assumed, summary);
         }
 

@@ -136,12 +136,12 @@ public static class GearPartRequest
         // they cannot be read as the bore, and the keyway negation is taken before the keyway
         // phrase is searched.
         var recess = left.Take(@"(?:腹板)?(?<side>两侧|双侧|两面|双面|单侧|一侧|单面|一面|左侧|右侧|左面|右面)?(?:腹板)?(?:各)?(?:开|有|做|车)?(?:环形)?凹槽\s*(?:为|=|＝|:|：|是|取)?\s*[ØΦφ⌀]?\s*(?<a>\d+(?:\.\d+)?)\s*(?:～|~|〜|－|-|—|至|到)\s*[ØΦφ⌀]?\s*(?<b>\d+(?:\.\d+)?)\s*[,，、]?\s*(?:槽)?深(?:度)?\s*(?:为|=|＝|:|：|是|取)?\s*(?<d>\d+(?:\.\d+)?)");
-        var none = left.Take(@"(?:无|不带|不要|不开|没有)(?:轮毂)?键槽");
+        var noKeyway = left.Take(@"(?:无|不带|不要|不开|没有)(?:轮毂)?键槽");
         // The lookbehind keeps 沉孔, 螺孔 and 通孔 from being read as the bore; an optional fit such as
         // H7 is captured.
         var hole = left.Take(@"(?:内孔|轴孔|孔径|内径|中心孔|(?<![沉螺通])孔)(?:直径)?\s*(?:为|=|＝|:|：|是|取)?\s*[ØΦφ⌀]?\s*(?<v>\d+(?:\.\d+)?)\s*(?<fit>[A-Za-z]{1,2}\d{1,2})?");
         // The keyway is searched for only when no 无/不带 phrase was found.
-        var keyway = none is null ? left.Take(@"(?:带|开|有|加)?(?:轮毂)?键槽") : null;
+        var keyway = noKeyway is null ? left.Take(@"(?:带|开|有|加)?(?:轮毂)?键槽") : null;
         var module = left.Take(@"(?:法向|法面)?模数(?:\s*m\s*n|\s*m)?\s*(?:为|=|＝|:|：|是|取)?\s*(?<v>\d+(?:\.\d+)?)") ?? left.Take(@"(?<![A-Za-z])m\s*n?\s*[=＝]\s*(?<v>\d+(?:\.\d+)?)");
         // (?![\d.]) rejects decimal tooth counts such as 20.5, and 个齿(?!轮) avoids matching 个齿轮.
         var z = left.Take(@"齿数(?:\s*z)?\s*(?:为|=|＝|:|：|是|取)?\s*(?<v>\d+)(?![\d.])") ?? left.Take(@"(?<![A-Za-z])z\s*[=＝]\s*(?<v>\d+)(?![\d.])") ?? left.Take(@"(?<v>\d+)\s*个齿(?!轮)");
@@ -307,16 +307,16 @@ public static class GearPartRequest
                 var outerD = Math.Floor((root - 2 * addendum) / 5) * 5;
                 // Simplifies to round(0.7·width)/2, so width 20 gives 7 per side and leaves a 6 mm
                 // web.
-                var web2 = Math.Round((faceWidth - 0.3 * faceWidth) / 2 * 2) / 2;
+                var recessDepth = Math.Round((faceWidth - 0.3 * faceWidth) / 2 * 2) / 2;
                 // Recesses need at least 10 of diameter difference and a depth of 2; the example
                 // above (35 to 55, depth 7) qualifies.
-                if (outerD - innerD >= 10 && web2 >= 2)
+                if (outerD - innerD >= 10 && recessDepth >= 2)
                 {
                     recesses = [
-                        new RevolveRecess(0, "left", innerD, outerD, web2),
-                        new RevolveRecess(0, "right", innerD, outerD, web2),
+                        new RevolveRecess(0, "left", innerD, outerD, recessDepth),
+                        new RevolveRecess(0, "right", innerD, outerD, recessDepth),
                     ];
-                    assumed.Add($"腹板凹槽未给尺寸，按 Ø{N(innerD)}～Ø{N(outerD)}、两侧各深 {N(web2)} 画（轮毂 1.6ds、轮缘厚约 3mn、腹板厚约 0.3b，经验）");
+                    assumed.Add($"腹板凹槽未给尺寸，按 Ø{N(innerD)}～Ø{N(outerD)}、两侧各深 {N(recessDepth)} 画（轮毂 1.6ds、轮缘厚约 3mn、腹板厚约 0.3b，经验）");
                 }
                 else
                 {

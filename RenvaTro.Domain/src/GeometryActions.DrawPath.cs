@@ -214,13 +214,13 @@ public static class DrawPathVertices
         var c = 0;
         // Lists fillet vertices in the order Build emits their arcs: 1 to n-1, then 0 when closed.
         // c walks this list.
-        var angleSites = Enumerable.Range(1, n - 1).Concat(closed ? [0] : []).Where(i => fillet[i] > 0).ToArray();
+        var filletVertices = Enumerable.Range(1, n - 1).Concat(closed ? [0] : []).Where(i => fillet[i] > 0).ToArray();
         foreach (var segment in segments)
         {
             var to = new CadPoint(point.X + segment.Dx, point.Y + segment.Dy);
             if (segment.Radius is double rv)
             {
-                var vertex = angleSites[c++];
+                var vertex = filletVertices[c++];
                 var a = p[(vertex - 1 + n) % n];
                 var b = p[(vertex + 1) % n];
                 // The included angle α is recovered as 2·asin(chord/2r), clamped so rounding
