@@ -37,12 +37,12 @@ public static class BalloonOrdering
         const double bandRatio = 0.02;
         // The band depth is 2% of the Y span but at least 2. A span of 100 keeps Y ≥ maxY−2, and a
         // span of 500 keeps Y ≥ maxY−10.
-        var earliestBandY = maxY - Math.Max(2, (maxY - minY) * bandRatio);
-        var bottomRow = placed.Where(p => p.Position.Y >= earliestBandY).ToArray();
+        var bandBottom = maxY - Math.Max(2, (maxY - minY) * bandRatio);
+        var topBand = placed.Where(p => p.Position.Y >= bandBottom).ToArray();
         // Clockwise starts at the band's leftmost balloon and counterclockwise at its rightmost.
         var first = clockwise
-            ? bottomRow.MinBy(p => p.Position.X)!
-            : bottomRow.MaxBy(p => p.Position.X)!;
+            ? topBand.MinBy(p => p.Position.X)!
+            : topBand.MaxBy(p => p.Position.X)!;
         var start = Theta(first.Position, cx, cy, clockwise);
         // Adding 4π keeps the difference non-negative before the modulo: with start π/2 and θ π/4
         // the key is 7π/4, so that balloon sorts last. The start balloon gets −1, so it leads even

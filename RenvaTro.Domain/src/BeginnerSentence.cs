@@ -144,7 +144,7 @@ public static class BeginnerSentence
         // OD 160 gives round(17.6) = 18; small flanges never go below 12.
         var t = th is not null ? V(th.Groups["v"]) : Math.Max(12, Math.Round(d1 * 0.11));
         if (th is null) notes.Add("未给厚度，按 " + N(t) + " 画（约外径的 0.11）");
-        var hole = new List<string> { "法兰：凸缘Ø" + N(d1) + "×" + N(t), "内孔Ø" + N(d2) + (id is not null && id.Groups["fit"].Success ? id.Groups["fit"].Value : "") };
+        var clauses = new List<string> { "法兰：凸缘Ø" + N(d1) + "×" + N(t), "内孔Ø" + N(d2) + (id is not null && id.Groups["fit"].Success ? id.Groups["fit"].Value : "") };
         var n = bolt is not null ? Count(bolt.Groups["n"].Value) ?? 0 : 4;
         if (n is < 2 or > 24) return null;
         if (bolt is null) notes.Add("未给螺栓孔，按 4 个均布画");
@@ -171,10 +171,10 @@ public static class BeginnerSentence
         }
         // The default circle is the range midpoint rounded to fives, (80+140)/2 = 110. If that
         // rounding leaves the range, the plain midpoint is used.
-        var pcdLo = Math.Round((lo + hi) / 2 / 5) * 5;
-        if (pcdLo < lo - 1e-9 || pcdLo > hi + 1e-9)
+        var defaultPcd = Math.Round((lo + hi) / 2 / 5) * 5;
+        if (defaultPcd < lo - 1e-9 || defaultPcd > hi + 1e-9)
         {
-            pcdLo = Math.Round((lo + hi) / 2);
+            defaultPcd = Math.Round((lo + hi) / 2);
         }
         double pcd2;
         if (pcd is not null)
@@ -182,20 +182,20 @@ public static class BeginnerSentence
             pcd2 = V(pcd.Groups["v"]);
             if (pcd2 < lo - 1e-9 || pcd2 > hi + 1e-9)
             {
-                notes.Add($"分布圆 Ø{N(pcd2)} 上的 Ø{N(bd)} 孔{(pcd2 > hi ? "超出外径 Ø" + N(d1) : "碰到内孔 Ø" + N(d2))}，放不下，分布圆改为 Ø{N(pcdLo)}");
-                pcd2 = pcdLo;
+                notes.Add($"分布圆 Ø{N(pcd2)} 上的 Ø{N(bd)} 孔{(pcd2 > hi ? "超出外径 Ø" + N(d1) : "碰到内孔 Ø" + N(d2))}，放不下，分布圆改为 Ø{N(defaultPcd)}");
+                pcd2 = defaultPcd;
             }
         }
         else
         {
-            pcd2 = pcdLo;
+            pcd2 = defaultPcd;
             notes.Add("分布圆未给，按 Ø" + N(pcd2) + " 画（内孔与外径之间居中）");
         }
-        hole.Add($"{n}×Ø{N(bd)}孔均布于Ø{N(pcd2)}");
-        if (num is not null) hole.Add("图号" + num.Groups["v"].Value);
-        if (mat is not null) hole.Add("材料" + mat.Groups["v"].Value);
+        clauses.Add($"{n}×Ø{N(bd)}孔均布于Ø{N(pcd2)}");
+        if (num is not null) clauses.Add("图号" + num.Groups["v"].Value);
+        if (mat is not null) clauses.Add("材料" + mat.Groups["v"].Value);
         // Clauses are joined with full-width commas, and the sentence ends with 。.
-        return new Completed(string.Join("，", hole) + "。", notes);
+        return new Completed(string.Join("，", clauses) + "。", notes);
     }
 
     /// <summary>

@@ -336,9 +336,9 @@ public static class BendDrawingTools
         if (pitch is { } pp && pp < need) { notes.Add($"排距 {Fmt(pp)} 太小，按 {Fmt(need)} 画"); pitch = need; }
         if (pitch is { } px && px * (rows - 1) > high - low + 1e-9)
         {
-            // Scaling by MaxRadius (100) and flooring cuts the pitch to hundredths. For example,
-            // 36/7 ≈ 5.142857 becomes 5.14.
-            var cap = Math.Floor((high - low) / (rows - 1) * MaxRadius) / MaxRadius;
+            // Scaling by 100 and flooring cuts the pitch to hundredths. For example, 36/7 ≈
+            // 5.142857 becomes 5.14.
+            var cap = Math.Floor((high - low) / (rows - 1) * 100) / 100;
             notes.Add($"第{h.Face}段排距 {Fmt(px)} 放不下 {rows} 排，按 {Fmt(cap)} 画");
             pitch = cap;
         }
@@ -457,13 +457,13 @@ public static class BendDrawingTools
             if (!double.IsFinite(h.D) || h.D <= 0 || h.D >= w - t) { notes.Add($"孔径 {Fmt(h.D)} 不合适（宽 {Fmt(w)}），这组孔不画"); continue; }
             // Reduces the across-width count N, not the row count, until each strip leaves t. With
             // w=30, d=10, t=2 and N=3, 0 < 2 fails, while 2 holes leave 5.
-            var rows = Math.Clamp(h.N, 1, 20);
-            for (; rows > 1 && w / rows - h.D < t; rows--) { }
-            if (rows != h.N) notes.Add($"第{h.Face}段宽度排不下 {h.N} 个 Ø{Fmt(h.D)} 孔，按 {rows} 个画");
+            var across = Math.Clamp(h.N, 1, 20);
+            for (; across > 1 && w / across - h.D < t; across--) { }
+            if (across != h.N) notes.Add($"第{h.Face}段宽度排不下 {h.N} 个 Ø{Fmt(h.D)} 孔，按 {across} 个画");
             var (low, high) = HoleRange(fitted, h.Face - 1, h.D);
             if (low > high) { notes.Add($"第{h.Face}段平直部分太短，放不下 Ø{Fmt(h.D)} 孔，这组孔不画"); continue; }
             // A non-finite at is dropped, so the hole is centred instead.
-            var fixedHole = h with { N = rows, At = h.At is { } v && double.IsFinite(v) ? Math.Round(v, 2) : null };
+            var fixedHole = h with { N = across, At = h.At is { } v && double.IsFinite(v) ? Math.Round(v, 2) : null };
             // FitRows runs only when there are several rows or a pitch was given.
             if (fixedHole.Rows != 1 || fixedHole.Pitch != null) fixedHole = FitRows(fitted, fixedHole, low, high, notes);
             var along = HoleAlong(fitted, fixedHole);

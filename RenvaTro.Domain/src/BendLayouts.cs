@@ -127,7 +127,7 @@ public static class BendLayouts
         double width = p.Width.Value, metalT = p.Thickness.Value;
         var section = BendGeometry.Section(p, at); var b = section.Bounds;
         var linear = new List<PlateLinearNote>(); var labels = new List<string>();
-        var holes = BendGeometry.Holes(p,section); var circles = new List<BendCircle>(); var visible = new List<PlateEdge>();
+        var holes = BendGeometry.Holes(p,section); var circles = new List<BendCircle>(); var hidden = new List<PlateEdge>();
         var centers = new List<PlateEdge>();
         // The cross extends 3 paper millimetres beyond the hole's edge on both axes.
         void AddHoleCenterCross(List<PlateEdge> into, CadPoint center, double radius)
@@ -145,7 +145,7 @@ public static class BendLayouts
             foreach (double q in new[] { -1.0, 1.0 })
             {
                 CadPoint c = Move(h.Center, h.Along, q*hr);
-                visible.Add(new PlateEdge(Move(c, h.Normal, metalT/2), Move(c, h.Normal, -metalT/2)));
+                hidden.Add(new PlateEdge(Move(c, h.Normal, metalT/2), Move(c, h.Normal, -metalT/2)));
             }
             centers.Add(new PlateEdge(Move(h.Center, h.Normal, metalT/2+3*s), Move(h.Center, h.Normal, -metalT/2-3*s)));
         }
@@ -186,13 +186,13 @@ public static class BendLayouts
                 foreach (var end in chain.OrderBy(x => x.Position))
                 {
                     double fit = (10 + unit * n++) * s;
-                    var (place, gap) = side switch {
+                    var (place, orientation) = side switch {
                         Side.Bottom => (new CadPoint((end.First.X + end.Second.X) / 2, b.Bottom - fit), "horizontal"),
                         Side.Top => (new CadPoint((end.First.X + end.Second.X) / 2, b.Top + fit), "horizontal"),
                         Side.Left => (new CadPoint(b.Left - fit, (end.First.Y + end.Second.Y) / 2), "vertical"),
                         _ => (new CadPoint(b.Right + fit, (end.First.Y + end.Second.Y) / 2), "vertical")
                     };
-                    linear.Add(new PlateLinearNote(end.First, end.Second, place, gap));
+                    linear.Add(new PlateLinearNote(end.First, end.Second, place, orientation));
                     labels.Add(null);
                 }
             }
@@ -329,7 +329,7 @@ public static class BendLayouts
         var noteOrigin=TechnicalNoteLayout.Top(frame,s,TechnicalHeight(lines));
         return new BendLayout(frame,s,p,section,thick.ToArray(),thin.ToArray(),
             linear.ToArray(),labels.ToArray(),roundNotes.ToArray(),bounds,flatLabel,noteOrigin,
-            lines,DrawingTitle(p),flatLength,flatBounds,circles.ToArray(),visible.ToArray(),centers.ToArray());
+            lines,DrawingTitle(p),flatLength,flatBounds,circles.ToArray(),hidden.ToArray(),centers.ToArray());
     }
     /// <summary>
     /// Returns the end of the bend's outer arc that coincides with an endpoint of the target leg's

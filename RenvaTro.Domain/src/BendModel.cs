@@ -84,8 +84,8 @@ public static class BendGeometry
         {
             // Counts how many ends of this leg meet a bend (0, 1 or 2). Each bent end shortens the
             // centreline by half the thickness, e.g. a middle leg of 50 at thickness 2 spans 48.
-            var visible = (i > 0 ? 1 : 0) + (i < n - 1 ? 1 : 0);
-            cl[i + 1] = Add(cl[i], Dir(quarter[i]), legs[i] - p.Thickness!.Value / 2 * visible);
+            var bentEnds = (i > 0 ? 1 : 0) + (i < n - 1 ? 1 : 0);
+            cl[i + 1] = Add(cl[i], Dir(quarter[i]), legs[i] - p.Thickness!.Value / 2 * bentEnds);
         }
         // Radius of the bend measured on the centreline, halfway between the inner and outer
         // faces.

@@ -58,22 +58,22 @@ public static class BendPartRequest
         if (!scope.Done() || legs is null) return null;
         var assumed = new List<string>();
 
-        // For example, "50/30/50" yields bends [50, 30, 50].
-        var bends = Regex.Matches(legs.Groups["legs"].Value, @"\d+(?:\.\d+)?", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, PartSentence.Limit)
+        // For example, "50/30/50" yields legLengths [50, 30, 50].
+        var legLengths = Regex.Matches(legs.Groups["legs"].Value, @"\d+(?:\.\d+)?", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, PartSentence.Limit)
             .Select(m => PartSentence.Value(m.Groups[0])).ToArray();
         var profileKind = profile?.Groups["shape"].Value.ToUpperInvariant();
         // U and Z need exactly three legs and L exactly two. Without a shape word, any leg count
         // is accepted here.
-        if (profileKind == "U" && bends.Length != 3 || profileKind == "Z" && bends.Length != 3 ||
-            profileKind == "L" && bends.Length != 2) return null;
+        if (profileKind == "U" && legLengths.Length != 3 || profileKind == "Z" && legLengths.Length != 3 ||
+            profileKind == "L" && legLengths.Length != 2) return null;
 
         var direction = legs.Groups["dir"].Value;
         // Both 反向 and 交替 mean alternating. A Z shape alternates when no direction is given.
         var alternate = direction is "反向" or "交替" || (direction.Length == 0 && profileKind == "Z");
-        if (direction.Length == 0 && profileKind is null && bends.Length > 2) assumed.Add("未说折弯方向，按同向折弯画");
+        if (direction.Length == 0 && profileKind is null && legLengths.Length > 2) assumed.Add("未说折弯方向，按同向折弯画");
         // There is one entry per bend, which is one fewer than the leg count. When alternating,
         // odd-indexed bends go down: four legs give up, down, up.
-        var cut = Enumerable.Range(0, bends.Length - 1).Select(i => alternate && i % 2 == 1 ? "down" : "up").ToArray();
+        var directions = Enumerable.Range(0, legLengths.Length - 1).Select(i => alternate && i % 2 == 1 ? "down" : "up").ToArray();
 
         BendHole[]? bendHoles = null;
         if (holes is not null)
@@ -89,15 +89,15 @@ public static class BendPartRequest
             // Section 0 means no face was named.
             var section = face switch
             {
-                "底面" or "底边" or "中间段" when bends.Length % 2 == 1 => (bends.Length + 1) / 2,
+                "底面" or "底边" or "中间段" when legLengths.Length % 2 == 1 => (legLengths.Length + 1) / 2,
                 "底面" or "底边" or "中间段" => 1,
                 "左侧" => 1,
-                "右侧" => bends.Length,
+                "右侧" => legLengths.Length,
                 _ when holes.Groups["k"].Success => (int)PartSentence.Value(holes.Groups["k"]),
                 _ => 0,
             };
             // For example, "第5段" on a three-leg part declines.
-            if (section > bends.Length) return null;
+            if (section > legLengths.Length) return null;
             bendHoles = [new(section, PartSentence.Value(holes.Groups["d"]), columns, Rows: rows,
                 Pitch: holes.Groups["p"].Success ? PartSentence.Value(holes.Groups["p"]) : null)];
         }
@@ -106,7 +106,7 @@ public static class BendPartRequest
         if (metadata.Material is null) assumed.Add("未给材料，按 Q235");
         var drawingName = metadata.Name ?? (profile is null ? "钣金件" : profileKind + "形" + (profile.Groups["what"].Success ? profile.Groups["what"].Value : "件"));
         var stored = PartSentenceEdit.Store("sentence-bend", text);
-        var arguments = new BendDrawingArguments(bends, cut,
+        var arguments = new BendDrawingArguments(legLengths, directions,
             InnerRadius: internalRadius is null ? null : PartSentence.Value(internalRadius.Groups["v"]),
             Thickness: thick is null ? null : PartSentence.Value(thick.Groups["v"]),
             Width: width is null ? null : PartSentence.Value(width.Groups["v"]), Name: drawingName,
@@ -117,7 +117,7 @@ public static class BendPartRequest
         if (!BendDrawingTools.Decode(BendDrawingTools.Encode(arguments), out var checkedDrawing).Valid || checkedDrawing is null ||
             !BendDrawingTools.Validate(checkedDrawing, out _).Valid) return null;
         // Example summary: "U形支架：50/30/50，板厚 2，Q235". The hole total shown is N × Rows.
-        var summary = drawingName + "：" + string.Join("/", bends.Select(PartSentence.N)) +
+        var summary = drawingName + "：" + string.Join("/", legLengths.Select(PartSentence.N)) +
             (thick is null ? "" : "，板厚 " + PartSentence.N(PartSentence.Value(thick.Groups["v"]))) +
             (width is null ? "" : "，宽 " + PartSentence.N(PartSentence.Value(width.Groups["v"]))) +
             (bendHoles is null ? "" : $"，{bendHoles[0].N * bendHoles[0].Rows}×Ø{PartSentence.N(bendHoles[0].D)} 孔") + "，" + material;

@@ -79,10 +79,10 @@ public static class BoltedJointRequest
     {
         if (!Wants(text))
             return null;
-        // The positional defaults. required keeps this untouched copy, so the default notes still
+        // The positional defaults; defaults keeps this untouched copy, so the default notes still
         // quote the original values after d has been changed.
         var d = new BoltedJointArguments(130, 20, 60, 105, 12, 50, 70, 10, 2, "Q235", "45", "压紧装置", "CA-007", null);
-        var required = d;
+        var defaults = d;
         var source = new List<string>();
         var r = new Reader(text!.Replace("（", "(").Replace("）", ")"));
 
@@ -99,11 +99,11 @@ public static class BoltedJointRequest
             if (m is null)
                 return null;
 
-            var thick = m.Groups["c"].Success;
+            var hasWidth = m.Groups["c"].Success;
             return (
                 Num(m.Groups["a"]),
-                Num(thick ? m.Groups["c"] : m.Groups["b"]),
-                thick ? Num(m.Groups["b"]) : null,
+                Num(hasWidth ? m.Groups["c"] : m.Groups["b"]),
+                hasWidth ? Num(m.Groups["b"]) : null,
                 m.Groups["m"].Success ? m.Groups["m"].Value : null
             );
         }
@@ -152,7 +152,7 @@ public static class BoltedJointRequest
         else
         {
             source.Add(
-                $"底板未给尺寸，按 {N(required.BaseLength)}×{N(required.BaseThickness)}（{required.BaseMaterial}）"
+                $"底板未给尺寸，按 {N(defaults.BaseLength)}×{N(defaults.BaseThickness)}（{defaults.BaseMaterial}）"
             );
         }
         if (clamp is not null)
@@ -170,7 +170,7 @@ public static class BoltedJointRequest
         else
         {
             source.Add(
-                $"压板未给尺寸，按 {N(required.ClampLength)}×{N(required.ClampThickness)}（{required.ClampMaterial}）"
+                $"压板未给尺寸，按 {N(defaults.ClampLength)}×{N(defaults.ClampThickness)}（{defaults.ClampMaterial}）"
             );
         }
         // Noted when either part lacks a third value, even if the other part gave one.
@@ -188,7 +188,7 @@ public static class BoltedJointRequest
         }
         else
         {
-            source.Add($"螺栓未给规格，按 2 个 M{N(required.Thread)}");
+            source.Add($"螺栓未给规格，按 2 个 M{N(defaults.Thread)}");
         }
         if (pitch is not null)
             d = d with { Pitch = Num(pitch.Groups["v"]) };
@@ -196,7 +196,7 @@ public static class BoltedJointRequest
             source.Add($"螺栓间距未给，按 {N(d.Pitch)}");
         // An unsaid code becomes an empty string, replacing the default code, while an unsaid name
         // keeps the default name.
-        var changed = d with { Code = code?.Groups["v"].Value ?? "", Name = name?.Groups["v"].Value ?? required.Name };
+        var changed = d with { Code = code?.Groups["v"].Value ?? "", Name = name?.Groups["v"].Value ?? defaults.Name };
         if (code is null)
             source.Add("未给图号，标题栏图号留空");
         return (changed,

@@ -64,7 +64,7 @@ public static class BomConsistency
             balloons.Select(item => new BalloonObservation(item.Handle, item.InternalId))).ToArray();
         var rows = bom.Rows.ToDictionary(row => row.InternalId);
         var issues = new List<string>();
-        var registeredMismatchIds = new HashSet<Guid>();
+        var mismatchedRowIds = new HashSet<Guid>();
         int registered = 0, copies = 0, orphans = 0, mismatches = 0;
 
         // Later issues are dropped once twenty are held, while the counters keep counting.
@@ -97,7 +97,7 @@ public static class BomConsistency
                 mismatches++;
                 // Collects the row id for both registered and copied balloons; the set keeps each
                 // id once, and the ids are sorted on return.
-                registeredMismatchIds.Add(item.InternalId.Value);
+                mismatchedRowIds.Add(item.InternalId.Value);
                 Add($"球标 {balloons[i].Handle} 显示“{balloons[i].Sequence}”，BOM 序号为“{expected}”。");
             }
         }
@@ -134,7 +134,7 @@ public static class BomConsistency
             mismatches,
             missingRegistered,
             conflicts,
-            registeredMismatchIds.OrderBy(id => id).ToArray(),
+            mismatchedRowIds.OrderBy(id => id).ToArray(),
             issues.ToArray());
     }
 }

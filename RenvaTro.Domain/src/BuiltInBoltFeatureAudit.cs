@@ -80,18 +80,18 @@ public static class BuiltInBoltFeatureAudit {
                 // Three chamfer arcs, centred at y = 0 with half-chord od/2 and at y = ±3od/4 with
                 // half-chord od/4.
                 foreach (var (y, delta) in new[] { (0d, od / 2), (3 * od / 4, od / 4), (-3 * od / 4, od / 4) }) {
-                    // cy puts the circle through (boltLeft, y) and through both chord ends at x =
+                    // cx puts the circle through (boltLeft, y) and through both chord ends at x =
                     // chamferLeft, from solving (r − bevel)² + delta² = r² for r = (bevel² +
                     // delta²)/(2·bevel).
-                    var cy = boltLeft + (bevel * bevel + delta * delta) / (2 * bevel);
-                    var radius = cy - boltLeft; var start = new CadPoint(chamferLeft, y + delta); var end = new CadPoint(chamferLeft, y - delta);
+                    var cx = boltLeft + (bevel * bevel + delta * delta) / (2 * bevel);
+                    var radius = cx - boltLeft; var start = new CadPoint(chamferLeft, y + delta); var end = new CadPoint(chamferLeft, y - delta);
                     // The sweep is the angle the chord subtends at the centre; arcs must also run
                     // from the upper end to the lower end, so unlike lines they are matched in one
                     // direction only.
                     var angle = 2 * Math.Atan2(delta, radius - bevel); var matched = -1;
                     for (var i = 0; i < edges.Count; i++) {
                         if (used.Contains(i) || edges[i].Layer != "1轮廓实线层" || edges[i].Center is not { } c) continue;
-                        if (Near(c, new(cy, y)) && Math.Abs(edges[i].Radius - radius) <= 1e-6 && Near(edges[i].Start, start) && Near(edges[i].End, end) && Math.Abs(edges[i].Sweep - angle) <= 1e-6) { matched = i; break; }
+                        if (Near(c, new(cx, y)) && Math.Abs(edges[i].Radius - radius) <= 1e-6 && Near(edges[i].Start, start) && Near(edges[i].End, end) && Math.Abs(edges[i].Sweep - angle) <= 1e-6) { matched = i; break; }
                     }
                     if (matched < 0) return Fail($"头部倒角投影圆弧（中心高度{y:0.###}）"); used.Add(matched); checkedFeatures++;
                 }

@@ -40,10 +40,10 @@ public static class BuiltInDeepGrooveBearings
         double ro = p.OutsideDiameter / 2, rb = p.BoreDiameter / 2, ring = ro - rb, center = rb + ring / 2, rg = ring / 4;
         // The ring boundary lines are chords of the ball circle at 60° from its center, so they
         // end exactly on it: here they lie at heights 16.75 ± 2.923 and end at x ±1.6875.
-        double inserted = rg * Math.Sin(Math.PI / 3), cross = rg * Math.Cos(Math.PI / 3);
+        double lineOffset = rg * Math.Sin(Math.PI / 3), halfGap = rg * Math.Cos(Math.PI / 3);
         // The cross spans 2/3 of min(B, ring), which is 9 here, and the hatch spacing is ring/6
         // held within 0.4–2, which gives 2 here.
-        return new(p.Width / 2, ro, rb, center, rg, center + inserted, center - inserted, cross, 2.0 / 3 * Math.Min(p.Width, ring), Math.Clamp(ring / 6, 0.4, 2), Math.Max(2, p.Width / 5));
+        return new(p.Width / 2, ro, rb, center, rg, center + lineOffset, center - lineOffset, halfGap, 2.0 / 3 * Math.Min(p.Width, ring), Math.Clamp(ring / 6, 0.4, 2), Math.Max(2, p.Width / 5));
     }
     public static ExampleGeometry Geometry(BuiltInDeepGrooveBearingPart p)
     {

@@ -46,29 +46,29 @@ public static class BuiltInHexNutFeatureAudit
         // Each face-half chamfer curve must exist as the same ten chords, on a circle of radius R
         // about (0, ±hd), running from the edge at ±hs/2 toward height ±hd.
         double R=Math.Sqrt(Math.Pow(hh-k,2)+Math.Pow(hd-hs/2,2)),a=Math.Atan2(hd-hs/2,hh-k);
-        foreach(double after in new[]{1,-1})foreach(double upper in new[]{1,-1})
+        foreach(double ySign in new[]{1,-1})foreach(double xSign in new[]{1,-1})
         {
             CadPoint? previous=null;
             for(int step=0;step<=10;step++)
             {
                 double angle=a*(1-step/10.0);
-                double x=Math.Min(hh,R*Math.Cos(angle)),y=after*(R*Math.Sin(angle)-hd);
-                CadPoint current=new(upper*x,y);
+                double x=Math.Min(hh,R*Math.Cos(angle)),y=ySign*(R*Math.Sin(angle)-hd);
+                CadPoint current=new(xSign*x,y);
                 if (previous is {} p && !Line(p,current,"1轮廓实线层")) return Fail(part,$"正视图角部倒角圆弧（dw={dw:0.###}）",checks);
                 previous=current;
             }
         }
         // The middle chamfer is an arc through (hh, 0) and (hh − k, ±hs/2): a chord of hs and a
         // sagitta of k give a radius of k/2 + hs²/(8k). For m 8, s 16 and dw 14.6 this gives hh 4,
-        // hs 9.238, k 1.119, r1 10.094 and cy −6.094, checked as twelve chords.
-        double R1=Math.Max(k,1e-6),cy=hh-R1/2-hs*hs/(8*R1),r1=hh-cy;
-        foreach(double upper in new[]{1,-1})
+        // hs 9.238, k 1.119, r1 10.094 and cx −6.094, checked as twelve chords.
+        double sagitta=Math.Max(k,1e-6),cx=hh-sagitta/2-hs*hs/(8*sagitta),r1=hh-cx;
+        foreach(double xSign in new[]{1,-1})
         {
             CadPoint? previous=null;
             for(int step=0;step<=12;step++)
             {
-                double y=-hs/2+hs*step/12.0,x=Math.Min(hh,cy+Math.Sqrt(Math.Max(0,r1*r1-y*y)));
-                CadPoint current=new(upper*x,y);
+                double y=-hs/2+hs*step/12.0,x=Math.Min(hh,cx+Math.Sqrt(Math.Max(0,r1*r1-y*y)));
+                CadPoint current=new(xSign*x,y);
                 if (previous is {} p && !Line(p,current,"1轮廓实线层")) return Fail(part,"正视图中部倒角圆弧",checks);
                 previous=current;
             }

@@ -78,7 +78,7 @@ public static class BuiltInHexNuts
             double diameter = ThreadDiameter(row), pitch = Number(row, "p", "pitch_p");
             double across = Number(row, "s_nominal", "s_nominal_max"), acrossMin = Number(row, "s_min");
             double cornerMin = Number(row, "e_min"), height = Number(row, "m_max"), heightMin = Number(row, "m_min");
-            double bearingMin = Number(row, "mw_min", "m_w_min"), bearingDiameter = Number(row, "dw_min", "d_w_min");
+            double wrenchingMin = Number(row, "mw_min", "m_w_min"), bearingDiameter = Number(row, "dw_min", "d_w_min");
             double chamferMin = Number(row, "da_min"), chamferMax = Number(row, "da_max");
             var code = source.StandardCode;
             // Grade is optional; an empty string means the display name gets no grade suffix.
@@ -89,7 +89,7 @@ public static class BuiltInHexNuts
             var id = $"{source.Id}-m{diameter.ToString("0.###", CultureInfo.InvariantCulture).Replace('.', 'p')}-p{pitch.ToString("0.###", CultureInfo.InvariantCulture).Replace('.', 'p')}-r{row.SourceRowNumber}";
             // Example: "M10×1.25 A级" when the grade is "A", otherwise "M10×1.25".
             var displayName = $"M{diameter.ToString("0.###", CultureInfo.InvariantCulture)}×{pitch.ToString("0.###", CultureInfo.InvariantCulture)}{(grade.Length > 0 ? " " + grade + "级" : "")}";
-            return new BuiltInHexNutPart(id, displayName, code, diameter, pitch, across, acrossMin, cornerMin, height, heightMin, bearingMin, bearingDiameter,
+            return new BuiltInHexNutPart(id, displayName, code, diameter, pitch, across, acrossMin, cornerMin, height, heightMin, wrenchingMin, bearingDiameter,
                 chamferMin, chamferMax, row.SourceRowNumber, $"standard-data:{table.FileName}#{row.SourceRowNumber}", source.Kind);
         }).ToArray();
         return new BuiltInPartFamily(source.Id, "螺母", source.Name, source.StandardCode,

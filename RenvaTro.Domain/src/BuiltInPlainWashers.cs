@@ -154,10 +154,10 @@ public static class BuiltInPlainWashers
         } : [new CadPoint(-outer, outerLow), new CadPoint(-inner, outerLow), new CadPoint(-inner, outerUp), new CadPoint(-outer, outerUp)];
         // Half the thickness, clamped to the range 0.25 to 2. For example, thickness 3 gives 1.5,
         // and thickness 0.3 gives 0.25.
-        var section = Math.Min(2, Math.Max(.25, height / 2));
+        var spacing = Math.Min(2, Math.Max(.25, height / 2));
         // Hatch segments are marked thin so they differ from the outline.
-        segments.AddRange(BuiltInHexNuts.SectionHatchSegments(end, section).Select(s => s with { Thin = true }));
-        segments.AddRange(BuiltInHexNuts.SectionHatchSegments(leftEnd, section).Select(s => s with { Thin = true }));
+        segments.AddRange(BuiltInHexNuts.SectionHatchSegments(end, spacing).Select(s => s with { Thin = true }));
+        segments.AddRange(BuiltInHexNuts.SectionHatchSegments(leftEnd, spacing).Select(s => s with { Thin = true }));
         // The vertical axis runs past the top and bottom faces by the same margin used in the face
         // view.
         var sectionAxes = new List<ExampleSegment> { new(new CadPoint(0, outerUp + margin), new CadPoint(0, outerLow - margin)) };

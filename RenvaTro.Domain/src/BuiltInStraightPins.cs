@@ -47,14 +47,14 @@ public static class BuiltInStraightPins{
     public static IReadOnlyList<BuiltInPartFamily> Families=>Array.AsReadOnly(Loaded.Select(x=>x.Family).ToArray());public static IReadOnlyList<BuiltInPart> Items=>Array.AsReadOnly(Loaded.SelectMany(x=>x.Parts).ToArray());
     public static ExampleGeometry Geometry(BuiltInStraightPinPart p){
         // Chamfer is capped at a quarter of the length; e.g. Ø8×40 puts the second profile at
-        // y2=-20 and the end view at oy=56.
-        var half=p.Diameter/2;var endHalf=p.EndDiameter/2;var c=Math.Min(p.Chamfer,p.Length/4);var y2=-p.EndDiameter-12;var oy=p.Length+12+endHalf;
+        // y2=-20 and the end view at endX=56.
+        var half=p.Diameter/2;var endHalf=p.EndDiameter/2;var c=Math.Min(p.Chamfer,p.Length/4);var y2=-p.EndDiameter-12;var endX=p.Length+12+endHalf;
         // Small end sits at x=0 and large end at x=Length; the modulo closes the octagon back to
         // its first point.
         var lines=new List<ExampleSegment>();void Profile(double y){var points=new[]{new CadPoint(c,y-half),new CadPoint(p.Length-c,y-endHalf),new CadPoint(p.Length,y-endHalf+c),new CadPoint(p.Length,y+endHalf-c),new CadPoint(p.Length-c,y+endHalf),new CadPoint(c,y+half),new CadPoint(0,y+half-c),new CadPoint(0,y-half+c)};for(var i=0;i<points.Length;i++)lines.Add(new(points[i],points[(i+1)%points.Length],false));}Profile(0);Profile(y2);
         // Centre lines overshoot the outline by a quarter of the end diameter, at least 1.
-        var circles=new[]{new ExampleCircle(new(oy,0),endHalf)};var e=Math.Max(1,p.EndDiameter/4);
-        return new(lines.ToArray(),circles,null,new[]{new ExampleSegment(new(-e,0),new(p.Length+e,0),false),new ExampleSegment(new(oy-endHalf-e,0),new(oy+endHalf+e,0),false),new ExampleSegment(new(oy,-endHalf-e),new(oy,endHalf+e),false),new ExampleSegment(new(-e,y2),new(p.Length+e,y2),false),new ExampleSegment(new(0,y2-endHalf-e),new(0,y2+endHalf+e),false)},null,null);
+        var circles=new[]{new ExampleCircle(new(endX,0),endHalf)};var e=Math.Max(1,p.EndDiameter/4);
+        return new(lines.ToArray(),circles,null,new[]{new ExampleSegment(new(-e,0),new(p.Length+e,0),false),new ExampleSegment(new(endX-endHalf-e,0),new(endX+endHalf+e,0),false),new ExampleSegment(new(endX,-endHalf-e),new(endX,endHalf+e),false),new ExampleSegment(new(-e,y2),new(p.Length+e,y2),false),new ExampleSegment(new(0,y2-endHalf-e),new(0,y2+endHalf+e),false)},null,null);
     }
     sealed record Def(string Prefix,string Id,string Name,string Code,string DField,string ChamferField,string Taper);
 }

@@ -36,7 +36,7 @@ public static class CompletionNotes
         var lines = message.Replace("\r\n", "\n").Split('\n').ToList();
         var rest = new List<string>();
         var tip = new List<string>();
-        var rule = new List<string>();
+        var basis = new List<string>();
         var edits = new List<string>();
         var rules = new List<string>();
         var conflicts = new List<string>();
@@ -68,7 +68,7 @@ public static class CompletionNotes
             }
             else if (t.StartsWith("设计依据：", StringComparison.Ordinal))
             {
-                rule.Add(raw);
+                basis.Add(raw);
             }
             else
             {
@@ -93,7 +93,7 @@ public static class CompletionNotes
         if (rules.Count > 0) body.Add(RuleTitle + "：" + string.Join("；", rules));
         if (conflicts.Count > 0) body.Add(ConflictTitle + "：" + string.Join("；", conflicts));
         body.AddRange(tip);
-        body.AddRange(rule);
+        body.AddRange(basis);
         return string.Join("\n", body);
 
         void Bucket(string item)

@@ -66,10 +66,10 @@ public static class DesignOverrides
             // The shaft is designed again from its stored request to get the segment list. A
             // request that cannot be read gives null.
             if (ShaftDesignRequest.Stored(design, out _) is not { } request) return null;
-            var parts = ShaftDesigner.Design(request);
+            var shaft = ShaftDesigner.Design(request);
             // The counter is per role, so a role that appears twice yields Role#1 and then Role#2.
             var seen = new Dictionary<ShaftSegmentRole, int>();
-            var keys = parts.Segments.Select(g =>
+            var keys = shaft.Segments.Select(g =>
             {
                 seen[g.Role] = seen.GetValueOrDefault(g.Role) + 1;
                 // Parenthesised notes in both bracket styles are removed, along with any 4–5 digit

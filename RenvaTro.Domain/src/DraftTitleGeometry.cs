@@ -242,14 +242,14 @@ public static class DraftTitleGeometry
         }
 
         // A standalone 50x12 mm box at the inner frame corner holds the derived drawing number display.
-        var bottomLeft = frame.InnerFirst.X;
-        var bottomTop = frame.InnerOpposite.Y;
+        var boxLeft = frame.InnerFirst.X;
+        var boxTop = frame.InnerOpposite.Y;
         // Only the top and right edges of the box are drawn, since the frame lines close it. The
         // slot sits at the box centre, 25 by 6, and unlike the other slots it gets Math.PI as its
         // last argument.
-        lines.Add(new FrameLine(new CadPoint(bottomLeft, bottomTop - 12), new CadPoint(bottomLeft + 50, bottomTop - 12), "7标注层"));
-        lines.Add(new FrameLine(new CadPoint(bottomLeft + 50, bottomTop - 12), new CadPoint(bottomLeft + 50, bottomTop), "7标注层"));
-        slots.Add(new TitleSlot(DisplayTag, "图号派生显示", new CadPoint(bottomLeft + 25, bottomTop - 6), 5, false, Math.PI));
+        lines.Add(new FrameLine(new CadPoint(boxLeft, boxTop - 12), new CadPoint(boxLeft + 50, boxTop - 12), "7标注层"));
+        lines.Add(new FrameLine(new CadPoint(boxLeft + 50, boxTop - 12), new CadPoint(boxLeft + 50, boxTop), "7标注层"));
+        slots.Add(new TitleSlot(DisplayTag, "图号派生显示", new CadPoint(boxLeft + 25, boxTop - 6), 5, false, Math.PI));
 
         // The band's own lines are appended unchanged. Each additional field then needs its cell:
         // SingleOrDefault throws if two cells share a tag.

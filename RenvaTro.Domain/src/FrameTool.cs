@@ -95,20 +95,20 @@ public static class FrameTools
         var paper=Papers.Single(p=>p.Id==options.Paper);var width=options.Orientation=="landscape"?paper.LongSide:paper.ShortSide;var height=options.Orientation=="landscape"?paper.ShortSide:paper.LongSide;
         // Binding widens only the left margin, to 25. The other three sides share the paper's
         // bound margin when binding is on and its plain margin otherwise.
-        var top=options.Binding?paper.BoundMargin:paper.PlainMargin;var left=options.Binding?25:top;var right=width-top;var bottom=top;var toY=height-top;
-        var rects=new[]{new FrameRectangle(new(0,0),new(width,height),"7标注层"),new FrameRectangle(new(left,bottom),new(right,toY),"1轮廓实线层")};
+        var margin=options.Binding?paper.BoundMargin:paper.PlainMargin;var left=options.Binding?25:margin;var right=width-margin;var bottom=margin;var top=height-margin;
+        var rects=new[]{new FrameRectangle(new(0,0),new(width,height),"7标注层"),new FrameRectangle(new(left,bottom),new(right,top),"1轮廓实线层")};
         var lines=new List<FrameLine>();var labels=new List<FrameLabel>();
         // Each mark runs from a sheet edge to 5 past the inner border. The marks are added before
         // any grid tick so that AddGrid can see them.
-        if(options.CenterMarks){lines.Add(new(new(0,height/2),new(left+5,height/2),"1轮廓实线层"));lines.Add(new(new(width,height/2),new(right-5,height/2),"1轮廓实线层"));lines.Add(new(new(width/2,0),new(width/2,bottom+5),"1轮廓实线层"));lines.Add(new(new(width/2,height),new(width/2,toY-5),"1轮廓实线层"));}
-        int hZones=options.Divisions?ZoneCount(right-left):0,vZones=options.Divisions?ZoneCount(toY-bottom):0;
+        if(options.CenterMarks){lines.Add(new(new(0,height/2),new(left+5,height/2),"1轮廓实线层"));lines.Add(new(new(width,height/2),new(right-5,height/2),"1轮廓实线层"));lines.Add(new(new(width/2,0),new(width/2,bottom+5),"1轮廓实线层"));lines.Add(new(new(width/2,height),new(width/2,top-5),"1轮廓实线层"));}
+        int hZones=options.Divisions?ZoneCount(right-left):0,vZones=options.Divisions?ZoneCount(top-bottom):0;
         // Zones are numbered from 1 at the left, and each label is centred in its zone in both the
         // bottom and top margins. Only interior boundaries (i > 0) get ticks, and only inside
         // those margins.
-        for(int i=0;i<hZones;i++){double x=left+(i+.5)*(right-left)/hZones;labels.Add(new((i+1).ToString(CultureInfo.InvariantCulture),new(x,bottom/2)));labels.Add(new((i+1).ToString(CultureInfo.InvariantCulture),new(x,(toY+height)/2)));if(i>0){double gx=left+i*(right-left)/hZones;AddGrid(new(gx,0),new(gx,bottom));AddGrid(new(gx,toY),new(gx,height));}}
+        for(int i=0;i<hZones;i++){double x=left+(i+.5)*(right-left)/hZones;labels.Add(new((i+1).ToString(CultureInfo.InvariantCulture),new(x,bottom/2)));labels.Add(new((i+1).ToString(CultureInfo.InvariantCulture),new(x,(top+height)/2)));if(i>0){double gx=left+i*(right-left)/hZones;AddGrid(new(gx,0),new(gx,bottom));AddGrid(new(gx,top),new(gx,height));}}
         // Letters run from the top border downward, so zone A sits directly under it.
-        for(int i=0;i<vZones;i++){double y=toY-(i+.5)*(toY-bottom)/vZones;string letters=Letters(i);labels.Add(new(letters,new(left/2,y)));labels.Add(new(letters,new((right+width)/2,y)));if(i>0){double gy=toY-i*(toY-bottom)/vZones;AddGrid(new(0,gy),new(left,gy));AddGrid(new(right,gy),new(width,gy));}}
-        return new(width,height,new(left,bottom),new(right,toY),hZones,vZones,rects,lines.ToArray(),labels.ToArray());
+        for(int i=0;i<vZones;i++){double y=top-(i+.5)*(top-bottom)/vZones;string letters=Letters(i);labels.Add(new(letters,new(left/2,y)));labels.Add(new(letters,new((right+width)/2,y)));if(i>0){double gy=top-i*(top-bottom)/vZones;AddGrid(new(0,gy),new(left,gy));AddGrid(new(right,gy),new(width,gy));}}
+        return new(width,height,new(left,bottom),new(right,top),hZones,vZones,rects,lines.ToArray(),labels.ToArray());
         // A tick is dropped when an outline-layer line of the same direction lies on exactly the
         // same x or y, using exact double equality and ignoring extent.
         void AddGrid(CadPoint a,CadPoint b){if(!lines.Any(l=>l.Layer=="1轮廓实线层"&&((a.X==b.X&&l.Start.X==l.End.X&&a.X==l.Start.X)||(a.Y==b.Y&&l.Start.Y==l.End.Y&&a.Y==l.Start.Y))))lines.Add(new(a,b,"7标注层"));}

@@ -301,10 +301,10 @@ public static class GearPartRequest
                 // Hub diameter: 1.6·bore rounded up to a multiple of 5, e.g. bore 20 gives 32,
                 // which becomes 35.
                 var innerD = Math.Ceiling(1.6 * bore / 5) * 5;
-                var addendum = Math.Max(10d, 3 * m);
+                var rim = Math.Max(10d, 3 * m);
                 // Recess outer diameter: root diameter minus twice the rim thickness, floored to a
                 // multiple of 5, e.g. root 75 and rim 10 give 55.
-                var outerD = Math.Floor((root - 2 * addendum) / 5) * 5;
+                var outerD = Math.Floor((root - 2 * rim) / 5) * 5;
                 // Simplifies to round(0.7·width)/2, so width 20 gives 7 per side and leaves a 6 mm
                 // web.
                 var recessDepth = Math.Round((faceWidth - 0.3 * faceWidth) / 2 * 2) / 2;

@@ -122,11 +122,11 @@ public static class DrawPathVertices
             throw new ArgumentException("第1与第2个顶点重合");
 
         // tangent is where the incoming edge meets the fillet, and outPoint is where the outgoing
-        // edge leaves it; a sharp corner keeps both at the vertex. radius stores this tangent
+        // edge leaves it; a sharp corner keeps both at the vertex. setback stores this tangent
         // distance, not the fillet radius.
         var tangent = new CadPoint[n];          // 拐角入边上的切点
         var outPoint = new CadPoint[n];
-        var radius = new double[n];
+        var setback = new double[n];
         var clockwise = new bool[n];
         for (var i = 0; i < n; i++)
         {
@@ -147,7 +147,7 @@ public static class DrawPathVertices
             // so both tangent points lie 5 from the vertex.
             var angle = Math.Atan2(Math.Abs(cross), turn);
             var tangentDistance = fillet[i] * Math.Tan(angle / 2);
-            radius[i] = tangentDistance;
+            setback[i] = tangentDistance;
             clockwise[i] = cross < 0;
             tangent[i] = new CadPoint(p[i].X - inU.X * tangentDistance, p[i].Y - inU.Y * tangentDistance);
             outPoint[i] = new CadPoint(p[i].X + outU.X * tangentDistance, p[i].Y + outU.Y * tangentDistance);
@@ -160,8 +160,8 @@ public static class DrawPathVertices
             var side = Distance(p[i], p[next]);
             // Each edge must hold the tangent distances from both of its ends; if they overlapped,
             // the arcs would not meet the edge where they were computed.
-            if (radius[i] + radius[next] > side + 1e-9)
-                throw new ArgumentException(FormattableString.Invariant($"第{i + 1}至第{next + 1}个顶点的边长{side:0.###}放不下两端圆角（需要{radius[i] + radius[next]:0.###}）"));
+            if (setback[i] + setback[next] > side + 1e-9)
+                throw new ArgumentException(FormattableString.Invariant($"第{i + 1}至第{next + 1}个顶点的边长{side:0.###}放不下两端圆角（需要{setback[i] + setback[next]:0.###}）"));
         }
 
         var segments = new List<PathSegment>();
