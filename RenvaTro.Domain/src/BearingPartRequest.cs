@@ -634,8 +634,7 @@ public static class BearingPartRequest
         // added.
         notes.Insert(0, "已按新条件重新设计：" + string.Join("，", changes));
         notes.AddRange(result.Hints);
-        var summarized = result.Notes.Select(n => $"{n.Item}：{n.Value}（{n.Source}）".Replace('；', '，')).ToArray();
-        basis?.AddRange(summarized);
+        basis?.AddRange(result.Notes.Select(n => $"{n.Item}：{n.Value}（{n.Source}）".Replace('；', '，')).ToArray());
         string calls = JsonSerializer.Serialize(new
         {
             steps = new[]

@@ -277,8 +277,7 @@ public static class BendLayouts
         var roundNotes = rounds.ToList(); var xs=new List<double>(); var ys=new List<double>();
         // Only the first point drawn for each hole gets a diameter note. It carries the count
         // N×Rows when that exceeds 1 (N=2 and Rows=2 give "4×<>"), with the leader at 45°.
-        var flatHoles=holes;
-        foreach (var h in flatHoles)
+        foreach (var h in holes)
         {
             bool needsRound = h.Row==0;
             foreach (double y in h.Across)
@@ -302,7 +301,7 @@ public static class BendLayouts
         int o=1;
         foreach (double x in xs.OrderBy(v=>v))
         {
-            var h = flatHoles.First(hole=>Math.Abs(hole.FlatX-x)<1e-6);
+            var h = holes.First(hole=>Math.Abs(hole.FlatX-x)<1e-6);
             var n = new CadPoint(flatX+x,flatY+h.Across[0]);
             linear.Add(new PlateLinearNote(new(flatBounds.Left,flatBounds.Bottom),n,new((flatBounds.Left+n.X)/2,flatBounds.Bottom-(10+8*o++)*s),"horizontal"));
             labels.Add(null);

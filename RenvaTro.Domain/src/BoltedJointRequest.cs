@@ -246,7 +246,7 @@ public static class BoltedJointRequest
             if (!m.Success)
                 return null;
 
-            (Rest, _) = (Rest[..m.Index] + "，" + Rest[(m.Index + m.Length)..], "");
+            Rest = Rest[..m.Index] + "，" + Rest[(m.Index + m.Length)..];
             return m;
         }
     }

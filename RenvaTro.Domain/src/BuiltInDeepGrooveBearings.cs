@@ -93,7 +93,7 @@ public static class BuiltInDeepGrooveBearings
     /// Ids and source references carry the source row number, so rows that share a bearing code
     /// still get distinct ids.
     /// </summary>
-    public static IReadOnlyList<BuiltInPart> Items { get; } = Array.AsReadOnly(Table.Rows.Select(r=>{double d=N(r,"d_mm"),D=N(r,"D_mm"),B=N(r,"B_mm"),s=N(r,"rsmin_mm");var t=Table;return (BuiltInPart)new BuiltInDeepGrooveBearingPart($"gb276-bearing-{r.Get("bearing_code")}-r{r.SourceRowNumber}",$"{r.Get("bearing_code")}（d{d:0.###}×D{D:0.###}×B{B:0.###}）",r.Get("bearing_code")??"",r.Get("dimension_series")??"",d,D,B,s,$"standard-data:{t.FileName}#{r.SourceRowNumber}");}).ToArray());
+    public static IReadOnlyList<BuiltInPart> Items { get; } = Array.AsReadOnly(Table.Rows.Select(r=>{double d=N(r,"d_mm"),D=N(r,"D_mm"),B=N(r,"B_mm"),s=N(r,"rsmin_mm");return (BuiltInPart)new BuiltInDeepGrooveBearingPart($"gb276-bearing-{r.Get("bearing_code")}-r{r.SourceRowNumber}",$"{r.Get("bearing_code")}（d{d:0.###}×D{D:0.###}×B{B:0.###}）",r.Get("bearing_code")??"",r.Get("dimension_series")??"",d,D,B,s,$"standard-data:{Table.FileName}#{r.SourceRowNumber}");}).ToArray());
     /// <summary>Family descriptor. GB/T 276 bearings here share one section convention.</summary>
     public static BuiltInPartFamily Family { get; } = new("deep-groove-bearing-gb276", "轴承", "深沟球轴承", "GB/T 276-2013",
         "按GB/T 4459.7绘制一个轴向剖视图：轴线上方为规定画法（滚珠不剖、内外圈同向剖面线），下方为通用画法（矩形框加正立十字）。外形d、D、B取自源表；滚珠直径A/2及内外圈分界线按制图比例画法确定，不是制造尺寸；倒角按标准允许省略。", Items);

@@ -41,17 +41,17 @@ return System.Array.AsReadOnly(items.ToArray());}
 /// Width/2.
 /// </summary>
 public static ExampleGeometry Geometry(BuiltInParallelKeyPart p)
-{var lines=new List<ExampleSegment>();void L(CadPoint a,CadPoint b){lines.Add(new ExampleSegment(a,b));}var arcs=new List<ExampleArc>();double radius=p.Width/2.0;double x0=radius,x1=radius;
+{var lines=new List<ExampleSegment>();void L(CadPoint a,CadPoint b){lines.Add(new ExampleSegment(a,b));}var arcs=new List<ExampleArc>();double radius=p.Width/2.0;
 // Type A rounds both ends with half-circle arcs centred radius in from each end. Type C rounds
 // only the left end and closes the right with a vertical line. Length 20 and width 8 give straight
 // edges from x = 4 to 16 for A and 4 to 20 for C.
-if(p.Type is "A" or "C"){double left=x0,right=p.Type=="A"?p.Length-x1:p.Length;L(new CadPoint(left,radius),new CadPoint(right,radius));L(new CadPoint(right,-radius),new CadPoint(left,-radius));if(p.Type=="A")arcs.Add(new ExampleArc(new CadPoint(right,0),x1,-System.Math.PI/2,System.Math.PI/2));else L(new CadPoint(p.Length,-radius),new CadPoint(p.Length,radius));arcs.Add(new ExampleArc(new CadPoint(left,0),x0,System.Math.PI/2,3*System.Math.PI/2));}
+if(p.Type is "A" or "C"){double left=radius,right=p.Type=="A"?p.Length-radius:p.Length;L(new CadPoint(left,radius),new CadPoint(right,radius));L(new CadPoint(right,-radius),new CadPoint(left,-radius));if(p.Type=="A")arcs.Add(new ExampleArc(new CadPoint(right,0),radius,-System.Math.PI/2,System.Math.PI/2));else L(new CadPoint(p.Length,-radius),new CadPoint(p.Length,radius));arcs.Add(new ExampleArc(new CadPoint(left,0),radius,System.Math.PI/2,3*System.Math.PI/2));}
 else{L(new CadPoint(0,-radius),new CadPoint(p.Length,-radius));L(new CadPoint(p.Length,-radius),new CadPoint(p.Length,radius));L(new CadPoint(p.Length,radius),new CadPoint(0,radius));L(new CadPoint(0,radius),new CadPoint(0,-radius));}
 // The top view is a Length × Height rectangle centred on topY = −Width − 12, so width 8 places it
 // at y = −20.
 double topY=-p.Width-12,sideX=p.Length+12+p.Width/2.0;CadPoint[]kt={new CadPoint(0,topY-p.Height/2),new CadPoint(p.Length,topY-p.Height/2),new CadPoint(p.Length,topY+p.Height/2),new CadPoint(0,topY+p.Height/2)};for(int i=0;i<4;i++)L(kt[i],kt[(i+1)%4]);
 // The side view is a Width × Height rectangle centred at x = Length + 12 + Width/2.
-double sx=sideX;CadPoint[]ks={new CadPoint(sx-radius,-p.Height/2),new CadPoint(sx+radius,-p.Height/2),new CadPoint(sx+radius,p.Height/2),new CadPoint(sx-radius,p.Height/2)};for(int i=0;i<4;i++)L(ks[i],ks[(i+1)%4]);
+CadPoint[]ks={new CadPoint(sideX-radius,-p.Height/2),new CadPoint(sideX+radius,-p.Height/2),new CadPoint(sideX+radius,p.Height/2),new CadPoint(sideX-radius,p.Height/2)};for(int i=0;i<4;i++)L(ks[i],ks[(i+1)%4]);
 // Centre lines overhang the front and top views by a quarter of the width, at least 1.
 double margin=System.Math.Max(1,p.Width/4.0);
 var thin=new[]{new ExampleSegment(new CadPoint(-margin,0),new CadPoint(p.Length+margin,0)),new ExampleSegment(new CadPoint(-margin,topY),new CadPoint(p.Length+margin,topY)),new ExampleSegment(new CadPoint(sideX-radius-2,0),new CadPoint(sideX+radius+2,0)),new ExampleSegment(new CadPoint(sideX,-p.Height/2-2),new CadPoint(sideX,p.Height/2+2))};

@@ -107,11 +107,11 @@ public static class BuiltInORings
 
     public static IReadOnlyList<BuiltInPart> Items { get; } = System.Array.AsReadOnly(Table.Rows.Select(r =>
     {
-        var d1=N(r,"d1_mm"); var d2=N(r,"d2_mm"); var t=Table;
+        var d1=N(r,"d1_mm"); var d2=N(r,"d2_mm");
         // The id keeps the row number and swaps '.' for 'p', so d1 10.6 and d2 1.8 on row 7 become
         // oring-gb3452-1-g-10p6x1p8-r7, which stays distinct even if two rows repeat a size. A
         // missing note becomes an empty string.
-        return (BuiltInPart)new BuiltInORingPart("oring-gb3452-1-g-"+d1.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')+"x"+d2.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')+"-r"+r.SourceRowNumber,"G "+d1.ToString("0.###")+"×"+d2.ToString("0.###"),d1,d2,r.Get("note")??"","standard-data:"+t.FileName+"#"+r.SourceRowNumber);
+        return (BuiltInPart)new BuiltInORingPart("oring-gb3452-1-g-"+d1.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')+"x"+d2.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')+"-r"+r.SourceRowNumber,"G "+d1.ToString("0.###")+"×"+d2.ToString("0.###"),d1,d2,r.Get("note")??"","standard-data:"+Table.FileName+"#"+r.SourceRowNumber);
     }).ToArray());
     /// <summary>
     /// Static initializers run in textual order, so Items must stay above Family or the family

@@ -56,7 +56,7 @@ public static class BuiltInSocketHeadScrews
   // Centre lines overrun the outlines by a quarter of the head diameter, and by at least 1.
   var extend=Math.Max(1,p.HeadDiameter/4);centerlines.Add(new(new(-extend,0),new(total+extend,0),false));centerlines.Add(new(new(endX-r-extend,0),new(endX+r+extend,0),false));centerlines.Add(new(new(endX,-r-extend),new(endX,r+extend),false));centerlines.Add(new(new(-extend,viewGap),new(total+extend,viewGap),false));centerlines.Add(new(new(0,viewGap-r-extend),new(0,viewGap+r+extend),false));
   // Hidden edges sit at ±s/2 about each profile axis and run from x=0 to bottom.
-  var hk=p.HeadHeight;var halfS=p.SocketAcrossFlats/2;var bottom=p.SocketDepth;var hidden=new[]{new ExampleSegment(new(0,-halfS),new(bottom,-halfS),false),new ExampleSegment(new(0,halfS),new(bottom,halfS),false),new ExampleSegment(new(bottom,-halfS),new(bottom,halfS),false),new ExampleSegment(new(0,viewGap-halfS),new(bottom,viewGap-halfS),false),new ExampleSegment(new(0,viewGap+halfS),new(bottom,viewGap+halfS),false),new ExampleSegment(new(bottom,viewGap-halfS),new(bottom,viewGap+halfS),false)};
+  var halfS=p.SocketAcrossFlats/2;var bottom=p.SocketDepth;var hidden=new[]{new ExampleSegment(new(0,-halfS),new(bottom,-halfS),false),new ExampleSegment(new(0,halfS),new(bottom,halfS),false),new ExampleSegment(new(bottom,-halfS),new(bottom,halfS),false),new ExampleSegment(new(0,viewGap-halfS),new(bottom,viewGap-halfS),false),new ExampleSegment(new(0,viewGap+halfS),new(bottom,viewGap+halfS),false),new ExampleSegment(new(bottom,viewGap-halfS),new(bottom,viewGap+halfS),false)};
   return new ExampleGeometry(lines.ToArray(),circles.ToArray(),null,centerlines.ToArray(),hidden,null);
  }
  /// <summary>

@@ -65,8 +65,7 @@ public static class BuiltInStandardParts
                 // Drops the last two characters and appends v2, so "hex-bolt-m8x60-v1" becomes
                 // "hex-bolt-m8x60-v2"; this relies on every source id ending in a two-character
                 // suffix.
-                var id = p.Id;
-                return p with { Id = id[..^2] + "v2" };
+                return p with { Id = p.Id[..^2] + "v2" };
             }).ToArray());
 
     /// <summary>The unified machine-standard catalog.</summary>

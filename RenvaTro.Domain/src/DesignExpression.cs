@@ -35,8 +35,7 @@ internal static class DesignExpression
         // 设计表的表头会写成 {D}。花括号不是合法的计算式语法，因此在求值之前拆掉包装，计算只看见名称本身。
         expression = Regex.Replace(expression, "\\{([\\p{L}_][\\p{L}\\p{N}_]{0,63})\\}", "$1",
             RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
-        var parser = new Parser(expression, values, variable);
-        return parser.Parse();
+        return new Parser(expression, values, variable).Parse();
     }
 
     /// <summary>

@@ -200,8 +200,7 @@ public static class DesignOverrides
     public static bool Wants(IReadOnlyList<PlanningMessage> messages, IReadOnlyList<ParametricPartSnapshot> parts)
     {
         if (parts is not { Count: > 0 }) return false;
-        string? text = Latest(messages);
-        return WantsReset(text) && parts.Any(HasKept);
+        return WantsReset(Latest(messages)) && parts.Any(HasKept);
     }
 
     /// <summary>把手改过尺寸的零件交给绘图按规则重画：先取选中的零件，其次最后一句提到名字的，否则最后一个；说出“第几段”时只去掉那一段的手改。</summary>

@@ -62,8 +62,7 @@ namespace RenvaTro.Domain
                 // The practice path succeeds only if the completed sentence is itself fully
                 // readable by ReadAll.
                 var hit = quick == null ? null : ReadAll(quick.Text);
-                var r = hit == null ? null : hit with { Assumed = quick!.Notes.Concat(hit.Assumed).ToArray() };
-                return r;
+                return hit == null ? null : hit with { Assumed = quick!.Notes.Concat(hit.Assumed).ToArray() };
             }
             catch (Exception ex) when (ex is ArgumentException or FormatException or OverflowException or RegexMatchTimeoutException or InvalidOperationException)
             {
