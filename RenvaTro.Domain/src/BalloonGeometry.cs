@@ -31,7 +31,7 @@ public static class BalloonGeometry
         return CreateLine(partPoint, lineCenter, DraftLineLength * frameScale, DraftTextHeight * frameScale, DraftDotDiameter * frameScale);
     }
 
-    public static RenvaTro.Domain.BalloonGeometry.Layout CreateLine(RenvaTro.Domain.BalloonGeometry.Point partPoint, RenvaTro.Domain.BalloonGeometry.Point lineCenter, double length = 10, double textHeight = 5, double dotDiameter = 1)
+    public static RenvaTro.Domain.BalloonGeometry.Layout CreateLine(RenvaTro.Domain.BalloonGeometry.Point partPoint, RenvaTro.Domain.BalloonGeometry.Point lineCenter, double length = DraftLineLength, double textHeight = DraftTextHeight, double dotDiameter = DraftDotDiameter)
     {
         ValidatePoint(partPoint, nameof(partPoint));
         ValidatePoint(lineCenter, nameof(lineCenter));
@@ -61,7 +61,7 @@ public static class BalloonGeometry
         return Create(partPoint, bubbleCenter, DraftDiameter * frameScale, DraftTextHeight * frameScale);
     }
 
-    public static RenvaTro.Domain.BalloonGeometry.Layout Create(RenvaTro.Domain.BalloonGeometry.Point partPoint, RenvaTro.Domain.BalloonGeometry.Point bubbleCenter, double diameter = 10, double textHeight = 5)
+    public static RenvaTro.Domain.BalloonGeometry.Layout Create(RenvaTro.Domain.BalloonGeometry.Point partPoint, RenvaTro.Domain.BalloonGeometry.Point bubbleCenter, double diameter = DraftDiameter, double textHeight = DraftTextHeight)
     {
         ValidatePoint(partPoint, nameof(partPoint));
         ValidatePoint(bubbleCenter, nameof(bubbleCenter));

@@ -123,7 +123,7 @@ public static class BendDrawingTools
         // Clamps the thickness as Repair does, so the radius note reports the drawn R = t.
         var t = Math.Clamp(p.Thickness ?? DefaultThickness, MinThickness, MaxThickness);
         if (p.Width == null) list.Add($"宽度未给，按 {Fmt(DefaultWidth)} mm 画");
-        if (p.Thickness == null) list.Add($"板厚未给，按 t={Fmt(2)} mm 画");
+        if (p.Thickness == null) list.Add($"板厚未给，按 t={Fmt(DefaultThickness)} mm 画");
         if (p.InnerRadius == null) list.Add($"折弯内半径未给，按 R=t={Fmt(t)} mm 画");
         if (string.IsNullOrWhiteSpace(p.Material)) list.Add($"材料未给，按 {DefaultMaterial} 填");
         // A two-leg part with no directions gets no note.

@@ -81,7 +81,7 @@ public static class BendFeatureAudit
         if (!TakeDim(width)) return Fail($"展开图缺少宽度尺寸 {width:0.###}");
         // Flat length is the legs minus two setbacks of r+t per bend, plus a quarter arc at
         // r+0.44t per bend; legs 50 and 30 with t=2, r=2 give 80−8+π/2·2.88 ≈ 76.52.
-        double L = d.Legs.Sum() - 2 * (n - 1) * (r + t) + (n - 1) * (Math.PI / 2 * (r + 0.44 * t));
+        double L = d.Legs.Sum() - 2 * (n - 1) * (r + t) + (n - 1) * (Math.PI / 2 * (r + BendDrawingTools.K * t));
         if (!TakeDim(L)) return Fail($"展开图缺少展开长度 {L:0.##}");
         double x0 = 0;
         for (int i = 0; i < n - 1; i++)
@@ -89,8 +89,8 @@ public static class BendFeatureAudit
             // x0 is the flat position where bend i starts: the first leg loses one setback, later
             // legs lose two and add the previous bend's arc; the bend line sits at the arc's
             // midpoint, e.g. 46+π/4·2.88 ≈ 48.26 for the example above.
-            x0 += d.Legs[i] - (i > 0 ? 2 : 1) * (r + t) + (i > 0 ? Math.PI / 2 * (r + 0.44 * t) : 0);
-            if (!TakeDim(x0 + Math.PI / 4 * (r + 0.44 * t))) return Fail($"展开图缺少第{i + 1}道折弯线位置尺寸");
+            x0 += d.Legs[i] - (i > 0 ? 2 : 1) * (r + t) + (i > 0 ? Math.PI / 2 * (r + BendDrawingTools.K * t) : 0);
+            if (!TakeDim(x0 + Math.PI / 4 * (r + BendDrawingTools.K * t))) return Fail($"展开图缺少第{i + 1}道折弯线位置尺寸");
         }
         if (dimensions.FirstOrDefault(d => d.Kind == "radius" && d.Layer == Dimension && Math.Abs(d.Measurement - r) < 1e-6
             && d.Start is { } c && arcs.Any(a => Dist(a.Center!.Value, c) < 1e-6 && Math.Abs(a.Radius - r) < 1e-6)) is null)

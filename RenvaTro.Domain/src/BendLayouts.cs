@@ -38,7 +38,7 @@ public static class BendLayouts
         var fixedLines = new[]
         {
             $"板厚 t={BendDrawingTools.Fmt(p.Thickness!.Value)}，未注折弯内半径 R={BendDrawingTools.Fmt(p.InnerRadius!.Value)}，折弯角 90°",
-            $"展开长 {BendDrawingTools.FlatLength(p):0.#}，按 K={BendDrawingTools.Fmt(0.44)} 计算，仅供参考"
+            $"展开长 {BendDrawingTools.FlatLength(p):0.#}，按 K={BendDrawingTools.Fmt(BendDrawingTools.K)} 计算，仅供参考"
         };
         // Strips any numbering the user typed, such as "2." or "3）", together with the whitespace
         // around it, so that renumbering does not double it. Example: a single user line gives "1.

@@ -22,14 +22,14 @@ public static class CommonSets
 {
     public const int MaxName = 30;
 
-    public static NamedSetDocument<T> Empty<T>() => new(1, null, Array.Empty<NamedSet<T>>());
+    public static NamedSetDocument<T> Empty<T>() => new(CommonContent.CurrentVersion, null, Array.Empty<NamedSet<T>>());
 
     /// <summary>
     /// Accepts only version 1 with a non-null set array. Every entry must be non-null, have a name
     /// of at least one character and carry a non-null item array. An empty set list passes.
     /// </summary>
     public static bool Valid<T>(NamedSetDocument<T>? doc) =>
-        doc is { Version: 1, Sets: not null }
+        doc is { Version: CommonContent.CurrentVersion, Sets: not null }
         && doc.Sets.All(s => s is { Name.Length: > 0 } && s.Items != null);
 
     /// <summary>null 表示名字合法。</summary>

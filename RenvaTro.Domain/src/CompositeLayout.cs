@@ -30,7 +30,7 @@ public static class CompositeLayout
         // box in the bottom-right corner and a 50×12 box in the top-left corner, both in scaled
         // units.
         LayoutBox[] avoid = frame.DraftTitle
-            ? [new LayoutBox(inner.Right - 180 * k, inner.Bottom, inner.Right, inner.Bottom + 56 * k),
+            ? [new LayoutBox(inner.Right - TechnicalNoteLayout.TitleWidth * k, inner.Bottom, inner.Right, inner.Bottom + TechnicalNoteLayout.TitleHeight * k),
                new LayoutBox(inner.Left, inner.Top - 12 * k, inner.Left + 50 * k, inner.Top)]
             : [];
         return new Area(region, avoid, k);

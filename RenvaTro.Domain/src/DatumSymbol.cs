@@ -24,7 +24,7 @@ public static class DatumSymbol
         // along 沿法向（远离直线），across 沿直线
         CadPoint P(double along, double across) =>
             new(foot.X + n.X * along + t.X * across, foot.Y + n.Y * along + t.Y * across);
-        var top = (4.0 * Math.Sqrt(3) / 2.0 + stem + Side) * s;
+        var top = (Triangle * Math.Sqrt(3) / 2.0 + stem + Side) * s;
         var w = Side / 2.0 * s;
         // 返回整支符号的边界（不是三角形顶点）
         var c = new[] { P(0, -w), P(0, w), P(top, -w), P(top, w) };

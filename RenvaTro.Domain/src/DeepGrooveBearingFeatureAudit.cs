@@ -56,9 +56,9 @@ public static class DeepGrooveBearingFeatureAudit
             foreach(var (a,b) in ExpectedHatches(l,r,bottom,top,ball,ballR,pitch)) required.Add((a,b,HatchLayer,$"{name}45°剖面线（间距{pitch:0.###}）"));
         // Items are checked in list order, so the reported fault is the first one that fails.
         foreach(var item in required) if(!Take(item.A,item.B,item.Layer)) return Bad(item.Note);
-        var spec=new[]{new BearingObservedDimension("d",p.BoreDiameter,new(l,-iR),new(l,iR),new(l-8,0),$"%%c{p.BoreDiameter:0.##}",DimensionLayer),
-            new BearingObservedDimension("D",p.OutsideDiameter,new(r,-oR),new(r,oR),new(r+8,0),$"%%c{p.OutsideDiameter:0.##}",DimensionLayer),
-            new BearingObservedDimension("B",p.Width,new(l,oR),new(r,oR),new(0,oR+8),$"{p.Width:0.##}",DimensionLayer)};
+        var spec=new[]{new BearingObservedDimension("d",p.BoreDiameter,new(l,-iR),new(l,iR),new(l-BuiltInDeepGrooveBearings.DimensionOffset,0),$"%%c{p.BoreDiameter:0.##}",DimensionLayer),
+            new BearingObservedDimension("D",p.OutsideDiameter,new(r,-oR),new(r,oR),new(r+BuiltInDeepGrooveBearings.DimensionOffset,0),$"%%c{p.OutsideDiameter:0.##}",DimensionLayer),
+            new BearingObservedDimension("B",p.Width,new(l,oR),new(r,oR),new(0,oR+BuiltInDeepGrooveBearings.DimensionOffset),$"{p.Width:0.##}",DimensionLayer)};
         // Each dimension must match symbol, layer, text, value and both extension points in either
         // order. Its line offset is checked on Y for B and on X for the diameters.
         var usedDimensions=new HashSet<int>(); foreach(var s in spec){int j=Enumerable.Range(0,dimensions.Count).FirstOrDefault(k=>!usedDimensions.Contains(k)&&dimensions[k].Symbol==s.Symbol&&dimensions[k].Layer==s.Layer&&dimensions[k].Text==s.Text&&Math.Abs(dimensions[k].Measurement-s.Measurement)<1e-6&&(Same(dimensions[k].First,s.First)&&Same(dimensions[k].Second,s.Second)||Same(dimensions[k].First,s.Second)&&Same(dimensions[k].Second,s.First))&&(s.Symbol=="B"?Math.Abs(dimensions[k].DimensionLine.Y-s.DimensionLine.Y)<1e-6:Math.Abs(dimensions[k].DimensionLine.X-s.DimensionLine.X)<1e-6),-1);if(j<0)return Bad($"主要尺寸{(s.Symbol=="B"?"":"Ø")}{s.Symbol}={s.Measurement:0.###} mm标注"); usedDimensions.Add(j); count++;}

@@ -127,7 +127,7 @@ public static class MachineScrewFeatureAudit
                     return F("顶边圆角rf无效");
                 }
 
-                var slope = 5.0 * Math.PI / 180;
+                var slope = BuiltInMachineScrews.PanSlotSideTaperDegrees * Math.PI / 180;
                 var tangent = (-Math.Cos(slope), -Math.Sin(slope));
                 var normal = (Math.Sin(slope), -Math.Cos(slope));
                 // d is the distance from the bearing corner (0, dk/2) along the 5° side line. It
@@ -239,7 +239,7 @@ public static class MachineScrewFeatureAudit
         }
 
         // The end view is centred on the axis, 12 units plus the head radius beyond the shank tip.
-        var endCentre = new CadPoint(threadEnd + headR + 12, 0);
+        var endCentre = new CadPoint(threadEnd + headR + BuiltInMachineScrews.EndViewGap, 0);
         // Only the first unused full circle of head radius at that centre on the outline layer
         // counts; −1 means none.
         var endIndex = Enumerable.Range(0, circles.Count).FirstOrDefault(i => FullCircle(i), -1);
