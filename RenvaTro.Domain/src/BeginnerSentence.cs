@@ -99,11 +99,11 @@ public static class BeginnerSentence
         s = Regex.Replace(s, Rough, "", Options, Limit);
         s = Regex.Replace(s, @"板子|(?<![腹钣底盖垫钢铁铝平安装连接支撑固定矩形])板(?![件子材厚])", "板件", Options, Limit);
         // 垫块/挡块/压块/支撑块：名称紧跟在块字之后，不能夹进"名称"这两个字。
-        var block2 = Regex.Match(s, @"(?:垫|挡|压|调整|定位|支撑)块|垫铁", Options, Limit);
-        if (block2.Success)
+        var blockWord = Regex.Match(s, @"(?:垫|挡|压|调整|定位|支撑)块|垫铁", Options, Limit);
+        if (blockWord.Success)
         {
             // Only the first block word is rewritten; "垫块" becomes "板件，名称垫块".
-            s = s[..block2.Index] + "板件，名称" + block2.Value + s[(block2.Index + block2.Length)..];
+            s = s[..blockWord.Index] + "板件，名称" + blockWord.Value + s[(blockWord.Index + blockWord.Length)..];
         }
         return new Completed(Joined(s, parts), notes);
     }
@@ -176,22 +176,22 @@ public static class BeginnerSentence
         {
             defaultPcd = Math.Round((lo + hi) / 2);
         }
-        double pcd2;
+        double pitchCircle;
         if (pcd is not null)
         {
-            pcd2 = V(pcd.Groups["v"]);
-            if (pcd2 < lo - 1e-9 || pcd2 > hi + 1e-9)
+            pitchCircle = V(pcd.Groups["v"]);
+            if (pitchCircle < lo - 1e-9 || pitchCircle > hi + 1e-9)
             {
-                notes.Add($"分布圆 Ø{N(pcd2)} 上的 Ø{N(bd)} 孔{(pcd2 > hi ? "超出外径 Ø" + N(d1) : "碰到内孔 Ø" + N(d2))}，放不下，分布圆改为 Ø{N(defaultPcd)}");
-                pcd2 = defaultPcd;
+                notes.Add($"分布圆 Ø{N(pitchCircle)} 上的 Ø{N(bd)} 孔{(pitchCircle > hi ? "超出外径 Ø" + N(d1) : "碰到内孔 Ø" + N(d2))}，放不下，分布圆改为 Ø{N(defaultPcd)}");
+                pitchCircle = defaultPcd;
             }
         }
         else
         {
-            pcd2 = defaultPcd;
-            notes.Add("分布圆未给，按 Ø" + N(pcd2) + " 画（内孔与外径之间居中）");
+            pitchCircle = defaultPcd;
+            notes.Add("分布圆未给，按 Ø" + N(pitchCircle) + " 画（内孔与外径之间居中）");
         }
-        clauses.Add($"{n}×Ø{N(bd)}孔均布于Ø{N(pcd2)}");
+        clauses.Add($"{n}×Ø{N(bd)}孔均布于Ø{N(pitchCircle)}");
         if (num is not null) clauses.Add("图号" + num.Groups["v"].Value);
         if (mat is not null) clauses.Add("材料" + mat.Groups["v"].Value);
         // Clauses are joined with full-width commas, and the sentence ends with 。.

@@ -118,7 +118,7 @@ public static class BendGeometry
         CadPoint P(CadPoint v) => Clean(Add(v, origin));
         PlateEdge E(CadPoint a, CadPoint b) => new(P(a), P(b));
 
-        var legs2 = legEdges.Select((x, i) => new BendLeg(
+        var bendLegs = legEdges.Select((x, i) => new BendLeg(
             E(x.l1, x.l2), E(x.r1, x.r2), quarter[i], P(x.leftMid), P(x.rightMid))).ToArray();
         var bends = new BendCorner[n - 1];
         for (var i = 0; i < n - 1; i++)
@@ -139,13 +139,13 @@ public static class BendGeometry
             // For turn = +1 the left arc has radius r - t/2, the inner face, and the right arc has
             // r + t/2; for turn = -1 the radii swap.
             bends[i] = new(c,
-                Arc(legs2[i].Left.End, legs2[i + 1].Left.Start, r - turn * p.Thickness.Value / 2),
-                Arc(legs2[i].Right.End, legs2[i + 1].Right.Start, r + turn * p.Thickness.Value / 2), turn);
+                Arc(bendLegs[i].Left.End, bendLegs[i + 1].Left.Start, r - turn * p.Thickness.Value / 2),
+                Arc(bendLegs[i].Right.End, bendLegs[i + 1].Right.Start, r + turn * p.Thickness.Value / 2), turn);
         }
         PlateEdge cap(CadPoint a, CadPoint b) => new(a, b);
         // The end caps close the outline across the thickness at the first leg's start and the
         // last leg's end.
-        return new(legs2, bends, cap(legs2[0].Right.Start, legs2[0].Left.Start), cap(legs2[^1].Left.End, legs2[^1].Right.End));
+        return new(bendLegs, bends, cap(bendLegs[0].Right.Start, bendLegs[0].Left.Start), cap(bendLegs[^1].Left.End, bendLegs[^1].Right.End));
     }
 
     public static bool Collides(BendDrawingArguments p)
