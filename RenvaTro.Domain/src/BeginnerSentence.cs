@@ -64,20 +64,20 @@ public static class BeginnerSentence
         {
             var len = Cut(ref s, $@"(?:长|长度)\s*(?:为|是)?\s*(?:{Rough})?\s*(?<v>\d+(?:\.\d+)?)|(?<v>\d+(?:\.\d+)?)\s*(?:mm|毫米)?\s*长");
             var wid = Cut(ref s, $@"(?:宽|宽度)\s*(?:为|是)?\s*(?:{Rough})?\s*(?<v>\d+(?:\.\d+)?)|(?<v>\d+(?:\.\d+)?)\s*(?:mm|毫米)?\s*宽");
-            double long1, wide;
+            double length, wide;
             if (len is not null && wid is not null)
             {
-                long1 = V(len.Groups["v"]);
+                length = V(len.Groups["v"]);
                 wide = V(wid.Groups["v"]);
             }
             else if (len is not null || wid is not null)
             {
-                long1 = V((len ?? wid)!.Groups["v"]);
+                length = V((len ?? wid)!.Groups["v"]);
                 // The other side is 0.6 of the given side, rounded to tens with banker's rounding
                 // and at least 10. For example, 150 gives 90, 125 gives 80 (7.5 rounds to 8), and
                 // 12 gives 10.
-                wide = Math.Max(10, Math.Round(long1 * 0.6 / 10) * 10);
-                notes.Add($"只给了 {N(long1)}，另一边按 {N(wide)} 画（约 0.6 倍）");
+                wide = Math.Max(10, Math.Round(length * 0.6 / 10) * 10);
+                notes.Add($"只给了 {N(length)}，另一边按 {N(wide)} 画（约 0.6 倍）");
             }
             else
             {
@@ -90,20 +90,20 @@ public static class BeginnerSentence
                 // This uses the original text because the block word may already sit inside a cut
                 // fragment.
                 var block = Has(text, "块|垫铁");
-                (long1, wide) = block ? (80, 50) : (200, 120);
-                notes.Add($"未给尺寸，按 {N(long1)}×{N(wide)} 画");
+                (length, wide) = block ? (80, 50) : (200, 120);
+                notes.Add($"未给尺寸，按 {N(length)}×{N(wide)} 画");
             }
             // Inserting at index 0 puts the size clause ahead of the hole clause.
-            parts.Insert(0, "尺寸" + N(long1) + "×" + N(wide));
+            parts.Insert(0, "尺寸" + N(length) + "×" + N(wide));
         }
         s = Regex.Replace(s, Rough, "", Options, Limit);
         s = Regex.Replace(s, @"板子|(?<![腹钣底盖垫钢铁铝平安装连接支撑固定矩形])板(?![件子材厚])", "板件", Options, Limit);
         // 垫块/挡块/压块/支撑块：名称紧跟在块字之后，不能夹进"名称"这两个字。
-        var block2 = Regex.Match(s, @"(?:垫|挡|压|调整|定位|支撑)块|垫铁", Options, Limit);
-        if (block2.Success)
+        var blockWord = Regex.Match(s, @"(?:垫|挡|压|调整|定位|支撑)块|垫铁", Options, Limit);
+        if (blockWord.Success)
         {
             // Only the first block word is rewritten; "垫块" becomes "板件，名称垫块".
-            s = s[..block2.Index] + "板件，名称" + block2.Value + s[(block2.Index + block2.Length)..];
+            s = s[..blockWord.Index] + "板件，名称" + blockWord.Value + s[(blockWord.Index + blockWord.Length)..];
         }
         return new Completed(Joined(s, parts), notes);
     }
@@ -144,7 +144,7 @@ public static class BeginnerSentence
         // OD 160 gives round(17.6) = 18; small flanges never go below 12.
         var t = th is not null ? V(th.Groups["v"]) : Math.Max(12, Math.Round(d1 * 0.11));
         if (th is null) notes.Add("未给厚度，按 " + N(t) + " 画（约外径的 0.11）");
-        var hole = new List<string> { "法兰：凸缘Ø" + N(d1) + "×" + N(t), "内孔Ø" + N(d2) + (id is not null && id.Groups["fit"].Success ? id.Groups["fit"].Value : "") };
+        var clauses = new List<string> { "法兰：凸缘Ø" + N(d1) + "×" + N(t), "内孔Ø" + N(d2) + (id is not null && id.Groups["fit"].Success ? id.Groups["fit"].Value : "") };
         var n = bolt is not null ? Count(bolt.Groups["n"].Value) ?? 0 : 4;
         if (n is < 2 or > 24) return null;
         if (bolt is null) notes.Add("未给螺栓孔，按 4 个均布画");
@@ -171,31 +171,31 @@ public static class BeginnerSentence
         }
         // The default circle is the range midpoint rounded to fives, (80+140)/2 = 110. If that
         // rounding leaves the range, the plain midpoint is used.
-        var pcdLo = Math.Round((lo + hi) / 2 / 5) * 5;
-        if (pcdLo < lo - 1e-9 || pcdLo > hi + 1e-9)
+        var defaultPcd = Math.Round((lo + hi) / 2 / 5) * 5;
+        if (defaultPcd < lo - 1e-9 || defaultPcd > hi + 1e-9)
         {
-            pcdLo = Math.Round((lo + hi) / 2);
+            defaultPcd = Math.Round((lo + hi) / 2);
         }
-        double pcd2;
+        double pitchCircle;
         if (pcd is not null)
         {
-            pcd2 = V(pcd.Groups["v"]);
-            if (pcd2 < lo - 1e-9 || pcd2 > hi + 1e-9)
+            pitchCircle = V(pcd.Groups["v"]);
+            if (pitchCircle < lo - 1e-9 || pitchCircle > hi + 1e-9)
             {
-                notes.Add($"分布圆 Ø{N(pcd2)} 上的 Ø{N(bd)} 孔{(pcd2 > hi ? "超出外径 Ø" + N(d1) : "碰到内孔 Ø" + N(d2))}，放不下，分布圆改为 Ø{N(pcdLo)}");
-                pcd2 = pcdLo;
+                notes.Add($"分布圆 Ø{N(pitchCircle)} 上的 Ø{N(bd)} 孔{(pitchCircle > hi ? "超出外径 Ø" + N(d1) : "碰到内孔 Ø" + N(d2))}，放不下，分布圆改为 Ø{N(defaultPcd)}");
+                pitchCircle = defaultPcd;
             }
         }
         else
         {
-            pcd2 = pcdLo;
-            notes.Add("分布圆未给，按 Ø" + N(pcd2) + " 画（内孔与外径之间居中）");
+            pitchCircle = defaultPcd;
+            notes.Add("分布圆未给，按 Ø" + N(pitchCircle) + " 画（内孔与外径之间居中）");
         }
-        hole.Add($"{n}×Ø{N(bd)}孔均布于Ø{N(pcd2)}");
-        if (num is not null) hole.Add("图号" + num.Groups["v"].Value);
-        if (mat is not null) hole.Add("材料" + mat.Groups["v"].Value);
+        clauses.Add($"{n}×Ø{N(bd)}孔均布于Ø{N(pitchCircle)}");
+        if (num is not null) clauses.Add("图号" + num.Groups["v"].Value);
+        if (mat is not null) clauses.Add("材料" + mat.Groups["v"].Value);
         // Clauses are joined with full-width commas, and the sentence ends with 。.
-        return new Completed(string.Join("，", hole) + "。", notes);
+        return new Completed(string.Join("，", clauses) + "。", notes);
     }
 
     /// <summary>

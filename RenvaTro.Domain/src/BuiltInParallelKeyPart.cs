@@ -30,28 +30,28 @@ static IReadOnlyList<BuiltInPart>Load(){var t=Table;
 var lengths=t.Sections.Single(s=>s.Name.Contains("键长L系列",System.StringComparison.Ordinal));var sec=t.Sections.Single(s=>s.Name.Contains("尺寸与公差表",System.StringComparison.Ordinal));var dr=t.Sections.Single(s=>s.Name.Contains("轴径",System.StringComparison.Ordinal));
 var items=new List<BuiltInPart>();
 // The size row is matched by exact double equality on b and h; no match or several matches throw.
-foreach(var geometry in dr.Rows){var d=Range(geometry.Get("shaft_dia_d_range")!);var b=N(geometry,"b");var h=N(geometry,"h");var compatibility=sec.Rows.Single(r=>N(r,"b")==b&&N(r,"h")==h);
+foreach(var shaftRow in dr.Rows){var d=Range(shaftRow.Get("shaft_dia_d_range")!);var b=N(shaftRow,"b");var h=N(shaftRow,"h");var sizeRow=sec.Rows.Single(r=>N(r,"b")==b&&N(r,"h")==h);
 // A blank range skips that type, and lengths outside the inclusive range are skipped. With range
 // 18-90 and series 16, 18, 20, length 16 is dropped and 18 kept. Type A, b 8, h 7, L 18 and shaft
 // 22–30 give id gb1096-key-a-b8-h7-l18-d22-30. The source string records all three row numbers.
-foreach(var (type,key) in new[]{("A","l_range_type_a"),("B","l_range_type_b"),("C","l_range_type_c")}){var source=geometry.Get(key);if(string.IsNullOrWhiteSpace(source))continue;var allowed=Range(source);foreach(var lr in lengths.Rows){double L=N(lr,"l_series_value");if(L<allowed.Min||L>allowed.Max)continue;string id=$"gb1096-key-{type.ToLowerInvariant()}-b{b.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')}-h{h.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')}-l{L.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')}-d{d.Min:0.###}-{d.Max:0.###}";items.Add(new BuiltInParallelKeyPart(id,$"GB/T 1096 {type} {b:0.###}×{h:0.###}×{L:0.###}（适用轴径{d.Min:0.###}–{d.Max:0.###}）",type,b,h,L,d.Min,d.Max,N(compatibility,"s_chamfer_min"),N(compatibility,"s_chamfer_max"),$"standard-data:{t.FileName}#{compatibility.SourceRowNumber};compatibility-row:{geometry.SourceRowNumber};length-row:{lr.SourceRowNumber}"));}}}
+foreach(var (type,key) in new[]{("A","l_range_type_a"),("B","l_range_type_b"),("C","l_range_type_c")}){var source=shaftRow.Get(key);if(string.IsNullOrWhiteSpace(source))continue;var allowed=Range(source);foreach(var lr in lengths.Rows){double L=N(lr,"l_series_value");if(L<allowed.Min||L>allowed.Max)continue;string id=$"gb1096-key-{type.ToLowerInvariant()}-b{b.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')}-h{h.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')}-l{L.ToString("0.###",System.Globalization.CultureInfo.InvariantCulture).Replace('.','p')}-d{d.Min:0.###}-{d.Max:0.###}";items.Add(new BuiltInParallelKeyPart(id,$"GB/T 1096 {type} {b:0.###}×{h:0.###}×{L:0.###}（适用轴径{d.Min:0.###}–{d.Max:0.###}）",type,b,h,L,d.Min,d.Max,N(sizeRow,"s_chamfer_min"),N(sizeRow,"s_chamfer_max"),$"standard-data:{t.FileName}#{sizeRow.SourceRowNumber};sizeRow-row:{shaftRow.SourceRowNumber};length-row:{lr.SourceRowNumber}"));}}}
 return System.Array.AsReadOnly(items.ToArray());}
 /// <summary>
 /// The front view runs along x from 0 to Length and is centred on y = 0 with half-width radius =
 /// Width/2.
 /// </summary>
 public static ExampleGeometry Geometry(BuiltInParallelKeyPart p)
-{var lines=new List<ExampleSegment>();void L(CadPoint a,CadPoint b){lines.Add(new ExampleSegment(a,b));}var arcs=new List<ExampleArc>();double radius=p.Width/2.0;double x0=radius,x1=radius;
+{var lines=new List<ExampleSegment>();void L(CadPoint a,CadPoint b){lines.Add(new ExampleSegment(a,b));}var arcs=new List<ExampleArc>();double radius=p.Width/2.0;
 // Type A rounds both ends with half-circle arcs centred radius in from each end. Type C rounds
 // only the left end and closes the right with a vertical line. Length 20 and width 8 give straight
 // edges from x = 4 to 16 for A and 4 to 20 for C.
-if(p.Type is "A" or "C"){double left=x0,right=p.Type=="A"?p.Length-x1:p.Length;L(new CadPoint(left,radius),new CadPoint(right,radius));L(new CadPoint(right,-radius),new CadPoint(left,-radius));if(p.Type=="A")arcs.Add(new ExampleArc(new CadPoint(right,0),x1,-System.Math.PI/2,System.Math.PI/2));else L(new CadPoint(p.Length,-radius),new CadPoint(p.Length,radius));arcs.Add(new ExampleArc(new CadPoint(left,0),x0,System.Math.PI/2,3*System.Math.PI/2));}
+if(p.Type is "A" or "C"){double left=radius,right=p.Type=="A"?p.Length-radius:p.Length;L(new CadPoint(left,radius),new CadPoint(right,radius));L(new CadPoint(right,-radius),new CadPoint(left,-radius));if(p.Type=="A")arcs.Add(new ExampleArc(new CadPoint(right,0),radius,-System.Math.PI/2,System.Math.PI/2));else L(new CadPoint(p.Length,-radius),new CadPoint(p.Length,radius));arcs.Add(new ExampleArc(new CadPoint(left,0),radius,System.Math.PI/2,3*System.Math.PI/2));}
 else{L(new CadPoint(0,-radius),new CadPoint(p.Length,-radius));L(new CadPoint(p.Length,-radius),new CadPoint(p.Length,radius));L(new CadPoint(p.Length,radius),new CadPoint(0,radius));L(new CadPoint(0,radius),new CadPoint(0,-radius));}
 // The top view is a Length × Height rectangle centred on topY = −Width − 12, so width 8 places it
 // at y = −20.
 double topY=-p.Width-12,sideX=p.Length+12+p.Width/2.0;CadPoint[]kt={new CadPoint(0,topY-p.Height/2),new CadPoint(p.Length,topY-p.Height/2),new CadPoint(p.Length,topY+p.Height/2),new CadPoint(0,topY+p.Height/2)};for(int i=0;i<4;i++)L(kt[i],kt[(i+1)%4]);
 // The side view is a Width × Height rectangle centred at x = Length + 12 + Width/2.
-double sx=sideX;CadPoint[]ks={new CadPoint(sx-radius,-p.Height/2),new CadPoint(sx+radius,-p.Height/2),new CadPoint(sx+radius,p.Height/2),new CadPoint(sx-radius,p.Height/2)};for(int i=0;i<4;i++)L(ks[i],ks[(i+1)%4]);
+CadPoint[]ks={new CadPoint(sideX-radius,-p.Height/2),new CadPoint(sideX+radius,-p.Height/2),new CadPoint(sideX+radius,p.Height/2),new CadPoint(sideX-radius,p.Height/2)};for(int i=0;i<4;i++)L(ks[i],ks[(i+1)%4]);
 // Centre lines overhang the front and top views by a quarter of the width, at least 1.
 double margin=System.Math.Max(1,p.Width/4.0);
 var thin=new[]{new ExampleSegment(new CadPoint(-margin,0),new CadPoint(p.Length+margin,0)),new ExampleSegment(new CadPoint(-margin,topY),new CadPoint(p.Length+margin,topY)),new ExampleSegment(new CadPoint(sideX-radius-2,0),new CadPoint(sideX+radius+2,0)),new ExampleSegment(new CadPoint(sideX,-p.Height/2-2),new CadPoint(sideX,p.Height/2+2))};

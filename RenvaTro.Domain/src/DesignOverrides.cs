@@ -66,10 +66,10 @@ public static class DesignOverrides
             // The shaft is designed again from its stored request to get the segment list. A
             // request that cannot be read gives null.
             if (ShaftDesignRequest.Stored(design, out _) is not { } request) return null;
-            var parts = ShaftDesigner.Design(request);
+            var shaft = ShaftDesigner.Design(request);
             // The counter is per role, so a role that appears twice yields Role#1 and then Role#2.
             var seen = new Dictionary<ShaftSegmentRole, int>();
-            var keys = parts.Segments.Select(g =>
+            var keys = shaft.Segments.Select(g =>
             {
                 seen[g.Role] = seen.GetValueOrDefault(g.Role) + 1;
                 // Parenthesised notes in both bracket styles are removed, along with any 4–5 digit
@@ -200,8 +200,7 @@ public static class DesignOverrides
     public static bool Wants(IReadOnlyList<PlanningMessage> messages, IReadOnlyList<ParametricPartSnapshot> parts)
     {
         if (parts is not { Count: > 0 }) return false;
-        string? text = Latest(messages);
-        return WantsReset(text) && parts.Any(HasKept);
+        return WantsReset(Latest(messages)) && parts.Any(HasKept);
     }
 
     /// <summary>把手改过尺寸的零件交给绘图按规则重画：先取选中的零件，其次最后一句提到名字的，否则最后一个；说出“第几段”时只去掉那一段的手改。</summary>
