@@ -214,27 +214,27 @@ public static class RevolvePlanningContract
             // 用户未给任何键槽定位（距端面、开口/闭口等）时，键槽按闭口槽居中于所在段；
             // 已给定位时保持草案原样。槽须落在段内。
             if (!Requested("距.{0,12}(?:端|左|右|起|肩)|起点|起始|开口|闭口|封闭|半开|通到|通至|贯通|敞开|端面")
-                && arguments["keyways"] is JsonArray kwsD && arguments["segments"] is JsonArray psD)
-                foreach (var cyl in kwsD.OfType<JsonObject>())
-                    if (cyl["segment"] is JsonValue dv && dv.TryGetValue<int>(out var si) && si >= 0 && si < psD.Count
-                        && cyl["l"] is JsonValue lv && lv.TryGetValue<double>(out var w) && w > 0
-                        && psD[si] is JsonObject se && se["l"] is JsonValue sl && sl.TryGetValue<double>(out var sln) && w <= sln)
+                && arguments["keyways"] is JsonArray keyways && arguments["segments"] is JsonArray keywaySegments)
+                foreach (var keyway in keyways.OfType<JsonObject>())
+                    if (keyway["segment"] is JsonValue dv && dv.TryGetValue<int>(out var si) && si >= 0 && si < keywaySegments.Count
+                        && keyway["l"] is JsonValue lv && lv.TryGetValue<double>(out var keywayLength) && keywayLength > 0
+                        && keywaySegments[si] is JsonObject se && se["l"] is JsonValue sl && sl.TryGetValue<double>(out var segmentLength) && keywayLength <= segmentLength)
                     {
-                        double gap = Math.Round((sln - w) / 2, 3);   // 到任一端面的等距——与哪端调用无关
+                        double gap = Math.Round((segmentLength - keywayLength) / 2, 3);   // 到任一端面的等距——与哪端调用无关
                         // Centring replaces any draft location: a 50 mm segment with a 30 mm
                         // keyway gets from = 10, and locateFromPartLeft is removed so the offset
                         // is read within the segment.
-                        cyl["from"] = gap;
-                        cyl.Remove("locateFromPartLeft");
+                        keyway["from"] = gap;
+                        keyway.Remove("locateFromPartLeft");
                         // Only the value "open" is cleared; any other type value is kept.
-                        if (cyl["type"] is JsonValue tv && tv.TryGetValue<string>(out var t) && t == "open") cyl.Remove("type");
-                        var ass = arguments["assumptions"] as JsonArray ?? new JsonArray();
-                        if (arguments["assumptions"] == null) arguments["assumptions"] = ass;
+                        if (keyway["type"] is JsonValue tv && tv.TryGetValue<string>(out var t) && t == "open") keyway.Remove("type");
+                        var assumptions = arguments["assumptions"] as JsonArray ?? new JsonArray();
+                        if (arguments["assumptions"] == null) arguments["assumptions"] = assumptions;
                         // Earlier keyway notes other than centring notes are removed first so the
                         // centring notes are not contradicted; the snapshot taken with ToArray lets
                         // items be removed while iterating.
-                        foreach (var stale in ass.Where(n => n is JsonValue jv && jv.TryGetValue<string>(out var asmp) && asmp.Contains("键槽") && !asmp.StartsWith("键槽未给位置，按闭口槽居中", StringComparison.Ordinal)).ToArray()) ass.Remove(stale);
-                        if (ass.Count < 6) ass.Add($"键槽未给位置，按闭口槽居中于第{si + 1}段（距该段左端{gap:0.###}mm）");
+                        foreach (var stale in assumptions.Where(n => n is JsonValue jv && jv.TryGetValue<string>(out var assumption) && assumption.Contains("键槽") && !assumption.StartsWith("键槽未给位置，按闭口槽居中", StringComparison.Ordinal)).ToArray()) assumptions.Remove(stale);
+                        if (assumptions.Count < 6) assumptions.Add($"键槽未给位置，按闭口槽居中于第{si + 1}段（距该段左端{gap:0.###}mm）");
                     }
 
             // 粗糙度字段若只写了数字，这里只补单一“Ra”前缀；任何其他写法仍交给参数校验，不作猜测。
@@ -366,7 +366,7 @@ public static class RevolvePlanningContract
                         var assumptions = arguments["assumptions"] as JsonArray ?? [];
                         if (arguments["assumptions"] == null) arguments["assumptions"] = assumptions;
                         // The note is added only once, however many recesses were corrected.
-                        if (assumptions.Count < 6 && !assumptions.Any(n => n is JsonValue jv && jv.TryGetValue<string>(out var asmp) && asmp.Contains("轮缘内径")))
+                        if (assumptions.Count < 6 && !assumptions.Any(n => n is JsonValue jv && jv.TryGetValue<string>(out var assumption) && assumption.Contains("轮缘内径")))
                             assumptions.Add($"轮缘内径未给，按轮缘厚约0.1D取Ø{inner:0.###}");
                     }
 
