@@ -296,23 +296,23 @@ public static class RevolvePlanningContract
                         while (contiguous > 0 && Math.Abs(NumberAt(cavityParts[contiguous - 1], "d") - coreD) < 1e-9) contiguous--;
                         int contiguousEnd = end;
                         while (contiguousEnd < cavityCount - 1 && Math.Abs(NumberAt(cavityParts[contiguousEnd + 1], "d") - coreD) < 1e-9) contiguousEnd++;
-                        // openLeft means the same-diameter block reaches the last segment and
-                        // openRight that it reaches the first; a block touching both ends or
+                        // reachesLast means the same-diameter block reaches the last segment and
+                        // reachesFirst that it reaches the first; a block touching both ends or
                         // neither is left alone.
-                        bool openLeft = contiguousEnd == cavityCount - 1;
-                        bool openRight = contiguous == 0;
+                        bool reachesLast = contiguousEnd == cavityCount - 1;
+                        bool reachesFirst = contiguous == 0;
 
-                        if (openLeft != openRight)
+                        if (reachesLast != reachesFirst)
                         {
                             // Clones are taken because these nodes are reassigned into the same
                             // array; the Where filters keep the relative order inside each group.
                             var moved = Enumerable.Range(contiguous, contiguousEnd - contiguous + 1).Select(SegmentAt).ToArray();
-                            var coreSegments = moved.Where(n => NumberAt(n, "bore") <= 0);
-                            var inheritedBore = moved.Where(n => NumberAt(n, "bore") > 0);
+                            var solidSegments = moved.Where(n => NumberAt(n, "bore") <= 0);
+                            var boredSegments = moved.Where(n => NumberAt(n, "bore") > 0);
                             // With d [40,30,30,30] and bores [0,0,12,0], the block 1..3 reaches
                             // the last segment, so positions 1..3 become segments 1, 3, 2 and the
                             // bore ends at the right face.
-                            var ordered = (openLeft ? coreSegments.Concat(inheritedBore) : inheritedBore.Concat(coreSegments)).ToArray();
+                            var ordered = (reachesLast ? solidSegments.Concat(boredSegments) : boredSegments.Concat(solidSegments)).ToArray();
                             for (int i = 0; i < ordered.Length; i++) cavityParts[contiguous + i] = ordered[i];
 
                             var assumptions = arguments["assumptions"] as JsonArray ?? [];
@@ -334,18 +334,18 @@ public static class RevolvePlanningContract
                     double helix = gear["helix"] is JsonValue hv && hv.TryGetValue<double>(out var h) && h > 0 && h <= 45 ? h : 0;
                     // Tip diameter is m·z/cosβ + 2m(1+x); for m = 2, z = 20 and a spur gear
                     // without shift this gives 40 + 4 = 44.
-                    double addendum = module * teeth / Math.Cos(helix * Math.PI / 180) + 2 * module * (1 + shift);
+                    double tipDiameter = module * teeth / Math.Cos(helix * Math.PI / 180) + 2 * module * (1 + shift);
                     // The segment with the largest d is taken as the toothed one; a segment
                     // without a numeric d ranks as 0, and ties keep the first.
-                    var shoulder = gearParts.OfType<JsonObject>().OrderByDescending(segment => segment["d"] is JsonValue v && v.TryGetValue<double>(out var d) ? d : 0).FirstOrDefault();
+                    var toothed = gearParts.OfType<JsonObject>().OrderByDescending(segment => segment["d"] is JsonValue v && v.TryGetValue<double>(out var d) ? d : 0).FirstOrDefault();
                     // It is written only when the segment has a numeric d that differs from the
                     // computed value by more than 1e-6, so an already correct draft gets no note.
-                    if (shoulder?["d"] is JsonValue shoulderDiameter && shoulderDiameter.TryGetValue<double>(out var existing) && Math.Abs(existing - addendum) > 1e-6)
+                    if (toothed?["d"] is JsonValue toothedDiameter && toothedDiameter.TryGetValue<double>(out var existing) && Math.Abs(existing - tipDiameter) > 1e-6)
                     {
-                        shoulder["d"] = addendum;
+                        toothed["d"] = tipDiameter;
                         var assumptions = arguments["assumptions"] as JsonArray ?? [];
                         if (arguments["assumptions"] == null) arguments["assumptions"] = assumptions;
-                        if (assumptions.Count < 6) assumptions.Add(helix > 0 ? $"齿顶圆按 mn·z/cosβ+2mn(1+x) 取Ø{addendum:0.###}" : $"齿顶圆按 m(z+2+2x) 取Ø{addendum:0.###}");
+                        if (assumptions.Count < 6) assumptions.Add(helix > 0 ? $"齿顶圆按 mn·z/cosβ+2mn(1+x) 取Ø{tipDiameter:0.###}" : $"齿顶圆按 m(z+2+2x) 取Ø{tipDiameter:0.###}");
                     }
                 }
 
@@ -382,7 +382,7 @@ public static class RevolvePlanningContract
                 if (depth.Success) bk["t2"] = double.Parse(depth.Groups["v"].Value, CultureInfo.InvariantCulture);
                 // A table lookup happens only when a field is still missing, using the bore of the
                 // first segment.
-                if ((bk["w"] == null || bk["t2"] == null) && arguments["segments"] is JsonArray bkSegments && bkSegments.FirstOrDefault() is JsonObject bore && bore["bore"] is JsonValue boreValue && boreValue.TryGetValue<double>(out var boreD))
+                if ((bk["w"] == null || bk["t2"] == null) && arguments["segments"] is JsonArray bkSegments && bkSegments.FirstOrDefault() is JsonObject firstSegment && firstSegment["bore"] is JsonValue boreValue && boreValue.TryGetValue<double>(out var boreD))
                 {
                     // A null lookup result leaves w and t2 as they are.
                     var standard = RevolveBoreKeys.Standard(boreD);
