@@ -89,11 +89,11 @@ public static class ShaftDesigner
 
         double? minimum = null;
         // Runs only when both power and speed are positive. The patterns bind both values.
-        if (input.PowerKw is > 0 and var kw && input.Speed is > 0 and var rpmall)
+        if (input.PowerKw is > 0 and var kw && input.Speed is > 0 and var rpm)
         {
             // The estimate is 112·cbrt(P/n), increased by 6% for one keyway. For example, P=4 kW
             // and n=400 give cbrt(0.01)≈0.2154, which becomes ≈24.13 and then ≈25.58.
-            var dMinAll = 112 * Math.Cbrt(kw / rpmall);
+            var dMinAll = 112 * Math.Cbrt(kw / rpm);
             minimum = dMinAll * 1.06;
             Note("最小直径", "A0·(P/n)^(1/3)=" + N(Math.Round(dMinAll, 2)) + "，一个键槽加大6%→" + N(Math.Round(minimum.Value, 2)), $"经验（A0={N(112)}，45钢）");
             warnings.Add("最小直径按经验公式估算，需按实际载荷做强度校核");
@@ -246,7 +246,7 @@ public static class ShaftDesigner
             Note("段长", $"齿轮位=轮毂宽−2（{N(hub1)}、{N(hub2)}），轴承位=轴承宽+套筒位", "经验");
             // When no span is given, each bearing seat is lengthened by a default of 17 to make
             // room for a sleeve.
-            double hub1Old = 17, hub2Old = 17;
+            double leftSeatExtension = 17, rightSeatExtension = 17;
             // The +4 covers the 2 of hub overhang on each side.
             double spanI = B + hub1 + b + hub2 + 4;
             // Only the two-keyed-gear layout uses the span here; the pinion layout handles the
@@ -259,9 +259,9 @@ public static class ShaftDesigner
                 // Splits the free length with the rounded half on the left and the remainder on
                 // the right, so the two always add up exactly. For example, free=35 gives 18 and
                 // 17.
-                hub1Old = Math.Round(free / 2, MidpointRounding.AwayFromZero);
-                hub2Old = free - hub1Old;
-                Note("轴承跨距", $"{N(spanInput)}（两轴承中心距）：轴承位两侧各加长 {N(hub1Old)}、{N(hub2Old)}（装套筒）", "设计输入");
+                leftSeatExtension = Math.Round(free / 2, MidpointRounding.AwayFromZero);
+                rightSeatExtension = free - leftSeatExtension;
+                Note("轴承跨距", $"{N(spanInput)}（两轴承中心距）：轴承位两侧各加长 {N(leftSeatExtension)}、{N(rightSeatExtension)}（装套筒）", "设计输入");
             }
             else if (gear == null)
                 Note("套筒位", "两侧轴承位各比轴承宽长 17（套筒约 15，齿轮端面至箱体内壁 10~15）", "经验");
@@ -274,24 +274,24 @@ public static class ShaftDesigner
                 // The simplified pinion layout needs the root circle to clear both the collar and
                 // the bearing shoulder.
                 if (root <= Math.Max(D, dMax) + 1e-9) throw new ArgumentException($"齿根圆 Ø{N(root)} 不大于轴环 Ø{N(D)} 或轴承挡肩 Ø{N(dMax)}，当前简化结构不支持；请加大模数或齿数，或改装配式齿轮");
-                double oldBoss = 17, armI = 15;
+                double seatExtension = 17, armI = 15;
                 if (input.Span is { } span)
                 {
                     // With the span given, the big-gear bearing seat extension and the pinion-side
                     // shoulder share the free length. For example, span 200 with B=18, hub1=48,
                     // b=10 and face 60 leaves 64, which gives 32 and 32.
                     double free = span - (B + hub1 + b + faceI);
-                    oldBoss = Math.Round(free / 2, MidpointRounding.AwayFromZero);
-                    armI = free - oldBoss;
+                    seatExtension = Math.Round(free / 2, MidpointRounding.AwayFromZero);
+                    armI = free - seatExtension;
                     // Requires at least 2 for the sleeve and 5 for the shoulder. A span that is
                     // not finite is rejected here as well.
-                    if (!double.IsFinite(span) || oldBoss < 2 - 1e-9 || armI < 5 - 1e-9)
+                    if (!double.IsFinite(span) || seatExtension < 2 - 1e-9 || armI < 5 - 1e-9)
                         throw new ArgumentException($"轴承跨距 {N(span)} 放不下轴承宽 {N(B)}、大齿轮位 {N(hub1)}、轴环 {N(b)}、齿宽 {N(faceI)}、套筒位 {N(2)} 和挡肩 {N(5)}（最小 {N(B + hub1 + b + faceI + 2 + 5)}），请加大跨距或减小齿宽");
-                    Note("轴承跨距", $"{N(span)}（两轴承中心距）：大齿轮侧轴承位加长 {N(oldBoss)}（装套筒），小齿轮侧挡肩长 {N(armI)}", "设计输入");
+                    Note("轴承跨距", $"{N(span)}（两轴承中心距）：大齿轮侧轴承位加长 {N(seatExtension)}（装套筒），小齿轮侧挡肩长 {N(armI)}", "设计输入");
                 }
-                else warnings.Add($"大齿轮侧轴承位加长 17（套筒约 15），小齿轮侧挡肩长按默认 15，实际由箱体轴向尺寸链确定；轴承跨距现为 {N(B + hub1 + b + faceI + oldBoss + armI)}，可说“轴承跨距改 xx”");
+                else warnings.Add($"大齿轮侧轴承位加长 17（套筒约 15），小齿轮侧挡肩长按默认 15，实际由箱体轴向尺寸链确定；轴承跨距现为 {N(B + hub1 + b + faceI + seatExtension + armI)}，可说“轴承跨距改 xx”");
                 Note("挡肩", $"Ø{N(dMax)}（h_min={N(hmin.Value)}），小齿轮侧轴承靠挡肩定位", hmin.Source);
-                warnings.Add($"大齿轮侧轴承靠套筒和端盖定位：套筒长约 {N(oldBoss - 2)}（齿轮轮毂比齿轮位长 2）");
+                warnings.Add($"大齿轮侧轴承靠套筒和端盖定位：套筒长约 {N(seatExtension - 2)}（齿轮轮毂比齿轮位长 2）");
                 warnings.Add("当前简化结构要求齿根圆大于轴环和轴承挡肩（待校核的结构约束）");
                 // The grade and face width checks from the gear rules are passed on unchanged as
                 // the exception message.
@@ -319,7 +319,7 @@ public static class ShaftDesigner
                 // B.
                 segs = new List<ShaftSegmentDesign>(6)
                 {
-                    Seg(0, "大齿轮侧", B + oldBoss, "A"),
+                    Seg(0, "大齿轮侧", B + seatExtension, "A"),
                     GearSeg(1, "大齿轮+键", hub1, "大齿轮位", false),
                     new(2, ShaftSegmentRole.Collar, "轴环（大齿轮定位）", D, b, null, null, null, null, null, null, null, null, null, null),
                     new(3, ShaftSegmentRole.GearTeeth, $"小齿轮（齿轮轴，m{N(gear.Module)} z{gear.Teeth}）", tip, faceI, tipH, IsoTolerance.Limits(tipH, tip), 3.2, null, null, faceTipRun.Value, faceTipRun.Value, "left", null, null),
@@ -331,15 +331,15 @@ public static class ShaftDesigner
             {
                 // Each sleeve is 2 shorter than its bearing seat extension because the hub
                 // overhangs the seat by 2.
-                warnings.Add($"两侧轴承靠套筒和端盖定位：左套筒长约 {N(hub1Old - 2)}，右套筒长约 {N(hub2Old - 2)}（齿轮轮毂比齿轮位长 2）；轴承跨距 {N(B + hub1 + b + hub2 + hub1Old + hub2Old)}，可说“轴承跨距改 xx”");
+                warnings.Add($"两侧轴承靠套筒和端盖定位：左套筒长约 {N(leftSeatExtension - 2)}，右套筒长约 {N(rightSeatExtension - 2)}（齿轮轮毂比齿轮位长 2）；轴承跨距 {N(B + hub1 + b + hub2 + leftSeatExtension + rightSeatExtension)}，可说“轴承跨距改 xx”");
                 // Gear 2 has the collar on its left, so its keyway starts 3 from its left end.
                 segs = new List<ShaftSegmentDesign>(5)
                 {
-                    Seg(0, "左", B + hub1Old, "A"),
+                    Seg(0, "左", B + leftSeatExtension, "A"),
                     GearSeg(1, "齿轮 1+键", hub1, "齿轮 1 位", false),
                     new(2, ShaftSegmentRole.Collar, "轴环（两齿轮定位）", D, b, null, null, null, null, null, null, null, null, null, null),
                     GearSeg(3, "齿轮 2+键", hub2, "齿轮 2 位", true),
-                    Seg(4, "右", B + hub2Old, "B"),
+                    Seg(4, "右", B + rightSeatExtension, "B"),
                 };
             }
         }
@@ -366,10 +366,10 @@ public static class ShaftDesigner
                 Note("轴端直径", "按轴承内径倒推 Ø" + N(endD) + "（GB/T 1569 直径）", "经验");
                 warnings.Add("轴端直径是按轴承内径倒推的，请确认与联轴器/带轮孔径一致");
             }
-            var extg = ShaftDesignRules.ExtensionFor(endD);
+            var extensionRow = ShaftDesignRules.ExtensionFor(endD);
             // This matches a row that is not an exact table match, so the tolerance and length are
             // read from the nearest row.
-            if (extg is ({ } x, false))
+            if (extensionRow is ({ } x, false))
                 warnings.Add($"Ø{N(endD)} 不是 GB/T 1569 轴伸直径，公差和长度按 Ø{N(x.Value.D)} 一行取");
             // The seal step gives the extension a shoulder of h≥0.07·endD.
             double seal = ShaftDesignRules.PreferredAtLeast(endD * 1.14);
@@ -383,19 +383,19 @@ public static class ShaftDesigner
                     // The replacement is the largest extension diameter below the wanted one whose
                     // seal step fits within the bore and which is not below the power-based
                     // minimum.
-                    double ids = ShaftDesignRules.Extensions.Select(e => e.D).Where(v =>
+                    double reducedD = ShaftDesignRules.Extensions.Select(e => e.D).Where(v =>
                         v < wanted && ShaftDesignRules.PreferredAtLeast(v * 1.14) <= d + 1e-9
                         && (minimum is not { } mins || !(v < mins - 1e-9))).DefaultIfEmpty(0).Max();
-                    if (ids > 0)
+                    if (reducedD > 0)
                     {
-                        warnings.Add($"轴端 Ø{N(wanted)} 装不下轴承 {brg.BearingCode}（内径 Ø{N(d)}，密封段至少要 Ø{N(seal)}），轴端已改为 Ø{N(ids)}，如需保持 Ø{N(wanted)}，请选内径不小于 Ø{N(seal)} 的轴承");
+                        warnings.Add($"轴端 Ø{N(wanted)} 装不下轴承 {brg.BearingCode}（内径 Ø{N(d)}，密封段至少要 Ø{N(seal)}），轴端已改为 Ø{N(reducedD)}，如需保持 Ø{N(wanted)}，请选内径不小于 Ø{N(seal)} 的轴承");
                         // The earlier diameter note is replaced, not duplicated.
                         notes.RemoveAll(n => n.Item == "轴端直径");
-                        Note("轴端直径", $"Ø{N(ids)}（给定 Ø{N(wanted)} 装不下轴承 {brg.BearingCode}，按能装下的最大 GB/T 1569 直径取）", "GB/T 1569-2005 表1");
-                        endD = ids;
+                        Note("轴端直径", $"Ø{N(reducedD)}（给定 Ø{N(wanted)} 装不下轴承 {brg.BearingCode}，按能装下的最大 GB/T 1569 直径取）", "GB/T 1569-2005 表1");
+                        endD = reducedD;
                         // The row and the seal diameter must be worked out again, or they would
                         // still describe the rejected diameter.
-                        extg = ShaftDesignRules.ExtensionFor(endD);
+                        extensionRow = ShaftDesignRules.ExtensionFor(endD);
                         seal = ShaftDesignRules.PreferredAtLeast(endD * 1.14);
                     }
                 }
@@ -412,7 +412,7 @@ public static class ShaftDesigner
             // the table's long or short length if that is positive. Failing both, it is a 1.5d hub
             // rounded up, minus 2, so endD=30 gives 45−2=43.
             if (input.EndHubLength is { } hubLen) { junction = hubLen - 2; Note(input.EndPart + "轮毂长", N(hubLen) + "（用户给定），轴端段长=轮毂长−2=" + N(junction), "经验"); }
-            else if (extg is ({ } ext, _) && (input.ShortExtension ? ext.Value.Short : ext.Value.Long) > 0)
+            else if (extensionRow is ({ } ext, _) && (input.ShortExtension ? ext.Value.Short : ext.Value.Long) > 0)
             {
                 junction = input.ShortExtension ? ext.Value.Short : ext.Value.Long;
                 Note("轴伸长度", (input.ShortExtension ? "短" : "长") + "系列 L=" + N(junction) + "（未给轮毂长）", ext.Source);
@@ -494,10 +494,10 @@ public static class ShaftDesigner
             }
             // The extension tolerance comes from its table row. k6 is used when there is no row or
             // the row has no class.
-            string headFit = (extg is ({ } row, _) ? row.Value.Class : null) ?? "k6";
+            string headFit = (extensionRow is ({ } row, _) ? row.Value.Class : null) ?? "k6";
             // A felt seal gets f9, and any other seal kind gets h11.
             string sealFit = input.Seal == ShaftSeal.Felt ? "f9" : "h11";
-            Note(input.EndPart + "位配合", "H7/" + headFit, extg is ({ } x2, _) ? x2.Source + "（轴伸公差；孔 H7 为经验）" : "经验");
+            Note(input.EndPart + "位配合", "H7/" + headFit, extensionRow is ({ } x2, _) ? x2.Source + "（轴伸公差；孔 H7 为经验）" : "经验");
             Note("密封段公差", sealFit, "经验");
             var endRa = ShaftDesignRules.MatingRa(endD, 6, ground: false);
             double sealRa = input.Seal == ShaftSeal.Felt ? 1.6 : 0.8;
