@@ -93,9 +93,9 @@ public static class ShaftDesigner
         {
             // The estimate is 112·cbrt(P/n), increased by 6% for one keyway. For example, P=4 kW
             // and n=400 give cbrt(0.01)≈0.2154, which becomes ≈24.13 and then ≈25.58.
-            var dMinAll = 112 * Math.Cbrt(kw / rpm);
+            var dMinAll = ShaftDesignRules.A0Steel45 * Math.Cbrt(kw / rpm);
             minimum = dMinAll * 1.06;
-            Note("最小直径", "A0·(P/n)^(1/3)=" + N(Math.Round(dMinAll, 2)) + "，一个键槽加大6%→" + N(Math.Round(minimum.Value, 2)), $"经验（A0={N(112)}，45钢）");
+            Note("最小直径", "A0·(P/n)^(1/3)=" + N(Math.Round(dMinAll, 2)) + "，一个键槽加大6%→" + N(Math.Round(minimum.Value, 2)), $"经验（A0={N(ShaftDesignRules.A0Steel45)}，45钢）");
             warnings.Add("最小直径按经验公式估算，需按实际载荷做强度校核");
         }
 
