@@ -566,13 +566,13 @@ public static class ShaftDesignRequest
         var shafts = parts.Where(IsShaft).ToArray();
         // A shaft is named either by its full name or by its name without 减速器, e.g. "输出轴", when
         // that leaves at least two characters.
-        var shafts0 = shafts.Where(p => text.Contains(p.Name, StringComparison.Ordinal)
+        var namedShafts = shafts.Where(p => text.Contains(p.Name, StringComparison.Ordinal)
             || (((p.Name.Replace("减速器", "") is { Length: >= 2 } bare) && text.Contains(bare, StringComparison.Ordinal)))).ToArray();
         var sel = shafts.Where(p => p.Selected).ToArray();
         // 点名优先，其次是选中的那根，图里只有一根就是它。
-        var target = shafts0.Length == 1 ? shafts0[0] : sel.Length == 1 ? sel[0] : shafts.Length == 1 ? shafts[0] : null;
-        var shafts2 = shafts0.Length > 1 ? shafts0 : shafts;
-        var ordered = PartChoice.LeftToRight(shafts2);
+        var target = namedShafts.Length == 1 ? namedShafts[0] : sel.Length == 1 ? sel[0] : shafts.Length == 1 ? shafts[0] : null;
+        var candidateShafts = namedShafts.Length > 1 ? namedShafts : shafts;
+        var ordered = PartChoice.LeftToRight(candidateShafts);
         // 还定不下来：最后一句不是改设计句时，按它说的位置来挑
         var lastUser = messages.Where(m => m.Role == "user").Select(m => m.Content).LastOrDefault();
         // The position is judged from the last message only when it is not itself a change
@@ -585,7 +585,7 @@ public static class ShaftDesignRequest
             return new PlanningReply(PlanningReplyKind.Refusal, "图里没有程序设计的减速器轴，无法按设计条件修改。尚未改图。");
         // The fallback is the last entry of the named or full shaft list, and a note tells the
         // user which shaft was taken.
-        if (target is null) { var pick0 = shafts2; target = pick0[^1]; notes.Add($"图里有几根程序设计的轴，按最后画的“{target.Name}”修改；要改别的可以先选中它，或说出名字"); }
+        if (target is null) { target = candidateShafts[^1]; notes.Add($"图里有几根程序设计的轴，按最后画的“{target.Name}”修改；要改别的可以先选中它，或说出名字"); }
         if (!target.Editable) return new PlanningReply(PlanningReplyKind.Refusal, (target.Reason ?? "这根轴的状态不能安全修改") + "，原图未修改。");
 
         RevolveDrawingArguments current;
