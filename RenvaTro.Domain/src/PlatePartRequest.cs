@@ -88,7 +88,7 @@ public static class PlatePartRequest
         // its turn.
         if (!s.Done() || size is null) return null;
 
-        var asm = new List<string>();
+        var assumptions = new List<string>();
         double w = PartSentence.Value(size.Groups["w"]), h = PartSentence.Value(size.Groups["h"]);
         // An explicit 板厚/厚 phrase wins, then the third size number; otherwise thickness stays
         // null.
@@ -129,7 +129,7 @@ public static class PlatePartRequest
             // The centre y counts down from the top for 上 (h − e) and up from the bottom for 下; on
             // a 120-high plate, 距上边 30 gives 90.
             double cy = slot.Groups["edge"].Success ? (slot.Groups["edge"].Value == "上" ? h - PartSentence.Value(slot.Groups["e"]) : PartSentence.Value(slot.Groups["e"])) : h / 2.0;
-            if (!slot.Groups["edge"].Success) asm.Add("腰形孔位置未给，放在板中心");
+            if (!slot.Groups["edge"].Success) assumptions.Add("腰形孔位置未给，放在板中心");
             // The slot is centred across the width and stored with length l − w, so 40×10 gives
             // 30; the summary adds the width back to print 40×10.
             slots = [ new PlateSlot(w / 2.0, cy, l - sw, sw, 0, 1, 1, 0, 0) ];
@@ -163,12 +163,12 @@ public static class PlatePartRequest
             tolerances = list.ToArray();
         }
         string material = mat ?? "Q235";
-        if (mat is null) asm.Add("未给材料，按 Q235");
+        if (mat is null) assumptions.Add("未给材料，按 Q235");
         var notes = new List<string>();
         // Counterbored or threaded groups, or a slot, count as holes here; through holes alone do
         // not.
         bool hasHoles = gs.Any(g => g.Kind != "through") || slots is not null;
-        if (th is null) asm.Add("未给板厚，只画板面视图");
+        if (th is null) assumptions.Add("未给板厚，只画板面视图");
         if (hasHoles && th is { } plateThickness) notes.Add("板厚 " + PartSentence.N(plateThickness) + "。");
         notes.AddRange(PartSentence.SteelTech);
         // The thickness argument carries th only when hasHoles is false; otherwise it is 0 and a
@@ -183,7 +183,7 @@ public static class PlatePartRequest
         if (!PlateDrawingTools.Decode(PlateDrawingTools.Encode(drawing), out var decoded).Valid || decoded is null) return null;
         string summary = $"{drawing.Name}：{PartSentence.N(w)}×{PartSentence.N(h)}" + (th is not null ? "，板厚 " + PartSentence.N(th.Value) : "") +
             (gs.Count > 0 ? "，" + string.Join("、", gs.Select(Describe)) : "") + (slots is not null ? $"，腰形孔 {PartSentence.N(slots[0].Length + slots[0].Width)}×{PartSentence.N(slots[0].Width)}" : "") + "，" + material;
-        return new PlatePartRequest.Reading(drawing, asm, summary);
+        return new PlatePartRequest.Reading(drawing, assumptions, summary);
 
         // Builds one group from a match: n is the count and a, b the optional spacings. Missing
         // positions use an edge distance of max(edgeClear, 10) rounded up.
@@ -198,15 +198,15 @@ public static class PlatePartRequest
                 // Four holes form a 2×2 grid anchored at the bottom-left hole. With no spacing on
                 // a 200×120 plate and edge 10, the spacing becomes 180×100 and the first hole sits
                 // at (10, 10). A single spacing is used in both directions.
-                if (a is null) { a = w - 2 * edge; b = h - 2 * edge; asm.Add($"4 个{each}孔距未给，按距板边 {PartSentence.N(edge)} 布置（孔距 {PartSentence.N(a!.Value)}×{PartSentence.N(b!.Value)}）"); }
-                else if (b is null) { b = a; asm.Add($"4 个{each}只给了一个孔距，按 {PartSentence.N(a!.Value)}×{PartSentence.N(a!.Value)} 布置"); }
+                if (a is null) { a = w - 2 * edge; b = h - 2 * edge; assumptions.Add($"4 个{each}孔距未给，按距板边 {PartSentence.N(edge)} 布置（孔距 {PartSentence.N(a!.Value)}×{PartSentence.N(b!.Value)}）"); }
+                else if (b is null) { b = a; assumptions.Add($"4 个{each}只给了一个孔距，按 {PartSentence.N(a!.Value)}×{PartSentence.N(a!.Value)} 布置"); }
                 return extra(new(((w - a!.Value) / 2), ((h - b!.Value) / 2), d, 2, 2, a!.Value, b!.Value, "bottomLeft", null, null, null, null, kind, null, null, null, null));
             }
             if (n == 2)
             {
                 // Two holes default to a spacing of round(0.4·w), centred: 200 wide gives 80, with
                 // holes at x 60 and 140 on mid-height. A second spacing fails the read.
-                if (a is null) { a = Math.Round(w * 0.4); asm.Add($"2 个{each}孔距未给，按 {PartSentence.N(a!.Value)}、沿板宽居中布置"); }
+                if (a is null) { a = Math.Round(w * 0.4); assumptions.Add($"2 个{each}孔距未给，按 {PartSentence.N(a!.Value)}、沿板宽居中布置"); }
                 if (b is not null) return null;
                 return extra(new(((w - a!.Value) / 2), (h / 2), d, 2, 1, a!.Value, 0, "bottomLeft", null, null, null, null, kind, null, null, null, null));
             }
@@ -215,7 +215,7 @@ public static class PlatePartRequest
                 // A single hole with a spacing fails the read; otherwise it sits at the centre.
                 // Counts other than 1, 2 or 4 also fail.
                 if (a is not null) return null;
-                asm.Add($"{each}位置未给，放在板中心");
+                assumptions.Add($"{each}位置未给，放在板中心");
                 return extra(new(w / 2, h / 2, d, 1, 1, 0, 0, "bottomLeft", null, null, null, null, kind, null, null, null, null));
             }
             return null;
