@@ -24,42 +24,42 @@ public static partial class RevolveDrawingTools
 
         // Each view's point list starts as its core's two corners.
         var boxes = cores.Select(core => new List<CadPoint> { new(core.Left, core.Bottom), new(core.Right, core.Top) }).ToList();
-        var reach = cores.Select(Alcance).ToArray();
+        var reach = cores.Select(Reach).ToArray();
         foreach (var note in layout.LinearNotes)
         {
             // A linear note goes to the view of its start, else of its end; a note in neither view
             // is dropped.
-            var i = VistaDe(note.Start);
-            if (i < 0) i = VistaDe(note.End);
+            var i = ViewOf(note.Start);
+            if (i < 0) i = ViewOf(note.End);
             if (i >= 0) boxes[i].AddRange(new[] { note.Start, note.End, note.Position });
         }
         foreach (var note in layout.RoundNotes)
         {
-            var i = VistaDe(note.Center);
+            var i = ViewOf(note.Center);
             if (i >= 0) boxes[i].Add(note.Position);
         }
         foreach (var line in layout.Lines)
         {
-            var i = VistaDe(line.Start);
+            var i = ViewOf(line.Start);
             // A line counts only when both ends lie in the same view.
-            if (i >= 0 && i == VistaDe(line.End)) boxes[i].AddRange(new[] { line.Start, line.End });
+            if (i >= 0 && i == ViewOf(line.End)) boxes[i].AddRange(new[] { line.Start, line.End });
         }
         // Labels always join the nearest view, padded to a 14s by 6s rectangle.
-        foreach (var label in layout.Labels) boxes[VistaMaisProxima(label.Position)].AddRange(new[]
+        foreach (var label in layout.Labels) boxes[NearestView(label.Position)].AddRange(new[]
         {
             new CadPoint(label.Position.X - 7 * s, label.Position.Y - 3 * s),
             new CadPoint(label.Position.X + 7 * s, label.Position.Y + 3 * s)
         });
-        foreach (var arrow in layout.SectionArrows) boxes[VistaMaisProxima(arrow.Tip)].AddRange(new[] { arrow.Tail, arrow.Tip });
+        foreach (var arrow in layout.SectionArrows) boxes[NearestView(arrow.Tip)].AddRange(new[] { arrow.Tail, arrow.Tip });
         return boxes.Select(BoundsOf).ToArray();
 
         // A view reaches 5s past its core, so the feature points that notes and lines start from
         // on its outline fall inside it.
-        LayoutBox Alcance(LayoutBox core) => Grow(core, 5 * s);
+        LayoutBox Reach(LayoutBox core) => Grow(core, 5 * s);
         // The first view whose reach holds the point, or -1.
-        int VistaDe(CadPoint point) => Array.FindIndex(reach, box => Contains(box, point));
+        int ViewOf(CadPoint point) => Array.FindIndex(reach, box => Contains(box, point));
         // The view whose reach is nearest, 0 away when the point lies inside it.
-        int VistaMaisProxima(CadPoint point) => Enumerable.Range(0, reach.Length).MinBy(i =>
+        int NearestView(CadPoint point) => Enumerable.Range(0, reach.Length).MinBy(i =>
             Math.Pow(Math.Max(0, Math.Max(reach[i].Left - point.X, point.X - reach[i].Right)), 2) +
             Math.Pow(Math.Max(0, Math.Max(reach[i].Bottom - point.Y, point.Y - reach[i].Top)), 2));
     }
