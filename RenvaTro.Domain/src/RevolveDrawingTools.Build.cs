@@ -702,7 +702,7 @@ public static partial class RevolveDrawingTools
             }
             // Leader point: the hole is moved along the given angle to a radius of endRadius +
             // 12*s. Example: PCD 100, endRadius 60, s 1 moves it 22 outward to 72.
-            CadPoint redialNote(CadPoint hole, double degrees)
+            CadPoint radialNote(CadPoint hole, double degrees)
             {
                 double outward = endRadius + 12 * s -
                                  Math.Sqrt((hole.X - endAt.X) * (hole.X - endAt.X) + (hole.Y - endAt.Y) * (hole.Y - endAt.Y));
@@ -734,14 +734,14 @@ public static partial class RevolveDrawingTools
                 {
                     double angle = firstAngle * Math.PI / 180;
                     CadPoint marker = new(endAt.X + bolts.Pcd / 2 * Math.Cos(angle), endAt.Y + bolts.Pcd / 2 * Math.Sin(angle));
-                    ROUND.Add(new(marker, RevolveHoles.Drill(bolts) / 2, redialNote(marker, firstAngle), true, RevolveHoles.Callout(p)));
+                    ROUND.Add(new(marker, RevolveHoles.Drill(bolts) / 2, radialNote(marker, firstAngle), true, RevolveHoles.Callout(p)));
                 }
                 else
                 {
                     // Simple holes add one circle each, and they are the last N circles, so ^(N -
                     // firstHole) picks the chosen hole. The text gives the count times the
                     // diameter, evenly spaced.
-                    ROUND.Add(new(CC[^(bolts.N - firstHole)].Center, bolts.D / 2, redialNote(CC[^(bolts.N - firstHole)].Center, firstAngle), true, $"{bolts.N}×<> 均布"));
+                    ROUND.Add(new(CC[^(bolts.N - firstHole)].Center, bolts.D / 2, radialNote(CC[^(bolts.N - firstHole)].Center, firstAngle), true, $"{bolts.N}×<> 均布"));
                 }
                 // The pitch-circle diameter note leads out at -45°.
                 ROUND.Add(new(endAt, bolts.Pcd / 2, Outside(bearing(-45)), true, "<>"));
