@@ -60,13 +60,13 @@ public static class RoughnessSymbol
         double h = TextHeight * s;
         // This is sin 60°, so both legs lean at 60°. The short leg to (−2.5, 5·sin 60°) is 5 units
         // long, and the long leg to (5.25, 10.5·sin 60°) is H2 = 10.5 units long.
-        double sqrt3 = Math.Sqrt(3) / 2;
-        CadPoint junction = P(-2.5, 5.0 * sqrt3), bevel = P(5.25, H2 * sqrt3);
+        double halfSqrt3 = Math.Sqrt(3) / 2;
+        CadPoint junction = P(-2.5, 5.0 * halfSqrt3), bevel = P(5.25, H2 * halfSqrt3);
         var lines = new List<FrameLine> { new(tip, junction, Layer), new(tip, bevel, Layer) };
         // For material removal, a bar joins the short leg's end to the long leg, which closes the
         // triangle.
-        if (removal) { lines.Add(new FrameLine(junction, P(2.5, 5.0 * sqrt3), Layer)); }
-        double textY = H2 * sqrt3 - 1.2 - TextHeight;
+        if (removal) { lines.Add(new FrameLine(junction, P(2.5, 5.0 * halfSqrt3), Layer)); }
+        double textY = H2 * halfSqrt3 - 1.2 - TextHeight;
         // The long leg has x = y/√3, so the text starts 1 unit right of the leg at the text's top.
         // Example: textY ≈ 4.39, its top ≈ 7.89, so beginX ≈ 5.56.
         double beginX = (textY + TextHeight) / Math.Sqrt(3) + 1.0;
@@ -74,7 +74,7 @@ public static class RoughnessSymbol
         double width = (textWidth ?? TextWidth(norm, h)) / s;
         // The top line runs at least to 7.25 and at least 1 unit past the end of the text.
         double tailEnd = Math.Max(7.25, beginX + width + 1.0);
-        lines.Add(new FrameLine(bevel, P(tailEnd, H2 * sqrt3), Layer));
+        lines.Add(new FrameLine(bevel, P(tailEnd, H2 * halfSqrt3), Layer));
         return new SymbolGeometry([.. lines], [new SymbolText(P(beginX, textY), norm, h)],
             new LayoutBox(P(-2.5, 0).X, tip.Y, P(tailEnd, 0).X, bevel.Y));
     }
@@ -84,7 +84,7 @@ public static class RoughnessSymbol
     {
         string norm = Normalize(value) ?? throw new ArgumentException("粗糙度须写成 Ra 3.2 或 Rz 12.5 的形式");
         double h = TextHeight * s;
-        double sqrt3 = Math.Sqrt(3) / 2;
+        double halfSqrt3 = Math.Sqrt(3) / 2;
         // This first symbol is built only to measure its width; none of its lines is kept.
         SymbolGeometry inner = Upright(new CadPoint(0, 0), norm, s);
         double numberWidth = inner.Box.Right - inner.Box.Left;
@@ -94,7 +94,7 @@ public static class RoughnessSymbol
         double altitude = 7.75 * bracketScale * s;
         double parenWidth = TextWidth("(", h);
         double width = numberWidth + 2 * s + parenWidth + altitude + parenWidth;
-        double extent = H2 * sqrt3 * s;
+        double extent = H2 * halfSqrt3 * s;
         // The anchor is set so the total width ends at topRight.X, since the box starts 2.5·s left
         // of the tip. The top line sits at topRight.Y.
         CadPoint anchor = new(topRight.X - width + 2.5 * s, topRight.Y - extent);
@@ -107,9 +107,9 @@ public static class RoughnessSymbol
         // the bracket.
         CadPoint tip = new(paren + parenWidth + 2.5 * bracketScale * s, anchor.Y + 0.5 * s);
         CadPoint P(double dx, double dy) => new(tip.X + dx * bracketScale * s, tip.Y + dy * bracketScale * s);
-        lines.Add(new FrameLine(tip, P(-2.5, 5.0 * sqrt3), Layer));
-        lines.Add(new FrameLine(tip, P(5.25, H2 * sqrt3), Layer));
-        lines.Add(new FrameLine(P(-2.5, 5.0 * sqrt3), P(2.5, 5.0 * sqrt3), Layer));
+        lines.Add(new FrameLine(tip, P(-2.5, 5.0 * halfSqrt3), Layer));
+        lines.Add(new FrameLine(tip, P(5.25, H2 * halfSqrt3), Layer));
+        lines.Add(new FrameLine(P(-2.5, 5.0 * halfSqrt3), P(2.5, 5.0 * halfSqrt3), Layer));
         texts.Add(new SymbolText(new CadPoint(paren + parenWidth + altitude, anchor.Y + 0.5 * s), ")", h));
         return new SymbolGeometry([.. lines], [.. texts], new LayoutBox(anchor.X - 2.5 * s, anchor.Y, topRight.X, topRight.Y));
     }
