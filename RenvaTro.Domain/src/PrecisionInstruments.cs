@@ -80,7 +80,7 @@ public static class DrawingScale
         (paper.Width <= A4Long && paper.Height <= A4Short) ||
         (paper.Width <= A4PortraitWidth && paper.Height <= A4PortraitHeight);
     static double SmallViewShare((double Width, double Height) paper) =>
-        paper.Width * paper.Height / (double)(A4PortraitWidth * A4PortraitHeight);
+        paper.Width * paper.Height / (A4PortraitWidth * A4PortraitHeight);
 }
 
 public sealed record WorkflowTarget(int ProcessId, string SessionId, string DocumentId);

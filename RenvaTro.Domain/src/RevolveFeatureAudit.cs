@@ -522,10 +522,10 @@ public static class RevolveFeatureAudit
             // Only entries with a non-empty tolerance are checked, and the dimension text must
             // contain that tolerance. Distinct drops repeated value, tolerance and kind triples.
             foreach (var (value, tail, kind) in segments.Select(segment => (segment.D,
-                             (string)RevolveDrawingTools.OuterTolerance(segment), "外圆"))
+                             RevolveDrawingTools.OuterTolerance(segment), "外圆"))
                          .Concat(segments.Where(segment => segment.Bore > 0)
                          .Select(segment => (segment.Bore,
-                             (string)RevolveDrawingTools.BoreTolerance(segment), "内孔")))
+                             RevolveDrawingTools.BoreTolerance(segment), "内孔")))
                          .Where(item => item.Item2 != "").Distinct())
             {
                 checkedCount++;
