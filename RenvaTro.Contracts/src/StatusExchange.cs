@@ -62,9 +62,9 @@ public static class StatusPolicy
     public static StatusResponse Respond(StatusRequest request, CadStatus status, DateTimeOffset now)
     {
         StatusResponse Fail(string code, string message) =>
-            new(1, request.RequestId ?? "", false, code, message, null);
+            new(StatusProtocol.Version, request.RequestId ?? "", false, code, message, null);
 
-        if (request.ProtocolVersion != 1)
+        if (request.ProtocolVersion != StatusProtocol.Version)
         {
             return Fail("protocol_mismatch", "助手与插件版本不匹配，请使用同一构建版本。");
         }
@@ -74,7 +74,7 @@ public static class StatusPolicy
             return Fail("invalid_request", "请求标识无效。");
         }
 
-        if (request.Operation != "status.get")
+        if (request.Operation != StatusProtocol.Operation)
         {
             return Fail("unsupported_operation", "当前插件只支持读取状态。");
         }
@@ -86,7 +86,7 @@ public static class StatusPolicy
         }
 
         return new StatusResponse(
-            1,
+            StatusProtocol.Version,
             request.RequestId,
             true,
             null,
