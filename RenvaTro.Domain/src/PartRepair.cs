@@ -237,7 +237,7 @@ public static class PartRepair
             }
             // The limit applies to the total number of holes across all groups: groups of 10×10,
             // 10×10 and 8×8 make 264, so the last group is removed, leaving 200.
-            while (kept.Sum(g => (long)g.Nx * g.Ny) > 256) { told.Add("通孔超过256个，多出的一组未画"); kept.RemoveAt(kept.Count - 1); }
+            while (kept.Sum(g => (long)g.Nx * g.Ny) > PlateDrawingTools.MaxHoles) { told.Add("通孔超过256个，多出的一组未画"); kept.RemoveAt(kept.Count - 1); }
             p = p with { Holes = kept.Count > 0 ? kept.ToArray() : null };
         }
         // Accessories are normalized before the first check, so catalog substitutions apply even
