@@ -8,7 +8,7 @@ using System;
 namespace RenvaTro.Domain;
 
 /// <summary>
-/// 轴段设计（v0.4）—— 由 shaft_design_summary 输出，供 generate_shaft_outline 消费。
+/// 轴段设计 —— 由 shaft_design_summary 输出，供 generate_shaft_outline 消费。
 /// </summary>
 public sealed record ShaftSegmentDesign(
     int Index,             // 1-based
