@@ -23,9 +23,9 @@ using RenvaTro.Domain;
 namespace RenvaTro.AutoCAD;
 
 /// <summary>
-/// B-4：技术要求（Spec §4.4）。
-/// 可选清单；来自旧文件里已有的带编号那段（Spec §8.5）。
-/// 默认钉在标题栏正上方，纸面 5 mm 留白；画了图框时额外对 BomObstacles（Spec §4.4）。
+/// 技术要求。
+/// 可选清单；来自旧文件里已有的带编号那段。
+/// 默认钉在标题栏正上方，纸面 5 mm 留白；画了图框时额外对 BomObstacles。
 /// </summary>
 public static partial class TechNoteCommands
 {
@@ -60,7 +60,7 @@ public static partial class TechNoteCommands
         return found;
     }
 
-    // 标题栏上沿向上 5 mm（纸面），经比例换到模型空间；画了图框时把明细表当障碍（Spec §4.4）
+    // 标题栏上沿向上 5 mm（纸面），经比例换到模型空间；画了图框时把明细表当障碍
     private static (Point3d Position, double Scale)? AboveTitle(Database db, Transaction tx)
     {
         // Only the first frame with DraftTitle set is used. With none, there is no anchor and the
@@ -100,7 +100,7 @@ public static partial class TechNoteCommands
     /// </summary>
     private static double _lastHeight = DefaultHeight;
 
-    // 改已经放好的技术要求（Spec §12.11；Tasks T13）：位置不动，按对话框里的清单和字高重写内容。
+    // 改已经放好的技术要求：位置不动，按对话框里的清单和字高重写内容。
     internal static void Edit(Document document, ObjectId id)
     {
         Editor editor = document.Editor;
@@ -151,7 +151,7 @@ public static partial class TechNoteCommands
     }
 
     /// <summary>
-    /// 技术要求对话框（Spec §12.11；Tasks T13）：
+    /// 技术要求对话框：
     /// 常用条目从一棵可搜索的树里点选，选中就加一条；内容在文本框里改，有问题当场提示。
     /// </summary>
     private sealed partial class TechDialog : Form
@@ -159,7 +159,7 @@ public static partial class TechNoteCommands
         /// <summary>
         /// Static, so every dialog in this process shares the last normal-state size.
         /// </summary>
-        private static Size? _remembered;   // 同一次开软件里再输可沿用上次尺寸（Spec §12.11）
+        private static Size? _remembered;   // 同一次开软件里再输可沿用上次尺寸
 
         private readonly TextBox _search, _content;
         private readonly TreeView _tree;
@@ -302,7 +302,7 @@ public static partial class TechNoteCommands
         /// Ctrl+Enter accepts. Suppressing the key press stops a newline from being typed first.
         /// </summary>
         private void ContentKeyDown(object sender, KeyEventArgs e) { if (e.Control && e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Accept(); } }
-        // 窗口是临时的：记住上次大小（Spec §12.11）
+        // 窗口是临时的：记住上次大小
         private void DialogClosed(object sender, FormClosedEventArgs e) => _remembered = WindowState == FormWindowState.Normal ? Size : _remembered;
         private void DialogShown(object sender, EventArgs e) { _content.Focus(); _content.SelectionStart = _content.TextLength; }
     }

@@ -100,7 +100,7 @@ public sealed partial class PlanningConversationSession
     public string? LastScopeName { get; private set; }
     public IReadOnlyList<string> LastScopeToolIds { get; private set; } = [];
 
-    // Daleth: last-request scope trace (schema only). Still no IPC.
+    // Last-request scope trace (schema only). Still no IPC.
     private void RecordScope(PlanningToolScope? scope)
     {
         // A null scope clears both the name and the tool id list.
@@ -109,7 +109,7 @@ public sealed partial class PlanningConversationSession
             scope is null ? [] : [.. scope.Tools.Select(tool => tool.Id)];
     }
 
-    // Daleth: user-visible, actionable non-draw explanation. Not a CAD read.
+    // User-visible, actionable non-draw explanation. Not a CAD read.
     private static string FailureCategory(string? detail) =>
         detail?.StartsWith(
                 "视图只能包含已开放的独立基础图形",
@@ -119,7 +119,7 @@ public sealed partial class PlanningConversationSession
             : "";
 
     /// <summary>上一个任务的内部校验/工具细节，只用于诊断面板。</summary>
-    // Gimel-daleth: bounded internal diagnostics; no CAD reads.
+    // Bounded internal diagnostics; no CAD reads.
     public IReadOnlyList<string> DesignDiagnostics
     {
         // Returns a copy taken under the lock, so callers can enumerate it while a running task
@@ -130,7 +130,7 @@ public sealed partial class PlanningConversationSession
         }
     }
 
-    // Daleth: phase timings only; OperationTrace owns privacy-safe event timing.
+    // Phase timings only; OperationTrace owns privacy-safe event timing.
     public IReadOnlyList<PlanningPhaseTiming> PhaseTimings
     {
         // Copy taken under the list's own lock, which is the same lock every writer uses.
@@ -147,13 +147,13 @@ public sealed partial class PlanningConversationSession
     /// </summary>
     private void Activity(string title, string summary, int stage = 0)
     {
-        // Daleth: clients subscribe to this and update a label.
+        // Clients subscribe to this and update a label.
         foreach (Delegate subscriber
             in ActivityChanged?.GetInvocationList() ?? [])
         {
             try
             {
-                // Daleth: exceptions from handlers are ignored here.
+                // Exceptions from handlers are ignored here.
                 ((Action<PlanningActivity>)subscriber)(
                     new(title, summary, stage));
             }
@@ -952,7 +952,7 @@ public sealed partial class PlanningConversationSession
             // Only user turns whose content equals the internal request text are replaced by the
             // typed text.
             if (messages is not null && _typedInput is { } typed)
-                // Daleth: history shows the text as typed, not the internal request text.
+                // History shows the text as typed, not the internal request text.
                 messages = [.. messages.Select(m =>
                     m.Role == "user" && m.Content == typed.Internal
                         ? m with { Content = typed.Shown }
@@ -1047,7 +1047,7 @@ public sealed partial class PlanningConversationSession
             // The old task is stopped under its own id before the new snapshot replaces it.
             if (Snapshot.State is PlanningTaskState.Blocked or PlanningTaskState.Ready)
                 Publish(PlanningTaskState.Stopped, "新任务替换旧任务；旧计划未执行。");
-            // Daleth: a stopped task gets a fresh stop source so a later
+            // A stopped task gets a fresh stop source so a later
             // request is not cancelled by the previous Stop click.
             lock (_stateGate)
             {
@@ -1056,7 +1056,7 @@ public sealed partial class PlanningConversationSession
                 _taskStop.Dispose();
                 _taskStop = new CancellationTokenSource();
             }
-            // Bis: reset provider ownership for this new task.
+            // Reset provider ownership for this new task.
             _provider = null;
             _providerDispatchBaseline = 0;
             _pendingDesign = null;
@@ -1107,7 +1107,7 @@ public sealed partial class PlanningConversationSession
             _adjustments.Clear();
             _basis = [];
             _typedInput = null;
-            // Daleth: hold the provided specification with this task so later
+            // Hold the provided specification with this task so later
             // feasibility review cannot depend on transient UI history.
             Volatile.Write(ref _snapshot, new PlanningTaskSnapshot(
                 Guid.NewGuid().ToString("N"), PlanningTaskState.Idle, provider.Name, "", 0, null,
@@ -1431,7 +1431,7 @@ public sealed partial class PlanningConversationSession
         }
     }
 
-    // Daleth: progress path only; no CAD write permitted from here.
+    // Progress path only; no CAD write permitted from here.
     public void RecordWorkflowResume(WorkflowSnapshot workflow)
     {
         // Non-blocking: while another call holds the gate, the resume update is skipped.
