@@ -82,27 +82,27 @@ internal static class BendDrawingExecutor
         var outline = new List<(ObjectId, PlateEdge)>();
         foreach (PlateEdge side in l.Section.Edges)
         {
-            outline.Add((Apd(Native(side), "1轮廓实线层"), side));
+            outline.Add((Append(Native(side), "1轮廓实线层"), side));
         }
         foreach (PlateEdge side in l.Thick)
         {
-            Apd(Native(side), "1轮廓实线层");
+            Append(Native(side), "1轮廓实线层");
         }
         foreach (PlateEdge side in l.Thin)
         {
-            Apd(Native(side), "2细线层");
+            Append(Native(side), "2细线层");
         }
         foreach (PlateEdge side in l.Hidden)
         {
-            Apd(Native(side), "4虚线层");
+            Append(Native(side), "4虚线层");
         }
         foreach (PlateEdge side in l.Centers)
         {
-            Apd(Native(side), "3中心线层");
+            Append(Native(side), "3中心线层");
         }
         foreach (BendCircle hole in l.Circles)
         {
-            Apd(new Circle(P(hole.Center), Vector3d.ZAxis, hole.Radius), hole.Layer);
+            Append(new Circle(P(hole.Center), Vector3d.ZAxis, hole.Radius), hole.Layer);
         }
         // The style id is needed for the diametric and radial dimensions built below.
         ObjectId style = DimensionExecutor.EnsureStyle(db, tx, false);
@@ -179,7 +179,7 @@ internal static class BendDrawingExecutor
 
         // The entity is appended, its colour and linetype are forced to ByLayer with linetype
         // scale 1, its handle is recorded, and the local object is disposed on return.
-        ObjectId Apd(Entity entity, string layer)
+        ObjectId Append(Entity entity, string layer)
         {
             using (entity)
             {

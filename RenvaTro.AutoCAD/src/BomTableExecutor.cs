@@ -601,13 +601,13 @@ internal static class BomTableExecutor
 
         for (int index = 0; index < layout.Texts.Length && index + layout.Lines.Length < metadata.Handles.Length; index++)
         {
-            DBObject object_ = transaction.GetObject(
+            DBObject dbObject = transaction.GetObject(
                 ObjectIdFromHandle(database, metadata.Handles[index + layout.Lines.Length]), OpenMode.ForRead);
             BomTableText expected = layout.Texts[index];
             // A text matches only when layer, string, alignment point and height agree with the
             // layout, its width factor is no wider than the layout's (Draw narrows a cell that does
             // not fit), and its row identity equals the layout's InternalId.
-            if (object_ is DBText text && text.Layer == "6文字层" &&
+            if (dbObject is DBText text && text.Layer == "6文字层" &&
                 text.TextString == expected.Text && Same(text.AlignmentPoint, expected.Position) &&
                 System.Math.Abs(text.Height - expected.Height) <= 1e-6 &&
                 text.WidthFactor > 0 && text.WidthFactor <= expected.WidthFactor + 1e-6)

@@ -205,15 +205,15 @@ public static class FrameExecutor
                 && entity.Linetype == "ByLayer" && entity.LinetypeScale == 1.0);
             return entity;
         }
-        foreach (var rectange in expected.Rectangles)
+        foreach (var rectangle in expected.Rectangles)
         {
             // Each rectangle must be a flat, closed polyline with four vertices and zero elevation
             // and thickness.
-            Check(Next(rectange.Layer) is Polyline p && p.Closed && p.NumberOfVertices == 4
+            Check(Next(rectangle.Layer) is Polyline p && p.Closed && p.NumberOfVertices == 4
                 && p.Normal.IsEqualTo(Vector3d.ZAxis) && p.Elevation == 0 && p.Thickness == 0);
             // Reopens the entity just checked so its vertices can be read.
             Polyline polyline = (Polyline)tx.GetObject(ids[index - 1], OpenMode.ForRead);
-            var first = rectange.First; var op = rectange.Opposite;
+            var first = rectangle.First; var op = rectangle.Opposite;
             // Vertices run from the first corner, across in X, to the opposite corner, then back
             // in Y. For example, first (0,0) and opposite (420,297) expect (0,0), (420,0),
             // (420,297), (0,297). A polyline traced in the other direction fails.
@@ -279,14 +279,14 @@ public static class FrameExecutor
                 finish?.Invoke();
             } }
         // 0°/1:1 的局部图框保存在块定义中，插入件继承 ByLayer。
-        foreach (var rectange in layout.Rectangles)
+        foreach (var frameRectangle in layout.Rectangles)
         {
-            var first = rectange.First; var opposite = rectange.Opposite;
+            var first = frameRectangle.First; var opposite = frameRectangle.Opposite;
             var vertices = new[] { first, new CadPoint(opposite.X, first.Y), opposite, new CadPoint(first.X, opposite.Y) };
             var rectangle = new Polyline(4) { Closed = true, Normal = Vector3d.ZAxis, Elevation = 0 };
             // Same vertex order that ValidateDefinition expects, with zero bulge and widths.
             for (int i = 0; i < 4; i++) rectangle.AddVertexAt(i, new Point2d(vertices[i].X, vertices[i].Y), 0, 0, 0);
-            Append(rectangle, rectange.Layer);
+            Append(rectangle, frameRectangle.Layer);
         }
         foreach (var line in layout.Lines) Append(new Line(P(line.Start), P(line.End)), line.Layer);
         var textStyles = (TextStyleTable)tx.GetObject(db.TextStyleTableId, OpenMode.ForRead);

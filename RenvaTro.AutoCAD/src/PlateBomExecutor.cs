@@ -124,11 +124,11 @@ internal static class PlateBomExecutor
             }
             for (int i = 0; i < targets.Count; i++)
             {
-                var planned1 = planned.FirstOrDefault(p => p.Key == created[i]);
+                var plannedSpot = planned.FirstOrDefault(p => p.Key == created[i]);
                 // Targets the arranger skipped go through the ring search, and their box and
                 // leader are recorded so later targets avoid them.
-                var center = planned1?.LineCenter ?? Choose(targets[i].Item1, targets[i].Item2);
-                if (planned1 == null) { bubbles.Add(new LayoutBox(center.X - radius - gap, center.Y - radius - gap, center.X + radius + gap, center.Y + radius + gap)); leaders.Add((targets[i].Item1, center)); }
+                var center = plannedSpot?.LineCenter ?? Choose(targets[i].Item1, targets[i].Item2);
+                if (plannedSpot == null) { bubbles.Add(new LayoutBox(center.X - radius - gap, center.Y - radius - gap, center.X + radius + gap, center.Y + radius + gap)); leaders.Add((targets[i].Item1, center)); }
                 var row = data.Rows.Single(r => r.InternalId == created[i]);
                 var layout = RenvaTro.Domain.BalloonGeometry.CreateLineForFrame(
                     new RenvaTro.Domain.BalloonGeometry.Point(targets[i].Item1.X, targets[i].Item1.Y),

@@ -211,15 +211,15 @@ internal static class RevolveAnnotationExecutor
                 var item = stack.Items[i];
                 var spec = GeometricTolerance.Parse(item.Spec, out _)!;
                 var key = $"gtol-seg{item.Segment}-{item.Feature}";
-                var (frame, width2, height, direction) = GeometricAnnotationExecutor.CreateFrame(db, tx, spec, s, key);
+                var (frame, frameWidth, height, direction) = GeometricAnnotationExecutor.CreateFrame(db, tx, spec, s, key);
                 // Only the first frame sits at Attach and receives the leader anchor and knee.
                 // Each later frame is centred half a height above the current top.
                 var at = i == 0 ? stack.Attach : new CadPoint(stack.Attach.X, y + height / 2);
                 y = i == 0 ? at.Y + height / 2 : y + height;
                 // Only the last frame's width is kept. Together with the final y, it positions the
                 // roughness symbol on top of the stack.
-                width = width2;
-                handles.AddRange(GeometricAnnotationExecutor.PlaceFrame(db, tx, frame, width2, direction, at,
+                width = frameWidth;
+                handles.AddRange(GeometricAnnotationExecutor.PlaceFrame(db, tx, frame, frameWidth, direction, at,
                     stack.Direction,
                     i == 0 ? stack.Anchor : null, s, key,
                     GeometricTolerance.Display(spec), i == 0 ? stack.Knee : null, instance)

@@ -323,16 +323,16 @@ static class SheetInformationExecutor
                 // The offsets measured at (left, top) relate Location to the real extents, so a
                 // candidate box can be predicted at any point without moving the text.
                 var initial = text.GeometricExtents; var xOffset = initial.MinPoint.X - left; var yOffset = initial.MaxPoint.Y - top;
-                double width2 = initial.MaxPoint.X - initial.MinPoint.X, height = initial.MaxPoint.Y - initial.MinPoint.Y;
+                double blockWidth = initial.MaxPoint.X - initial.MinPoint.X, height = initial.MaxPoint.Y - initial.MinPoint.Y;
                 // A block that cannot fit inside the frame with a gap on each side skips to the
                 // next width.
-                if (width2 > right - left - 2 * gap || height > top - bottom - 2 * gap) continue;
+                if (blockWidth > right - left - 2 * gap || height > top - bottom - 2 * gap) continue;
                 // The predicted box is screened first, and only then is the text moved and its
                 // real extents rechecked. The bottom-right area, 180*s wide and 56*s tall, is
                 // excluded. A failed test leaves the text at the last tried point.
                 bool Fits(CadPoint p)
                 {
-                    Extents3d candidate = new(new(p.X + xOffset, p.Y + yOffset - height, 0), new(p.X + xOffset + width2, p.Y + yOffset, 0));
+                    Extents3d candidate = new(new(p.X + xOffset, p.Y + yOffset - height, 0), new(p.X + xOffset + blockWidth, p.Y + yOffset, 0));
                     if (candidate.MinPoint.X < left || candidate.MaxPoint.X > right || candidate.MinPoint.Y < bottom || candidate.MaxPoint.Y > top
                         || (candidate.MaxPoint.X > right - 180 * s && candidate.MinPoint.Y < bottom + 56 * s)
                         || occupied.Any(b => candidate.MaxPoint.X + gap > b.MinPoint.X && candidate.MinPoint.X - gap < b.MaxPoint.X && candidate.MaxPoint.Y + gap > b.MinPoint.Y && candidate.MinPoint.Y - gap < b.MaxPoint.Y))
@@ -350,7 +350,7 @@ static class SheetInformationExecutor
                 // Scans rows from top to bottom and each row from right to left in 10*s steps. The
                 // loop bounds keep the predicted box a gap away from the frame.
                 for (double y = top - gap - yOffset; y >= bottom + height + gap - yOffset && !fits; y -= 10 * s)
-                    for (double x = right - width2 - gap - xOffset; x >= left + gap - xOffset; x -= 10 * s)
+                    for (double x = right - blockWidth - gap - xOffset; x >= left + gap - xOffset; x -= 10 * s)
                         if (Fits(new(x, y))) { fits = true; break; }
                 if (fits) break;
             }

@@ -34,10 +34,10 @@ internal static class StartupDrawing
         {
             // Document variables are applied only to a drawing made from an existing RenvaTro-GB.dwt.
             // Any error while creating the document is swallowed.
-            var business = File.Exists(template) && Path.GetFileName(template).Equals("RenvaTro-GB.dwt", StringComparison.OrdinalIgnoreCase);
+            var gbTemplate = File.Exists(template) && Path.GetFileName(template).Equals("RenvaTro-GB.dwt", StringComparison.OrdinalIgnoreCase);
             var document = CoreApplication.DocumentManager.Add(File.Exists(template) ? template : "acadiso.dwt");
             CoreApplication.DocumentManager.MdiActiveDocument = document;
-            if (business) GbEnvironment.ApplyDocumentVariables(document.Database);
+            if (gbTemplate) GbEnvironment.ApplyDocumentVariables(document.Database);
         }
         catch (Exception) { }
     }

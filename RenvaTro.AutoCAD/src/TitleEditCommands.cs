@@ -49,7 +49,7 @@ public static class TitleEditCommands
     /// </summary>
     internal static void Edit(Document document, ObjectId sheet)
     {
-        var document_editor = document.Editor;
+        var editor = document.Editor;
         try
         {
             Dictionary<string, string> values;
@@ -80,7 +80,7 @@ public static class TitleEditCommands
             // touching the drawing.
             if (changed.Count == 0 && chosenScale == null) return;
             // Same account gate as AI-driven edits.
-            if (!NativeAccountGate.VerifyForCommand(document_editor)) return;
+            if (!NativeAccountGate.VerifyForCommand(editor)) return;
 
             // (1) Text: the shared bridge writes (block-local guard + tid + frame sync), inside the
             // document lock the other title commands use.
@@ -99,7 +99,7 @@ public static class TitleEditCommands
                     if (!result.Success)
                         throw new CadOperationException(result.ErrorCode ?? "title_update_failed", result.Message);
                     transaction.Commit();
-                    document_editor.WriteMessage($"\n标题栏已更新 {changed.Count} 项。\n");
+                    editor.WriteMessage($"\n标题栏已更新 {changed.Count} 项。\n");
                 }
 
             // (2) Scale: regenerate the frame at the new scale in place.
@@ -118,14 +118,14 @@ public static class TitleEditCommands
                 // A failed regeneration comes back as a result, not an exception, so it is
                 // reported with a prefix and the text changes stay committed.
                 var result = AutoFrameFollow.ApplyFrame(document, command, sheet);
-                document_editor.WriteMessage("\n" + (result.Success ? result.Message : "比例未改：" + result.Message) + "\n");
+                editor.WriteMessage("\n" + (result.Success ? result.Message : "比例未改：" + result.Message) + "\n");
             }
         }
         catch (Exception exception)
         {
             // Single exit for every failure, including the invalid_scale throw and errors from the
             // write transaction.
-            document_editor.WriteMessage("\n标题栏编辑失败，未提交：" + exception.Message + "\n");
+            editor.WriteMessage("\n标题栏编辑失败，未提交：" + exception.Message + "\n");
         }
     }
 
