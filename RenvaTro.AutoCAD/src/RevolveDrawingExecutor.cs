@@ -9,8 +9,8 @@ internal static class RevolveDrawingExecutor
     static O.Point3d P(Domain.CadPoint p) => new(p.X, p.Y, 0);
     internal static Contracts.ToolExecutionResult Draw(A.Database db, A.Transaction tx,C input,FrameEnvironmentGuard environment,bool extras=true,string? keepFrameId=null)
     {
-        var drawingTool = Domain.RevolveDrawingTools.Validate(input);
-        if(!drawingTool.Valid) throw new CadOperationException(drawingTool.ErrorCode, drawingTool.Message);
+        var validation = Domain.RevolveDrawingTools.Validate(input);
+        if(!validation.Valid) throw new CadOperationException(validation.ErrorCode, validation.Message);
         input = Domain.RevolveViews.Resolve(input);
 
         environment.PrepareUnits(tx);
@@ -18,10 +18,9 @@ internal static class RevolveDrawingExecutor
 
         DimensionExecutor.Setup(db,tx);
         var effective=input with{Origin=input.Origin ?? PlateDrawingExecutor.NextOrigin(db,tx,50*(input.Scale ?? 1))};
-        var extendedFrame=effective;
-        var skipBom=keepFrameId is null && extras && (extendedFrame.Bom||extendedFrame.Balloons)&&FrameExecutor.HasProductFrame(db,tx);
-        if(skipBom)extendedFrame=extendedFrame with{Bom=false,Balloons=false};
-        var layout=Domain.RevolveDrawingTools.Layout(extendedFrame);
+        var skipBom=keepFrameId is null && extras && (effective.Bom||effective.Balloons)&&FrameExecutor.HasProductFrame(db,tx);
+        if(skipBom)effective=effective with{Bom=false,Balloons=false};
+        var layout=Domain.RevolveDrawingTools.Layout(effective);
         var handles=new List<string>();
         var notes=new List<string>(layout.Notes??Array.Empty<string>());
         if(skipBom)notes.Add("图上已有带明细表的零件图（一张图只放一个明细表），这张未画明细表和球标；需要的话请在新图纸里画");
@@ -31,13 +30,13 @@ internal static class RevolveDrawingExecutor
         var contourIds=new A.ObjectIdCollection();
 
         if(layout.Frame is not null){
-            var values=extendedFrame.Title is null?new Dictionary<string,string>():new Dictionary<string,string>(extendedFrame.Title,StringComparer.Ordinal);
-            values["DWG_NAME"]=extendedFrame.Name;
+            var values=effective.Title is null?new Dictionary<string,string>():new Dictionary<string,string>(effective.Title,StringComparer.Ordinal);
+            values["DWG_NAME"]=effective.Name;
             values.TryAdd("SHEET_TOTAL","1");values.TryAdd("PAGE_INDEX","1");
-            if(!string.IsNullOrWhiteSpace(extendedFrame.Material))values["MATERIAL"]=extendedFrame.Material;
+            if(!string.IsNullOrWhiteSpace(effective.Material))values["MATERIAL"]=effective.Material;
             var sheet=FrameExecutor.AppendPartSheet(db,tx,layout.Frame,values,environment);
             handles.Add(sheet.Handle.ToString());
-            if(extendedFrame.Bom||extendedFrame.Balloons) FrameExecutor.MarkPartSheet(db,tx,sheet,layout.Frame,keepFrameId);
+            if(effective.Bom||effective.Balloons) FrameExecutor.MarkPartSheet(db,tx,sheet,layout.Frame,keepFrameId);
         }
 
         foreach(var region in layout.Hatches){
@@ -200,49 +199,49 @@ internal static class RevolveDrawingExecutor
 
         try{VerifyGeometry(tx,verifiedLines,circles,layout,outerId);}catch(CadOperationException error){notes.Add(Domain.SheetNotes.Finding(error.Message));}
         Domain.FeatureAuditResult audit;
-        try{audit=VerifyFeatureCoverage(tx,extendedFrame,layout,handles.Select(handle=>db.GetObjectId(false,new A.Handle(Convert.ToInt64(handle,16)),0)),outerId);}
+        try{audit=VerifyFeatureCoverage(tx,effective,layout,handles.Select(handle=>db.GetObjectId(false,new A.Handle(Convert.ToInt64(handle,16)),0)),outerId);}
         catch(CadOperationException error){notes.Add(Domain.SheetNotes.Finding(error.Message));audit=new(false,error.Message,0);}
         if(verifiedLines.Count==0) throw new CadOperationException("revolve_geometry_mismatch","回转体没有有效轮廓，事务未提交。");
 
         string[] partRowId=Array.Empty<string>(),partBalloons=Array.Empty<string>();
-        if(!extras&&extendedFrame.Balloons&&layout.Frame is not null){
-            var contentPoint=Domain.RevolveDrawingTools.InteriorPoint(extendedFrame,layout);
-            BalloonFollow.MovePartEnd(db,tx,extendedFrame.Name,new(contentPoint.X,contentPoint.Y,0));
+        if(!extras&&effective.Balloons&&layout.Frame is not null){
+            var contentPoint=Domain.RevolveDrawingTools.InteriorPoint(effective,layout);
+            BalloonFollow.MovePartEnd(db,tx,effective.Name,new(contentPoint.X,contentPoint.Y,0));
         }
         var outerRectangle=new Domain.LayoutBox(layout.Bounds.Left,layout.Bounds.Bottom,layout.Bounds.Right,layout.Bounds.Top);
         var contentAvoid=new List<Domain.LayoutBox>();
         var tableBox=layout.TechnicalBox;
         if(tableBox is not null)contentAvoid.Add(tableBox);
         if(layout.TableBox is{} layoutTableBox)contentAvoid.Add(layoutTableBox);
-        var generalRoughness=Domain.RevolveDrawingTools.GeneralRoughness(extendedFrame,layout.Frame);
+        var generalRoughness=Domain.RevolveDrawingTools.GeneralRoughness(effective,layout.Frame);
         if(generalRoughness is not null)contentAvoid.Add(generalRoughness.Box);
-        if(extras&&layout.Frame is{} frame&&extendedFrame.Parts is{Length:>0} parts)
+        if(extras&&layout.Frame is{} frame&&effective.Parts is{Length:>0} parts)
         {
             var area=Domain.CompositeLayout.For(frame);
             partRowId=PartRowExecutor.Insert(db,tx,new(parts.Select(i=>new Domain.PartRowItem(i.Id,i.Count)).ToArray(),area.Region,outerRectangle,layout.PartsRelation,10*layout.Scale,8*layout.Scale,area.Avoid.Concat(contentAvoid).Append(outerRectangle).ToArray()),notes);
         }
         var allNoteBoxes=partRowId.Select(handle=>((A.Entity)tx.GetObject(db.GetObjectId(false,new A.Handle(Convert.ToInt64(handle,16)),0),A.OpenMode.ForRead)).GeometricExtents).Select(e=>new Domain.LayoutBox(e.MinPoint.X,e.MinPoint.Y,e.MaxPoint.X,e.MaxPoint.Y)).ToArray();
-        var notes2=RevolveAnnotationExecutor.Add(db,tx,extendedFrame,layout,allNoteBoxes,notes);
-        handles.AddRange(notes2.Item1);
-        if(extras&&layout.Frame is{} reusableFrame&&(extendedFrame.Bom||extendedFrame.Balloons))
-            partBalloons=PlateBomExecutor.Add(db,tx,reusableFrame,layout.Scale,Domain.RevolveDrawingTools.BomDrafts(extendedFrame),extendedFrame.Balloons,extendedFrame.Parts,Domain.RevolveDrawingTools.InteriorPoint(extendedFrame,layout),outerRectangle,partRowId,
-                contentAvoid.Concat(notes2.Item2).ToArray(),Domain.RevolveDrawingTools.ViewBoxes(layout),notes,null);
+        var annotations=RevolveAnnotationExecutor.Add(db,tx,effective,layout,allNoteBoxes,notes);
+        handles.AddRange(annotations.Item1);
+        if(extras&&layout.Frame is{} reusableFrame&&(effective.Bom||effective.Balloons))
+            partBalloons=PlateBomExecutor.Add(db,tx,reusableFrame,layout.Scale,Domain.RevolveDrawingTools.BomDrafts(effective),effective.Balloons,effective.Parts,Domain.RevolveDrawingTools.InteriorPoint(effective,layout),outerRectangle,partRowId,
+                contentAvoid.Concat(annotations.Item2).ToArray(),Domain.RevolveDrawingTools.ViewBoxes(layout),notes,null);
         var feature=(A.Entity)tx.GetObject(verifiedLines[0].Item1,A.OpenMode.ForWrite);
         feature.CreateExtensionDictionary();
         var extension=(A.DBDictionary)tx.GetObject(feature.ExtensionDictionary,A.OpenMode.ForWrite);
         using var record=new A.Xrecord();
-        var serialized=Domain.SheetDrawingTools.Encode(new{version=2,parameters=input,origin=extendedFrame.Origin,axisStart=layout.AxisStart,endView=layout.EndFromRight?"right":"left",featureAuditPassed=audit.Success,checkedFeatures=audit.CheckedFeatures,handles,partHandles=partRowId,listHandles=partBalloons}).GetRawText();
+        var serialized=Domain.SheetDrawingTools.Encode(new{version=2,parameters=input,origin=effective.Origin,axisStart=layout.AxisStart,endView=layout.EndFromRight?"right":"left",featureAuditPassed=audit.Success,checkedFeatures=audit.CheckedFeatures,handles,partHandles=partRowId,listHandles=partBalloons}).GetRawText();
         using var data=new A.ResultBuffer(Enumerable.Range(0,(serialized.Length+999)/1000).Select(i=>new A.TypedValue(1,serialized.Substring(i*1000,Math.Min(1000,serialized.Length-i*1000)))).ToArray());
         record.Data=data;extension.SetAt(MetadataKey,record);tx.AddNewlyCreatedDBObject(record,true);
-        ParametricPartExecutor.Record(db,tx,"revolve",Domain.RevolveDrawingTools.Encode(extendedFrame with{Paper=layout.Frame?.Paper??extendedFrame.Paper,Scale=layout.Scale,Orientation=layout.Frame?.Orientation??extendedFrame.Orientation,Views=extendedFrame.Views is{Axial:"auto"}view?view with{Axial=Domain.RevolveViews.IsSection(extendedFrame)?"section":"exterior"}:extendedFrame.Views}),handles,null,1);
+        ParametricPartExecutor.Record(db,tx,"revolve",Domain.RevolveDrawingTools.Encode(effective with{Paper=layout.Frame?.Paper??effective.Paper,Scale=layout.Scale,Orientation=layout.Frame?.Orientation??effective.Orientation,Views=effective.Views is{Axial:"auto"}view?view with{Axial=Domain.RevolveViews.IsSection(effective)?"section":"exterior"}:effective.Views}),handles,null,1);
 
-        var length=extendedFrame.Segments.Sum(v=>v.L);
+        var length=effective.Segments.Sum(v=>v.L);
         var scaleText=layout.Frame is{} f?$"{f.Paper}{(f.Orientation=="landscape"?"横向":"纵向")}，比例{Domain.DrawingScale.Text(f.Scale)}；":"";
-        var assumptions=extendedFrame.Assumptions is{Length:>0}?"\n采用的假设："+string.Join("；",extendedFrame.Assumptions):"";
-        var tolerances=extendedFrame.Segments.Sum(v=>(Domain.RevolveDrawingTools.OuterTolerance(v)!=""?1:0)+(Domain.RevolveDrawingTools.BoreTolerance(v)!=""?1:0));
-        var roughness=extendedFrame.Segments.Sum(v=>(v.Ra is null?0:1)+(v.BoreRa is null?0:1))+(extendedFrame.Roughness is null?0:1);
+        var assumptions=effective.Assumptions is{Length:>0}?"\n采用的假设："+string.Join("；",effective.Assumptions):"";
+        var tolerances=effective.Segments.Sum(v=>(Domain.RevolveDrawingTools.OuterTolerance(v)!=""?1:0)+(Domain.RevolveDrawingTools.BoreTolerance(v)!=""?1:0));
+        var roughness=effective.Segments.Sum(v=>(v.Ra is null?0:1)+(v.BoreRa is null?0:1))+(effective.Roughness is null?0:1);
         return Contracts.ToolExecutionResult.Completed(
-$"已完成{extendedFrame.Name}：总长{length} mm，{extendedFrame.Segments.Length}段；{scaleText}{(layout.Stacked?"圆形主视图在上，轴向剖视在下。":Domain.RevolveViews.IsSection(extendedFrame)?"轴向剖视与端视图。":"轴向外形主视图与端视图。")}{(layout.CrossSection is null?"":$"已生成{layout.CrossSection.Name}-{layout.CrossSection.Name}横断面、剖切标记及材料剖面线。")}{(layout.Hatches.Length>0?"已绘轴向材料剖面线。":"")}{(extendedFrame.Dimensions?$"已标注{layout.LinearNotes.Length+layout.RoundNotes.Length}项尺寸。":"未添加尺寸。")}"+(tolerances>0?$"直径公差{tolerances}处。":"")+(roughness>0?$"粗糙度符号{roughness}处。":"")+((extendedFrame.Datums?.Length??0)>0?$"基准{string.Join("、",extendedFrame.Datums!.Select(d=>d.Letter))}。":"")+(((extendedFrame.Geometric?.Length??0)>0)?$"几何公差{extendedFrame.Geometric!.Length}项。":"")+(((extendedFrame.Edges?.Length??0)>0)?$"倒角/圆角{extendedFrame.Edges!.Length}处。":"")+(partRowId.Length==0?"":$"{partRowId.Length}件配件示意。")+(partBalloons.Length==0?"":$"明细表{Domain.RevolveDrawingTools.BomDrafts(extendedFrame).Length}行{(extendedFrame.Balloons?"及球标":"")}。")+assumptions+Domain.SheetNotes.Text(notes),
+$"已完成{effective.Name}：总长{length} mm，{effective.Segments.Length}段；{scaleText}{(layout.Stacked?"圆形主视图在上，轴向剖视在下。":Domain.RevolveViews.IsSection(effective)?"轴向剖视与端视图。":"轴向外形主视图与端视图。")}{(layout.CrossSection is null?"":$"已生成{layout.CrossSection.Name}-{layout.CrossSection.Name}横断面、剖切标记及材料剖面线。")}{(layout.Hatches.Length>0?"已绘轴向材料剖面线。":"")}{(effective.Dimensions?$"已标注{layout.LinearNotes.Length+layout.RoundNotes.Length}项尺寸。":"未添加尺寸。")}"+(tolerances>0?$"直径公差{tolerances}处。":"")+(roughness>0?$"粗糙度符号{roughness}处。":"")+((effective.Datums?.Length??0)>0?$"基准{string.Join("、",effective.Datums!.Select(d=>d.Letter))}。":"")+(((effective.Geometric?.Length??0)>0)?$"几何公差{effective.Geometric!.Length}项。":"")+(((effective.Edges?.Length??0)>0)?$"倒角/圆角{effective.Edges!.Length}处。":"")+(partRowId.Length==0?"":$"{partRowId.Length}件配件示意。")+(partBalloons.Length==0?"":$"明细表{Domain.RevolveDrawingTools.BomDrafts(effective).Length}行{(effective.Balloons?"及球标":"")}。")+assumptions+Domain.SheetNotes.Text(notes),
             handles[0],Domain.SheetDrawingTools.Encode(new{handles,scale=layout.Scale,axisStart=layout.AxisStart,revolve=true,featureAuditPassed=audit.Success,checkedFeatures=audit.CheckedFeatures,reminders=notes.Distinct().ToArray()}));
 
         A.ObjectId Add(A.Entity e,string layer){using(e){var id=BasicGeometryExecutor.Append(db,tx,e,layer);e.ColorIndex=256;e.Linetype="ByLayer";e.LinetypeScale=1;handles.Add(id.Handle.ToString());return id;}}
