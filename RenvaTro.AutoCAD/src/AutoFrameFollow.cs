@@ -1315,7 +1315,7 @@ public static class AutoFrameFollow
             return;
         }
 
-        ((DBObject)dictionary).UpgradeOpen();
+        dictionary.UpgradeOpen();
         var record = new Xrecord { Data = buffer };
         dictionary.SetAt(StateKey, record);
         // The new record has to be registered with the transaction so it is saved when Run

@@ -120,7 +120,7 @@ internal static class BalloonArrangeExecutor
     {
         // Everything here is kept out of the model geometry: the balloons' own entities, every
         // marked entity and the sheet.
-        var own = balloons.SelectMany(b => new[] { ((DBObject)b.Leader).ObjectId, ((DBObject)b.Block).ObjectId }).ToHashSet();
+        var own = balloons.SelectMany(b => new[] { b.Leader.ObjectId, b.Block.ObjectId }).ToHashSet();
         foreach (var marker in BalloonEntityMarkers.ReadAll(db, tx)) own.Add(marker.ObjectId);
         own.Add(sheet);
         // The B.O.M. table we drew is not part of the model; as a whole it is an obstacle.

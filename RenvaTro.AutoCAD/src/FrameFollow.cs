@@ -447,7 +447,7 @@ internal static class FrameFollow
         var values = x.AsArray();
         if (values.Length < 4) return;
         // The replacement keeps the old value's type code; only the value changes.
-        values[3] = new TypedValue((int)values[3].TypeCode, instance);
+        values[3] = new TypedValue(values[3].TypeCode, instance);
         // The entity may arrive open for read, so it is upgraded before the xdata is replaced.
         e.UpgradeOpen();
         using var y = new ResultBuffer(values);

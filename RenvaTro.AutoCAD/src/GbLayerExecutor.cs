@@ -95,7 +95,7 @@ public static class GbLayerExecutor
         {
             Name = standard.Name,
             Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci,
-                (short)standard.ColorIndex),
+                standard.ColorIndex),
             LinetypeObjectId = linetypes[standard.Linetype],
             LineWeight = (LineWeight)standard.LineWeight,
             IsPlottable = standard.Plottable
@@ -206,7 +206,7 @@ public static class GbLayerExecutor
             {
                 Name = standard.Name,
                 Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci,
-                    (short)standard.ColorIndex),
+                    standard.ColorIndex),
                 LinetypeObjectId = linetypes[standard.Linetype],
                 LineWeight = (LineWeight)standard.LineWeight,
                 IsPlottable = standard.Plottable

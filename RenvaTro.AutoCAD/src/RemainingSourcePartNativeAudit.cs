@@ -32,10 +32,9 @@ internal static class RemainingSourcePartNativeAudit
             // exactly 0 further down.
             if(q.DistanceTo(new(e.X,e.Y,0))>.0000001)fail("插入位置不符");
         }
-        var q2=b.Position;
         // The reference must be unrotated, unscaled (all three factors exactly 1) and on the
         // 1轮廓实线层 layer.
-        if(!(q2.Z==0&&b.Rotation==0&&b.ScaleFactors.X==1&&b.ScaleFactors.Y==1&&b.ScaleFactors.Z==1&&b.Layer=="1轮廓实线层"))
+        if(!(b.Position.Z==0&&b.Rotation==0&&b.ScaleFactors.X==1&&b.ScaleFactors.Y==1&&b.ScaleFactors.Z==1&&b.Layer=="1轮廓实线层"))
             fail("三视图观察方向、比例或块图层不符");
  var btr=(BlockTableRecord)tx.GetObject(b.BlockTableRecord,OpenMode.ForRead);
         if(btr.Units!=UnitsValue.Millimeters)fail("块定义单位不是毫米");

@@ -214,8 +214,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DimStyleTableRecord GetDimstyleData()
         {
-            var copy = (DimStyleTableRecord)Header.DimData.Clone();
-            return copy;
+            return (DimStyleTableRecord)Header.DimData.Clone();
         }
 
         public void SetDimstyleData(DimStyleTableRecord record) => Header.DimData = (DimStyleTableRecord)record.Clone();
