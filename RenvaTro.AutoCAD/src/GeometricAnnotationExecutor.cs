@@ -302,7 +302,7 @@ internal static class GeometricAnnotationExecutor
         frame.ColorIndex = 256;
         // Text height 3.5 and gap 1 are scaled by s, as are the datum symbols.
         frame.Dimscale = s;
-        frame.Dimtxt = 3.5;
+        frame.Dimtxt = GeometricTolerance.TextHeight;
         frame.Dimgap = 1;
         // The frame is appended and registered before its extents are read below.
         modelSpace.AppendEntity(frame);

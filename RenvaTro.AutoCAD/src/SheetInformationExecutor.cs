@@ -334,13 +334,13 @@ static class SheetInformationExecutor
                 {
                     Extents3d candidate = new(new(p.X + xOffset, p.Y + yOffset - height, 0), new(p.X + xOffset + blockWidth, p.Y + yOffset, 0));
                     if (candidate.MinPoint.X < left || candidate.MaxPoint.X > right || candidate.MinPoint.Y < bottom || candidate.MaxPoint.Y > top
-                        || (candidate.MaxPoint.X > right - 180 * s && candidate.MinPoint.Y < bottom + 56 * s)
+                        || (candidate.MaxPoint.X > right - TechnicalNoteLayout.TitleWidth * s && candidate.MinPoint.Y < bottom + TechnicalNoteLayout.TitleHeight * s)
                         || occupied.Any(b => candidate.MaxPoint.X + gap > b.MinPoint.X && candidate.MinPoint.X - gap < b.MaxPoint.X && candidate.MaxPoint.Y + gap > b.MinPoint.Y && candidate.MinPoint.Y - gap < b.MaxPoint.Y))
                         return false;
                     text.Location = new(p.X, p.Y, 0);
                     var e = text.GeometricExtents;
                     return !(e.MinPoint.X < left || e.MaxPoint.X > right || e.MinPoint.Y < bottom || e.MaxPoint.Y > top
-                        || (e.MaxPoint.X > right - 180 * s && e.MinPoint.Y < bottom + 56 * s)
+                        || (e.MaxPoint.X > right - TechnicalNoteLayout.TitleWidth * s && e.MinPoint.Y < bottom + TechnicalNoteLayout.TitleHeight * s)
                         || occupied.Any(b => e.MaxPoint.X + gap > b.MinPoint.X && e.MinPoint.X - gap < b.MaxPoint.X && e.MaxPoint.Y + gap > b.MinPoint.Y && e.MinPoint.Y - gap < b.MaxPoint.Y));
                 }
                 // By default the block's location sits (width + 10)*s left of the right edge and

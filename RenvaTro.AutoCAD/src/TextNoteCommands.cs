@@ -31,7 +31,7 @@ public static class TextNoteCommands
 
     private const string TextLayer = "6文字层";
     /// <summary>会话内沿用的字高（打印 mm）：一张图连写几十条注记时不必每回合翻菜单。</summary>
-    private static double _lastHeight = 3.5;
+    private static double _lastHeight = TextNote.DefaultHeight;
 
     /// <summary>
     /// Both command names run the same Create path.
