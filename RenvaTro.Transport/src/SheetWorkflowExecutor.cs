@@ -95,7 +95,7 @@ public sealed class SheetWorkflowExecutor(SheetDrawingArguments arguments,Func<W
         // An object id such as "flange.object" yields the key "flange", which is its stage id.
         // Each prerequisite is probed by its exact request id, and the receipt id, version and
         // handle order must all be unchanged.
-        foreach(var obj in existing){var ns=obj.Id[..obj.Id.LastIndexOf('.')];if(!_requests.TryGetValue(ns,out var exact))return new(false,"缺少本次CAD会话提交证据，请检查图纸后重新建立任务。");var probe=await send(outcome.Target,"drawing.sheet.inspect",Guid.NewGuid().ToString("N"),SheetDrawingTools.Encode(new SheetProbeArguments(null,exact)),token);if(!probe.Success)return new(false,probe.Message,probe.ErrorCode);var receipt=Decode(probe);if(receipt.ReceiptId!=exact||receipt.Version!=obj.Version||!receipt.Handles.SequenceEqual(obj.Handles))return new(false,"前置对象证据已变化；后续阶段未执行。");}
+        foreach(var obj in existing){var stageId=obj.Id[..obj.Id.LastIndexOf('.')];if(!_requests.TryGetValue(stageId,out var exact))return new(false,"缺少本次CAD会话提交证据，请检查图纸后重新建立任务。");var probe=await send(outcome.Target,"drawing.sheet.inspect",Guid.NewGuid().ToString("N"),SheetDrawingTools.Encode(new SheetProbeArguments(null,exact)),token);if(!probe.Success)return new(false,probe.Message,probe.ErrorCode);var receipt=Decode(probe);if(receipt.ReceiptId!=exact||receipt.Version!=obj.Version||!receipt.Handles.SequenceEqual(obj.Handles))return new(false,"前置对象证据已变化；后续阶段未执行。");}
         return new(true,"",null);
     }
     public async Task<WorkflowCheck>VerifyCompletedAsync(WorkflowOutcome outcome,IReadOnlyList<WorkflowObject>objects,CancellationToken token){
