@@ -14,12 +14,12 @@ public class ContractsTests
     [Fact]
     public void StatusReadIsAnsweredFreshStaleOrRefused()
     {
-        var fresh = StatusPolicy.Respond(new StatusRequest(1, "r1", "status.get", "session-a"), Status(Now.AddSeconds(-1)), Now);
+        var fresh = StatusPolicy.Respond(new StatusRequest(StatusProtocol.Version, "r1", "status.get", "session-a"), Status(Now.AddSeconds(-1)), Now);
         Assert.True(fresh.Success);
         Assert.Equal(CadReadiness.Ready, fresh.Status!.Readiness);
         Assert.Equal("doc-1", fresh.Status.Document!.Id);
 
-        var stale = StatusPolicy.Respond(new StatusRequest(1, "r2", "status.get"), Status(Now.AddSeconds(-4)), Now);
+        var stale = StatusPolicy.Respond(new StatusRequest(StatusProtocol.Version, "r2", "status.get"), Status(Now.AddSeconds(-4)), Now);
         Assert.True(stale.Success);
         Assert.Equal(CadReadiness.Unknown, stale.Status!.Readiness);
         Assert.Null(stale.Status.Document);
@@ -28,7 +28,7 @@ public class ContractsTests
         Assert.Equal("protocol_mismatch", version.ErrorCode);
         Assert.Null(version.Status);
 
-        var session = StatusPolicy.Respond(new StatusRequest(1, "r4", "status.get", "session-b"), Status(Now), Now);
+        var session = StatusPolicy.Respond(new StatusRequest(StatusProtocol.Version, "r4", "status.get", "session-b"), Status(Now), Now);
         Assert.Equal("session_changed", session.ErrorCode);
     }
 
