@@ -6,7 +6,7 @@
  * rewrite; PartRepair chains them when the strict Decode fails. The remaining helpers give the
  * plate-local hole circles, edge anchors for roughness/datum symbols, an interior point for the
  * balloon leader, parts-list rows, the parts-list box and the texts used by the drawing and the
- * plan summary. Layout lives in PlateDrawingTools.2.cs.
+ * plan summary. Layout lives in PlateDrawingTools.Layout.cs.
  */
 using System.Globalization;
 using System.Text.Json;
