@@ -20,14 +20,14 @@ public static class PlainWasherFeatureAudit
         if (faceOnly)
         {
             if (chamfered && (!Circle(outer - innerChamfer, "1轮廓实线层") || !Circle(inner + innerChamfer, "1轮廓实线层"))) return Fail("板面倒角外径投影Ø" + (p.OuterDiameter - 2 * innerChamfer).ToString("0.###") + "与倒角内孔投影Ø" + (p.InnerDiameter + 2 * innerChamfer).ToString("0.###"));
-            if (!Circle(outer, "") || !Circle(inner, "")) return Fail(chamfered ? "倒角下缘外径Ø" + p.OuterDiameter.ToString("0.###") + "与内孔Ø" + p.InnerDiameter.ToString("0.###") + "遮挡投影" : "板面外径Ø" + p.OuterDiameter.ToString("0.###") + "或内孔Ø" + p.InnerDiameter.ToString("0.###") + "轮廓");
+            if (!Circle(outer, chamfered ? "4虚线层" : "1轮廓实线层") || !Circle(inner, chamfered ? "4虚线层" : "1轮廓实线层")) return Fail(chamfered ? "倒角下缘外径Ø" + p.OuterDiameter.ToString("0.###") + "与内孔Ø" + p.InnerDiameter.ToString("0.###") + "遮挡投影" : "板面外径Ø" + p.OuterDiameter.ToString("0.###") + "或内孔Ø" + p.InnerDiameter.ToString("0.###") + "轮廓");
             if (!Line(new(-limit, 0), new(limit, 0), "3中心线层") || !Line(new(0, -limit), new(0, limit), "3中心线层")) return Fail("板面横纵中心线");
         }
         else
         {
             var top = p.Thickness / 2; var bottom = -p.Thickness / 2; var pad = System.Math.Max(2, p.OuterDiameter / 8);
             CadPoint[] outline = chamfered ? [new(-outer, bottom), new(outer, bottom), new(outer, top - depth), new(outer - innerChamfer, top), new(-outer + innerChamfer, top), new(-outer, top - depth)] : [new(-outer, bottom), new(outer, bottom), new(outer, top), new(-outer, top)];
-            if (!Poly(outline, "")) return Fail("剖视外轮廓Ø" + p.OuterDiameter.ToString("0.###") + "（厚度" + p.Thickness.ToString("0.###") + "）");
+            if (!Poly(outline, "1轮廓实线层")) return Fail("剖视外轮廓Ø" + p.OuterDiameter.ToString("0.###") + "（厚度" + p.Thickness.ToString("0.###") + "）");
             foreach (var x in new[] { -inner, inner }) if (!Line(new(x, bottom), new(x, top), "1轮廓实线层")) return Fail("内孔Ø" + p.InnerDiameter.ToString("0.###") + "边界");
             CadPoint[] right = chamfered ? [new(inner, bottom), new(outer, bottom), new(outer, top - depth), new(outer - innerChamfer, top), new(inner, top)] : [new(inner, bottom), new(outer, bottom), new(outer, top), new(inner, top)];
             CadPoint[] left = chamfered ? [new(-outer, bottom), new(-inner, bottom), new(-inner, top), new(-outer + innerChamfer, top), new(-outer, top - depth)] : [new(-outer, bottom), new(-inner, bottom), new(-inner, top), new(-outer, top)];

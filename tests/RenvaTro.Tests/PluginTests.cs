@@ -238,6 +238,9 @@ public sealed class PluginTests(PluginHost cad)
         var screw = (BuiltInSocketHeadScrewPart)BuiltInStandardParts.Find("socket-head-gb70-1-m3-l10")!;
         await Done("standard.builtin.insert", """{"id":"socket-head-gb70-1-m3-l10","x":300,"y":100}""");
         Assert.Equal(screw.SocketDepth, BuiltInSocketHeadScrews.Geometry(screw).HiddenLines!.Max(edge => edge.End.X), 6);
+        // Washers, plain and chamfered, pass their audit.
+        foreach (var id in new[] { "plain-washer-a-10-v1", "chamfered-washer-gb97-2-a-10-v1" })
+            await Done("standard.builtin.insert", $$"""{"id":"{{id}}","x":400,"y":100}""");
     }
 
     [Fact]
