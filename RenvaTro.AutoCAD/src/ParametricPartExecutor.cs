@@ -395,9 +395,11 @@ internal static class ParametricPartExecutor
         // is blank.
         string? FilledValue(string tag) => filled != null && filled.TryGetValue(tag, out var value)
             && !string.IsNullOrWhiteSpace(value) ? value : null;
-        var oldName = before.Parameters.ValueKind == JsonValueKind.Object
-            && before.Parameters.TryGetProperty("name", out var oldValue)
+        // Returns a string value of the old parameters, or null when there is none.
+        string? OldValue(string key) => before.Parameters.ValueKind == JsonValueKind.Object
+            && before.Parameters.TryGetProperty(key, out var oldValue)
             && oldValue.ValueKind == JsonValueKind.String ? oldValue.GetString() : null;
+        var oldName = OldValue("name");
         // A drawing name typed into the title block wins only when it differs from the old
         // parameter name. For example, with an old name "A", a title showing "A" and a new name
         // "B", the result is "B". A title edited to "C" keeps "C".
@@ -408,10 +410,10 @@ internal static class ParametricPartExecutor
         }
         // A material typed into the title block wins only when it differs from the old parameter
         // material.
-        string? KeepMaterial(string? material, string? oldMaterial)
+        string? KeepMaterial(string? material)
         {
             var edited = FilledValue("MATERIAL");
-            return edited != null && edited != oldMaterial ? edited : material;
+            return edited != null && edited != OldValue("material") ? edited : material;
         }
         // The old entities are erased before the redraw, so the new drawing can take the same
         // place without overlapping its own old copy.
@@ -426,9 +428,8 @@ internal static class ParametricPartExecutor
             // Title values are kept only when the part draws a frame and filled values were read.
             if (filled != null && part != null && part.Frame)
             {
-                PlateDrawingTools.Decode(before.Parameters, out PlateDrawingArguments? oldPart);
                 part = part with { Title = KeepFilled(part.Title), Name = KeepName(part.Name),
-                    Material = KeepMaterial(part.Material, oldPart?.Material) };
+                    Material = KeepMaterial(part.Material) };
                 drawParameters = PlateDrawingTools.Encode(part);
             }
             redrawn = PlateDrawingExecutor.Draw(db, tx, part!,
@@ -449,9 +450,8 @@ internal static class ParametricPartExecutor
             RevolveDrawingTools.Decode(parameters, out var part);
             if (filled != null && part != null && part.Frame)
             {
-                RevolveDrawingTools.Decode(before.Parameters, out var oldPart);
                 part = part with { Title = KeepFilled(part.Title), Name = KeepName(part.Name),
-                    Material = KeepMaterial(part.Material, oldPart?.Material) };
+                    Material = KeepMaterial(part.Material) };
                 drawParameters = RevolveDrawingTools.Encode(part);
             }
             redrawn = RevolveDrawingExecutor.Draw(db, tx, part!,
