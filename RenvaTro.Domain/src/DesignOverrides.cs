@@ -232,7 +232,7 @@ public static class DesignOverrides
             string word = m.Groups["k"].Value;
             // Only single Chinese numerals from 一 to 十 are mapped. "第十一段" does not match the
             // pattern, so every override is dropped.
-            int k = word switch { "一" => 1, "二" => 2, "三" => 3, "四" => 4, "五" => 5, "六" => 6, "七" => 7, "八" => 8, "九" => 9, "十" => 10, _ => int.TryParse(word.Normalize(System.Text.NormalizationForm.FormKC), NumberStyles.None, CultureInfo.InvariantCulture, out int n) ? n : 0 };
+            int k = word switch { "一" => 1, "二" => 2, "三" => 3, "四" => 4, "五" => 5, "六" => 6, "七" => 7, "八" => 8, "九" => 9, "十" => 10, _ => int.TryParse(PartSentence.AsciiDigits(word), NumberStyles.None, CultureInfo.InvariantCulture, out int n) ? n : 0 };
             // k is 1-based and counts in the key order used by Apply and Record.
             if (k < 1 || k > keys.Length) return new(PlanningReplyKind.Refusal, $"“{part.Name}”没有第{word}段，原图未修改。");
             dropping = all.Where(o => o.Key == keys[k - 1].Key).ToArray();
