@@ -423,10 +423,9 @@ public sealed partial class PlanningConversationSession
                             // next step.
                             if (lenient)
                             {
-                                // The note is added once per task, whatever other adjustments
-                                // already exist.
-                                if (!_adjustments.Contains("没有完全一致的目录规格，已按方案中的规格画，请核对"))
-                                    _adjustments.Add("没有完全一致的目录规格，已按方案中的规格画，请核对");
+                                // The note is added whatever other adjustments already exist;
+                                // the reply lists each note once.
+                                _adjustments.Add("没有完全一致的目录规格，已按方案中的规格画，请核对");
                                 continue;
                             }
                             // In strict mode the first mismatching part ends the review.
@@ -448,8 +447,7 @@ public sealed partial class PlanningConversationSession
                             if (!lenient)
                                 return new PlanPreparation(
                                     null, "invalid_standard_part", rowProblem + "；尚未绘图。");
-                            if (!_adjustments.Contains("没有完全一致的目录规格，已按方案中的规格画，请核对"))
-                                _adjustments.Add("没有完全一致的目录规格，已按方案中的规格画，请核对");
+                            _adjustments.Add("没有完全一致的目录规格，已按方案中的规格画，请核对");
                         }
                     }
                 }
