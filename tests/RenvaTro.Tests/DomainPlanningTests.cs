@@ -1,9 +1,9 @@
 /*
  * The local planning jobs that run through Domain alone, as the planning session calls them: the
  * routing picks the family, the rule-based designer reads the sentence into a plan, and the plan
- * is parsed into a ToolPlan whose every step passes the tool catalogue. One refusal covers a
- * sentence a designer cannot read; the last two cover the tolerance-frame and sleeve-size readings
- * those plans pass through.
+ * is parsed into a ToolPlan whose every step passes the tool catalogue, and a catalogue part's
+ * size is checked whole before it is drawn. One refusal covers a sentence a designer cannot
+ * read; the last two cover the tolerance-frame and sleeve-size readings those plans pass through.
  */
 using System.Text.Json;
 using RenvaTro.Contracts;
@@ -85,6 +85,15 @@ public class DomainPlanningTests
     {
         var plan = Plan("画 6207 轴承的套筒，长 15", "轴承套筒端盖设计", (m, notes) => BearingPartRequest.Reply(m, [], notes, []));
         Assert.Equal("drawing.revolve.create", Assert.Single(plan.Steps).ToolId);
+    }
+
+    [Fact]
+    public void AStandardPartSizeIsCheckedWholeBeforeDrawing()
+    {
+        // GB/T 71 lists both M3×2 and M3×20; a request for M3×20 names one part.
+        var screw = BuiltInRemainingSourceParts.Items.OfType<BuiltInRemainingSourcePart>()
+            .Single(part => part.StandardCode == "GB/T 71-2018" && part.Specification == "M3×20");
+        Assert.Null(StandardPartPlanning.SelectionProblem(screw.Id, Ask("插入开槽紧定螺钉 GB/T 71-2018 M3×20")));
     }
 
     [Fact]
