@@ -39,10 +39,10 @@ public static class RemainingSourcePartFeatureAudit
                 double bw=Math.Max(.2,Math.Min(height/3,p.C));R(0,-bw/2,Math.Max(.2,p.C),bw);R(width+8-bw/2,-bw/2,bw,bw);
                 L(-2,0,width+10,0,Center);L(width+8,-radius-2,width+8,radius+2,Center); break;
             case "stud":
-                R(0,-height/2,width,height);R(0,-height/2-keyway-8,width,height);R(width+8,-height/2,height,height);Hole(width+8,0,radius);
+                R(0,-height/2,width,height);R(0,-height/2-height-keyway-8,width,height);R(width+8,-height/2,height,height);Hole(width+8,0,radius);
                 // Each thread-boundary offset is capped at half the width, so the line stays
                 // within the body length.
-                double u=Math.Min(p.C,width/2),v=Math.Min(p.D,width/2);L(u,-height/2,u,height/2);L(width-v,-height/2-keyway-8,width-v,height/2-keyway-8);
+                double u=Math.Min(p.C,width/2),v=Math.Min(p.D,width/2);L(u,-height/2,u,height/2);L(width-v,-height/2-height-keyway-8,width-v,height/2-height-keyway-8);
                 L(-2,0,width+10,0,Center);L(width+8,-radius-2,width+8,radius+2,Center); break;
             case "cotter":
                 double left=Math.Max(p.C,height),leftEnd=Math.Max(p.E,height);L(0,0,2*keyway,0);L(0,0,0,-width);L(2*keyway,0,2*keyway,-width);L(0,-width,-leftEnd,-width);L(2*keyway,-width,2*keyway+leftEnd,-width);L(0,-width/2,-left,-width/2);L(2*keyway,-width/2,2*keyway+left,-width/2);R(0,-width-8,2*keyway,width);Hole(width+8,0,radius); break;

@@ -241,6 +241,11 @@ public sealed class PluginTests(PluginHost cad)
         // Washers, plain and chamfered, pass their audit.
         foreach (var id in new[] { "plain-washer-a-10-v1", "chamfered-washer-gb97-2-a-10-v1" })
             await Done("standard.builtin.insert", $$"""{"id":"{{id}}","x":400,"y":100}""");
+        // A large stud's second side view lies wholly below its front view.
+        var stud = BuiltInRemainingSourceParts.Items.OfType<BuiltInRemainingSourcePart>().First(part => part.Kind == "stud" && part.A >= 16);
+        await Done("standard.builtin.insert", $$"""{"id":"{{stud.Id}}","x":500,"y":100}""");
+        var sideLines = BuiltInRemainingSourceParts.Geometry(stud).Lines.Where(edge => edge.End.X <= stud.B).ToArray();
+        Assert.True(sideLines.Max(edge => edge.Start.Y) - sideLines.Min(edge => edge.Start.Y) > 2 * stud.A);
     }
 
     [Fact]
