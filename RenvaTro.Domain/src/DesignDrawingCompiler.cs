@@ -292,14 +292,16 @@ public static class DesignDrawingCompiler
         // is 17.85 tall.
         var noteBox = notes is null ? null : new LayoutBox(notes.Position.X, notes.Position.Y - lines.Length * notes.Height * 1.7,
             notes.Position.X + lines.Max(l => l.Length) * notes.Height, notes.Position.Y);
+        var earlierRows = new List<LayoutBox>();
         foreach (var row in rows)
         {
-            // Each row is given the final obstacle list, with views and the note box but not the
-            // other rows' bands.
+            // Each row is given the final obstacle list, with views, the note box and the bands of
+            // the rows before it.
             var data = row.Data with
             {
-                Avoid = area.Avoid.Concat(byView.Values).Concat(noteBox is null ? [] : [noteBox]).ToArray()
+                Avoid = area.Avoid.Concat(byView.Values).Concat(noteBox is null ? [] : [noteBox]).Concat(earlierRows).ToArray()
             };
+            earlierRows.Add(row.Box);
             // Encoding and then decoding runs the row through the tool's own validation, and the
             // normalized data is what gets emitted.
             var check = StandardPartRowTool.Decode(StandardPartRowTool.Encode(data), out data);

@@ -4,9 +4,10 @@
  * account's cloud provider pointed at the planner stand-in (stubs/Services, the host's own
  * instance). A shaft sentence goes to the local designer and its plan is drawn, a plate and a
  * second shaft are drawn beside it and typed changes update them; a planner reply typed as the
- * task comes back through the cloud link and runs every step, BOM rows are added and their table
- * drawn, a sentence no designer reads is asked about, and each cloud task uses one of the
- * account's quota until planning is refused.
+ * task comes back through the cloud link and runs every step (a designed drawing's second part
+ * group is not drawn over the first), BOM rows are added and their table drawn, a sentence no
+ * designer reads is asked about, and each cloud task uses one of the account's quota until
+ * planning is refused.
  */
 using RenvaTro.Contracts;
 using RenvaTro.Domain;
@@ -99,6 +100,21 @@ public sealed class PlanningRouteTests(PluginHost cad) : IAsyncLifetime
         Assert.True(session.RemoteDispatchCount > 0);
         await Run(session, snapshot);
         Assert.Equal(["Line", "Circle"], (await cad.Entities()).Select(item => item.Type));
+
+        // Two part groups below one view of a designed drawing: the second is not drawn over the first.
+        (session, snapshot) = await Start("""
+            {"kind":"plan","message":"画一个圆，下方两组螺栓。","plan":{"drawing":{"parameters":{"d":{"value":40,"source":"user"}},
+             "checks":[{"measure":"diameter","first":"外圆","parameter":"d"}],
+             "views":[{"name":"主视图","objects":[{"name":"外圆","toolId":"draw.circle","arguments":{"center":{"x":50,"y":50},"radius":20}}]}],
+             "parts":[{"name":"螺栓一","items":[{"id":"hex-bolt-m10x60-v1"}],"place":{"view":"主视图"}},
+                      {"name":"螺栓二","items":[{"id":"hex-bolt-m10x60-v1"}],"place":{"view":"主视图"}}]}}}
+            """);
+        Assert.True(snapshot.State == PlanningTaskState.Ready, snapshot.ErrorCode + " " + snapshot.Message);
+        await session.ExecuteAsync();
+        var parts = (await cad.Entities()).Where(item => item.Type == "BlockReference").Select(item => item.Box!.Value).ToArray();
+        Assert.NotEmpty(parts);
+        Assert.All(parts.Skip(1), box => Assert.True(box.MinPoint.X >= parts[0].MaxPoint.X || box.MaxPoint.X <= parts[0].MinPoint.X
+            || box.MinPoint.Y >= parts[0].MaxPoint.Y || box.MaxPoint.Y <= parts[0].MinPoint.Y));
     }
 
     [Fact]
