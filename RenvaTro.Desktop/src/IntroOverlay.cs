@@ -323,7 +323,7 @@ internal sealed class IntroOverlay : Grid
         foreach (var a in g.Arcs ?? [])                  // 圆弧：WPF 弧线（引擎起止角度，逆时针）
         {
             // Angles are in radians; the endpoints are computed in engine coordinates and mapped
-            // through P.
+            // through P, whose Y flip turns the counter-clockwise sweep clockwise on the canvas.
             var start = new CadPoint(a.Center.X + a.Radius * Math.Cos(a.StartAngle), a.Center.Y + a.Radius * Math.Sin(a.StartAngle));
             var end = new CadPoint(a.Center.X + a.Radius * Math.Cos(a.EndAngle), a.Center.Y + a.Radius * Math.Sin(a.EndAngle));
             var figure = new PathFigure { StartPoint = P(start) };
@@ -331,7 +331,7 @@ internal sealed class IntroOverlay : Grid
             // two candidate arcs.
             figure.Segments.Add(new System.Windows.Media.ArcSegment(
                 P(end), new System.Windows.Size(a.Radius * scale, a.Radius * scale), 0,
-                a.EndAngle - a.StartAngle > Math.PI, System.Windows.Media.SweepDirection.Counterclockwise, true));
+                a.EndAngle - a.StartAngle > Math.PI, System.Windows.Media.SweepDirection.Clockwise, true));
             var path = new Path
             {
                 Data = new PathGeometry([figure]),
