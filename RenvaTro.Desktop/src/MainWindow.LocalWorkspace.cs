@@ -463,9 +463,10 @@ public partial class MainWindow : Window
             && AiInteractionPolicy.ExecuteAutomatically(snapshot.Plan, snapshot.Context?.SelectedObjects.Count ?? 0);
         string executionLine = executedFromCloud ? "已理解需求，正在执行。" : snapshot.Message;
         string feedback = TaskFeedback.Clean(executionLine);
-        // Once executed, the drawing task summary leads, with the snapshot message added as notes.
-        if (snapshot.State == PlanningTaskState.Completed && _drawingTask is not null)
-            feedback = WithNotes(_drawingTask.Snapshot.Summary, snapshot.Message);
+        // Once executed, the summary of the drawing task bound above leads, with the snapshot
+        // message added as notes.
+        if (snapshot.State == PlanningTaskState.Completed && drawingId is not null)
+            feedback = WithNotes(drawing!.Snapshot.Summary, snapshot.Message);
         string? designSummary = snapshot.DesignSummary;
         // The design summary is prefixed only when the task has executed or failed.
         if (designSummary is { Length: > 0 } && snapshot.State is PlanningTaskState.Completed or PlanningTaskState.Failed)
