@@ -57,8 +57,8 @@ internal sealed class ExamplePreview : FrameworkElement {
   foreach (var c in _geometry.Circles) dc.DrawEllipse(null, new Pen(intent, 1.3), P(c.Center), c.Radius * scale, c.Radius * scale);
   foreach (var c in _geometry.HiddenCircles ?? []) dc.DrawEllipse(null, new Pen(intent, 0.7) { DashStyle = DashStyles.Dash }, P(c.Center), c.Radius * scale, c.Radius * scale);
   // The large-arc flag is set when the sweep exceeds pi radians, so WPF picks the longer of the
-  // two possible arcs.
-  foreach (var arc in _geometry.Arcs ?? []) { var g = new StreamGeometry(); using (var ctx = g.Open()) { ctx.BeginFigure(P(Arc(arc.StartAngle)), false, false); ctx.ArcTo(P(Arc(arc.EndAngle)), new(arc.Radius*scale, arc.Radius*scale), 0, arc.EndAngle-arc.StartAngle>Math.PI, SweepDirection.Counterclockwise, true, false); } dc.DrawGeometry(null, new Pen(arc.Thin ? action : intent, arc.Thin ? 0.8 : 1.3), g); CadPoint Arc(double angle) => new(arc.Center.X + arc.Radius*Math.Cos(angle), arc.Center.Y + arc.Radius*Math.Sin(angle)); }
+  // two possible arcs; P's Y flip turns the counter-clockwise sweep clockwise.
+  foreach (var arc in _geometry.Arcs ?? []) { var g = new StreamGeometry(); using (var ctx = g.Open()) { ctx.BeginFigure(P(Arc(arc.StartAngle)), false, false); ctx.ArcTo(P(Arc(arc.EndAngle)), new(arc.Radius*scale, arc.Radius*scale), 0, arc.EndAngle-arc.StartAngle>Math.PI, SweepDirection.Clockwise, true, false); } dc.DrawGeometry(null, new Pen(arc.Thin ? action : intent, arc.Thin ? 0.8 : 1.3), g); CadPoint Arc(double angle) => new(arc.Center.X + arc.Radius*Math.Cos(angle), arc.Center.Y + arc.Radius*Math.Sin(angle)); }
   foreach (var line in _geometry.CenterLines ?? []) dc.DrawLine(new Pen(intent, 0.7) { DashStyle = DashStyles.DashDot }, P(line.Start), P(line.End));
   foreach (var line in _geometry.HiddenLines ?? []) dc.DrawLine(new Pen(intent, 0.7) { DashStyle = DashStyles.Dash }, P(line.Start), P(line.End));
   // Font size grows with scale but never drops below 3, and each label is centred on its position.
