@@ -111,10 +111,10 @@ public sealed class PlanningRouteTests(PluginHost cad) : IAsyncLifetime
             """);
         Assert.True(snapshot.State == PlanningTaskState.Ready, snapshot.ErrorCode + " " + snapshot.Message);
         await session.ExecuteAsync();
-        var parts = (await cad.Entities()).Where(item => item.Type == "BlockReference").Select(item => item.Box!.Value).ToArray();
+        var parts = (await cad.Entities()).Where(item => item.Type == "BlockReference")
+            .Select(item => new LayoutBox(item.Box!.Value.MinPoint.X, item.Box.Value.MinPoint.Y, item.Box.Value.MaxPoint.X, item.Box.Value.MaxPoint.Y)).ToArray();
         Assert.NotEmpty(parts);
-        Assert.All(parts.Skip(1), box => Assert.True(box.MinPoint.X >= parts[0].MaxPoint.X || box.MaxPoint.X <= parts[0].MinPoint.X
-            || box.MinPoint.Y >= parts[0].MaxPoint.Y || box.MaxPoint.Y <= parts[0].MinPoint.Y));
+        Assert.DoesNotContain(parts.Skip(1), parts[0].Overlaps);
     }
 
     [Fact]
